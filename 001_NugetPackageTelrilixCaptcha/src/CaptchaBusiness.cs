@@ -60,7 +60,7 @@ namespace NugetPackageTelrilix.Captcha
                         {
                             for (int i = 0; i < captchaOptions.CaptchaCodeLength; i++)
                             {
-                                builder.Append("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ123456789".Substring(random.Next(0, "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ123456789".Length - 1), 1));
+                                builder.Append("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ123456789".Substring(random.Next(0, "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ123456789".Length), 1));
                                 graphics.DrawString("" + builder[builder.Length - 1], font, new SolidBrush(captchaOptions.CodeColor), (float)i * 32, random.Next(0, 24));
                             }
                         }

@@ -1,4 +1,3 @@
-using SessionLimit.Common;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -24,7 +23,7 @@ namespace SessionLimit.Model
             /// Nullable so that an unset value stays distinct from an explicit false.
             /// </summary>
             public bool? UseAuthorizeRequest { get; set; }
-            public GenericRequestItem TokenRequestItem { get; set; }
+            public TokenRequestItem TokenRequestItem { get; set; }
         }
         public class TokenOptionItem
         {

@@ -11,8 +11,8 @@ public class CachedItem<T>
     /// </summary>
     /// <param name="key">The key.</param>
     /// <param name="value">The value.</param>
-    /// <param name="cacheDuration">Duration of the cache.</param>
-    public CachedItem(string key, T value, CacheDurationEnum cacheDuration)
+    /// <param name="cacheDuration">Duration of the cache; one day when not given.</param>
+    public CachedItem(string key, T value, CacheDurationEnum cacheDuration = CacheDurationEnum.Day01)
     {
         Key = key;
         CacheDuration = cacheDuration;
@@ -52,38 +52,40 @@ public class CachedItem<T>
     /// <returns></returns>
     public int Duration
     {
-        // Lifetime in seconds, e.g. Threeh is 3 * 60 * 60 = 10800. Enum values not listed give 0.
+        // Lifetime in seconds, e.g. Hour03 is 3 * 60 * 60 = 10800. Enum values not listed give 0.
         get
         {
             switch (CacheDuration)
             {
-                case CacheDurationEnum.VeryShort:
+                case CacheDurationEnum.Second5:
+                    return 5;
+                case CacheDurationEnum.Second15:
                     return 15;
-                case CacheDurationEnum.Short:
+                case CacheDurationEnum.Second30:
                     return 30;
-                case CacheDurationEnum.Moderate:
+                case CacheDurationEnum.Minute01:
                     return 1 * 60;
-                case CacheDurationEnum.Long:
+                case CacheDurationEnum.Minute05:
                     return 5 * 60;
-                case CacheDurationEnum.VeryLong:
+                case CacheDurationEnum.Minute15:
                     return 15 * 60;
-                case CacheDurationEnum.ExtremeLong:
+                case CacheDurationEnum.Minute30:
                     return 30 * 60;
-                case CacheDurationEnum.Oneh:
+                case CacheDurationEnum.Hour01:
                     return 1 * 60 * 60;
-                case CacheDurationEnum.Threeh:
+                case CacheDurationEnum.Hour03:
                     return 3 * 60 * 60;
-                case CacheDurationEnum.Sixh:
+                case CacheDurationEnum.Hour06:
                     return 6 * 60 * 60;
-                case CacheDurationEnum.Twelveh:
+                case CacheDurationEnum.Hour12:
                     return 12 * 60 * 60;
-                case CacheDurationEnum.Oned:
+                case CacheDurationEnum.Day01:
                     return 1 * 24 * 60 * 60;
-                case CacheDurationEnum.Fived:
+                case CacheDurationEnum.Day05:
                     // Five days, 432000 seconds.
                     return 1 * 5 * 24 * 60 * 60;
-                case CacheDurationEnum.Yeard:
-                    // 365 days, 31536000 seconds, still well inside int range.
+                case CacheDurationEnum.Infinitive:
+                    // Infinitive is kept for 365 days, 31536000 seconds, still well inside int range.
                     return 1 * 365 * 24 * 60 * 60;
                 default:
                     return 0;

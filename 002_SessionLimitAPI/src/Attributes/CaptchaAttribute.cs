@@ -65,10 +65,10 @@ namespace SessionLimit.API.Attributes
             }
             captchaValues.eck = captchaValues.eck?.ToDecrypt("");
             CaptchaValidationResultEnum captchaValidationResultEnum = new CaptchaBusiness().IsValidCaptcha(captchaValues.ecue, captchaValues.eck, false);
-            if (captchaValidationResultEnum != CaptchaValidationResultEnum.OK)
+            if (captchaValidationResultEnum != CaptchaValidationResultEnum.Valid)
             {
                 result.IsOk = false;
-                result.Message = captchaValidationResultEnum == CaptchaValidationResultEnum.CaptchaTimeIsOver ? MessageConstants.CaptchaIsExpired : MessageConstants.CaptchaNotValid;
+                result.Message = captchaValidationResultEnum == CaptchaValidationResultEnum.Expire ? MessageConstants.CaptchaIsExpired : MessageConstants.CaptchaNotValid;
                 context.Result = new BadRequestObjectResult(result);
                 return;
             }

@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 using SessionLimit.API.Attributes;
 using SessionLimit.API.Controllers.Base;
 using SessionLimit.Data.Business.Interfaces;
-using SessionLimit.Data.Repository.Entity;
+using SessionLimit.Model.Items;
 using SessionLimit.Model.DTOs.Web.Settings;
 using SessionLimit.Model.Enums;
 using SessionLimit.Web.Common.Constants;
@@ -55,7 +55,7 @@ namespace SessionLimit.API.Attributes
             var result = settings.GetSettingsByGuid(SettingsType.LicenseSettings).Result;
             if (result != null && result.Data != null)
             {
-                LicenseSettingsDto licenseSettingsDto = JsonHelper.Instance.DeserializeObject<LicenseSettingsDto>(result.Data);
+                LicenseSettingsDto licenseSettingsDto = JsonHelper.Instance.DeserializeObject<LicenseSettingsDto>(((SessionLimit.Model.DTOs.Entity.t_SettingsDto)result.Data).JSON);
                 if (licenseSettingsDto.SelectedLicenseType == 15002L)
                 {
                     var offlineLicense = licenseSettingsDto.OfflineLicense;

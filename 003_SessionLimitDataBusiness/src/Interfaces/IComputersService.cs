@@ -5,7 +5,6 @@ using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
 using SessionLimit.Web.Common.Items;
 using SessionLimit.Model.DTOs.Web.Dashboard;
-using SessionLimit.Model.Scopes;
 
 namespace SessionLimit.Data.Business.Interfaces
 {

@@ -1,11 +1,9 @@
 using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
-using SessionLimit.Model.Enums.Api;
 using SessionLimit.Model.Enums;
 using System.Transactions;
 using SessionLimit.Model.DTOs.Agent.Request;
-using SessionLimit.Model.Scopes;
 
 namespace SessionLimit.Data.Business.Interfaces
 {

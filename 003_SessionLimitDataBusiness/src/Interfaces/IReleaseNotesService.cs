@@ -1,4 +1,4 @@
-using Telrilix.License.Items;
+using SessionLimit.Model.Items;
 using Microsoft.Extensions.Logging;
 using SessionLimit.Model.DTOs.Entity;
 using SessionLimit.Model.DTOs.Web.ReleaseNotes;

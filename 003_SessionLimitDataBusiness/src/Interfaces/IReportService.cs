@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Http;
-using SessionLimit.Model.DTOs.Web.Report.Add;
 using SessionLimit.Model.DTOs.Web.Report.Response;
 using SessionLimit.Model.DTOs.Web.Report.Search;
 using SessionLimit.Model.Items;

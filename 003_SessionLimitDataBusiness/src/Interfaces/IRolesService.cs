@@ -1,6 +1,5 @@
 using SessionLimit.Model.DTOs.Web.Role.Request;
 using SessionLimit.Model.DTOs.Web.Role.Response;
-using SessionLimit.Model.DTOs.Web.Role.Response.Lookups;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
 using SessionLimit.Web.Common.Items;

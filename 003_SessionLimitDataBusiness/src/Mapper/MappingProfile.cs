@@ -1,4 +1,3 @@
-using SessionLimit.Data.Repository.Context;
 using SessionLimit.Model.DTOs.Agent.Request;
 using SessionLimit.Model.DTOs.Agent.Response;
 using SessionLimit.Model.DTOs.Cache;
@@ -14,7 +13,6 @@ using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.Enums;
 using SessionLimit.Model.Models;
 using AutoMapper;
-using SessionLimit.Model.DTOs.Web.Rdgw;
 
 namespace SessionLimit.Data.Business.Mapper
 {
@@ -30,41 +28,57 @@ namespace SessionLimit.Data.Business.Mapper
             CreateMap<t_ADObjectMaps, t_ADObjectMapsDto>()
                .ReverseMap();
             CreateMap<t_ADObjects, t_ADObjectsDto>()
+                .ForMember(a => a.t_ADObjectMaps, o => o.MapFrom(s => s.ADObjectMaps))
+                .ForMember(a => a.t_PolicyComputerMaps, o => o.MapFrom(s => s.PolicyComputerMaps))
+                .ForMember(a => a.t_PolicyUserMaps, o => o.MapFrom(s => s.PolicyUserMaps))
                 .ReverseMap();
             CreateMap<t_Policies, t_PoliciesDto>()
+                .ForMember(a => a.TotalLimit, o => o.Ignore())
                 .ReverseMap();
             CreateMap<t_PolicyComputerMaps, t_PolicyComputerMapsDto>()
+                .ForMember(a => a.PoliciyId, o => o.MapFrom(s => s.PolicyId))
                 .ReverseMap();
             CreateMap<t_PolicyUserMaps, t_PolicyUserMapsDto>()
                 .ReverseMap();
             CreateMap<t_IPPolicies, t_IPPoliciesDto>()
                 .ReverseMap();
-            CreateMap<t_Computers, t_ComputersDto>()
+            // The DTO's t_* collections are not filled from the entity's navigations.
+            CreateMap<t_Computers, t_ComputersDto>(MemberList.None)
                 .ReverseMap();
             CreateMap<t_Domains, t_DomainsDto>()
                 .ReverseMap();
-            CreateMap<t_Scopes, t_ScopesDto>()
+            CreateMap<t_Scopes, t_ScopesDto>(MemberList.None)
+                .ForMember(a => a.ParentDto, o => o.MapFrom(s => s.Parent))
                 .ReverseMap();
             CreateMap<t_Sessions, t_SessionsDto>()
+                .ForMember(a => a.t_ActionsDto, o => o.Ignore())
+                .ForMember(a => a.t_EventsDto, o => o.Ignore())
                 .ReverseMap();
             CreateMap<t_Settings, t_SettingsDto>()
                 .ReverseMap();
             CreateMap<t_Users, t_UsersDto>()
+                .ForMember(a => a.ActivityDeniedLogs, o => o.Ignore())
                 .ReverseMap();
+            // ActivityTypeScopeName and SamAccountName are set by the caller after mapping.
             CreateMap<t_Events, t_EventsDto>()
+                .ForMember(a => a.ActivityTypeScopeName, o => o.Ignore())
+                .ForMember(a => a.SamAccountName, o => o.Ignore())
+                .ForMember(a => a.t_ActivityDeniedLogsDto, o => o.Ignore())
                 .ReverseMap();
 
             //Agent Mapping
 
             CreateMap<t_Scopes, ActionTypesScopeResponseDto>()
+                .ForMember(a => a.RowGUID, o => o.Ignore())
                 .ReverseMap();
 
             //Web Api Mapping
 
-            CreateMap<LdapResponseDto, t_Computers>()
+            // Directory data fills only the directory fields; the rest is set by the caller.
+            CreateMap<LdapResponseDto, t_Computers>(MemberList.None)
                 .ReverseMap();
 
-            CreateMap<LdapResponseDto, t_ComputersDto>()
+            CreateMap<LdapResponseDto, t_ComputersDto>(MemberList.None)
                 .ReverseMap();
 
             // MobileAttribute is never null on the settings object, because a null stored value
@@ -74,6 +88,7 @@ namespace SessionLimit.Data.Business.Mapper
                 .ReverseMap();
 
             CreateMap<HeartBeatRequestDto, ADComputerRequestDto>()
+                .ForMember(a => a.ObjectGuid, o => o.Ignore())
                 .ReverseMap();
 
             // The computer fields are flattened out of the nested ComputerItem. A null
@@ -83,10 +98,16 @@ namespace SessionLimit.Data.Business.Mapper
                 .ForMember(a => a.IPAddress, o => o.MapFrom(s => s.ComputerItem.IPAddress))
                 .ForMember(a => a.ComputerUId, o => o.MapFrom(s => s.ComputerItem.ComputerUId))
                 .ForMember(a => a.ComputerName, o => o.MapFrom(s => s.ComputerItem.ComputerName))
+                .ForMember(a => a.OperatingSystem, o => o.MapFrom(s => s.ComputerItem.OperatingSystem))
+                .ForMember(a => a.AgentVersion, o => o.MapFrom(s => s.ComputerItem.AgentVersion))
+                .ForMember(a => a.ObjectGuid, o => o.Ignore())
                 .ReverseMap();
 
             CreateMap<SessionPolicyDto, ADUserRequestDto>()
                 .ForMember(a => a.SamAccountName, o => o.MapFrom(s => s.UserInformation.UserName))
+                .ForMember(a => a.UserSID, o => o.MapFrom(s => s.UserInformation.UserSID))
+                .ForMember(a => a.ObjectType, o => o.Ignore())
+                .ForMember(a => a.ObjectGuid, o => o.Ignore())
                 .ReverseMap();
 
             // User and computer domains come from different nested objects, so one mapping can
@@ -94,6 +115,8 @@ namespace SessionLimit.Data.Business.Mapper
             CreateMap<SessionPolicyDto, ADUserComputerMapDto>()
                 .ForMember(a => a.UserDomainFQDN, o => o.MapFrom(s => s.UserInformation.Domain))
                 .ForMember(a => a.ComputerDomainFQDN, o => o.MapFrom(s => s.ComputerItem.DomainFQDN))
+                .ForMember(a => a.ComputerInfo, o => o.MapFrom(s => s))
+                .ForMember(a => a.UserInfo, o => o.MapFrom(s => s))
                 .ReverseMap();
 
             // The directory Name is stored as DisplayName. The separate t_Users to LdapResponseDto
@@ -102,7 +125,7 @@ namespace SessionLimit.Data.Business.Mapper
                 .ForMember(a => a.DisplayName, o => o.MapFrom(s => s.Name))
                 .ReverseMap();
 
-            CreateMap<t_Users, LdapResponseDto>()
+            CreateMap<t_Users, LdapResponseDto>(MemberList.None)
                 .ForMember(a => a.Name, o => o.MapFrom(s => s.DisplayName))
                 .ReverseMap();
 
@@ -138,9 +161,9 @@ namespace SessionLimit.Data.Business.Mapper
 
             // Category codes are compared in upper case and exactly, so the source must already be
             // upper-cased. Any category other than user, person, group or computer becomes
-            // OrganizationalUnit, including null and unknown values.
-            CreateMap<LdapResponseDto, ADSearchResponseDto>()
-                .ForMember(a => a.ADObjectTypeId, o => o.MapFrom(s => s.ObjectCategory == "USER" || s.ObjectCategory == "PERSON" ? (long)ADObjectTypeEnum.User : s.ObjectCategory == "GROUP" ? (long)ADObjectTypeEnum.Group : s.ObjectCategory == "COMPUTER" ? (long)ADObjectTypeEnum.Computer : (long)ADObjectTypeEnum.OrganizationalUnit))
+            // OrganisationalUnit, including null and unknown values.
+            CreateMap<LdapResponseDto, ADSearchResponseDto>(MemberList.None)
+                .ForMember(a => a.ADObjectTypeId, o => o.MapFrom(s => s.ObjectCategory == "USER" || s.ObjectCategory == "PERSON" ? (long)ADObjectTypeEnum.User : s.ObjectCategory == "GROUP" ? (long)ADObjectTypeEnum.Group : s.ObjectCategory == "COMPUTER" ? (long)ADObjectTypeEnum.Computer : (long)ADObjectTypeEnum.OrganisationalUnit))
                 .ForMember(a => a.SamAccountName, o => o.MapFrom(s => s.ObjectCategory == "ORGANIZATIONAL-UNIT" ? s.Name : s.SamAccountName))
                 .ForMember(a => a.ObjectType, o => o.MapFrom(s => s.ObjectCategory == "PERSON" ? "USER" : s.ObjectCategory))
                 .ReverseMap();
@@ -149,7 +172,7 @@ namespace SessionLimit.Data.Business.Mapper
             // which. When UserId is null the entry is treated as a group and its DomainName is set
             // to an empty string, so ADObject must be loaded. When UserId is set, User and
             // User.Domain must be loaded, or the FQDN projection yields null.
-            CreateMap<t_RoleMaps, ADSearchResponseDto>()
+            CreateMap<t_RoleMaps, ADSearchResponseDto>(MemberList.None)
                 .ForMember(a => a.ObjectGuid, o => o.MapFrom(s => s.UserId != null ? s.User.ObjectGUID : s.ADObject.ObjectGUID))
                 .ForMember(a => a.SamAccountName, o => o.MapFrom(s => s.UserId != null ? s.User.SamAccountName : s.ADObject.Name))
                 .ForMember(a => a.ObjectType, o => o.MapFrom(s => s.UserId != null ? ADObjectTypeEnum.User : ADObjectTypeEnum.Group))
@@ -160,7 +183,10 @@ namespace SessionLimit.Data.Business.Mapper
             CreateMap<t_ReleaseNotes, t_ReleaseNotesDto>()
                 .ReverseMap();
 
+            // The *Str display names are set by the caller after mapping.
             CreateMap<t_Mfas, t_MfasDto>()
+                .ForMember(a => a.RemoteLogonOptionTypeStr, o => o.Ignore())
+                .ForMember(a => a.InteractiveLogonOptionTypeStr, o => o.Ignore())
                 .ReverseMap();
 
             CreateMap<t_MfaMaps, t_MfaMapsDto>()
@@ -205,13 +231,14 @@ namespace SessionLimit.Data.Business.Mapper
             // Empty, unknown or unlisted values give an empty string instead of the raw code.
             CreateMap<t_ADObjects, ADDto>()
                    .ForMember(a => a.Name, o => o.MapFrom(s => s.Name))
+                    .ForMember(a => a.ObjectType, o => o.MapFrom(s => s.ADObjectTypeScopeId))
                     .ForMember(a => a.WhenCreated, o => o.MapFrom(s => s.WhenCreated))
                     .ForMember(a => a.WhenChanged, o => o.MapFrom(s => s.WhenChanged))
                     .ForMember(a => a.DistinguishedName, o => o.MapFrom(s => s.DistinguishedName))
                     .ForMember(a => a.ObjectSid, o => o.MapFrom(s => s.ObjectSid))
                     .ForMember(a => a.ObjectCategory, o => o.MapFrom(s => s.ObjectCategory))
                     .ForMember(a => a.SamAccountType, o => o.MapFrom(s => s.SamAccountType == string.Empty ||
-                                                            s.SamAccountName == null ? string.Empty :
+                                                            s.SamAccountType == null ? string.Empty :
                                                             s.SamAccountType == "268435456" ? "Domain Object (268435456)" :
                                                             s.SamAccountType == "536870912" ? "Group Object (536870912)" :
                                                             s.SamAccountType == "805306368" ? "User Object (805306368)" :
@@ -229,6 +256,7 @@ namespace SessionLimit.Data.Business.Mapper
             // The user's ObjectSid is sent to agents as UserSID.
             CreateMap<t_Users, ADUserRequestDto>()
                 .ForMember(a => a.UserSID, o => o.MapFrom(s => s.ObjectSid))
+                .ForMember(a => a.ObjectType, o => o.Ignore())
                 .ReverseMap();
         }
     }

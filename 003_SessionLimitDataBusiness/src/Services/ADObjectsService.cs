@@ -151,12 +151,14 @@ namespace SessionLimit.Data.Business.Services
                     if (pChangeType == 11002L)
                     {
                         var oPolicyUserMap = await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.ADObjectId == ad.Id);
-                        // Assumes an active map exists. If it doesn't, a null reference sends the
-                        // call to the catch block, and nothing from the batch is saved.
-                        oPolicyUserMap.IsDeleted = 1;
-                        oPolicyUserMap.ModifiedAt = DateTime.UtcNow;
-                        oPolicyUserMap.ModifiedBy = SessionHelper.User.User.ObjectGuid == null || SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
-                        oUpdatePolicyUserMapList.Add(oPolicyUserMap);
+                        // An object without an active map has nothing to remove, as in UsersChangeType.
+                        if (oPolicyUserMap != null)
+                        {
+                            oPolicyUserMap.IsDeleted = 1;
+                            oPolicyUserMap.ModifiedAt = DateTime.UtcNow;
+                            oPolicyUserMap.ModifiedBy = SessionHelper.User.User.ObjectGuid == null || SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
+                            oUpdatePolicyUserMapList.Add(oPolicyUserMap);
+                        }
 
                         string[] includeUser = { "User" };
                         // Only users whose IsGroupInherit is true are changed. For them,

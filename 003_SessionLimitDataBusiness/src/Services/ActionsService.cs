@@ -1,6 +1,6 @@
 #region Using Directives
 
-using Telrilix.License.Extention;
+using SessionLimit.Web.Common.Extensions;
 using AutoMapper;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Data.Repository.Interfaces;

@@ -43,7 +43,7 @@ namespace SessionLimit.Data.Business.Services
                         newComputerList.Add(computerCacheDto);
                         // The CachedItem is built only for its side effect of storing the list
                         // under the key; the instance itself is discarded.
-                        _ = new CachedItem<List<ComputerCacheDto>>(Constants.HeartBeatComputerCache, newComputerList);
+                        _ = new CachedItem<List<ComputerCacheDto>>(Constants.HeartBeatComputerCache, newComputerList, CacheDurationEnum.Hour03);
                     }
                     else
                     {
@@ -67,7 +67,7 @@ namespace SessionLimit.Data.Business.Services
                         }
                         // The list was changed in place, but it is stored again under the same key
                         // so the cache holds the updated list.
-                        _ = new CachedItem<List<ComputerCacheDto>>(Constants.HeartBeatComputerCache, computerList);
+                        _ = new CachedItem<List<ComputerCacheDto>>(Constants.HeartBeatComputerCache, computerList, CacheDurationEnum.Hour03);
                     }
                 });
                 return true;
@@ -125,7 +125,7 @@ namespace SessionLimit.Data.Business.Services
                     {
                         List<UserCacheDto> newUserList = [];
                         newUserList.Add(userCacheDto);
-                        _ = new CachedItem<List<UserCacheDto>>(Constants.HeartBeatUserCache, newUserList);
+                        _ = new CachedItem<List<UserCacheDto>>(Constants.HeartBeatUserCache, newUserList, CacheDurationEnum.Hour03);
                     }
                     else
                     {
@@ -144,7 +144,7 @@ namespace SessionLimit.Data.Business.Services
                             existingUser.ModifiedAt = userCacheDto.ModifiedAt;
                             existingUser.ModifiedBy = userCacheDto.ModifiedBy;
                         }
-                        _ = new CachedItem<List<UserCacheDto>>(Constants.HeartBeatUserCache, userList);
+                        _ = new CachedItem<List<UserCacheDto>>(Constants.HeartBeatUserCache, userList, CacheDurationEnum.Hour03);
                     }
                 });
                 return true;

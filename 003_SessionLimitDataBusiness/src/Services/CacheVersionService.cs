@@ -44,23 +44,23 @@ namespace SessionLimit.Data.Business.Services
             Func<Task<bool>>? getCacheDataMethod = null;
             switch (cacheType)
             {
-                case CacheTypeEnum.DomainsCatchVersion:
+                case CacheTypeEnum.Domains:
                     cacheKey = $"{ApplicationStatics.ProcudctGUIDStr}_DomainsCatchVersion";
                     getCacheDataMethod = GetDomainListAndSetCache;
                     break;
-                case CacheTypeEnum.SettingsCatchVersion:
+                case CacheTypeEnum.Settings:
                     cacheKey = $"{ApplicationStatics.ProcudctGUIDStr}_SettingsCatchVersion";
                     getCacheDataMethod = GetSettingsListAndSetCache;
                     break;
-                case CacheTypeEnum.PolicyUserMapsCatchVersion:
+                case CacheTypeEnum.PolicyUserMaps:
                     cacheKey = $"{ApplicationStatics.ProcudctGUIDStr}_PolicyUserMapsCatchVersion";
                     getCacheDataMethod = GetPolicyUserMapsAndSetCache;
                     break;
-                case CacheTypeEnum.MFAPolicyUserMapsCatchVersion:
+                case CacheTypeEnum.MFAPolicyUserMaps:
                     cacheKey = $"{ApplicationStatics.ProcudctGUIDStr}_MFAPolicyUserMapsCatchVersion";
                     getCacheDataMethod = GetMFAPolicyUserMapsAndSetCache;
                     break;
-                case CacheTypeEnum.LicenseCatchVersion:
+                case CacheTypeEnum.License:
                     cacheKey = $"{ApplicationStatics.ProcudctGUIDStr}_LicenseCatchVersion";
                     getCacheDataMethod = DeleteLicenseCache;
                     break;
@@ -82,7 +82,7 @@ namespace SessionLimit.Data.Business.Services
                         // The key is removed before the new version is stored, so the entry holds
                         // only the version that was just loaded.
                         CacheHelper.Remove(cacheKey);
-                        new CachedItem<int?>(cacheKey, cacheVersion?.CacheVersion, CacheDurationEnum._15Min);
+                        new CachedItem<int?>(cacheKey, cacheVersion?.CacheVersion, CacheDurationEnum.Minute15);
                     }
                 }
             }
@@ -102,7 +102,7 @@ namespace SessionLimit.Data.Business.Services
                         // reload fails, the cached version stays old or missing, and the next
                         // check tries again.
                         CacheHelper.Remove(cacheKey);
-                        new CachedItem<int?>(cacheKey, cacheVersion?.CacheVersion, CacheDurationEnum._15Min);
+                        new CachedItem<int?>(cacheKey, cacheVersion?.CacheVersion, CacheDurationEnum.Minute15);
                     }
                 }
             }
@@ -119,7 +119,7 @@ namespace SessionLimit.Data.Business.Services
                 if (list != null && list.Count > 0)
                 {
                     CacheHelper.Remove(cacheKey);
-                    new CachedItem<List<t_Domains>?>(cacheKey, list, CacheDurationEnum._15Min);
+                    new CachedItem<List<t_Domains>?>(cacheKey, list, CacheDurationEnum.Minute15);
                 }
                 LogHelper.Instance.Write("The domain list is cached.", 8160, false, null,
                     MethodBase.GetCurrentMethod().DeclaringType.Name, true);
@@ -140,7 +140,7 @@ namespace SessionLimit.Data.Business.Services
                 if (list != null && list.Count > 0)
                 {
                     CacheHelper.Remove(cacheKey);
-                    new CachedItem<List<t_Settings>?>(cacheKey, list, CacheDurationEnum._15Min);
+                    new CachedItem<List<t_Settings>?>(cacheKey, list, CacheDurationEnum.Minute15);
                 }
                 LogHelper.Instance.Write("The setting list is cached.", 8160, false, null,
                     MethodBase.GetCurrentMethod().DeclaringType.Name, true);
@@ -163,7 +163,7 @@ namespace SessionLimit.Data.Business.Services
                 if (list != null && list.Count > 0)
                 {
                     CacheHelper.Remove(cacheKey);
-                    new CachedItem<List<t_MfaMaps>?>(cacheKey, list, CacheDurationEnum._15Min);
+                    new CachedItem<List<t_MfaMaps>?>(cacheKey, list, CacheDurationEnum.Minute15);
                 }
                 LogHelper.Instance.Write("MFA policy user map list is cached.", 8160, false, null,
                     MethodBase.GetCurrentMethod().DeclaringType.Name, true);
@@ -184,7 +184,7 @@ namespace SessionLimit.Data.Business.Services
                 if (list != null && list.Count > 0)
                 {
                     CacheHelper.Remove(cacheKey);
-                    new CachedItem<List<t_PolicyUserMaps>?>(cacheKey, list, CacheDurationEnum._15Min);
+                    new CachedItem<List<t_PolicyUserMaps>?>(cacheKey, list, CacheDurationEnum.Minute15);
                 }
                 LogHelper.Instance.Write("Policy user map list is cached.", 8160, false, null,
                     MethodBase.GetCurrentMethod().DeclaringType.Name, true);

@@ -1,7 +1,6 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using Microsoft.EntityFrameworkCore;
-using SessionLimit.Data.Business.Helpers;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Data.Repository.DataAccess;
 using SessionLimit.Data.Repository.Interfaces;
@@ -11,7 +10,6 @@ using SessionLimit.Model.DTOs.Entity;
 using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.DTOs.Web.Computer;
 using SessionLimit.Model.DTOs.Web.Dashboard;
-using SessionLimit.Model.DTOs.Web.Logs;
 using SessionLimit.Model.DTOs.Web.Session;
 using SessionLimit.Model.Enums;
 using SessionLimit.Model.Items;
@@ -29,7 +27,6 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
-using static SessionLimit.Model.Enums.RegisterEnum;
 
 namespace SessionLimit.Data.Business.Services
 {
@@ -170,7 +167,7 @@ namespace SessionLimit.Data.Business.Services
                                 // controller.
                                 var oEventItem = await _eventsRepository.Get(p => p.SessionId == session.Id && p.DomainControllerId != null, null);
                                 var oLockUnLockDataTime = DateTime.UtcNow;
-                                var eventTypeScopeIdParam = session.IsRemote ? (long)EventTypeEnum.RemoteSessionLogoff : (long)EventTypeEnum.InteractiveSessionLogoff;
+                                var eventTypeScopeIdParam = session.IsRemote ? (long)UserActivityEnum.UnexpectedShutDownRemoteLogoff : (long)UserActivityEnum.UnexpectedShutDownInteractiveLogoff;
                                 await _eventsRepository.Add(new t_Events
                                 {
                                     ActivityTypeScopeId = eventTypeScopeIdParam,
@@ -300,7 +297,7 @@ namespace SessionLimit.Data.Business.Services
                             {
                                 var oEventItem = await _eventsRepository.Get(p => p.SessionId == session.Id && p.DomainControllerId != null, null);
                                 var oLockUnLockDataTime = DateTime.UtcNow;
-                                var eventTypeScopeIdParam = session.IsRemote ? (long)EventTypeEnum.RemoteSessionLogoff : (long)EventTypeEnum.InteractiveSessionLogoff;
+                                var eventTypeScopeIdParam = session.IsRemote ? (long)UserActivityEnum.UnexpectedShutDownRemoteLogoff : (long)UserActivityEnum.UnexpectedShutDownInteractiveLogoff;
                                 await _eventsRepository.Add(new t_Events
                                 {
                                     ActivityTypeScopeId = eventTypeScopeIdParam,
@@ -412,12 +409,12 @@ namespace SessionLimit.Data.Business.Services
                     var oSessionAllActive = await _sessionsRepository.Get(b => b.SessionEnd == null && b.Computer.ComputerUId == pRequestDto.ComputerUId && b.User.ObjectSid == activeUser.UserSID, new string[] { nameof(t_Sessions.Computer), nameof(t_Sessions.User) });
 
 
-                    // An explicit Allowed status, from the user with no policy or from the
+                    // An explicit Unprotected status, from the user with no policy or from the
                     // policy's user or AD object, lets the logon through without any limit. It is
                     // checked before the limit logic.
-                    if (currentPolicyItem == null && oUserStatus == (long)SpecialProtectionTypeEnum.Allowed
-                        || currentPolicyItem != null && ((currentPolicyItem.User != null && currentPolicyItem.User.UserTypeScopeId == (long)SpecialProtectionTypeEnum.Allowed)
-                        || (currentPolicyItem.ADObject != null && currentPolicyItem.ADObject.ProtectionScopeId == (long)SpecialProtectionTypeEnum.Allowed)))
+                    if (currentPolicyItem == null && oUserStatus == (long)UserTypeEnum.Unprotected
+                        || currentPolicyItem != null && ((currentPolicyItem.User != null && currentPolicyItem.User.UserTypeScopeId == (long)UserTypeEnum.Unprotected)
+                        || (currentPolicyItem.ADObject != null && currentPolicyItem.ADObject.ProtectionScopeId == (long)UserTypeEnum.Unprotected)))
                     {
                         // MFA is always on when the option for this logon kind equals 2. Otherwise
                         // it applies only when IsOpenSessionEffect also holds.
@@ -465,7 +462,7 @@ namespace SessionLimit.Data.Business.Services
                         }
 
                         var oEventDateTime = DateTime.UtcNow;
-                        var oEventTypeScopeId = oSessionAllActive.IsRemote ? (long)EventTypeEnum.RemoteLogoff : (long)EventTypeEnum.InteractiveLogoff;
+                        var oEventTypeScopeId = oSessionAllActive.IsRemote ? (long)UserActivityEnum.RemoteLogoff : (long)UserActivityEnum.InteractiveLogoff;
                         var oEvent = new t_Events
                         {
                             ActivityTypeScopeId = oEventTypeScopeId,
@@ -554,7 +551,7 @@ namespace SessionLimit.Data.Business.Services
                                 IPAddress = pRequestDto.IpAddress
                             });
 
-                            await _logService.AddSyslog(SysEventLogChildEnum.CS_LOGON_16004, new SendSyslogMessageDto() { ScopeId = ((long)AccessDeniedEnum.MaximumOpenSessionReached).ToString("D"), IpAddress = pRequestDto.IpAddress, ComputerName = pComputerDomains.NetBIOS + "/" + pRequestDto.Name, LogonType = activeUser.IsRemote ? "Remote" : "Interactive", SamAccountName = activeUser.Domain + "/" + activeUser.UserName }, "CS-560");
+                            await _logService.AddSyslog(SysEventLogChildEnum.LogMultilogonOperations, new SendSyslogMessageDto() { ScopeId = ((long)AccessDeniedEnum.MaximumOpenSessionReached).ToString("D"), IpAddress = pRequestDto.IpAddress, ComputerName = pComputerDomains.NetBIOS + "/" + pRequestDto.Name, LogonType = activeUser.IsRemote ? "Remote" : "Interactive", SamAccountName = activeUser.Domain + "/" + activeUser.UserName }, "CS-560");
                             continue;
                         }
 
@@ -632,7 +629,7 @@ namespace SessionLimit.Data.Business.Services
                                     IPAddress = pRequestDto.IpAddress
                                 });
 
-                                await _logService.AddSyslog(SysEventLogChildEnum.CS_LOGON_16005, new SendSyslogMessageDto() { ScopeId = ((long)AccessDeniedEnum.UserInOtherSessionsOpen).ToString("D"), IpAddress = pRequestDto.IpAddress, ComputerName = pComputerDomains.NetBIOS + "/" + pRequestDto.Name, LogonType = activeUser.IsRemote ? "Remote" : "Interactive", SamAccountName = activeUser.Domain + "/" + activeUser.UserName }, "CS-705");
+                                await _logService.AddSyslog(SysEventLogChildEnum.LogComputerRestrictionOperations, new SendSyslogMessageDto() { ScopeId = ((long)AccessDeniedEnum.UserInOtherSessionsOpen).ToString("D"), IpAddress = pRequestDto.IpAddress, ComputerName = pComputerDomains.NetBIOS + "/" + pRequestDto.Name, LogonType = activeUser.IsRemote ? "Remote" : "Interactive", SamAccountName = activeUser.Domain + "/" + activeUser.UserName }, "CS-705");
                                 continue;
                             }
 
@@ -687,7 +684,7 @@ namespace SessionLimit.Data.Business.Services
                             IPAddress = pRequestDto.IpAddress
                         });
 
-                        await _logService.AddSyslog(SysEventLogChildEnum.CS_LOGON_16004, new SendSyslogMessageDto() { ScopeId = ((long)AccessDeniedEnum.MaximumOpenSessionReached).ToString("D"), IpAddress = pRequestDto.IpAddress, ComputerName = pComputerDomains.NetBIOS + "/" + pRequestDto.Name, LogonType = activeUser.IsRemote ? "Remote" : "Interactive", SamAccountName = activeUser.Domain + "/" + activeUser.UserName }, "CS-806");
+                        await _logService.AddSyslog(SysEventLogChildEnum.LogMultilogonOperations, new SendSyslogMessageDto() { ScopeId = ((long)AccessDeniedEnum.MaximumOpenSessionReached).ToString("D"), IpAddress = pRequestDto.IpAddress, ComputerName = pComputerDomains.NetBIOS + "/" + pRequestDto.Name, LogonType = activeUser.IsRemote ? "Remote" : "Interactive", SamAccountName = activeUser.Domain + "/" + activeUser.UserName }, "CS-806");
                     }
 
                     if (licenseResult.IsLicenseValid)
@@ -777,7 +774,7 @@ namespace SessionLimit.Data.Business.Services
                                         IPAddress = pRequestDto.IpAddress
                                     });
 
-                                    await _logService.AddSyslog(SysEventLogChildEnum.CS_LOGON_16006, new SendSyslogMessageDto() { ScopeId = ((long)AccessDeniedEnum.InteractiveSessionIPIncorrect).ToString("D"), IpAddress = pRequestDto.IpAddress, ComputerName = pComputerDomains.NetBIOS + "/" + pRequestDto.Name, LogonType = activeUser.IsRemote ? "Remote" : "Interactive", SamAccountName = activeUser.Domain + "/" + activeUser.UserName }, "CS-885");
+                                    await _logService.AddSyslog(SysEventLogChildEnum.LogIPRestrictionOperations, new SendSyslogMessageDto() { ScopeId = ((long)AccessDeniedEnum.InteractiveSessionIPIncorrect).ToString("D"), IpAddress = pRequestDto.IpAddress, ComputerName = pComputerDomains.NetBIOS + "/" + pRequestDto.Name, LogonType = activeUser.IsRemote ? "Remote" : "Interactive", SamAccountName = activeUser.Domain + "/" + activeUser.UserName }, "CS-885");
                                 }
                             }
                         }
@@ -794,8 +791,8 @@ namespace SessionLimit.Data.Business.Services
         }
 
         /// <summary>
-        /// Hands out pending actions. A computer-wide action in Ongoing state takes precedence, and
-        /// then session actions are not looked at. Each action handed out is moved to Weak so that
+        /// Hands out pending actions. A computer-wide action in Waiting state takes precedence, and
+        /// then session actions are not looked at. Each action handed out is moved to Sent so that
         /// it is not sent twice.
         /// </summary>
         private async Task<List<AgentActionsResponseDto>> ActionCheck(ActionCheckRequestDto pRequestDto)
@@ -804,7 +801,7 @@ namespace SessionLimit.Data.Business.Services
             {
                 var oActionItemList = new List<AgentActionsResponseDto>();
                 var oTransactionOwner = string.Empty;
-                var oComputerActionData = await _actionsRepository.Get(a => a.Computer.ComputerUId == pRequestDto.ComputerUId && a.SessionId == null && a.ActionStatusScopeId == (long)ActionStatusEnum.Ongoing, new string[] { nameof(t_Actions.Computer) });
+                var oComputerActionData = await _actionsRepository.Get(a => a.Computer.ComputerUId == pRequestDto.ComputerUId && a.SessionId == null && a.ActionStatusScopeId == (long)ActionStatusEnum.Waiting, new string[] { nameof(t_Actions.Computer) });
 
                 if (oComputerActionData != null)
                 {
@@ -813,9 +810,9 @@ namespace SessionLimit.Data.Business.Services
                     {
                         oTransactionOwner = oUser.DisplayName;
                     }
-                    // A Quieting action is sent once per logged-on user with its message. Other
+                    // A message action (5004) is sent once per logged-on user with its message. Other
                     // computer actions are sent as a single entry with no message.
-                    if (oComputerActionData.ActionTypeScopeId == (long)ActionTypeEnum.Quieting)
+                    if (oComputerActionData.ActionTypeScopeId == 5004)
                     {
                         foreach (var user in pRequestDto.UserItemList)
                         {
@@ -841,7 +838,7 @@ namespace SessionLimit.Data.Business.Services
                             });
                     }
 
-                    oComputerActionData.ActionStatusScopeId = (long)ActionStatusEnum.Weak;
+                    oComputerActionData.ActionStatusScopeId = (long)ActionStatusEnum.Sent;
                     oComputerActionData.ModifiedAt = DateTime.UtcNow;
                     oComputerActionData.ModifiedBy = Guid.NewGuid();
 
@@ -858,9 +855,9 @@ namespace SessionLimit.Data.Business.Services
                     foreach (var user in pRequestDto.UserItemList)
                     {
                         // A session action must match the user's SID, the Windows session id and
-                        // an open session on this computer. Actions already in Strong state are
+                        // an open session on this computer. Actions already in Completed state are
                         // skipped.
-                        var oSessionActionData = await _actionsRepository.Get(a => a.IsDeleted == 0 && a.ComputerId == null && a.Session.Computer.ComputerUId == pRequestDto.ComputerUId && a.Session.User.ObjectSid == user.UserSID && a.Session.SessionEnd == null && a.Session.WinSessionId == user.SessionId && a.ActionStatusScopeId != (long)ActionStatusEnum.Strong, includedAction);
+                        var oSessionActionData = await _actionsRepository.Get(a => a.IsDeleted == 0 && a.ComputerId == null && a.Session.Computer.ComputerUId == pRequestDto.ComputerUId && a.Session.User.ObjectSid == user.UserSID && a.Session.SessionEnd == null && a.Session.WinSessionId == user.SessionId && a.ActionStatusScopeId != (long)ActionStatusEnum.Completed, includedAction);
 
                         if (oSessionActionData != null)
                         {
@@ -878,10 +875,10 @@ namespace SessionLimit.Data.Business.Services
                                 SessionGUID = oSessionActionData.Session.SessionGUID,
                                 UserSID = oSessionActionData.Session.User.ObjectSid,
                                 WinSessionId = oSessionActionData.Session.WinSessionId,
-                                Message = oSessionActionData.ActionTypeScopeId == (long)ActionTypeEnum.Quieting ? oSessionActionData.Message : string.Empty,
+                                Message = oSessionActionData.ActionTypeScopeId == 5004 ? oSessionActionData.Message : string.Empty,
                                 TransactionOwner = oTransactionOwner
                             });
-                            oSessionActionData.ActionStatusScopeId = (long)ActionStatusEnum.Weak;
+                            oSessionActionData.ActionStatusScopeId = (long)ActionStatusEnum.Sent;
                             oSessionActionData.ModifiedAt = DateTime.UtcNow;
                             oSessionActionData.ModifiedBy = Guid.NewGuid();
 
@@ -1038,7 +1035,7 @@ namespace SessionLimit.Data.Business.Services
 
                             computerMapped.Computer.IsDeleted = 0;
                             computers.Add(computerMapped.Computer);
-                            var resADObjectMapsList = await _aDObjectMapsService.ADObjectMapUserForAdSync(resADObjectSyncList, computerId: item.Id);
+                            var resADObjectMapsList = await _aDObjectMapsService.ADObjectMapUserForAdSync(resADObjectSyncList, pComputerId: item.Id);
                             addedADObjectMapsList.AddRange(resADObjectMapsList.Item1);
                             updatedADObjectMapsList.AddRange(resADObjectMapsList.Item2);
                         }

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
-using SessionLimit.Model.Strings;
 using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Generic;
 using SessionLimit.Web.Common.Helpers;
@@ -305,21 +304,21 @@ namespace SessionLimit.Data.Business.Services
 
                     if (oUserpolicy != null && oUserpolicy.Count > 0)
                     {
-                        // Block wins over everything: if any matching map's AD object has Block
-                        // protection, the user is blocked; otherwise the user is protected.
-                        if (oUserpolicy.Any(a => a.ADObject.ProtectionScopeId == (int)BravarixProtectionUserScope.Block))
+                        // A user covered by an active policy is Protected, whether or not a matching
+                        // map's AD object is itself Protected.
+                        if (oUserpolicy.Any(a => a.ADObject.ProtectionScopeId == (int)UserTypeEnum.Protected))
                         {
-                            oUserAD.User.UserTypeScopeId = (int)UserScope.Block;
+                            oUserAD.User.UserTypeScopeId = (int)UserTypeEnum.Protected;
                         }
                         else
                         {
-                            oUserAD.User.UserTypeScopeId = (int)UserScope.Protect;
+                            oUserAD.User.UserTypeScopeId = (int)UserTypeEnum.Protected;
                         }
                     }
                     else
                     {
-                        // A new user that no active policy covers starts in Monitor scope.
-                        oUserAD.User.UserTypeScopeId = (int)UserScope.Monitor;
+                        // A new user that no active policy covers starts in the None (inherit) type.
+                        oUserAD.User.UserTypeScopeId = (int)UserTypeEnum.None;
                     }
 
                     oUserAD.User.IsAgentUser = true;
@@ -357,15 +356,13 @@ namespace SessionLimit.Data.Business.Services
 
                     t_PolicyUserMaps? oUserPolicy = await _policyUserMapsService.UserPolicies(oUserData.Id);
 
-                    var oNewDomain = await _cacheVersionRepository.Get(p => p.CacheTypeScopeId == (int)CacheType.CacheReset && p.IsDeleted == (int)IsDeleted.False);
+                    var oNewDomain = await _cacheVersionRepository.Get(p => p.CacheTypeScopeId == (int)CacheTypeEnum.PolicyUserMaps && p.IsDeleted == (int)IsDeleted.False);
                     var cVersion = CacheHelper.Get<int?>(ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMapsCatchVersion");
 
-                    // The AD refresh and scope recalculation below run only when this condition
-                    // holds. Because of the first operand, any non-null cached version passes;
-                    // when the cached version is null, the second operand compares null with the
-                    // stored version, so nothing below runs and the user row is returned
-                    // unchanged.
-                    if (cVersion != null || (oNewDomain != null && cVersion == oNewDomain.CacheVersion))
+                    // The AD refresh and scope recalculation below run when no policy-map version
+                    // is cached or the cached version equals the stored one; while the cache is
+                    // stale the user row is returned unchanged.
+                    if (cVersion == null || (oNewDomain != null && cVersion == oNewDomain.CacheVersion))
                     {
                         // A user disabled in AD is always re-read from AD, whatever the interval,
                         // so that re-enabling it is picked up.
@@ -383,11 +380,11 @@ namespace SessionLimit.Data.Business.Services
                             if (oUserPolicy != null)
                             {
                                 // The AD refresh rebuilds the user, so the policy rule is applied
-                                // again to the refreshed object. A Monitor user, or one that
-                                // inherits from a group, becomes Block when a policy applies.
-                                if (oUserAD.User.UserTypeScopeId == (int)UserScope.Monitor || (oUserAD.User.IsGroupInherit != null && oUserAD.User.IsGroupInherit == true))
+                                // again to the refreshed object. A None user, or one that
+                                // inherits from a group, becomes Protected when a policy applies.
+                                if (oUserAD.User.UserTypeScopeId == (int)UserTypeEnum.None || (oUserAD.User.IsGroupInherit != null && oUserAD.User.IsGroupInherit == true))
                                 {
-                                    oUserAD.User.UserTypeScopeId = (int)UserScope.Block;
+                                    oUserAD.User.UserTypeScopeId = (int)UserTypeEnum.Protected;
                                     oUserAD.User.ModifiedAt = DateTime.UtcNow;
                                     // ModifiedBy gets a fresh random GUID on each change rather
                                     // than an acting user's id.
@@ -411,10 +408,10 @@ namespace SessionLimit.Data.Business.Services
                         {
                             if (oUserPolicy != null)
                             {
-                                // An existing user who has an applicable policy moves from Monitor
-                                // to Block, and so does any user whose IsGroupInherit is true. Any
-                                // other scope (for example Protect) is kept.
-                                oUserData.UserTypeScopeId = oUserData.UserTypeScopeId == (int)UserScope.Monitor || oUserData.IsGroupInherit == true ? (int)UserScope.Block : oUserData.UserTypeScopeId;
+                                // An existing user who has an applicable policy moves from None
+                                // to Protected, and so does any user whose IsGroupInherit is true. Any
+                                // other scope (for example Unprotected) is kept.
+                                oUserData.UserTypeScopeId = oUserData.UserTypeScopeId == (int)UserTypeEnum.None || oUserData.IsGroupInherit == true ? (int)UserTypeEnum.Protected : oUserData.UserTypeScopeId;
                                 oUserData.ModifiedAt = DateTime.UtcNow;
                                 oUserData.ModifiedBy = Guid.NewGuid();
                                 oUserData.IsAgentUser = true;
@@ -423,13 +420,13 @@ namespace SessionLimit.Data.Business.Services
                             }
                             else
                             {
-                                // The Block check only runs when oUserPolicy is null. So a user
-                                // with no applicable policy drops from Block back to Monitor, and
-                                // a user not yet marked as an agent user is set to Monitor on its
+                                // The Protected check only runs when oUserPolicy is null. So a user
+                                // with no applicable policy drops from Protected back to None, and
+                                // a user not yet marked as an agent user is set to None on its
                                 // first heartbeat.
-                                if (!oUserData.IsAgentUser.GetValueOrDefault() || (oUserPolicy == null && oUserData.UserTypeScopeId == (int)UserScope.Block))
+                                if (!oUserData.IsAgentUser.GetValueOrDefault() || (oUserPolicy == null && oUserData.UserTypeScopeId == (int)UserTypeEnum.Protected))
                                 {
-                                    oUserData.UserTypeScopeId = (int)UserScope.Monitor;
+                                    oUserData.UserTypeScopeId = (int)UserTypeEnum.None;
                                     oUserData.IsAgentUser = true;
                                     oUserData.ModifiedAt = DateTime.UtcNow;
                                     oUserData.ModifiedBy = Guid.NewGuid();
@@ -477,18 +474,18 @@ namespace SessionLimit.Data.Business.Services
 
                     if (oUserpolicy != null && oUserpolicy.Count > 0)
                     {
-                        if (oUserpolicy.Any(a => a.ADObject.ProtectionScopeId == (int)BravarixProtectionUserScope.Block))
+                        if (oUserpolicy.Any(a => a.ADObject.ProtectionScopeId == (int)UserTypeEnum.Protected))
                         {
-                            oUserAD.User.UserTypeScopeId = (int)UserScope.Block;
+                            oUserAD.User.UserTypeScopeId = (int)UserTypeEnum.Protected;
                         }
                         else
                         {
-                            oUserAD.User.UserTypeScopeId = (int)UserScope.Protect;
+                            oUserAD.User.UserTypeScopeId = (int)UserTypeEnum.Protected;
                         }
                     }
                     else
                     {
-                        oUserAD.User.UserTypeScopeId = (int)UserScope.Monitor;
+                        oUserAD.User.UserTypeScopeId = (int)UserTypeEnum.None;
                     }
 
                     oUserAD.User.IsAgentUser = true;
@@ -505,12 +502,12 @@ namespace SessionLimit.Data.Business.Services
                 {
                     t_PolicyUserMaps? oUserPolicy = await _policyUserMapsService.UserPolicies(oUserData.Id);
 
-                    var oNewDomain = await _cacheVersionRepository.Get(p => p.CacheTypeScopeId == (int)CacheType.CacheReset && p.IsDeleted == (int)IsDeleted.False);
+                    var oNewDomain = await _cacheVersionRepository.Get(p => p.CacheTypeScopeId == (int)CacheTypeEnum.PolicyUserMaps && p.IsDeleted == (int)IsDeleted.False);
                     var cVersion = CacheHelper.Get<int?>(ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMapsCatchVersion");
 
-                    // Same gate as the database path: a non-null cached version passes, while a
-                    // null one skips every heartbeat update and returns the stored row as it is.
-                    if (cVersion != null || (oNewDomain != null && cVersion == oNewDomain.CacheVersion))
+                    // Same gate as the database path: a missing or current cached version passes,
+                    // while a stale one skips the heartbeat update and returns the stored row as it is.
+                    if (cVersion == null || (oNewDomain != null && cVersion == oNewDomain.CacheVersion))
                     {
                         oUserData.IsAgentUser = true;
 
@@ -527,7 +524,7 @@ namespace SessionLimit.Data.Business.Services
                             // The scope rule matches the database path, but the result goes only
                             // to the heartbeat cache and to the returned object. The users table
                             // is not written here.
-                            oUserCache.UserTypeScopeId = oUserData.UserTypeScopeId == (int)UserScope.Monitor || oUserData.IsGroupInherit == true ? (int)UserScope.Block : oUserData.UserTypeScopeId;
+                            oUserCache.UserTypeScopeId = oUserData.UserTypeScopeId == (int)UserTypeEnum.None || oUserData.IsGroupInherit == true ? (int)UserTypeEnum.Protected : oUserData.UserTypeScopeId;
                             // The returned row is kept in step with the cached scope, so callers
                             // see the same value that was queued.
                             oUserData.UserTypeScopeId = oUserCache.UserTypeScopeId;
@@ -537,12 +534,12 @@ namespace SessionLimit.Data.Business.Services
                         else
                         {
                             // Inside this branch oUserPolicy is always null, so the
-                            // Block-to-Monitor reset applies to every Block user reaching this
+                            // Protected-to-None reset applies to every Protected user reaching this
                             // point. Users already marked as agent users in any other scope are
                             // left alone.
-                            if (!oUserData.IsAgentUser.GetValueOrDefault() || (oUserPolicy == null && oUserData.UserTypeScopeId == (int)UserScope.Block))
+                            if (!oUserData.IsAgentUser.GetValueOrDefault() || (oUserPolicy == null && oUserData.UserTypeScopeId == (int)UserTypeEnum.Protected))
                             {
-                                oUserCache.UserTypeScopeId = (int)UserScope.Monitor;
+                                oUserCache.UserTypeScopeId = (int)UserTypeEnum.None;
                                 oUserData.UserTypeScopeId = oUserCache.UserTypeScopeId;
 
                                 _cacheService.SetUserHeartBeat(oUserCache);
@@ -747,6 +744,9 @@ namespace SessionLimit.Data.Business.Services
                     return new ResultItem(false, null, MessageConstants.DomainConnectionFail, HttpStatusCode.OK, string.Empty);
                 }
 
+                // As in Update, the incoming password is decrypted first and encrypted once below.
+                obj.Password = obj.Password.ToDecrypt(ApplicationStatics.ProcudctGUIDStr);
+
                 ResultItem resultItem = await _domainsRepository.GetByObjectGuid(domainConfig.ObjectGuid);
                 // A domain that was soft-deleted is brought back on the same row instead of adding
                 // a new one. A live domain with the same GUID is rejected as a duplicate.
@@ -823,7 +823,7 @@ namespace SessionLimit.Data.Business.Services
                 // The syslog entry is written only when a real user is signed in.
                 if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
                 {
-                    await _logService.AddSyslog(SysEventLogChildEnum.DomainService_AddDomain, new SendSyslogMessageDto() { SamAccountName = domain.NetBIOS + "/" + obj.UserName, IpAddress = pIpAddress }, "DS-595");
+                    await _logService.AddSyslog(SysEventLogChildEnum.LogAddLDAPSettings, new SendSyslogMessageDto() { SamAccountName = domain.NetBIOS + "/" + obj.UserName, IpAddress = pIpAddress }, "DS-595");
                 }
 
                 return new ResultItem(true, res.ObjectGUID, MessageConstants.DomainConnectionSuccess, HttpStatusCode.OK, string.Empty);
@@ -897,7 +897,7 @@ namespace SessionLimit.Data.Business.Services
 
                 if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
                 {
-                    await _logService.AddSyslog(SysEventLogChildEnum.DomainService_UpdateDomain, new SendSyslogMessageDto() { SamAccountName = domain.NetBIOS + "/" + obj.UserName, IpAddress = pIpAddress }, "DS-672");
+                    await _logService.AddSyslog(SysEventLogChildEnum.LogChangeLDAPSettings, new SendSyslogMessageDto() { SamAccountName = domain.NetBIOS + "/" + obj.UserName, IpAddress = pIpAddress }, "DS-672");
                 }
                 return new ResultItem(true, res.ObjectGUID, MessageConstants.UpdateSuccess, HttpStatusCode.OK, string.Empty);
             }
@@ -970,10 +970,7 @@ namespace SessionLimit.Data.Business.Services
                     return new ResultItem(false, null, MessageConstants.DomainNotFound, HttpStatusCode.OK, string.Empty);
                 }
 
-                // The decrypted password is written onto the object returned from the domain cache
-                // before it is used to connect.
-                domain.Password = domain.Password.ToDecrypt(ApplicationStatics.ProcudctGUIDStr);
-
+                // The cached domain is passed as it is; ADHelper decrypts the password itself.
                 List<string> attributes = await ADHelper.Instance.GetAllAttributes(domain);
                 List<ListItem> result = new List<ListItem>();
 

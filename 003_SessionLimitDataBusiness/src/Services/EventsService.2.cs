@@ -3,14 +3,11 @@ using Telrilix.License.Items;
 using AutoMapper;
 using Newtonsoft.Json;
 using SessionLimit.Data.Business.Interfaces;
-using SessionLimit.Data.Repository.Interaces;
 using SessionLimit.Data.Repository.Interfaces;
-using SessionLimit.License;
 using SessionLimit.Model.DTOs.Agent.Request;
 using SessionLimit.Model.DTOs.Agent.Response;
 using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.Enums;
-using SessionLimit.Model.Enums.System;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
 using SessionLimit.Web.Common.Constants;
@@ -23,7 +20,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
-using static SessionLimit.Model.Stored.Procedures.EventProcedures;
 
 namespace SessionLimit.Data.Business.Services
 {
@@ -84,7 +80,7 @@ namespace SessionLimit.Data.Business.Services
                         SamAccountName = pSessionPolicyDto.UserInformation.UserName
                     }
                 };
-                var oIds = await _domainsService.IdResult(oADUserComputer);
+                var oIds = await _domainsService.IdResult(oADUserComputer, false);
 
                 t_Computers? oComputertData = await _computersRepository.Get(p => p.ComputerUId == pSessionPolicyDto.ComputerItem.ComputerUId
                   && p.IsDeleted == 0);
@@ -99,7 +95,7 @@ namespace SessionLimit.Data.Business.Services
                 var oDomains = await _domainsRepository.SetCacheDomain();
                 // The user's domain is matched by NetBIOS name, while the computer's domain is
                 // matched by the Id resolved above.
-                var oUserDomainData = oDomains!.FirstOrDefault(a => pSessionPolicyDto.UserInformation.Domain == a.NetbiosDomainName);
+                var oUserDomainData = oDomains!.FirstOrDefault(a => pSessionPolicyDto.UserInformation.Domain == a.NetBIOS);
                 var oComputerDomainData = oDomains!.FirstOrDefault(a => oIds.ComputerDomainId == a.Id);
                 if (oUserDomainData is null)
                 {
@@ -171,7 +167,7 @@ namespace SessionLimit.Data.Business.Services
                 // The user's policy is skipped in two cases: no policy resolves and the status
                 // says the user level applies, or a policy exists but is disabled. Logon is then
                 // allowed without opening a session record or storing an event.
-                if (oPolicyUserConfig is null && status == (int)PolicyLevelEnum.User || oPolicyUserConfig is not null && !oPolicyUserConfig.Policy.EnableValue)
+                if (oPolicyUserConfig is null && status == (long)UserTypeEnum.None || oPolicyUserConfig is not null && !oPolicyUserConfig.Policy.EnableValue)
                 {
                     if (pSessionPolicyDto.MfaValidationId > 0)
                     {
@@ -186,7 +182,7 @@ namespace SessionLimit.Data.Business.Services
                         pSessionPolicyDto.UserActivity == 3000 ||
                         pSessionPolicyDto.UserActivity == 3001)
                     {
-                        await _logService.AddSyslog(SysEventLogChildEnum.LogonEvent_Success, new SendSyslogMessageDto()
+                        await _logService.AddSyslog(SysEventLogChildEnum.LogSuccessLogonOperations, new SendSyslogMessageDto()
                         {
                             IpAddress = pSessionPolicyDto.IpAddress,
                             SamAccountName = $"{oUserDomainData.NetBIOS}/{oUserData.SamAccountName}",
@@ -224,8 +220,8 @@ namespace SessionLimit.Data.Business.Services
                         // sessions, no policy, or the user or AD object is scoped as Agent.
                         if (aCloseSessionData is null || !aCloseSessionData.Any() ||
                             oPolicyUserConfig is null ||
-                            oPolicyUserConfig.User is not null && oPolicyUserConfig.User.UserTypeScopeId == (long)UserTypeScopeEnum.Agent ||
-                            oPolicyUserConfig.ADObject is not null && oPolicyUserConfig.ADObject.ProtectionScopeId == (long)UserTypeScopeEnum.Agent)
+                            oPolicyUserConfig.User is not null && oPolicyUserConfig.User.UserTypeScopeId == (long)UserTypeEnum.Unprotected ||
+                            oPolicyUserConfig.ADObject is not null && oPolicyUserConfig.ADObject.ProtectionScopeId == (long)UserTypeEnum.Unprotected)
                         {
                             oResponse.IsLogonAllowed = true;
                         }
@@ -320,7 +316,7 @@ namespace SessionLimit.Data.Business.Services
                         {
                             // The stored idle time is the sum of the per-event idle times. Only
                             // lock codes 1002 and 2002 carry a non-zero value.
-                            oSessionAdd.IdleTime = aSessionData.Events.Sum(a => a.IdleTime);
+                            oSessionAdd.IdleTime = (int)aSessionData.Events.Sum(a => a.IdleTime);
                             oSessionAdd.SessionEnd = pSessionPolicyDto.CreateDate;
                             oSessionAdd.ModifiedBy = Guid.NewGuid();
                             oSessionAdd.ModifiedAt = DateTime.UtcNow;
@@ -371,8 +367,8 @@ namespace SessionLimit.Data.Business.Services
                         pSessionPolicyDto.UserActivity != 3000 &&
                         pSessionPolicyDto.UserActivity != 3001)
                     {
-                        await _logService.AddSyslog(pSessionPolicyDto.UserActivity == 1002 || pSessionPolicyDto.UserActivity == 2002 ? SysEventLogChildEnum.LockEvent_Success :
-                                    pSessionPolicyDto.UserActivity == 1001 || pSessionPolicyDto.UserActivity == 2001 ? SysEventLogChildEnum.UnlockEvent_Success : SysEventLogChildEnum.LogoffEvent_Success,
+                        await _logService.AddSyslog(pSessionPolicyDto.UserActivity == 1002 || pSessionPolicyDto.UserActivity == 2002 ? SysEventLogChildEnum.LogLockLogonOperations :
+                                    pSessionPolicyDto.UserActivity == 1001 || pSessionPolicyDto.UserActivity == 2001 ? SysEventLogChildEnum.LogUnlockLogonOperations : SysEventLogChildEnum.LogLogoffLogonOperations,
                                     new SendSyslogMessageDto()
                                     {
                                         IpAddress = pSessionPolicyDto.IpAddress,
@@ -394,8 +390,8 @@ namespace SessionLimit.Data.Business.Services
                         pSessionPolicyDto.UserActivity == 2000 ||
                         pSessionPolicyDto.UserActivity == 1001 ||
                         (pSessionPolicyDto.UserActivity == 2001 &&
-                        (oPolicyUserConfig?.User is not null && oPolicyUserConfig.User.UserTypeScopeId == (long)UserTypeScopeEnum.Off ||
-                        oPolicyUserConfig?.ADObject is not null && oPolicyUserConfig.ADObject.ProtectionScopeId == (long)UserTypeScopeEnum.Off)))
+                        (oPolicyUserConfig?.User is not null && oPolicyUserConfig.User.UserTypeScopeId == (long)UserTypeEnum.None ||
+                        oPolicyUserConfig?.ADObject is not null && oPolicyUserConfig.ADObject.ProtectionScopeId == (long)UserTypeEnum.None)))
                     {
                         var oMultiSessionCheck = await _sessionService.SessionCheck(new MultiLogonRequestDto()
                         {
@@ -416,7 +412,7 @@ namespace SessionLimit.Data.Business.Services
                                 // A missing denial reason is stored as UnDefined.
                                 await _activityDeniedLogsRepository.Add(new t_ActivityDeniedLogs()
                                 {
-                                    ActivityTypeScopeId = oDeniedLogData.AccessDeniedTypeScopeId ?? (long)AccessDeniedReasonEnum.UnDefined,
+                                    ActivityTypeScopeId = oDeniedLogData.AccessDeniedTypeScopeId ?? (long)AccessDeniedEnum.UnDefined,
                                     ComputerId = oIds.ComputerId,
                                     IsDeleted = 0,
                                     CreatedBy = Guid.NewGuid(),
@@ -428,8 +424,8 @@ namespace SessionLimit.Data.Business.Services
                                     IPAddress = pSessionPolicyDto.IpAddress
                                 });
 
-                                await _logService.AddSyslog(oDeniedLogData.AccessDeniedTypeScopeId == (long)AccessDeniedReasonEnum.Concurrency ? SysEventLogChildEnum.LogonEvent_FailConcurrency :
-                                    oDeniedLogData.AccessDeniedTypeScopeId == (long)AccessDeniedReasonEnum.MultiLogon ? SysEventLogChildEnum.LogonEvent_FailMultiLogon : SysEventLogChildEnum.LogonEvent_Fail,
+                                await _logService.AddSyslog(oDeniedLogData.AccessDeniedTypeScopeId == (long)AccessDeniedEnum.RemoteLimitZero ? SysEventLogChildEnum.LogMultilogonOperations :
+                                    oDeniedLogData.AccessDeniedTypeScopeId == (long)AccessDeniedEnum.MaximumOpenSessionReached ? SysEventLogChildEnum.LogMultilogonOperations : SysEventLogChildEnum.LogFailLogonOperations,
                                         new SendSyslogMessageDto()
                                         {
                                             IpAddress = pSessionPolicyDto.IpAddress,
@@ -463,7 +459,7 @@ namespace SessionLimit.Data.Business.Services
                     {
 
                         var oActionData = await _actionsService.ActionStatusSet(pSessionPolicyDto.ActionId,
-                            (int)ActionStatusItem.Delivered);
+                            (int)ActionStatusEnum.Completed);
 
                         if (!oActionData.IsOk)
                         {
@@ -487,7 +483,7 @@ namespace SessionLimit.Data.Business.Services
                         pSessionPolicyDto.UserActivity == 3000 ||
                         pSessionPolicyDto.UserActivity == 3001)
                     {
-                        await _logService.AddSyslog(SysEventLogChildEnum.LogonEvent_Success, new SendSyslogMessageDto()
+                        await _logService.AddSyslog(SysEventLogChildEnum.LogSuccessLogonOperations, new SendSyslogMessageDto()
                         {
                             IpAddress = pSessionPolicyDto.IpAddress,
                             SamAccountName = $"{oUserDomainData.NetBIOS}/{oUserData.SamAccountName}",
@@ -503,7 +499,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write(ex.ToString(), LogEventLevel.Error, true, null,
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), 11016, true, null,
                 MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return new ResultItem(false, oResponse, ex.Message, HttpStatusCode.BadRequest, "-1");
             }

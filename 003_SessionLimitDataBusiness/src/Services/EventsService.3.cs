@@ -25,11 +25,11 @@ namespace SessionLimit.Data.Business.Services
         {
 			try
 			{
-				// Groups only logon-type activities (Login, UnLock, Reconnect, KerberosLogin) by
+				// Groups only logon-type activities (1000, 2000, 3000, 3001) by
 				// LogonUniqueId and keeps the groups with more than one member. Example: three
 				// Login events with id 7 give one group of count 3.
-				var oDuplicateLogons = pSessionPolicyDto.Where(p => p.UserActivity == Convert.ToInt64(EventsEnum.Login) || p.UserActivity == Convert.ToInt64(EventsEnum.UnLock)
-				|| p.UserActivity == Convert.ToInt64(EventsEnum.Reconnect) || p.UserActivity == Convert.ToInt64(EventsEnum.KerberosLogin)).GroupBy(p => p.UserInformation.LogonUniqueId).Where(p => p.Count() > 1).ToList();
+				var oDuplicateLogons = pSessionPolicyDto.Where(p => p.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) || p.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon)
+				|| p.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) || p.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogon)).GroupBy(p => p.UserInformation.LogonUniqueId).Where(p => p.Count() > 1).ToList();
 
 				var oDistinctEvents = new List<SessionPolicyDto>();
 				foreach (var item1 in pSessionPolicyDto)
@@ -66,7 +66,7 @@ namespace SessionLimit.Data.Business.Services
 				if (oComputerData == null)
 				{
 					var adDomains = await _domainsRepository.SetCacheDomain();
-					var oDerivedDomain = adDomains.FirstOrDefault(a => a.NetBIOS == pSessionPolicyDto.FirstOrDefault().ComputerItem.Domain.ToUpper());
+					var oDerivedDomain = adDomains.FirstOrDefault(a => a.FQDN.ToUpper() == pSessionPolicyDto.FirstOrDefault().ComputerItem.DomainFQDN.ToUpper());
 					oComputerData = await _domainsService.GetComputerItemCache(new ComputerCrudDto()
 					{
 						ADComputerRequestDto = new ADComputerRequestDto()
@@ -139,7 +139,7 @@ namespace SessionLimit.Data.Business.Services
 							var oBackDomains = await _domainsRepository.SetCacheDomain();
 							// The fallback domain comes from the first event's computer domain,
 							// not from this event's user domain.
-							var oBackDomain = oBackDomains.FirstOrDefault(a => a.NetBIOS == pSessionPolicyDto.FirstOrDefault().ComputerItem.Domain.ToUpper());
+							var oBackDomain = oBackDomains.FirstOrDefault(a => a.FQDN.ToUpper() == pSessionPolicyDto.FirstOrDefault().ComputerItem.DomainFQDN.ToUpper());
 							oUserData = await _domainsService.GetUserItemCache(new ADUserRequestDto() { UserSID = oOfflineEvent.UserInformation.UserSID }, oBackDomain);
 							if (oUserData == null)
 							{
@@ -154,8 +154,8 @@ namespace SessionLimit.Data.Business.Services
 							}
 						}
 
-						if (oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Login) || oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.UnLock)
-							|| oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Reconnect) || oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.KerberosLogin))
+						if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon)
+							|| oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogon))
 						{
 							if (oComputerData != null)
 							{
@@ -168,10 +168,10 @@ namespace SessionLimit.Data.Business.Services
 							var oDomains = await _domainsRepository.SetCacheDomain();
 							var oUADNetBIOS = oDomains.FirstOrDefault(a => a.NetBIOS == oOfflineEvent.UserInformation.Domain.ToUpper());
 							var oCADNetBIOS = oDomains.FirstOrDefault(a => a.Id == oComputerData.DomainId);
-							oLogList.Add((SysEventLogChildEnum.MinimumSession, new SendSyslogMessageDto() { IpAddress = oOfflineEvent.IpAddress, SamAccountName = oUADNetBIOS.NetBIOS + @"/" + (oUserData.SamAccountName), ComputerName = oCADNetBIOS.NetBIOS + @"/" + oComputerData.Name, LogonType = oOfflineEvent.UserInformation.IsRemote ? "Remote" : "Interactive", ScopeId = oOfflineEvent.UserActivity.ToString("D") }, "ES-747"));
+							oLogList.Add((SysEventLogChildEnum.LogSuccessLogonOperations, new SendSyslogMessageDto() { IpAddress = oOfflineEvent.IpAddress, SamAccountName = oUADNetBIOS.NetBIOS + @"/" + (oUserData.SamAccountName), ComputerName = oCADNetBIOS.NetBIOS + @"/" + oComputerData.Name, LogonType = oOfflineEvent.UserInformation.IsRemote ? "Remote" : "Interactive", ScopeId = oOfflineEvent.UserActivity.ToString("D") }, "ES-747"));
 						}
 
-						if (oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Lock) || oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Logoff))
+						if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogoff) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff))
 						{
 							// If the agent sent a specific MFA validation id, only that record is
 							// ended. Otherwise every active validation for this computer and user
@@ -202,8 +202,8 @@ namespace SessionLimit.Data.Business.Services
 							continue;
 					}
 
-					if (oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Login) || oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.UnLock)
-						|| oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Reconnect) || oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.KerberosLogin))
+					if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon)
+						|| oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogon))
 					{
 						// A logon while an older session is still open on this computer for the
 						// same user first closes that session with a synthetic end event.
@@ -222,10 +222,10 @@ namespace SessionLimit.Data.Business.Services
 
 							// The end event type is chosen from the last event already queued for
 							// that session in this batch, or from the current activity if none is
-							// queued. Mapping: UnLock→Lock, Reconnect→Disconnect, Login→Logoff,
-							// anything else→KerberosLogoff.
+							// queued. Mapping: 2000→2003, 3000→3002, 1000→1003,
+							// anything else→3003.
 							var nActvPreviousScopeID = (oEventsAdd.Count > 0 && oEventsAdd.Any(a => a.SessionId == oOnlineToLogoff.Id) ? oEventsAdd.LastOrDefault(a => a.SessionId == oOnlineToLogoff.Id).ActivityTypeScopeId : oOfflineEvent.UserActivity);
-							var nActvScopeID = nActvPreviousScopeID == Convert.ToInt64(EventsEnum.UnLock) ? Convert.ToInt64(EventsEnum.Lock) : nActvPreviousScopeID == Convert.ToInt64(EventsEnum.Reconnect) ? Convert.ToInt64(EventsEnum.Disconnect) : nActvPreviousScopeID == Convert.ToInt64(EventsEnum.Login) ? Convert.ToInt64(EventsEnum.Logoff) : Convert.ToInt64(EventsEnum.KerberosLogoff);
+							var nActvScopeID = nActvPreviousScopeID == Convert.ToInt64(UserActivityEnum.RemoteLogon) ? Convert.ToInt64(UserActivityEnum.RemoteLogoff) : nActvPreviousScopeID == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) ? Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogoff) : nActvPreviousScopeID == Convert.ToInt64(UserActivityEnum.InteractiveLogon) ? Convert.ToInt64(UserActivityEnum.InteractiveLogoff) : Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogoff);
 
 							oOnlineToLogoff.Events.Add(
 							new t_Events()
@@ -259,7 +259,7 @@ namespace SessionLimit.Data.Business.Services
 						{
 							var oCurrSession = oSessionsAdd.FirstOrDefault(a => a.UserId == oUserData.Id);
 
-							if (!pSessionPolicyDto.Any(p => p.UserActivity == Convert.ToInt64(EventsEnum.Logoff) && p.UserInformation.UserSID == oOfflineEvent.UserInformation.UserSID && p.UserInformation.LastActivityTime < oOfflineEvent.UserInformation.LastActivityTime))
+							if (!pSessionPolicyDto.Any(p => p.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff) && p.UserInformation.UserSID == oOfflineEvent.UserInformation.UserSID && p.UserInformation.LastActivityTime < oOfflineEvent.UserInformation.LastActivityTime))
 							{
 								oCurrSession.ModifiedBy = Guid.NewGuid();
 								oCurrSession.ModifiedAt = DateTime.UtcNow;
@@ -268,7 +268,7 @@ namespace SessionLimit.Data.Business.Services
 
 								// Same end-event mapping as above, but taken from the current
 								// activity rather than from a previous queued event.
-								var nActvScopeID = oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Reconnect) ? Convert.ToInt64(EventsEnum.Disconnect) : oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Login) ? Convert.ToInt64(EventsEnum.Logoff) : oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.UnLock) ? Convert.ToInt64(EventsEnum.Lock) : Convert.ToInt64(EventsEnum.KerberosLogoff);
+								var nActvScopeID = oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) ? Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogoff) : oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) ? Convert.ToInt64(UserActivityEnum.InteractiveLogoff) : oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon) ? Convert.ToInt64(UserActivityEnum.RemoteLogoff) : Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogoff);
 								oEventsAdd.Add(
 								new t_Events()
 								{
@@ -332,7 +332,7 @@ namespace SessionLimit.Data.Business.Services
 							});
 						}
 					}
-					else if ((oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Logoff) || oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Lock))
+					else if ((oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogoff))
 						&& ((oSessions != null && oSessions.Any()) || oSessionsAdd.Any(a => (a.UserId == oUserData.Id) && (a.SessionEnd == null) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime())))
 					{
 						// Lock or Logoff first prefers a stored open session matched by computer
@@ -399,7 +399,7 @@ namespace SessionLimit.Data.Business.Services
 						var oDomains = await _domainsRepository.SetCacheDomain();
 						var oUADNetBIOS = oDomains.FirstOrDefault(a => a.NetBIOS == oOfflineEvent.UserInformation.Domain.ToUpper());
 						var oCADNetBIOS = oDomains.FirstOrDefault(a => a.Id == oComputerData.DomainId);
-						oLogList.Add((SysEventLogChildEnum.MinimumSessionSessionLogoff, new SendSyslogMessageDto() { IpAddress = oOfflineEvent.IpAddress, SamAccountName = oUADNetBIOS.NetBIOS + @"/" + (oUserData.SamAccountName), ComputerName = oCADNetBIOS.NetBIOS + @"/" + oComputerData.Name, LogonType = oOfflineEvent.UserInformation.IsRemote ? "Remote" : "Interactive", ScopeId = oOfflineEvent.UserActivity.ToString("D") }, "ES-964"));
+						oLogList.Add((SysEventLogChildEnum.LogLogoffLogonOperations, new SendSyslogMessageDto() { IpAddress = oOfflineEvent.IpAddress, SamAccountName = oUADNetBIOS.NetBIOS + @"/" + (oUserData.SamAccountName), ComputerName = oCADNetBIOS.NetBIOS + @"/" + oComputerData.Name, LogonType = oOfflineEvent.UserInformation.IsRemote ? "Remote" : "Interactive", ScopeId = oOfflineEvent.UserActivity.ToString("D") }, "ES-964"));
 					}
 					else if ((oSessions != null && oSessions.Any() && !oSessions.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
 						|| oSessionsAdd.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
@@ -455,9 +455,9 @@ namespace SessionLimit.Data.Business.Services
 							oSessionsAdd.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()).IsRemote = oOfflineEvent.UserInformation.IsRemote;
 						}
 
-						// Inactive and Sleep are logged as a lock, and every other activity
+						// Codes 1002 and 2002 are logged as a lock, and every other activity
 						// reaching this branch is logged as an unlock.
-						var eSessionEnum = (oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Inactive) || oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Sleep)) ? SysEventLogChildEnum.MinimumSessionSessionLock : SysEventLogChildEnum.MinimumSessionSessionUnlock;
+						var eSessionEnum = (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLock) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLock)) ? SysEventLogChildEnum.LogLockLogonOperations : SysEventLogChildEnum.LogUnlockLogonOperations;
 
 						var oDomain = await _domainsRepository.SetCacheDomain();
 						var oUADNetBIOS = oDomain.FirstOrDefault(a => a.NetBIOS == oOfflineEvent.UserInformation.Domain.ToUpper());
@@ -493,7 +493,7 @@ namespace SessionLimit.Data.Business.Services
 							oSessionUpdateList.Add(oSessions.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()));
 						}
 
-						var eSessionEnum = (oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Inactive) || oOfflineEvent.UserActivity == Convert.ToInt64(EventsEnum.Sleep)) ? SysEventLogChildEnum.MinimumSessionSessionLock : SysEventLogChildEnum.MinimumSessionSessionUnlock;
+						var eSessionEnum = (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLock) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLock)) ? SysEventLogChildEnum.LogLockLogonOperations : SysEventLogChildEnum.LogUnlockLogonOperations;
 
 						var oDomains = await _domainsRepository.SetCacheDomain();
 						var oUADNetBIOS = oDomains.FirstOrDefault(a => a.NetBIOS == oOfflineEvent.UserInformation.Domain.ToUpper());

@@ -7,12 +7,11 @@ using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Model.DTOs.Web.Settings;
 using SessionLimit.Model.Enums;
 using SessionLimit.Model.Items;
-using SessionLimit.Model.Resources;
 using SessionLimit.Web.Common.Constants;
+using SessionLimit.Web.Common.Extensions;
 using SessionLimit.Web.Common.Enums;
 using SessionLimit.Web.Common.Generic;
 using SessionLimit.Web.Common.Helpers;
-using SessionLimit.Web.Common.Messages;
 using System;
 using System.Net;
 using System.Reflection;
@@ -86,9 +85,7 @@ namespace SessionLimit.Data.Business.Services
             var ssStngs = ServiceHelper.GetService<ISettingsService>().GetSettingsByGuid(SettingsType.LicenseSettings).Result;
             if (ssStngs != null && ssStngs.Data != null)
             {
-                // Unlike CheckLicenseAsync, Data itself is passed to the deserializer here, not
-                // the JSON property of a t_SettingsDto.
-                LicenseSettingsDto? ss = JsonHelper.Instance.DeserizalizeObject<LicenseSettingsDto>(ssStngs.Data);
+                LicenseSettingsDto? ss = JsonHelper.Instance.DeserizalizeObject<LicenseSettingsDto>(((Model.DTOs.Entity.t_SettingsDto)ssStngs.Data).JSON);
                 if (ss?.SelectedLicenseType == 15002) //offline
                 {
                     OfflineLicenseSettingsDto? offlineLicense = ss.OfflineLicense;
@@ -106,8 +103,8 @@ namespace SessionLimit.Data.Business.Services
                         ProductVersion = onlineLicense.ProductVersion,
                         CustomerEmail = onlineLicense.CustomerEmail.ToDecrypt(ApplicationStatics.ProcudctGUIDStr),
                         CustomerPassword = onlineLicense.CustomerPassword.ToDecrypt(ApplicationStatics.ProcudctGUIDStr),
-                        LoginAnonymousEmail = onlineLicense.LoginAnonymousEmail,
-                        LoginAnonymousPassword = onlineLicense.LoginAnonymousPassword,
+                        LoginAnonymousEmail = onlineLicense.LoginAnonymousEmail.ToDecrypt(ApplicationStatics.ProcudctGUID.ToString()),
+                        LoginAnonymousPassword = onlineLicense.LoginAnonymousPassword.ToDecrypt(ApplicationStatics.ProcudctGUID.ToString()),
                         MachineID = onlineLicense.MachineID
                     };
                     var result = LicenseHelper.Instance.CheckOnlineLicense(ApplicationStatics.ProcudctGUIDStr, licenseInfoItem, Telrilix.License.Enumerations.CacheDurationEnum.LicenseKeyInMemoryCache100Minute, false).Result;

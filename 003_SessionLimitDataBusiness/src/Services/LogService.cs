@@ -7,13 +7,10 @@ using System.Reflection;
 using System.Threading.Tasks;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Model.DTOs.Entity;
-using SessionLimit.Model.DTOs.Web.Pagination;
 using SessionLimit.Model.DTOs.Web.Settings;
-using SessionLimit.Model.DTOs.Web.Subject;
 using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.Enums;
 using SessionLimit.Model.Items;
-using SessionLimit.Model.Keys;
 using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Generic;
 using SessionLimit.Web.Common.Helpers;
@@ -61,39 +58,37 @@ namespace SessionLimit.Data.Business.Services
                         // Every message has the form "category, action, dto, additionalMessage"
                         // with localized category and action. An empty additionalMessage still
                         // leaves a trailing comma, as in "Logon, Success, dto, ".
-                        case SysEventLogChildEnum.LogonLogonSuccess: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogSuccessLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LogonLogonFail: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogFailLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LogonMultiLogon: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogMultilogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LogonComputerRestriction: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogComputerRestrictionOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LogonIPRestriction: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogIPRestrictionOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        // Created and viewed TOTP events use the same labels, so their texts can
-                        // only be told apart by the DTO or additionalMessage.
-                        case SysEventLogChildEnum.TwoFATOTPCreated: { text = $"{MessageConstants.CheckLanguage("Log2FAOperations")}, {MessageConstants.CheckLanguage("LogSuccess2FAOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.TwoFATOTPViewed: { text = $"{MessageConstants.CheckLanguage("Log2FAOperations")}, {MessageConstants.CheckLanguage("LogSuccess2FAOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.PolicyAdd: { text = $"{MessageConstants.CheckLanguage("LogPolicyOperations")}, {MessageConstants.CheckLanguage("LogAddPolicyOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.PolicyChange: { text = $"{MessageConstants.CheckLanguage("LogPolicyOperations")}, {MessageConstants.CheckLanguage("LogChangePolicyOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.PolicyDelete: { text = $"{MessageConstants.CheckLanguage("LogPolicyOperations")}, {MessageConstants.CheckLanguage("LogDeletePolicyOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.RoleAdd: { text = $"{MessageConstants.CheckLanguage("LogRolOperations")}, {MessageConstants.CheckLanguage("LogAddRolOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.RoleDelete: { text = $"{MessageConstants.CheckLanguage("LogRolOperations")}, {MessageConstants.CheckLanguage("LogDeleteRolOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.ServerAdd: { text = $"{MessageConstants.CheckLanguage("LogServerSettings")}, {MessageConstants.CheckLanguage("LogAddServerSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.ServerChange: { text = $"{MessageConstants.CheckLanguage("LogServerSettings")}, {MessageConstants.CheckLanguage("LogChangeServerSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LDAPAdd: { text = $"{MessageConstants.CheckLanguage("LogLDAPSettings")}, {MessageConstants.CheckLanguage("LogAddLDAPSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LDAPChange: { text = $"{MessageConstants.CheckLanguage("LogLDAPSettings")}, {MessageConstants.CheckLanguage("LogChangeLDAPSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.EMailAdd: { text = $"{MessageConstants.CheckLanguage("LogEMailSettings")}, {MessageConstants.CheckLanguage("LogAddEMailSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.EMailChange: { text = $"{MessageConstants.CheckLanguage("LogEMailSettings")}, {MessageConstants.CheckLanguage("LogChangeEMailSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.SMSAdd: { text = $"{MessageConstants.CheckLanguage("LogSMSSettings")}, {MessageConstants.CheckLanguage("LogAddSMSSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.SMSChange: { text = $"{MessageConstants.CheckLanguage("LogSMSSettings")}, {MessageConstants.CheckLanguage("LogChangeSMSSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.SyslogAdd: { text = $"{MessageConstants.CheckLanguage("LogSyslogSettings")}, {MessageConstants.CheckLanguage("LogAddSyslogSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.SyslogChange: { text = $"{MessageConstants.CheckLanguage("LogSyslogSettings")}, {MessageConstants.CheckLanguage("LogChangeSyslogSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.Portal2FAAdd: { text = $"{MessageConstants.CheckLanguage("LogPortal2FASettings")}, {MessageConstants.CheckLanguage("LogAddPortal2FASettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.Portal2FAChange: { text = $"{MessageConstants.CheckLanguage("LogPortal2FASettings")}, {MessageConstants.CheckLanguage("LogChangePortal2FASettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.AgentAdd: { text = $"{MessageConstants.CheckLanguage("LogAgentSettings")}, {MessageConstants.CheckLanguage("LogAddAgentSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.AgentChange: { text = $"{MessageConstants.CheckLanguage("LogAgentSettings")}, {MessageConstants.CheckLanguage("LogChangeAgentSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LogonPortalLogonSuccess: { text = $"{MessageConstants.CheckLanguage("LogPortalLogonOperations")}, {MessageConstants.CheckLanguage("LogSuccessPortalLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LogonPortalLogonFail: { text = $"{MessageConstants.CheckLanguage("LogPortalLogonOperations")}, {MessageConstants.CheckLanguage("LogFailPortalLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LogonLockLogon: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogLockLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LogonUnlockLogon: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogUnlockLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
-                        case SysEventLogChildEnum.LogonLogoffLogon: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogLogoffLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogSuccessLogonOperations: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogSuccessLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogFailLogonOperations: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogFailLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogMultilogonOperations: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogMultilogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogComputerRestrictionOperations: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogComputerRestrictionOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogIPRestrictionOperations: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogIPRestrictionOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogSuccess2FAOperations: { text = $"{MessageConstants.CheckLanguage("Log2FAOperations")}, {MessageConstants.CheckLanguage("LogSuccess2FAOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogFail2FAOperations: { text = $"{MessageConstants.CheckLanguage("Log2FAOperations")}, {MessageConstants.CheckLanguage("LogFail2FAOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogAddPolicyOperations: { text = $"{MessageConstants.CheckLanguage("LogPolicyOperations")}, {MessageConstants.CheckLanguage("LogAddPolicyOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogChangePolicyOperations: { text = $"{MessageConstants.CheckLanguage("LogPolicyOperations")}, {MessageConstants.CheckLanguage("LogChangePolicyOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogDeletePolicyOperations: { text = $"{MessageConstants.CheckLanguage("LogPolicyOperations")}, {MessageConstants.CheckLanguage("LogDeletePolicyOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogAddRolOperations: { text = $"{MessageConstants.CheckLanguage("LogRolOperations")}, {MessageConstants.CheckLanguage("LogAddRolOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogDeleteRolOperations: { text = $"{MessageConstants.CheckLanguage("LogRolOperations")}, {MessageConstants.CheckLanguage("LogDeleteRolOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogAddServerSettings: { text = $"{MessageConstants.CheckLanguage("LogServerSettings")}, {MessageConstants.CheckLanguage("LogAddServerSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogChangeServerSettings: { text = $"{MessageConstants.CheckLanguage("LogServerSettings")}, {MessageConstants.CheckLanguage("LogChangeServerSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogAddLDAPSettings: { text = $"{MessageConstants.CheckLanguage("LogLDAPSettings")}, {MessageConstants.CheckLanguage("LogAddLDAPSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogChangeLDAPSettings: { text = $"{MessageConstants.CheckLanguage("LogLDAPSettings")}, {MessageConstants.CheckLanguage("LogChangeLDAPSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogAddEMailSettings: { text = $"{MessageConstants.CheckLanguage("LogEMailSettings")}, {MessageConstants.CheckLanguage("LogAddEMailSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogChangeEMailSettings: { text = $"{MessageConstants.CheckLanguage("LogEMailSettings")}, {MessageConstants.CheckLanguage("LogChangeEMailSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogAddSMSSettings: { text = $"{MessageConstants.CheckLanguage("LogSMSSettings")}, {MessageConstants.CheckLanguage("LogAddSMSSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogChangeSMSSettings: { text = $"{MessageConstants.CheckLanguage("LogSMSSettings")}, {MessageConstants.CheckLanguage("LogChangeSMSSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogAddSyslogSettings: { text = $"{MessageConstants.CheckLanguage("LogSyslogSettings")}, {MessageConstants.CheckLanguage("LogAddSyslogSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogChangeSyslogSettings: { text = $"{MessageConstants.CheckLanguage("LogSyslogSettings")}, {MessageConstants.CheckLanguage("LogChangeSyslogSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogAddPortal2FASettings: { text = $"{MessageConstants.CheckLanguage("LogPortal2FASettings")}, {MessageConstants.CheckLanguage("LogAddPortal2FASettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogChangePortal2FASettings: { text = $"{MessageConstants.CheckLanguage("LogPortal2FASettings")}, {MessageConstants.CheckLanguage("LogChangePortal2FASettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogAddAgentSettings: { text = $"{MessageConstants.CheckLanguage("LogAgentSettings")}, {MessageConstants.CheckLanguage("LogAddAgentSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogChangeAgentSettings: { text = $"{MessageConstants.CheckLanguage("LogAgentSettings")}, {MessageConstants.CheckLanguage("LogChangeAgentSettings")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogSuccessPortalLogonOperations: { text = $"{MessageConstants.CheckLanguage("LogPortalLogonOperations")}, {MessageConstants.CheckLanguage("LogSuccessPortalLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogFailPortalLogonOperations: { text = $"{MessageConstants.CheckLanguage("LogPortalLogonOperations")}, {MessageConstants.CheckLanguage("LogFailPortalLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogLockLogonOperations: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogLockLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogUnlockLogonOperations: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogUnlockLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
+                        case SysEventLogChildEnum.LogLogoffLogonOperations: { text = $"{MessageConstants.CheckLanguage("LogLogonOperations")}, {MessageConstants.CheckLanguage("LogLogoffLogonOperations")}, {pSendSyslogMessageDto}, {additionalMessage}"; break; }
                     }
 
                     // Only the settings whose ScopeId equals the numeric value of scopeType apply,
@@ -101,9 +96,9 @@ namespace SessionLimit.Data.Business.Services
                     var tSyslogMessageSettingsDtos = tSyslogMessageSettingsDto.Where(p=>p.ScopeId == (int)scopeType).ToList();
                     if (tSyslogMessageSettingsDtos is { Count: > 0 })
                     {
-                        // All sends to every configured syslog server. Several matching entries
+                        // Syslog sends to every configured syslog server. Several matching entries
                         // still send each message only once, because Any is checked once.
-                        if (tSyslogMessageSettingsDtos.Any(p => p.SyslogMessageTypeId == (int)SyslogMessageTypeEnum.All))
+                        if (tSyslogMessageSettingsDtos.Any(p => p.SyslogMessageTypeId == (int)SyslogMessageTypeEnum.Syslog))
                         {
                             var tSyslogSettings =
                                 await _settingsService.GetSettingsByGuid(SettingsType.SyslogSettings);
@@ -123,27 +118,27 @@ namespace SessionLimit.Data.Business.Services
                                 {
                                     // Every message goes out as facility User at level
                                     // Informational and is timestamped with local time. A Format
-                                    // value other than Standard selects RFC5424, and a Protocol
-                                    // value other than Udp sends false for that flag.
+                                    // value other than RFC3164 selects RFC5424, and any Protocol
+                                    // other than UDP goes over TCP.
                                     Singleton<SyslogHelper>.Instance.Send(new SyslogMessageItem(
                                         syslogSettingsDto.ServerAdress,
                                         syslogSettingsDto.Port,
                                         SyslogFacilityEnum.User,
-                                        SyslogLevelEnum.Informational,
+                                        SyslogLevelEnum.Information,
                                         text,
-                                        syslogSettingsDto.Protocol == (int)SyslogProtocolTypeEnum.Udp,
+                                        syslogSettingsDto.Protocol != SysLogProtocolEnum.UDP,
                                         syslogSettingsDto.TlsSsl,
-                                        syslogSettingsDto.Format == (int)FormatTypeEnum.Standard
-                                            ? SyslogMessageType.Standard
-                                            : SyslogMessageType.RFC5424,
+                                        syslogSettingsDto.Format == SysLogMessageFormatEnum.RFC3164
+                                            ? SyslogMessageType.Rfc3164
+                                            : SyslogMessageType.Rfc5424,
                                         DateTime.Now));
                                 }
                             }
                         }
 
-                        // Local is checked on its own, separate from All, so an event can go to
+                        // EventLog is checked on its own, separate from Syslog, so an event can go to
                         // both destinations. A failure while sending to syslog skips this step.
-                        if (tSyslogMessageSettingsDtos.Any(p => p.SyslogMessageTypeId == (int)SyslogMessageTypeEnum.Local))
+                        if (tSyslogMessageSettingsDtos.Any(p => p.SyslogMessageTypeId == (int)SyslogMessageTypeEnum.EventLog))
                         {
                             Singleton<LogHelper>.Instance.Write(text, (int)scopeType, false, null, "");
                         }

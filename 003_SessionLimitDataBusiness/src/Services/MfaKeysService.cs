@@ -1,8 +1,6 @@
 using System.Text.Json;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Data.Repository.Interfaces;
-using SessionLimit.Model.DTOs.Web.Pagination;
-using SessionLimit.Model.DTOs.Web.Subject;
 using SessionLimit.Model.Items;
 
 namespace SessionLimit.Data.Business.Services

@@ -73,10 +73,10 @@ public class MfaMapsService : IMfaMapsService
             t_MfaMaps oMfaUserMap = oMfaPolicyUserMaps.FirstOrDefault(a => a.User != null && a.User.Id == pMfaInfoDto.UserId && a.User.IsDeleted == 0);
             if (oMfaUserMap == null)
             {
-                oMfaUserMap = oMfaPolicyUserMaps.FirstOrDefault(a => a.ADObject != null && a.ADObject.IsDeleted == 0 && a.ADObject.ADObjectTypeScopeId == (long)ADObjectTypeScopeEnums.OrganizationalUnit && a.ADObject.ADObjectMaps.Any(b => b.UserId == pMfaInfoDto.UserId && b.IsDeleted == 0));
+                oMfaUserMap = oMfaPolicyUserMaps.FirstOrDefault(a => a.ADObject != null && a.ADObject.IsDeleted == 0 && a.ADObject.ADObjectTypeScopeId == (long)ADObjectTypeEnum.OrganisationalUnit && a.ADObject.ADObjectMaps.Any(b => b.UserId == pMfaInfoDto.UserId && b.IsDeleted == 0));
                 if (oMfaUserMap == null)
                 {
-                    oMfaUserMap = oMfaPolicyUserMaps.FirstOrDefault(a => a.ADObject != null && a.ADObject.IsDeleted == 0 && a.ADObject.ADObjectTypeScopeId == (long)ADObjectTypeScopeEnums.Group && a.ADObject.ADObjectMaps.Any(b => b.UserId == pMfaInfoDto.UserId && b.IsDeleted == 0));
+                    oMfaUserMap = oMfaPolicyUserMaps.FirstOrDefault(a => a.ADObject != null && a.ADObject.IsDeleted == 0 && a.ADObject.ADObjectTypeScopeId == (long)ADObjectTypeEnum.Group && a.ADObject.ADObjectMaps.Any(b => b.UserId == pMfaInfoDto.UserId && b.IsDeleted == 0));
                 }
             }
             if (oMfaUserMap == null || (oMfaUserMap != null && !oMfaUserMap.Mfa.InteractiveMfaEnabled && !pMfaInfoDto.IsRemote || !oMfaUserMap.Mfa.RemoteMfaEnabled && pMfaInfoDto.IsRemote))
@@ -108,7 +108,7 @@ public class MfaMapsService : IMfaMapsService
                     oMfaValidationResult.MfaValidationEnabled = await GetMfaValidationLogonOption(oMfa.InteractiveLogonOptionType != null ? (TFALogonOptionTypesEnum)oMfa.InteractiveLogonOptionType : null, oMfa.InteractiveLogonOptionTypeDayInterval, oMfaUserMap, pMfaInfoDto);
                 }
             }
-            oMfaSettingsResponseDto.Sms = (oMfaUserMap != null && oMfaUserMap.User != null && !string.IsNullOrEmpty(oMfaUserMap.User.Phone) && oMfaUserMap.User.Phone.ToDecrypt(ApplicationStatics.ProcudctGUIDStr).CorrectPhoneNumberSeslim().status) && oMfaUserMap.Mfa.SmsProviderId != null && oMfaUserMap.Mfa.IsSmsEnabled;
+            oMfaSettingsResponseDto.Sms = (oMfaUserMap != null && oMfaUserMap.User != null && !string.IsNullOrEmpty(oMfaUserMap.User.Phone) && oMfaUserMap.User.Phone.ToDecrypt(ApplicationStatics.ProcudctGUIDStr).CorrectPhoneNumberSeslim().IsCorrect) && oMfaUserMap.Mfa.SmsProviderId != null && oMfaUserMap.Mfa.IsSmsEnabled;
             oMfaSettingsResponseDto.MfaEnabled = oMfaValidationResult.MfaValidationEnabled;
             oMfaSettingsResponseDto.Authenticator = oMfaUserMap.Mfa.IsAuthenticationEnabled;
             oMfaSettingsResponseDto.IsOpenSessionEffect = oMfaUserMap.Mfa.IsOpenSessionEffect;
@@ -131,26 +131,26 @@ public class MfaMapsService : IMfaMapsService
             default:
                 result = false;
                 break;
-            case TFALogonOptionTypesEnum.OncePerSession:
+            case TFALogonOptionTypesEnum.EveryLogon:
                 {
                     result = (await _mfaValidationsRepository.GetList(a => a.UserId == oMfaUserMap.UserId && (a.StatuScopeId == (long)MfaStatusTypeEnum.Success || a.StatuScopeId == (long)MfaStatusTypeEnum.LogonFinished) && a.IsSessionActive && a.ComputerId == pMfaInfoDto.ComputerId)).FirstOrDefault() == null;
                     break;
                 }
-            case TFALogonOptionTypesEnum.EveryTime:
+            case TFALogonOptionTypesEnum.FirstLogonOfDay:
                 {
                     double utcOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalHours;
                     DateTime today = DateTime.Now.Date;
                     result = (await _mfaValidationsRepository.GetList(a => a.UserId == oMfaUserMap.UserId && a.IsDeleted == 0 && a.ComputerId == pMfaInfoDto.ComputerId && (a.StatuScopeId == (long)MfaStatusTypeEnum.Success || a.StatuScopeId == (long)MfaStatusTypeEnum.LogonFinished) && (a.CreatedAt.AddHours(utcOffset).Date == today && !(a.LogonUniqueId == pMfaInfoDto.LogonUniqueId && a.CreatedAt.AddHours(utcOffset).Date < today)))).FirstOrDefault() == null;
                     break;
                 }
-            case TFALogonOptionTypesEnum.Daily:
+            case TFALogonOptionTypesEnum.LogonFromNewMachine:
                 {
                     double utcOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalHours;
                     DateTime today = DateTime.Now.Date;
                     result = (await _mfaValidationsRepository.GetList(a => a.UserId == oMfaUserMap.UserId && (a.StatuScopeId == (long)MfaStatusTypeEnum.Success || a.StatuScopeId == (long)MfaStatusTypeEnum.LogonFinished) && a.IsSessionActive && a.ComputerId == pMfaInfoDto.ComputerId && ((a.CreatedAt.AddHours(utcOffset).Date == today) || !(a.LogonUniqueId == pMfaInfoDto.LogonUniqueId && a.CreatedAt.AddHours(utcOffset).Date < today)))).FirstOrDefault() == null;
                     break;
                 }
-            case TFALogonOptionTypesEnum.EveryNdays:
+            case TFALogonOptionTypesEnum.DayInterval:
                 {
                     int dayIntervalValue = dayInterval ?? 14;
                     List<t_MfaValidations> oValidations = await _mfaValidationsRepository.GetList(a => (a.UserId == oMfaUserMap.UserId) && (a.CreatedAt.AddDays(dayIntervalValue).Date > DateTime.UtcNow.Date) && (a.StatuScopeId == (long)MfaStatusTypeEnum.Success || a.StatuScopeId == (long)MfaStatusTypeEnum.LogonFinished) && a.ComputerId == pMfaInfoDto.ComputerId);
@@ -198,7 +198,7 @@ public class MfaMapsService : IMfaMapsService
             if (oMfaValidationResult != null && oMfaValidationResult.MfaValidationEnabled)
             {
                 oMfaValidationResponseDto.MfaValidationId = oMfaValidationResult.MfaValidationId > 0 ? oMfaValidationResult.MfaValidationId : null;
-                oMfaValidationResponseDto.QrCode = pUserMfaSelectedRequestDto.MfaOptionScopeId == (long)MfaOptionScopeEnums.AuthenticatorApp ? await GetQrCode(oUser.Id) : string.Empty;
+                oMfaValidationResponseDto.QrCode = pUserMfaSelectedRequestDto.MfaOptionScopeId == (long)MfaOptionsEnum.Authenticatior ? await GetQrCode(oUser.Id) : string.Empty;
                 oMfaValidationResponseDto.ReferenceCode = oMfaValidationResult.ReferenceCode;
             }
         }
@@ -253,7 +253,7 @@ public class MfaMapsService : IMfaMapsService
                 }
                 return oMfaInfoResponseDto;
             }
-            string smsPass = pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionScopeEnums.Sms ? RandomNumberGenerator.GetInt32(100000, 999999).ToString() : string.Empty;
+            string smsPass = pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionsEnum.Sms ? RandomNumberGenerator.GetInt32(100000, 999999).ToString() : string.Empty;
             t_Sessions oSessionInfo = await _sessionsRepository.Get(a => a.IsDeleted == 0 && a.UserId == pMfaInfoDto.UserId && a.ComputerId == pMfaInfoDto.ComputerId && a.DomainId == pMfaInfoDto.DomainId && a.SessionEnd == null && (pMfaInfoDto.LogonUniqueId == null || (pMfaInfoDto.LogonUniqueId != null && pMfaInfoDto.LogonUniqueId == a.LogonUniqueId)));
             List<t_MfaValidations> existingSmsMfaValidations = await _mfaValidationsRepository.GetList(a => a.IsDeleted == 0 && a.UserId == pMfaInfoDto.UserId && a.ComputerId == pMfaInfoDto.ComputerId && a.OTPExpireDate > DateTime.UtcNow && a.OptionScopeId == pMfaInfoDto.MfaOptionsScopeId);
             if (existingSmsMfaValidations != null && existingSmsMfaValidations.Any())
@@ -270,7 +270,7 @@ public class MfaMapsService : IMfaMapsService
             {
                 bool smsSent = false;
                 string referenceCode = Singleton<CryptoHelper>.Instance.GetSecurePassword(5);
-                if (pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionScopeEnums.Sms)
+                if (pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionsEnum.Sms)
                 {
                     smsSent = await PostSms(pMfaInfoDto.UserId, smsPass, referenceCode);
                 }
@@ -281,7 +281,7 @@ public class MfaMapsService : IMfaMapsService
                     oMfaInfoResponseDto.ReferenceCode = "Sms Settings Control";
 
                 }
-                if (pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionScopeEnums.AuthenticatorApp || (pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionScopeEnums.Sms && smsSent))
+                if (pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionsEnum.Authenticatior || (pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionsEnum.Sms && smsSent))
                 {
                     ResultItem settingsResult = await _settingsService.GetSettingsByGuid(SettingsType.AgentSettings);
                     DateTime logonUITimeoutDate = DateTime.UtcNow.AddSeconds(180);
@@ -304,8 +304,8 @@ public class MfaMapsService : IMfaMapsService
                         OTPExpireDate = logonUITimeoutDate,
                         SessionId = oSessionInfo?.Id,
                         StatuScopeId = (long)MfaStatusTypeEnum.Waiting,
-                        OTPCode = pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionScopeEnums.Sms ? smsPass : string.Empty,
-                        IsSmsSent = pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionScopeEnums.Sms ? true : false,
+                        OTPCode = pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionsEnum.Sms ? smsPass : string.Empty,
+                        IsSmsSent = pMfaInfoDto.MfaOptionsScopeId == (long)MfaOptionsEnum.Sms ? true : false,
                         ReferenceCode = referenceCode
                     });
                     oMfaInfoResponseDto.MfaValidationId = oMfaValidations.Id;
@@ -433,8 +433,8 @@ public class MfaMapsService : IMfaMapsService
                 }
                 mfaPolicyUserMapsDto.ADObjectList ??= new List<ADSearchResponseDto>();
                 mfaPolicyUserMapsDto.UserList ??= new List<ADSearchResponseDto>();
-                mfaPolicyUserMapsDto.ADObjectList = mfaPolicyUserMapsDto.UserList.Where(p => p.ADObjectTypeId != (long)ADObjectTypeScopeEnums.UserAccount).ToList();
-                mfaPolicyUserMapsDto.UserList = mfaPolicyUserMapsDto.UserList.Where(p => p.ADObjectTypeId == (long)ADObjectTypeScopeEnums.UserAccount).ToList();
+                mfaPolicyUserMapsDto.ADObjectList = mfaPolicyUserMapsDto.UserList.Where(p => p.ADObjectTypeId != (long)ADObjectTypeEnum.User).ToList();
+                mfaPolicyUserMapsDto.UserList = mfaPolicyUserMapsDto.UserList.Where(p => p.ADObjectTypeId == (long)ADObjectTypeEnum.User).ToList();
                 if (mfaPolicyUserMapsOldDatas.Any())
                 {
                     t_MfaMaps itemMfaPolicyUserMaps = mfaPolicyUserMapsOldDatas.First();
@@ -452,7 +452,7 @@ public class MfaMapsService : IMfaMapsService
                             resADObjectId = (await _aDObjectsRepository.Add(new t_ADObjects()
                             {
                                 DomainId = item.DomainId,
-                                ProtectionScopeId = (long)ProtectionScopeEnums.NotProtected,
+                                ProtectionScopeId = (long)UserTypeEnum.Unprotected,
                                 ADObjectTypeScopeId = (long)item.ADObjectTypeId,
                                 Name = item.SamAccountName,
                                 ObjectGUID = (Guid)item.ObjectGuid,
@@ -494,7 +494,7 @@ public class MfaMapsService : IMfaMapsService
 
                     mfaPolicyUserMapsList = new List<t_MfaMaps>();
                     List<ADSearchResponseDto> UserList = mfaPolicyUserMapsOldDatas.Where(p => p.UserId != null).Select(p => new ADSearchResponseDto { ObjectGuid = p.User?.ObjectGUID, SamAccountName = p.User?.SamAccountName }).ToList();
-                    IEnumerable<ADSearchResponseDto> addUser = mfaPolicyUserMapsDto.UserList.Where(p => !UserList.Contains(p));
+                    IEnumerable<ADSearchResponseDto> addUser = mfaPolicyUserMapsDto.UserList.Where(p => !UserList.Any(u => u.ObjectGuid == p.ObjectGuid));
 
                     List<t_MfaMaps> willUpdateUserList = new List<t_MfaMaps>();
                     //Maps tablosuna yeni eklenecek
@@ -519,7 +519,7 @@ public class MfaMapsService : IMfaMapsService
                                 resUser.User.PwdLastSet = null;
                                 resUser.User.IsDeleted = 0;
                                 resUser.User.IsAgentUser = false;
-                                resUser.User.UserTypeScopeId = (long)UserTypeScopeEnums.GeneralUser;
+                                resUser.User.UserTypeScopeId = (long)UserTypeEnum.None;
                                 if (!string.IsNullOrEmpty(resUser.User.Phone))
                                 {
                                     resUser.User.Phone = resUser.User.Phone.ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
@@ -555,7 +555,7 @@ public class MfaMapsService : IMfaMapsService
 
                     mfaPolicyUserMapsList = new List<t_MfaMaps>();
                     //Görünürdeki bir user silindi ise
-                    IEnumerable<ADSearchResponseDto> deletedUser = UserList.Where(p => !mfaPolicyUserMapsDto.UserList.Contains(p));
+                    IEnumerable<ADSearchResponseDto> deletedUser = UserList.Where(p => !mfaPolicyUserMapsDto.UserList.Any(u => u.ObjectGuid == p.ObjectGuid));
                     foreach (ADSearchResponseDto item in deletedUser)
                     {
                         t_MfaMaps deletedMfaPolicyUserMapsItem = mfaPolicyUserMapsOldDatas.Where(p => p.User != null && p.User.ObjectGUID == item.ObjectGuid).First();
@@ -583,7 +583,7 @@ public class MfaMapsService : IMfaMapsService
                             resADObjectId = (await _aDObjectsRepository.Add(new t_ADObjects()
                             {
                                 DomainId = item.DomainId,
-                                ProtectionScopeId = (long)ProtectionScopeEnums.NotProtected,
+                                ProtectionScopeId = (long)UserTypeEnum.Unprotected,
                                 ADObjectTypeScopeId = (long)item.ADObjectTypeId,
                                 Name = item.SamAccountName,
                                 ObjectGUID = (Guid)item.ObjectGuid,
@@ -627,7 +627,7 @@ public class MfaMapsService : IMfaMapsService
                                 resUser.User.PwdLastSet = null;
                                 resUser.User.IsDeleted = 0;
                                 resUser.User.IsAgentUser = false;
-                                resUser.User.UserTypeScopeId = (long)UserTypeScopeEnums.GeneralUser;
+                                resUser.User.UserTypeScopeId = (long)UserTypeEnum.None;
                                 if (!string.IsNullOrEmpty(resUser.User.Phone))
                                 {
                                     resUser.User.Phone = resUser.User.Phone.ToEncrypt(ApplicationStatics.ProcudctGUIDStr);

@@ -4,17 +4,12 @@ using Microsoft.AspNetCore.Mvc;
 using SessionLimit.Data.Repository.Interfaces;
 using SessionLimit.Model.DTOs.Agent.Request;
 using SessionLimit.Model.DTOs.Agent.Response;
-using SessionLimit.Model.DTOs.Login.Response;
-using SessionLimit.Model.DTOs.RDPAnalyze.Response;
-using SessionLimit.Model.DTOs.Sessionslimit.Request;
 using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.Enums;
 using SessionLimit.Model.Items;
 using System.Security.Claims;
 using SessionLimit.Data.Repository.DataAccess;
-using SessionLimit.Model.DTOs.Server.Settings;
 using SessionLimit.Model.DTOs.Web.Settings;
-using SessionLimit.Model.Entities.LDAP.Response;
 using SessionLimit.Model.Models;
 using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Generic;
@@ -85,7 +80,7 @@ namespace SessionLimit.Data.Business.Services
                 var user = await _usersRepository.Get(p => p.Id == oMfaValidationRow.UserId && p.IsDeleted == 0);
 
                 //OptionsScope Authenticator ise
-                if (oMfaValidationRow.OptionScopeId == (long)MfaOptionsEnum.Authenticator)
+                if (oMfaValidationRow.OptionScopeId == (long)MfaOptionsEnum.Authenticatior)
                 {
                     //Secretkey aliniyor
                     var omfaKeys = await _mfaKeysRepository.GetList(a => a.UserId == oMfaValidationRow.UserId && a.IsDeleted == 0);
@@ -163,7 +158,7 @@ namespace SessionLimit.Data.Business.Services
                         // have been loaded.
                         if (user != null)
                         {
-                            await _logService.AddSyslog(SysEventLogChildEnum.OtpSuccess, new SendSyslogMessageDto()
+                            await _logService.AddSyslog(SysEventLogChildEnum.LogSuccess2FAOperations, new SendSyslogMessageDto()
                             {
                                 IpAddress = pOtpRequestDto.IpAddress,
                                 SamAccountName = oMfaValidationRow.User.Domain.NetBIOS + "/" + oMfaValidationRow.User.SamAccountName,
@@ -234,7 +229,7 @@ namespace SessionLimit.Data.Business.Services
 
                         if (user != null)
                         {
-                            await _logService.AddSyslog(SysEventLogChildEnum.OtpSuccess, new SendSyslogMessageDto()
+                            await _logService.AddSyslog(SysEventLogChildEnum.LogSuccess2FAOperations, new SendSyslogMessageDto()
                             {
                                 IpAddress = pOtpRequestDto.IpAddress,
                                 SamAccountName = oMfaValidationRow.User.Domain.NetBIOS + "/" + oMfaValidationRow.User.SamAccountName,
@@ -259,7 +254,7 @@ namespace SessionLimit.Data.Business.Services
                 {
                     // Both a wrong code and a code whose check fell through (wrong authenticator
                     // code, expired or mismatched email code) reach this failure path.
-                    await _logService.AddSyslog(SysEventLogChildEnum.OtpFailure, new SendSyslogMessageDto()
+                    await _logService.AddSyslog(SysEventLogChildEnum.LogFail2FAOperations, new SendSyslogMessageDto()
                     {
                         IpAddress = pOtpRequestDto.IpAddress,
                         SamAccountName = oMfaValidationRow.User.Domain.NetBIOS + "/" + oMfaValidationRow.User.SamAccountName,

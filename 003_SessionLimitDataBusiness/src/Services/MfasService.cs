@@ -92,12 +92,10 @@ namespace SessionLimit.Data.Business.Services
             {
                 mfaPolicy.RemoteLogonOptionType = mfaPolicy.RemoteLogonOptionType == null ? (short)1 : mfaPolicy.RemoteLogonOptionType;
                 // Day interval rule: null becomes 1; below 2 clamps to 2 and above 84 clamps to
-                // 84; values strictly between 2 and 84 are kept. An input of exactly 2 or exactly
-                // 84 matches no branch and becomes 14, so 1 → 2, 2 → 14, 50 → 50, 84 → 14, 90 →
-                // 84.
-                mfaPolicy.RemoteLogonOptionTypeDayInterval = mfaPolicy.RemoteLogonOptionTypeDayInterval != null ? (mfaPolicy.RemoteLogonOptionTypeDayInterval < 2 ? (short)2 : (mfaPolicy.RemoteLogonOptionTypeDayInterval > 84 ? (short)84 : (mfaPolicy.RemoteLogonOptionTypeDayInterval > 2 && mfaPolicy.RemoteLogonOptionTypeDayInterval < 84 ? mfaPolicy.RemoteLogonOptionTypeDayInterval : (short)14))) : (short)1;
+                // 84; values from 2 to 84 are kept, so 1 → 2, 2 → 2, 50 → 50, 84 → 84, 90 → 84.
+                mfaPolicy.RemoteLogonOptionTypeDayInterval = mfaPolicy.RemoteLogonOptionTypeDayInterval != null ? (mfaPolicy.RemoteLogonOptionTypeDayInterval < 2 ? (short)2 : (mfaPolicy.RemoteLogonOptionTypeDayInterval > 84 ? (short)84 : (mfaPolicy.RemoteLogonOptionTypeDayInterval >= 2 && mfaPolicy.RemoteLogonOptionTypeDayInterval <= 84 ? mfaPolicy.RemoteLogonOptionTypeDayInterval : (short)14))) : (short)1;
                 mfaPolicy.InteractiveLogonOptionType = mfaPolicy.InteractiveLogonOptionType == null ? (short)1 : mfaPolicy.InteractiveLogonOptionType;
-                mfaPolicy.InteractiveLogonOptionTypeDayInterval = mfaPolicy.InteractiveLogonOptionTypeDayInterval != null ? (mfaPolicy.InteractiveLogonOptionTypeDayInterval < 2 ? (short)2 : (mfaPolicy.InteractiveLogonOptionTypeDayInterval > 84 ? (short)84 : (mfaPolicy.InteractiveLogonOptionTypeDayInterval > 2 && mfaPolicy.InteractiveLogonOptionTypeDayInterval < 84 ? mfaPolicy.InteractiveLogonOptionTypeDayInterval : (short)14))) : (short)1;
+                mfaPolicy.InteractiveLogonOptionTypeDayInterval = mfaPolicy.InteractiveLogonOptionTypeDayInterval != null ? (mfaPolicy.InteractiveLogonOptionTypeDayInterval < 2 ? (short)2 : (mfaPolicy.InteractiveLogonOptionTypeDayInterval > 84 ? (short)84 : (mfaPolicy.InteractiveLogonOptionTypeDayInterval >= 2 && mfaPolicy.InteractiveLogonOptionTypeDayInterval <= 84 ? mfaPolicy.InteractiveLogonOptionTypeDayInterval : (short)14))) : (short)1;
 
                 // Only the first non-deleted SMS provider is used, and its id is stamped on the
                 // new policy even when SMS is off, so a later update can enable SMS without a
@@ -125,10 +123,10 @@ namespace SessionLimit.Data.Business.Services
                     }
                 }
 
-                // Attempt limit rule: below 2 becomes 2, above 5 becomes 5, 3 and 4 are kept, and
-                // exactly 2 or exactly 5 becomes 3. This is set on the mapped entity after
-                // mapping, so it overrides whatever the mapper copied from the DTO.
-                policy.MaxAttemptCount = (mfaPolicy.MaxAttemptCount < 2) ? 2 : (mfaPolicy.MaxAttemptCount > 5) ? 5 : (mfaPolicy.MaxAttemptCount > 2 && mfaPolicy.MaxAttemptCount < 5) ? mfaPolicy.MaxAttemptCount : 3;
+                // Attempt limit rule: below 2 becomes 2, above 5 becomes 5, 2 to 5 are kept. This
+                // is set on the mapped entity after mapping, so it overrides whatever the mapper
+                // copied from the DTO.
+                policy.MaxAttemptCount = (mfaPolicy.MaxAttemptCount < 2) ? 2 : (mfaPolicy.MaxAttemptCount > 5) ? 5 : (mfaPolicy.MaxAttemptCount >= 2 && mfaPolicy.MaxAttemptCount <= 5) ? mfaPolicy.MaxAttemptCount : 3;
 
                 policy.IsDeleted = 0;
                 policy.CreatedAt = DateTime.UtcNow;
@@ -249,10 +247,10 @@ namespace SessionLimit.Data.Business.Services
                 // Option types default to 1 when not supplied, same as on create.
                 resMfa.RemoteLogonOptionType = mfaPolicy.RemoteLogonOptionType == null ? (short)1 : mfaPolicy.RemoteLogonOptionType;
                 // Same day interval rule as on create: null → 1, below 2 → 2, above 84 → 84,
-                // exactly 2 or 84 → 14, otherwise kept.
-                resMfa.RemoteLogonOptionTypeDayInterval = mfaPolicy.RemoteLogonOptionTypeDayInterval != null ? (mfaPolicy.RemoteLogonOptionTypeDayInterval < 2 ? (short)2 : (mfaPolicy.RemoteLogonOptionTypeDayInterval > 84 ? (short)84 : (mfaPolicy.RemoteLogonOptionTypeDayInterval > 2 && mfaPolicy.RemoteLogonOptionTypeDayInterval < 84 ? mfaPolicy.RemoteLogonOptionTypeDayInterval : (short)14))) : (short)1;
+                // otherwise kept.
+                resMfa.RemoteLogonOptionTypeDayInterval = mfaPolicy.RemoteLogonOptionTypeDayInterval != null ? (mfaPolicy.RemoteLogonOptionTypeDayInterval < 2 ? (short)2 : (mfaPolicy.RemoteLogonOptionTypeDayInterval > 84 ? (short)84 : (mfaPolicy.RemoteLogonOptionTypeDayInterval >= 2 && mfaPolicy.RemoteLogonOptionTypeDayInterval <= 84 ? mfaPolicy.RemoteLogonOptionTypeDayInterval : (short)14))) : (short)1;
                 resMfa.InteractiveLogonOptionType = mfaPolicy.InteractiveLogonOptionType == null ? (short)1 : mfaPolicy.InteractiveLogonOptionType;
-                resMfa.InteractiveLogonOptionTypeDayInterval = mfaPolicy.InteractiveLogonOptionTypeDayInterval != null ? (mfaPolicy.InteractiveLogonOptionTypeDayInterval < 2 ? (short)2 : (mfaPolicy.InteractiveLogonOptionTypeDayInterval > 84 ? (short)84 : (mfaPolicy.InteractiveLogonOptionTypeDayInterval > 2 && mfaPolicy.InteractiveLogonOptionTypeDayInterval < 84 ? mfaPolicy.InteractiveLogonOptionTypeDayInterval : (short)14))) : (short)1;
+                resMfa.InteractiveLogonOptionTypeDayInterval = mfaPolicy.InteractiveLogonOptionTypeDayInterval != null ? (mfaPolicy.InteractiveLogonOptionTypeDayInterval < 2 ? (short)2 : (mfaPolicy.InteractiveLogonOptionTypeDayInterval > 84 ? (short)84 : (mfaPolicy.InteractiveLogonOptionTypeDayInterval >= 2 && mfaPolicy.InteractiveLogonOptionTypeDayInterval <= 84 ? mfaPolicy.InteractiveLogonOptionTypeDayInterval : (short)14))) : (short)1;
                 resMfa.Name = mfaPolicy.Name;
                 resMfa.Description = mfaPolicy.Description;
                 resMfa.RemoteMfaEnabled = mfaPolicy.RemoteMfaEnabled;
@@ -260,9 +258,9 @@ namespace SessionLimit.Data.Business.Services
                 resMfa.IsSmsEnabled = mfaPolicy.IsSmsEnabled;
                 resMfa.IsAuthenticationEnabled = mfaPolicy.IsAuthenticationEnabled;
                 resMfa.IsOpenSessionEffect = mfaPolicy.IsOpenSessionEffect;
-                // Same attempt limit rule as on create: 2 and 5 both become 3, out-of-range values
+                // Same attempt limit rule as on create: 2 to 5 are kept, out-of-range values
                 // clamp to 2 or 5.
-                resMfa.MaxAttemptCount = (mfaPolicy.MaxAttemptCount < 2) ? 2 : (mfaPolicy.MaxAttemptCount > 5) ? 5 : (mfaPolicy.MaxAttemptCount > 2 && mfaPolicy.MaxAttemptCount < 5) ? mfaPolicy.MaxAttemptCount : 3;
+                resMfa.MaxAttemptCount = (mfaPolicy.MaxAttemptCount < 2) ? 2 : (mfaPolicy.MaxAttemptCount > 5) ? 5 : (mfaPolicy.MaxAttemptCount >= 2 && mfaPolicy.MaxAttemptCount <= 5) ? mfaPolicy.MaxAttemptCount : 3;
                 resMfa.ModifiedAt = DateTime.UtcNow;
                 resMfa.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty
                                                                         ? ApplicationConstants.AdminCreatedBy

@@ -96,7 +96,7 @@ namespace SessionLimit.Data.Business.Services
                 if (resultItem != null)
                 {
                     if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
-                        await _logService.AddSyslog(SysEventLogChildEnum.ProtectionPolicyAdded, new SendSyslogMessageDto() { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "PS-102");
+                        await _logService.AddSyslog(SysEventLogChildEnum.LogAddPolicyOperations, new SendSyslogMessageDto() { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "PS-102");
 
                     return new ResultItem(true, null, MessageConstants.AddSuccess, HttpStatusCode.OK, string.Empty);
                 }
@@ -159,29 +159,29 @@ namespace SessionLimit.Data.Business.Services
 
                         if (policyUserMaps.User != null)
                         {
-                            // Releasing the assignment returns the user to the Standart scope.
-                            policyUserMaps.User.UserTypeScopeId = (long)UserTypeScope.Standart;
+                            // Releasing the assignment returns the user to the None type.
+                            policyUserMaps.User.UserTypeScopeId = (long)UserTypeEnum.None;
                             policyUserMaps.User.ModifiedAt = DateTime.UtcNow;
                             policyUserMaps.User.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                         }
                         if (policyUserMaps.ADObject != null)
                         {
-                            policyUserMaps.ADObject.ProtectionScopeId = (long)UserTypeScope.Standart;
+                            policyUserMaps.ADObject.ProtectionScopeId = (long)UserTypeEnum.None;
                             policyUserMaps.ADObject.ModifiedAt = DateTime.UtcNow;
                             policyUserMaps.ADObject.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
 
-                            // IP-only users tied to this directory object are switched back to
-                            // Standart as well, so they do not keep the IP-only scope after the
+                            // Protected users tied to this directory object are switched back to
+                            // None as well, so they do not keep the Protected type after the
                             // policy that set it is gone. Only undeleted maps with undeleted users
                             // are touched, and they are saved here, inside the loop, separately
                             // from the users of the policy's own user maps.
-                            var adObjectMapList = await _aDObjectMapsRepository.GetList(a => a.IsDeleted == 0 && a.ADObjectId == policyUserMaps.ADObject.Id && a.User.UserTypeScopeId == (long)UserTypeScope.IPOnly && a.User.IsDeleted == 0, new string[] { "User" });
+                            var adObjectMapList = await _aDObjectMapsRepository.GetList(a => a.IsDeleted == 0 && a.ADObjectId == policyUserMaps.ADObject.Id && a.User.UserTypeScopeId == (long)UserTypeEnum.Protected && a.User.IsDeleted == 0, new string[] { "User" });
                             if (adObjectMapList != null && adObjectMapList.Any())
                             {
                                 var ipOnlyUserList = new List<t_Users>();
                                 foreach (var itemIPOnlyUser in adObjectMapList)
                                 {
-                                    itemIPOnlyUser.User.UserTypeScopeId = (long)UserTypeScope.Standart;
+                                    itemIPOnlyUser.User.UserTypeScopeId = (long)UserTypeEnum.None;
                                     itemIPOnlyUser.User.ModifiedAt = DateTime.UtcNow;
                                     itemIPOnlyUser.User.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
 
@@ -208,26 +208,25 @@ namespace SessionLimit.Data.Business.Services
                     if (sessionProtectionPolicy.PolicyUserMaps.Count != 0 && sessionProtectionPolicy.PolicyUserMaps.FirstOrDefault() != null)
                     {
                         await _policyUserMapsRepository.UpdateRange(sessionProtectionPolicy.PolicyUserMaps);
-                        // The projection can contain nulls for maps that point to a directory
-                        // object rather than a user. Only the first element is checked before the
-                        // whole list is passed to UpdateRange.
-                        var userList = sessionProtectionPolicy.PolicyUserMaps.Select(x => x.User);
+                        // Maps that point to a directory object rather than a user give nulls,
+                        // which are left out.
+                        var userList = sessionProtectionPolicy.PolicyUserMaps.Select(x => x.User).Where(x => x != null);
                         if (userList.Count() != 0)
                         {
                             if (userList.FirstOrDefault() != null)
                             {
-                                await _usersRepository.UpdateRange(sessionProtectionPolicy.PolicyUserMaps.Select(x => x.User).ToList());
+                                await _usersRepository.UpdateRange(userList.ToList());
                             }
                         }
 
-                        // The same first-element check applies to directory objects: a map whose
-                        // ADObject is null can follow one that has an ADObject.
-                        var adObjecList = sessionProtectionPolicy.PolicyUserMaps.Select(x => x.ADObject);
+                        // The same applies to directory objects: maps without an ADObject are left
+                        // out.
+                        var adObjecList = sessionProtectionPolicy.PolicyUserMaps.Select(x => x.ADObject).Where(x => x != null);
                         if (adObjecList.Count() != 0)
                         {
                             if (adObjecList.FirstOrDefault() != null)
                             {
-                                await _adObjectsRepository.UpdateRange(sessionProtectionPolicy.PolicyUserMaps.Select(x => x.ADObject).ToList());
+                                await _adObjectsRepository.UpdateRange(adObjecList.ToList());
                             }
                         }
                     }
@@ -253,7 +252,7 @@ namespace SessionLimit.Data.Business.Services
                 // An empty session ObjectGuid means the built-in admin. No syslog is sent for that
                 // account, and AdminCreatedBy is stored as the author instead.
                 if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
-                    await _logService.AddSyslog(SysEventLogChildEnum.ProtectionPolicyDeleted, new SendSyslogMessageDto() { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "PS-201");
+                    await _logService.AddSyslog(SysEventLogChildEnum.LogDeletePolicyOperations, new SendSyslogMessageDto() { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "PS-201");
 
                 return new ResultItem(true, null, MessageConstants.DeletedSuccess, HttpStatusCode.OK, string.Empty);
             }
@@ -328,7 +327,7 @@ namespace SessionLimit.Data.Business.Services
                     // session user, and only after the update succeeded.
                     if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
                     {
-                        await _logService.AddSyslog(SysEventLogChildEnum.ProtectionPolicyModified, new SendSyslogMessageDto() { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "PS-277");
+                        await _logService.AddSyslog(SysEventLogChildEnum.LogChangePolicyOperations, new SendSyslogMessageDto() { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "PS-277");
 
                         var domainResult = await _domainsRepository.SetCacheDomain();
                         var resDomain = domainResult.FirstOrDefault(p => p.ObjectGUID == SessionHelper.User.DomainObjectGuid);

@@ -1,10 +1,7 @@
 using AutoMapper;
-using FastReport.Table;
-using FastReport.Web;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Data.Repository.Interfaces;
 using SessionLimit.Model;
-using SessionLimit.Model.DTOs.Web.Domain.Response;
 using SessionLimit.Model.DTOs.Web.Policy.SessionProtection;
 using SessionLimit.Model.DTOs.Web.Role.Response;
 using SessionLimit.Model.DTOs.WebApiPrivate;
@@ -128,7 +125,7 @@ namespace SessionLimit.Data.Business.Services
                             }
                             else
                             {
-                                break;
+                                continue;
                             }
 
                         }

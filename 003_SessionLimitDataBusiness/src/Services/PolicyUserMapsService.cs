@@ -15,9 +15,9 @@ using SessionLimit.Model.DTOs.Web.Policy.SessionProtection;
 using SessionLimit.Model.DTOs.Web.Role.Request;
 using SessionLimit.Model.DTOs.Web.Role.Response;
 using SessionLimit.Model.Items;
+using SessionLimit.Model.Enums;
 using SessionLimit.Model.Models;
 using SessionLimit.Web.Common.Constants;
-using SessionLimit.Web.Common.Enumerations;
 using SessionLimit.Web.Common.Extensions;
 using SessionLimit.Web.Common.Generic;
 using SessionLimit.Web.Common.Helpers;
@@ -80,9 +80,9 @@ namespace SessionLimit.Data.Business.Services
 
         /// <summary>
         /// Resolves the single policy that governs a user, or null when none applies. Direct user
-        /// links count only when the user is not deleted and has the ADMIN or OBSERVE type scope.
+        /// links count only when the user is not deleted and has the Protected or Unprotected type.
         /// Group links count when the group is not deleted, the user has a live membership in it,
-        /// and the group's protection scope is ADMIN or FULLPROTECTED. Any exception is swallowed
+        /// and the group's protection scope is Unprotected or Protected. Any exception is swallowed
         /// and whatever was resolved so far is returned.
         /// </summary>
         public async Task<t_PolicyUserMaps> UserPolicies(long pUserId)
@@ -99,13 +99,13 @@ namespace SessionLimit.Data.Business.Services
                 List<t_PolicyUserMaps> oPolicyUserMapList = oPolicyUserMaps
                                                             .Where(a => 
                                                             (((a.User != null && a.User.Id == pUserId && a.User.IsDeleted == 0 )
-                                                            && (a.User.UserTypeScopeId == (long)UserTypeScopeEnums.ADMIN || 
-                                                            a.User.UserTypeScopeId == (long)UserTypeScopeEnums.OBSERVE)) 
+                                                            && (a.User.UserTypeScopeId == (long)UserTypeEnum.Protected || 
+                                                            a.User.UserTypeScopeId == (long)UserTypeEnum.Unprotected)) 
                                                             ||
                                                             ((a.ADObject != null && a.ADObject.IsDeleted == 0 &&
-                                                            a.ADObject.ADObjectMaps.Any(b => b.UserId == pUserId && b.IsDeleted == 0) && a.ADObject.ProtectionScopeId == (long)ADObjectTypeScopeEnums.ADMIN) ||
+                                                            a.ADObject.ADObjectMaps.Any(b => b.UserId == pUserId && b.IsDeleted == 0) && a.ADObject.ProtectionScopeId == (long)UserTypeEnum.Unprotected) ||
                                                             (a.ADObject != null && a.ADObject.IsDeleted == 0 &&
-                                                            a.ADObject.ADObjectMaps.Any(b => b.UserId == pUserId && b.IsDeleted == 0) && a.ADObject.ProtectionScopeId == (long)ADObjectTypeScopeEnums.FULLPROTECTED))
+                                                            a.ADObject.ADObjectMaps.Any(b => b.UserId == pUserId && b.IsDeleted == 0) && a.ADObject.ProtectionScopeId == (long)UserTypeEnum.Protected))
                                                             ))
                                                             .ToList();
 
@@ -139,26 +139,26 @@ namespace SessionLimit.Data.Business.Services
                 else
                 {
 
-                    // When no policy link matches, the user is still treated as protected if they
-                    // belong to any live ADMIN-scope group. This fallback builds a map in memory
+                    // When no policy link matches, the user still gets a map if they belong to
+                    // any live Unprotected group. This fallback builds a map in memory
                     // and never stores it.
-                    t_Users? oCheckAdminUserObject = await _usersRepository.Get(a => a.Id == pUserId && a.IsDeleted == 0 && a.ADObjectMaps.Any(b => b.IsDeleted == 0 && b.ADObject.IsDeleted == 0 && b.ADObject.ProtectionScopeId == (long)ADObjectTypeScopeEnums.ADMIN), new string[] { "ADObjectMaps.ADObject" });
+                    t_Users? oCheckAdminUserObject = await _usersRepository.Get(a => a.Id == pUserId && a.IsDeleted == 0 && a.ADObjectMaps.Any(b => b.IsDeleted == 0 && b.ADObject.IsDeleted == 0 && b.ADObject.ProtectionScopeId == (long)UserTypeEnum.Unprotected), new string[] { "ADObjectMaps.ADObject" });
 
                     if (oCheckAdminUserObject != null && oCheckAdminUserObject.Id > 0 && oCheckAdminUserObject.ADObjectMaps.Any())
                     {
 
-                        if(oCheckAdminUserObject.ADObjectMaps.Any(a=> a.IsDeleted == 0 && a.ADObject.ProtectionScopeId == (long)ADObjectTypeScopeEnums.ADMIN))
+                        if(oCheckAdminUserObject.ADObjectMaps.Any(a=> a.IsDeleted == 0 && a.ADObject.ProtectionScopeId == (long)UserTypeEnum.Unprotected))
                         {
                             // Synthetic map with no Id and no PolicyId. Callers can only rely on
-                            // IsProtected, the ADMIN scope and EnableValue set here.
+                            // IsProtected, the Unprotected scope and EnableValue set here.
                             oUserPolicies = new t_PolicyUserMaps()
                             {
-                                ADObjectId = oCheckAdminUserObject.ADObjectMaps.Where(a => a.IsDeleted == 0 && a.ADObject.ProtectionScopeId == (long)ADObjectTypeScopeEnums.ADMIN).FirstOrDefault().ADObjectId,
+                                ADObjectId = oCheckAdminUserObject.ADObjectMaps.Where(a => a.IsDeleted == 0 && a.ADObject.ProtectionScopeId == (long)UserTypeEnum.Unprotected).FirstOrDefault().ADObjectId,
                                 IsProtected = true,
                                 UserId = oCheckAdminUserObject.Id,
                                 ADObject = new t_ADObjects()
                                 {
-                                    ProtectionScopeId = (long)ADObjectTypeScopeEnums.ADMIN,
+                                    ProtectionScopeId = (long)UserTypeEnum.Unprotected,
                                     IsDeleted = 0
                                 },
                                 IsDeleted = 0,
@@ -169,10 +169,9 @@ namespace SessionLimit.Data.Business.Services
                                 }
                             };
 
-                            // Side effect of a read: the user's type scope is rewritten and saved.
-                            // It is assigned the ADObjectTypeScopeEnums.ADMIN value, not the
-                            // UserTypeScopeEnums one.
-                            oCheckAdminUserObject.UserTypeScopeId = (long)ADObjectTypeScopeEnums.ADMIN;
+                            // Side effect of a read: the user's type scope is rewritten and saved
+                            // as Unprotected, the scope of the group.
+                            oCheckAdminUserObject.UserTypeScopeId = (long)UserTypeEnum.Unprotected;
                             await _usersRepository.Update(oCheckAdminUserObject);
                         }
 
@@ -207,7 +206,7 @@ namespace SessionLimit.Data.Business.Services
             {
                 // Only live links for the policy are loaded, with both the user's and the group's
                 // domain, so the DTO mapping can show domain data for either kind of link.
-                var lng = await _policyUserMapsRepository.GetList(p => p.IsDeleted == (int)IsDeletedEnums.False && p.PolicyId == policyId,
+                var lng = await _policyUserMapsRepository.GetList(p => p.IsDeleted == (int)IsDeleted.False && p.PolicyId == policyId,
                 new[] { "User.Domain", "ADObject.Domain" });
 
                 if (!lng.Any())
@@ -228,341 +227,9 @@ namespace SessionLimit.Data.Business.Services
 
 
         /// <summary>
-        /// Links one user, computer or group to a policy and creates the user row if it does not
-        /// exist yet. It can also replace the policy's IP rules. For a group policy it also makes
-        /// sure the policy has a computer map, and for an ADSI policy it writes a change-log entry.
-        /// A null user returns the add/edit error result without touching anything.
+        /// Brings the policy's user and object maps in line with the request (PolicyUserMapsService.3.cs).
         /// </summary>
-        public async Task<ResultItem> AddOrUpdatePolicyUserMaps(ComputerUserMapsDto computerUserMapsDto)
-        {
-            try
-            {
-                if (computerUserMapsDto.user != null)
-                {
-                    t_Users? oUsers = _mapper.Map<t_Users>(computerUserMapsDto.user);
-                    
-                    // A false type flag marks the object as having safe settings.
-                    if (!computerUserMapsDto.type)
-                    {
-                        oUsers.IsSafeSettings = true;
-                    }
-
-                    oUsers.UserTypeScopeId = computerUserMapsDto.user.UserType;
-
-                    // The requested type scope decides the stored object type: FULLPROTECTED gives
-                    // COMPUTER, ADMIN gives USER, and any other value gives GROUP.
-                    switch (oUsers.UserTypeScopeId)
-                    {
-                        case (long)ADObjectTypeScopeEnums.FULLPROTECTED:
-                            oUsers.ObjectType = "COMPUTER";
-                            break;
-                        case (long)ADObjectTypeScopeEnums.ADMIN:
-                            oUsers.ObjectType = "USER";
-                            break;
-                        default:
-                            oUsers.ObjectType = "GROUP";
-                            break;
-                    }
-
-                    // Objects without an object identifier resolve their domain by NetBIOS name,
-                    // upper-cased with the invariant en-US culture. Objects with one resolve it by
-                    // matching the domain's ObjectGUID against the object's own GUID.
-                    if (!oUsers.IsObjectIdentifier!.Value)
-                    {
-
-                        t_Domains oDomainResult = await _domainsRepository.Get(p => p.NetBIOS == computerUserMapsDto.user.Domain.ToLower(new System.Globalization.CultureInfo("en-US", false)).ToUpper(new System.Globalization.CultureInfo("en-US", true)));
-
-                        // An unknown NetBIOS domain stops the request before anything is written.
-                        if (oDomainResult == null)
-                        {
-                            return new ResultItem(false, null, MessageConstants.DomainNotFoundForPolicy, HttpStatusCode.BadRequest,"");
-                        }
-
-                        if (oDomainResult != null)
-                        {
-                            oUsers.DomainId = oDomainResult.Id;
-                        }
-                    }
-                    else
-                    {
-                        oUsers.DomainId = (await _domainsRepository.Get(a => a.ObjectGUID == oUsers.ObjectGUID))?.Id;
-                    }
-
-
-                    t_Users? resultUser = new();
-
-                    // A new object is matched against existing users by domain name and FQDN,
-                    // ignoring case for the domain name, before a row is inserted. This keeps
-                    // repeated requests from creating duplicate users. The whole user table is
-                    // loaded for this comparison.
-                    if (oUsers.Id == 0 || oUsers.Id == null)
-                    {
-                        resultUser = await _usersRepository.GetList(null, new string[] { "Domain" }).ContinueWith(task => task.Result.FirstOrDefault(f =>
-                                               f.Domain.Name.ToLower() == oUsers.Domain.Name.ToLower() &&
-                                               f.FQDN == oUsers.FQDN));
-
-                        if (resultUser == null || resultUser.Id <= 0)
-                        {
-                            oUsers.IsDeleted = 0;
-                            oUsers.CreatedAt = DateTime.UtcNow;
-                            oUsers.CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
-                            resultUser = await _usersRepository.Add(oUsers);
-                        }
-                    }
-                    // After this point, oUsers.Id holds the stored user's Id whether the user was
-                    // just found or just added.
-                    if (resultUser != null && resultUser.Id > 0)
-                    {
-                        oUsers.Id = resultUser.Id;
-                    }
-
-                    if (computerUserMapsDto.listIP != null)
-                    {
-
-                        // Each entry may hold several comma-separated addresses, and all of them
-                        // are put into one list. For example, entries "a,b" and "c" become three
-                        // items.
-                        List<string> splitList = computerUserMapsDto.listIP.SelectMany(a => a.ipAddress.Split(',').ToList()).ToList();
-
-                        // A list given but with no addresses forces behaviour 2 and status true.
-                        // Behaviour 2 never stores an IP rule below.
-                        if (!splitList.Any())
-                        {
-                            computerUserMapsDto.ipBehaviour = 2;
-                            computerUserMapsDto.status = true;
-                        }
-                        // With more than one address, every existing IP rule of the policy is
-                        // removed first, so the set is rebuilt from scratch. With a single
-                        // address, the existing rule is updated in place.
-                        if (splitList.Count > 1)
-                        {
-                            var t_IPPolicies = await _iPPoliciesRepository.GetList(p => p.PolicyId == computerUserMapsDto.policyId);
-                            await _iPPoliciesRepository.DeleteRange(t_IPPolicies);
-                        }
-
-                        if (splitList.Any())
-                        {
-                            // The first address goes into the one existing rule or a new rule. The
-                            // remaining addresses each get their own rule in the loop below.
-                            t_IPPolicies resIPPolicies = await _iPPoliciesRepository.Get(p => p.PolicyId == computerUserMapsDto.policyId);
-
-                            if (resIPPolicies == null)
-                            {
-                                t_IPPolicies addItem = new()
-                                {
-                                    FromIP = splitList.FirstOrDefault(),
-                                    Behaviour = Convert.ToInt32(computerUserMapsDto.ipBehaviour),
-                                    PolicyId = computerUserMapsDto.policyId,
-                                };
-
-                                // Behaviour 2 never inserts a new rule, but the update branch
-                                // below still stores it on an existing rule.
-                                if (computerUserMapsDto.ipBehaviour != 2)
-                                    await _iPPoliciesRepository.Add(addItem);
-                            }
-                            else
-                            {
-                                resIPPolicies.FromIP = splitList.FirstOrDefault();
-                                resIPPolicies.Behaviour = (int)computerUserMapsDto.ipBehaviour!;
-
-                                await _iPPoliciesRepository.Update(resIPPolicies);
-                            }
-
-                            if (splitList.Count > 1)
-                            {
-                                int count = 1;
-                                // Skips the first address, because the single-rule step above
-                                // already stored it.
-                                foreach (var item in splitList)
-                                {
-                                    if (count == 1)
-                                    {
-                                        count++;
-                                        continue;
-                                    }
-
-                                    t_IPPolicies addItem = new t_IPPolicies
-                                    {
-                                        FromIP = item,
-                                        Behaviour = Convert.ToInt32(computerUserMapsDto.ipBehaviour),
-                                        PolicyId = computerUserMapsDto.policyId
-                                    };
-
-                                    if (computerUserMapsDto.ipBehaviour != 2)
-                                        await _iPPoliciesRepository.Add(addItem);
-
-                                    count++;
-                                }
-                            }
-                        }
-                    }
-
-                    t_PolicyUserMaps oPolicyUserMaps = new()
-                    {
-                        UserId = oUsers.Id,
-                        PolicyId = computerUserMapsDto.policyId
-                    };
-
-                    // An object with an identifier is linked through its AD object, looked up by
-                    // the same GUID. This lookup assumes that AD object exists; if it does not,
-                    // the exception ends the request as a failure.
-                    if (oUsers.IsObjectIdentifier == true)
-                    {
-                        oUsers.UserTypeScopeId = (long)UserTypeScopeEnums.ACTIVE;
-                        oPolicyUserMaps.ADObjectId = (await _aDObjectsRepository.Get(a => a.ObjectGUID == oUsers.ObjectGUID)).Id;
-                    }
-                    else
-                    {
-                        oPolicyUserMaps.ADObjectId = null;
-                    }
-
-                    // Only ACTIVE and PASSIVE users get a protected link. For a group policy they
-                    // also get a group membership and a computer map on the policy.
-                    if (computerUserMapsDto.user.UserType == (long)UserTypeScopeEnums.ACTIVE || computerUserMapsDto.user.UserType == (long)UserTypeScopeEnums.PASSIVE)
-                    {
-                        oPolicyUserMaps.IsProtected = true;
-
-                        if(computerUserMapsDto.policyType == (long)PolicyTypeEnum.GroupPolicy)
-                        {
-
-                            // Any live membership of the user counts. A new FULLPROTECTED AD
-                            // object and membership are created only when the user has none.
-                            t_ADObjectMaps? oCheckProtectedMapUser = await _aDObjectMapsRepository.Get(a => a.IsDeleted == 0 && a.UserId == oUsers.Id);
-
-
-                            if (oCheckProtectedMapUser == null)
-                            {
-                                oCheckProtectedMapUser = await _aDObjectMapsRepository.Add(new t_ADObjectMaps
-                                {
-                                    ADObjectId = oPolicyUserMaps.ADObjectId!.Value,
-                                    UserId = oUsers.Id,
-                                    ADObject = new t_ADObjects()
-                                    {
-                                        ProtectionScopeId = (long)ADObjectTypeScopeEnums.FULLPROTECTED,
-                                        IDefinedTypeScopeEnums = IDefinedTypeScopeEnums.USER_ADOBJECT,
-                                        IDefinedSourceTypeScopeEnums = IDefinedSourceTypeScopeEnums.PANEL,
-                                        CreatedAt = DateTime.UtcNow,
-                                        CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid
-                                    },
-                                    CreatedAt = DateTime.UtcNow,
-                                    CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid
-                                });
-
-                                // The AD object created with the map is checked for existence.
-                                // When it is not found as live, the user is added to the object
-                                // list through the service. Here UserId carries the link's
-                                // ADObjectId, not a user Id.
-                                if (await _aDObjectsRepository.GetCount(a => a.Id == oCheckProtectedMapUser.ADObjectId && a.IsDeleted == 0) < 1)
-                                {
-                                    ADObjectUpdateDto aDObjectUpdateDto = new ADObjectUpdateDto();
-                                    aDObjectUpdateDto.UserId = oPolicyUserMaps.ADObjectId!.Value;
-                                    aDObjectUpdateDto.GroupId = oCheckProtectedMapUser.ADObjectId;
-                                    aDObjectUpdateDto.SelectedList = new List<string>
-                                {oUsers.ObjectGUID!.Value.ToString()};
-                                    aDObjectUpdateDto.IsNewProccess = false;
-                                    aDObjectUpdateDto.New = false;
-                                    await _aDObjectsService.AddUserToADObjectList(aDObjectUpdateDto);
-                                }
-                                
-                            }
-
-                            // At most one live computer map is created per policy. It points at
-                            // the AD object of the membership that was found or added above.
-                            if ( (await _policyComputerMapsRepository.Get(a=> a.PolicyId ==computerUserMapsDto.policyId&& a.IsDeleted == 0 ))==null)
-                            {
-                                t_PolicyComputerMaps resAdd = await _policyComputerMapsRepository.Add(new t_PolicyComputerMaps()
-                                {
-                                    ADObjectId = oCheckProtectedMapUser.ADObjectId,
-                                    CreatedAt = DateTime.UtcNow,
-                                    CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? Guid.Empty : SessionHelper.User.User.ObjectGuid,
-                                    IsDeleted = (int)IsDeletedEnums.False,
-                                    PolicyId = computerUserMapsDto.policyId
-                                }) ?? throw new Exception(MessageConstants.NotAdd);
-
-                                if (resAdd.Id < 1)
-                                {
-                                    return new ResultItem(false, null, MessageConstants.AddFail, HttpStatusCode.BadRequest, "");
-                                }
-
-                                // Navigation links are cleared before the computer is added to the
-                                // object list, so the nested AD object graph is not passed on to
-                                // that call.
-                                oCheckProtectedMapUser.ADObject.ADObject = null; oCheckProtectedMapUser.ADObject.ADObjectMaps = null;
-                                await _aDObjectMapsService.AddComputerToADObjectList(oCheckProtectedMapUser, true);
-                              
-                            }
-                        }
-
-                    }
-
-                    // Upsert keyed on user and policy. The soft-delete state is not filtered here,
-                    // so a deleted link is updated in place rather than a new one being added.
-                    t_PolicyUserMaps oGetData = await _policyUserMapsRepository.Get(a => a.UserId == oUsers.Id && a.PolicyId == computerUserMapsDto.policyId);
-
-                    if (oGetData == null)
-                    {
-                        oPolicyUserMaps.IsDeleted = 0;
-                        oPolicyUserMaps.CreatedAt = DateTime.UtcNow;
-                        oPolicyUserMaps.CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
-
-                        oPolicyUserMaps = await _policyUserMapsRepository.Add(oPolicyUserMaps);
-
-                        if (!(oPolicyUserMaps.Id > 0))
-                        {
-                            return new ResultItem(false, null, MessageConstants.AddFail, HttpStatusCode.BadRequest, "");
-                        }
-                    }
-                    else
-                    {
-                        // The update replaces the stored row with the newly built map, so any
-                        // field not set above is written with its default.
-                        oPolicyUserMaps.ModifiedAt = DateTime.UtcNow;
-                        oPolicyUserMaps.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
-                        oPolicyUserMaps.Id = oGetData.Id;
-                        oPolicyUserMaps = await _policyUserMapsRepository.Update(oPolicyUserMaps);
-
-                        if (!(oPolicyUserMaps.Id > 0))
-                        {
-                            return new ResultItem(false, null, MessageConstants.UpdateFail, HttpStatusCode.BadRequest, "");
-                        }
-                    }
-
-
-                }
-                else
-                {
-                    return new ResultItem(SessionHelper.AddOrEditErrorText(), (string)null);
-                }
-
-                // Only ADSI policies log changes, and only when the signed-in user's domain is
-                // known.
-                if (computerUserMapsDto.policyType == (long)PolicyTypeEnum.AdsiPolicy)
-                {
-                    t_Domains resDomainUser = await _domainsRepository.Get(p => p.ObjectGUID == SessionHelper.User.DomainObjectGuid);
-
-                    if (resDomainUser != null)
-                    {
-                        t_Policies resPolicy = await _policiesRepository.Get(p => p.Id == computerUserMapsDto.policyId);
-                        await _policyChangeLogRepository.Add(new t_PolicyChangeLog()
-                        {
-                            PolicyId = computerUserMapsDto.policyId,
-                            DomainNetBIOS = resDomainUser.NetBIOS,
-                            Username = SessionHelper.User.User.SamAccountName,
-                            PolicyName = resPolicy.Name,
-                            CreatedAt = DateTime.UtcNow,
-                            CreatedBy = SessionHelper.User.User.ObjectGuid,
-                        });
-                    }
-                }
-
-                return (new ResultItem(true, "", MessageConstants.AddSuccess, HttpStatusCode.OK, ""));
-            }
-            catch (Exception exp)
-            {
-                Singleton<LogHelper>.Instance.Write(exp.Message, 8124, true, null, MethodBase.GetCurrentMethod().DeclaringType.Name, true);
-                return await Task.FromResult(new ResultItem(false));
-            }
-        }
+        public Task<ResultItem> AddOrUpdatePolicyUserMaps(ComputerUserMapsDto computerUserMapsDto) => AddPolicyToUser(computerUserMapsDto);
 
         /// <summary>
         /// ADDS THE USER AND GROUP UNPROCTECTED MAPS
@@ -575,29 +242,25 @@ namespace SessionLimit.Data.Business.Services
             {
                 foreach (ADSearchResponseDto oItem in pADSearchResponseDto)
                 {
-                    if (oItem.IsChecked != true)
-                        continue;
+                    List<t_Users> userList = await _usersRepository.GetList(a => a.ObjectGUID == oItem.ObjectGuid && a.DomainId == oItem.DomainId, new string[] { "Domain" });
 
-
-
-                    List<t_Users> userList = await _usersRepository.GetList(a => a.ObjectGUID == oItem.GUID && a.Name.ToLower() == oItem.Name.ToLower() && a.Domain.SID == oItem.DomainSid, new string[] { "Domain" });
-
-                    if (!userList.Any())
+                    // Groups are t_ADObjects rows, so only a user item needs a t_Users row here.
+                    if (!userList.Any() && oItem.ADObjectTypeId != (long)ADObjectTypeEnum.Group)
                     {
                         continue;
                     }
 
-                    if (oItem.ObjecType != (long)ADObjectTypeEnum.Group)
+                    if (oItem.ADObjectTypeId != (long)ADObjectTypeEnum.Group)
                     {
                         #region USER
                         t_Users userItem = userList.FirstOrDefault() ?? throw new Exception(MessageConstants.NotLookup);
 
                         if (userItem != null && userItem.Id > 0)
                         {
-                            // Existing unprotected links are cleared only for ACTIVE, ADMIN or
-                            // PASSIVE users. The first removed link is passed on so the matching
+                            // Existing unprotected links are cleared only for Protected or None
+                            // users. The first removed link is passed on so the matching
                             // object map can be soft-deleted as well.
-                            if (userItem.UserTypeScopeId == (long)UserTypeScopeEnums.ACTIVE || userItem.UserTypeScopeId == (long)UserTypeScopeEnums.ADMIN || userItem.UserTypeScopeId == (long)UserTypeScopeEnums.PASSIVE)
+                            if (userItem.UserTypeScopeId == (long)UserTypeEnum.Protected || userItem.UserTypeScopeId == (long)UserTypeEnum.None)
                             {
                                 List<t_PolicyUserMaps> resPolicyUserMapList = await _policyUserMapsRepository.GetList(a => a.IsProtected == false && a.UserId == userItem.Id);
 
@@ -612,7 +275,7 @@ namespace SessionLimit.Data.Business.Services
                         }
                         else
                         {
-                            t_Domains resDomain = await _domainsRepository.Get(a => a.ObjectGUID == oItem.DomainObjectGuid);
+                            t_Domains resDomain = await _domainsRepository.Get(a => a.Id == oItem.DomainId);
 
                             if (resDomain == null)
                             {
@@ -621,10 +284,8 @@ namespace SessionLimit.Data.Business.Services
                             _ = await _usersRepository.Add(new t_Users()
                             {
                                 IsDeleted = 0,
-                                ObjectType = oItem.ObjecType.ToString() ?? "USER",
-                                Name = oItem.Name,
-                                ObjectGUID = oItem.GUID ?? throw new Exception(MessageConstants.NotLookup),
-                                ProtectionScopeId = 11002,
+                                ObjectGUID = oItem.ObjectGuid ?? throw new Exception(MessageConstants.NotLookup),
+                                UserTypeScopeId = 11002,
                                 SamAccountName = oItem.Name,
                                 DisplayName = oItem.Name,
                                 DistinguishedName = oItem.DistinguishedName,
@@ -635,18 +296,18 @@ namespace SessionLimit.Data.Business.Services
                         }
                         #endregion
                     }
-                    else if (oItem.ObjecType == (long)ADObjectTypeEnum.Group)
+                    else if (oItem.ADObjectTypeId == (long)ADObjectTypeEnum.Group)
                     {
                         #region GROUP
 
                         List<t_PolicyUserMaps> oPolicyList = new();
                         IEnumerable<t_PolicyUserMaps> resSoftDeletedPolicyUserMaps = new List<t_PolicyUserMaps>();
 
-                        t_Domains resDomain = await _domainsRepository.Get(p => p.ObjectGUID.Equals(oItem.DomainObjectGuid));
+                        t_Domains resDomain = await _domainsRepository.Get(p => p.Id == oItem.DomainId);
 
-                        // Group members are read from the directory, so a domain without a domain
-                        // controller skips the item, including its new link.
-                        if (resDomain == null || string.IsNullOrEmpty(resDomain.DomainController))
+                        // A group of an unknown domain, or of a domain without an FQDN, is
+                        // skipped, including its new link.
+                        if (resDomain == null || string.IsNullOrEmpty(resDomain.FQDN))
                         {
                             continue;
                         }
@@ -664,46 +325,13 @@ namespace SessionLimit.Data.Business.Services
                             string ou = oItem.DistinguishedName;
                             if (!string.IsNullOrEmpty(ou))
                             {
-                                // Queries the directory with the domain's stored credentials,
-                                // starting from the group's distinguished name. Only checked users
-                                // and computers that have a GUID are handled; unknown ones are
-                                // created when their domain is known.
-                                List<ADSearchResponseDto> aDSearchResponseDtos = await new UserOperationHelper().SearchADsiUser(resDomain.DomainController, resDomain.DomainUser, resDomain.DomainPassword, true, resDomain.NetBIOS + "\\" + oItem.Name, ou, "");
-                                if (aDSearchResponseDtos.Any())
+                                // The members are the users stored as members of the group with
+                                // this distinguished name.
+                                List<t_Users> memberUsers = (await _aDObjectMapsRepository.GetList(a => a.IsDeleted == 0 && a.UserId != null && a.ADObject.DistinguishedName == ou, new string[] { "User" })).Select(a => a.User).ToList();
+                                if (memberUsers.Any())
                                 {
-                                    foreach (var ADSearchResponseDto in aDSearchResponseDtos.Where(a => a.IsChecked == true && (a.ObjecType == (long)ADObjectTypeEnum.User || a.ObjecType == (long)ADObjectTypeEnum.Computer)))
+                                    foreach (t_Users resUser in memberUsers.Where(a => a.IsDeleted == 0))
                                     {
-                                        t_Users? resUser = new t_Users();
-
-                                        if (ADSearchResponseDto.GUID == null)
-                                            continue;
-
-                                        resUser = await _usersRepository.Get(p => p.ObjectGUID == ADSearchResponseDto.GUID && p.IsDeleted == 0);
-                                        if (resUser == null)
-                                        {
-                                            t_Domains resUserDomain = await _domainsRepository.Get(a => a.ObjectGUID == ADSearchResponseDto.DomainObjectGuid);
-
-                                            if (resUserDomain==null)
-                                            {
-                                                continue;
-                                            }
-
-                                            resUser = await _usersRepository.Add(new t_Users()
-                                            {
-                                                IsDeleted = 0,
-                                                ObjectType = ADSearchResponseDto.ObjecType.ToString() ?? "USER",
-                                                Name = ADSearchResponseDto.Name,
-                                                ObjectGUID = ADSearchResponseDto.GUID ?? throw new Exception(MessageConstants.NotLookup),
-                                                ProtectionScopeId = 11002,
-                                                SamAccountName = ADSearchResponseDto.Name,
-                                                DisplayName = ADSearchResponseDto.Name,
-                                                DistinguishedName = ADSearchResponseDto.DistinguishedName,
-                                                CreatedAt = DateTime.UtcNow,
-                                                CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid,
-                                                DomainId = resUserDomain.Id,
-                                            });
-                                        }
-
                                         if (resUser != null && resUser.Id > 0)
                                         {
                                             List<t_PolicyUserMaps> resPolicyUserMapUserList = await _policyUserMapsRepository.GetList(a => a.IsProtected == false && a.UserId == resUser.Id, new string[] { "ADObject" });
@@ -713,7 +341,7 @@ namespace SessionLimit.Data.Business.Services
                                                 // Only a member's unprotected links to this same
                                                 // group, matched by name ignoring case, are removed.
                                                 // Links through other groups are kept.
-                                                resPolicyUserMapUserList = resPolicyUserMapUserList.Where(a => a.ADObject.Name.ToLower() == oItem.Name.ToLower()).ToList();
+                                                resPolicyUserMapUserList = resPolicyUserMapUserList.Where(a => a.ADObject?.Name?.ToLower() == oItem.Name.ToLower()).ToList();
 
                                                 if (resPolicyUserMapUserList.Any())
                                                 {
@@ -740,7 +368,6 @@ namespace SessionLimit.Data.Business.Services
                     _ = await _policyUserMapsRepository.Add(new t_PolicyUserMaps()
                     {
                         ADObjectId = oItem.Id,
-                        UseLastLogon = false,
                         IsProtected = false,
                         CreatedAt = DateTime.UtcNow,
                         CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid,
@@ -788,16 +415,16 @@ namespace SessionLimit.Data.Business.Services
                     if (item.ADObject != null)
                         oADObjectList.Add(item.ADObject);
 
-                    item.IsDeleted = (int)IsDeletedEnums.True;
+                    item.IsDeleted = (int)IsDeleted.True;
                     item.ModifiedAt = DateTime.UtcNow;
                     item.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                 }
 
 
-                oUserList.ForEach(a => a.UserTypeScopeId = (long)UserTypeScopeEnums.PASSIVE);
+                oUserList.ForEach(a => a.UserTypeScopeId = (long)UserTypeEnum.None);
                 oUserList.ForEach(a => a.ModifiedAt = DateTime.UtcNow);
                 oUserList.ForEach(a => a.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid);
-                oADObjectList.ForEach(a => a.ProtectionScopeId = (long)ADObjectTypeScopeEnums.SESSIONONLY);
+                oADObjectList.ForEach(a => a.ProtectionScopeId = (long)UserTypeEnum.None);
                 oADObjectList.ForEach(a => a.ModifiedAt = DateTime.UtcNow);
                 oADObjectList.ForEach(a => a.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid);
 
@@ -881,7 +508,7 @@ namespace SessionLimit.Data.Business.Services
         /// <returns>User type scope id</returns>
         public async Task<long> CurrentUserStatus(long pUserId)
         {
-            long currentStatus = (long)UserTypeScopeEnums.PASSIVE;
+            long currentStatus = (long)UserTypeEnum.None;
 
             try
             {
@@ -892,7 +519,7 @@ namespace SessionLimit.Data.Business.Services
                     return currentStatus;
                 }
 
-                if (oUser.UserTypeScopeId == (long)UserTypeScopeEnums.ADMIN || oUser.UserTypeScopeId == (long)UserTypeScopeEnums.OBSERVE)
+                if (oUser.UserTypeScopeId == (long)UserTypeEnum.Protected || oUser.UserTypeScopeId == (long)UserTypeEnum.Unprotected)
                 {
                     return oUser.UserTypeScopeId;
                 }
@@ -902,16 +529,16 @@ namespace SessionLimit.Data.Business.Services
 
                 if (oItems == null)
                 {
-                    return (long)UserTypeScopeEnums.PASSIVE;
+                    return (long)UserTypeEnum.None;
                 }
 
 
-                // A FULLPROTECTED group gives ADMIN. An ADMIN group gives OBSERVE. Any other group
-                // gives PASSIVE. With no memberships the default PASSIVE stays in place.
+                // A Protected group gives Protected. An Unprotected group gives Unprotected. Any
+                // other group gives None. With no memberships the default None stays in place.
                 currentStatus =
-                    oItems.Any(a => a.ADObject.ProtectionScopeId == (long)ADObjectTypeScopeEnums.FULLPROTECTED) ? (long)UserTypeScopeEnums.ADMIN :
-                    oItems.Any(a => a.ADObject.ProtectionScopeId != (long)ADObjectTypeScopeEnums.FULLPROTECTED && a.ADObject.ProtectionScopeId == (long)ADObjectTypeScopeEnums.ADMIN) ? (long)UserTypeScopeEnums.OBSERVE :
-                    oItems.Any(a => a.ADObject.ProtectionScopeId != (long)ADObjectTypeScopeEnums.FULLPROTECTED && a.ADObject.ProtectionScopeId != (long)ADObjectTypeScopeEnums.ADMIN) ? (long)UserTypeScopeEnums.PASSIVE : currentStatus;
+                    oItems.Any(a => a.ADObject.ProtectionScopeId == (long)UserTypeEnum.Protected) ? (long)UserTypeEnum.Protected :
+                    oItems.Any(a => a.ADObject.ProtectionScopeId != (long)UserTypeEnum.Protected && a.ADObject.ProtectionScopeId == (long)UserTypeEnum.Unprotected) ? (long)UserTypeEnum.Unprotected :
+                    oItems.Any(a => a.ADObject.ProtectionScopeId != (long)UserTypeEnum.Protected && a.ADObject.ProtectionScopeId != (long)UserTypeEnum.Unprotected) ? (long)UserTypeEnum.None : currentStatus;
             }
             catch
             {

@@ -2,8 +2,6 @@ using AutoMapper;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Data.Repository.Interfaces;
 using SessionLimit.Model.DTOs;
-using SessionLimit.Model.DTOs.Native.ReleaseNotes;
-using SessionLimit.Model.DTOs.Native.ReleaseNotes.Request;
 using SessionLimit.Model.DTOs.Web.ReleaseNotes;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
@@ -27,7 +25,7 @@ public class ReleaseNotesService : IReleaseNotesService
         _mapper = mapper;
         _releaseNotesRepository = releaseNotesRepository;
     }
-    public async Task<Telrilix.License.Items.ResultItem> GetReleaseNotes(SessionLimit.Model.DTOs.Web.ReleaseNotes.ReleaseNotesRequestDto dto)
+    public async Task<ResultItem> GetReleaseNotes(SessionLimit.Model.DTOs.Web.ReleaseNotes.ReleaseNotesRequestDto dto)
     {
 
         try
@@ -40,7 +38,7 @@ public class ReleaseNotesService : IReleaseNotesService
               && x.ReleasedVersion == dto.Version && x.CultureName.ToUpper() == dto.CultureName.ToUpper())).ToList().Select(x => x.Description).ToList();
 
 
-            return new Telrilix.License.Items.ResultItem(true, list, "", HttpStatusCode.OK);
+            return new ResultItem(true, list, "", HttpStatusCode.OK);
         }
         catch (Exception ex)
         {
@@ -48,7 +46,7 @@ public class ReleaseNotesService : IReleaseNotesService
             // success flag, not the status code.
             Singleton<LogHelper>.Instance.Write(ex.ToString(), 7093, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, false);
             // On failure the data is null, not an empty list.
-            return new Telrilix.License.Items.ResultItem(false, null, "", HttpStatusCode.OK);
+            return new ResultItem(false, null, "", HttpStatusCode.OK);
         }
 
 

@@ -81,11 +81,11 @@ namespace SessionLimit.Data.Business.Services
                     ScopeId = 1
                 };
                 var result = await _fastReportRepo.AddReport(dto);
-                return result.IsOk ? new ResultItem(true, null, MessageConstants.AddFail, System.Net.HttpStatusCode.OK, "") : new ResultItem(false, null, MessageConstants.AddFail, System.Net.HttpStatusCode.BadRequest, "-1");
+                return result.IsOk ? new ResultItem(true, null, MessageConstants.AddSuccess, System.Net.HttpStatusCode.OK, "") : new ResultItem(false, null, MessageConstants.AddFail, System.Net.HttpStatusCode.BadRequest, "-1");
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write("Agent ayarları temin edilemedi.", 8081, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), 8081, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
                 return new ResultItem(false, null, MessageConstants.AddFail + " " + ex.Message, System.Net.HttpStatusCode.BadRequest, "-1");
             }
         }
@@ -107,7 +107,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write("Agent ayarları temin edilemedi.", 8082, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), 8082, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
                 return new ResultItem(false, null, MessageConstants.AddFail + " " + ex.Message, System.Net.HttpStatusCode.BadRequest, "-1");
             }
         }
@@ -366,11 +366,11 @@ namespace SessionLimit.Data.Business.Services
                     }
                 }
 
-                return await Task.FromResult(new ResultItem(true, webReport, MessageConstants.AddFail, System.Net.HttpStatusCode.OK, ""));
+                return await Task.FromResult(new ResultItem(true, webReport, MessageConstants.Success, System.Net.HttpStatusCode.OK, ""));
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write("Agent ayarları temin edilemedi.", 8084, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), 8084, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
                 return await Task.FromResult(new ResultItem(false, null, ex.Message.ToString(), System.Net.HttpStatusCode.BadRequest, "-1"));
             }
         }
@@ -412,11 +412,11 @@ namespace SessionLimit.Data.Business.Services
                     }
                     else return new ResultItem(false, null, MessageConstants.AddFail, System.Net.HttpStatusCode.BadGateway, "-1");
                 }
-                else return new ResultItem(false, null, MessageConstants.AddSuccess, System.Net.HttpStatusCode.BadGateway, "-1");
+                else return new ResultItem(false, null, MessageConstants.AddFail, System.Net.HttpStatusCode.BadGateway, "-1");
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write("Agent ayarları temin edilemedi.", 8083, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), 8083, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
                 return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, System.Net.HttpStatusCode.InternalServerError, "-1");
             }
         }
@@ -427,9 +427,9 @@ namespace SessionLimit.Data.Business.Services
             {
                 await _fastReportRepo.Decode();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write("Agent ayarları temin edilemedi.", 8082, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), 8082, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
             };
         }
 

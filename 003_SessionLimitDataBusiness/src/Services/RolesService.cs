@@ -157,10 +157,10 @@ public class RolesService : IRolesService
                             ADObject = new t_ADObjects()
                             {
                                 DomainId = oDomain.Id,
-                                ProtectionScopeId = (long)ADObjectProtectionScopeEnum.PolicyInGroup,
+                                ProtectionScopeId = (long)UserTypeEnum.None,
                                 ObjectGUID = (Guid)search.ObjectGuid,
                                 IsDeleted = (int)BooleanEnum.Passive,
-                                ADObjectTypeScopeId = (long)ADObjectTypeScopeEnum.Group,
+                                ADObjectTypeScopeId = (long)ADObjectTypeEnum.Group,
                                 CreatedAt = DateTime.UtcNow,
                                 CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid,
                                 Name = search.SamAccountName
@@ -222,12 +222,11 @@ public class RolesService : IRolesService
                         completeUserInformation.FullList.ForEach(a => a.DomainId = oDomain.Id);
                         var addedADObjectList = await _aDObjectsService.ADObjectSync(completeUserInformation.FullList);
                         // The user type is chosen in priority order. A protected map to an enabled
-                        // policy on any synced object gives ProtectedStandard. Otherwise an object
-                        // in the PolicyInUser scope gives PolicyStandard. Otherwise the type is
-                        // Standard.
+                        // policy on any synced object gives Protected. Otherwise an object in the
+                        // Protected scope gives Protected too. Otherwise the type is None.
                         var oPolicyUserMap = await _policyUserMapsRepository.Get(a => a.IsDeleted == (int)BooleanEnum.Passive && a.Policy.IsDeleted == (int)BooleanEnum.Passive && a.Policy.EnableValue && a.IsProtected && a.ADObjectId != null && addedADObjectList.Select(b => b.Id).ToList().Contains((long)a.ADObjectId));
-                        var oADObject = await _aDObjectsRepository.Get(a => a.IsDeleted == (int)BooleanEnum.Passive && a.ProtectionScopeId == (long)ADObjectProtectionScopeEnum.PolicyInUser && addedADObjectList.Select(b => b.Id).ToList().Contains(a.Id));
-                        completeUserInformation.User.UserTypeScopeId = oPolicyUserMap != null ? (int)UserTypeScopeEnum.ProtectedStandard : oADObject != null ? (int)UserTypeScopeEnum.PolicyStandard : (int)UserTypeScopeEnum.Standard;
+                        var oADObject = await _aDObjectsRepository.Get(a => a.IsDeleted == (int)BooleanEnum.Passive && a.ProtectionScopeId == (long)UserTypeEnum.Protected && addedADObjectList.Select(b => b.Id).ToList().Contains(a.Id));
+                        completeUserInformation.User.UserTypeScopeId = oPolicyUserMap != null ? (int)UserTypeEnum.Protected : oADObject != null ? (int)UserTypeEnum.Protected : (int)UserTypeEnum.None;
                         completeUserInformation.User.IsDeleted = (int)BooleanEnum.Passive;
                         completeUserInformation.User.IsAgentUser = false;
                         completeUserInformation.User.CreatedAt = DateTime.UtcNow;
@@ -287,7 +286,7 @@ public class RolesService : IRolesService
             scope.Complete();
             //Log
             if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
-                await _logService.AddSyslog(SysEventLogChildEnum.ADPermissionAssignment, new SendSyslogMessageDto { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "RS-310");
+                await _logService.AddSyslog(SysEventLogChildEnum.LogAddRolOperations, new SendSyslogMessageDto { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "RS-310");
 
             return await Task.FromResult(new ResultItem(true, null, resultMessage == String.Empty ? MessageConstants.RoleAssignmentSuccessful : $"{MessageConstants.RoleAssignmentSuccessful} {resultMessage} {MessageConstants.SinceTheyWereAuthorized}", HttpStatusCode.OK));
         }
@@ -313,10 +312,10 @@ public class RolesService : IRolesService
             if (roleMapList == null || !roleMapList.Any())
             {
                 // Having no holders is a success with null Data, not an error.
-                return new ResultItem() { Data = null, IsSuccess = true, Message = "", StatusCode = HttpStatusCode.OK };
+                return new ResultItem() { Data = null, IsOk = true, Message = "", StatusCode = HttpStatusCode.OK };
             }
             var adSearchDtoList = _mapper.Map<List<ADSearchResponseDto>>(roleMapList);
-            return new ResultItem() { Data = adSearchDtoList, IsSuccess = true, Message = "", StatusCode = HttpStatusCode.OK };
+            return new ResultItem() { Data = adSearchDtoList, IsOk = true, Message = "", StatusCode = HttpStatusCode.OK };
         }
         catch (Exception ex)
         {
@@ -355,7 +354,7 @@ public class RolesService : IRolesService
                 {
                     SamAccountName = SessionHelper.User.User.SamAccountName ?? ""
                 };
-                await _logService.AddSyslog(SysEventLogChildEnum.ADPermissionRemoval, message, "RS-373");
+                await _logService.AddSyslog(SysEventLogChildEnum.LogDeleteRolOperations, message, "RS-373");
             }
             return new ResultItem(true, null, MessageConstants.UpdateSuccess, HttpStatusCode.OK);
         }

@@ -45,7 +45,7 @@ namespace SessionLimit.Data.Business.Services
             {
                 // Only the exception message is logged, under code 8159, tagged with this class
                 // name.
-                Singleton<LogHelper>.Instance.Write(ex.Message, 8159, notification: true, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(ex.Message, 8159, isError: true, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK));
             }
         }

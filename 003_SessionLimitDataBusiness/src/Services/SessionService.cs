@@ -103,7 +103,7 @@ public class SessionService : ISessionService
                     MfaEnabled = false
                 },
                  isLogonAllowed: true,
-                 message: string.Empty);
+                 pMessage: string.Empty);
 
                 result.IsOk = true;
 
@@ -186,7 +186,7 @@ public class SessionService : ISessionService
                     result.Data = new MultiSessionResponseDto(
                         mfaSettings,
                         isLogonAllowed: true,
-                        message: message
+                        pMessage: message
                     );
 
 
@@ -218,7 +218,7 @@ public class SessionService : ISessionService
 
                     UserDomainFQDN = oUserDomain.FQDN,
                     ComputerDomainFQDN = oComputerDomain.FQDN
-                });
+                }, false);
 
                 if (oItem == null)
                 {
@@ -244,12 +244,12 @@ public class SessionService : ISessionService
 
             var oUserPolicy = await _policiesMapsService.UserPolicies(oUserData.Id);
 
-            // With no policy, a disabled policy, or a user or directory object marked deleted,
+            // With no policy, a disabled policy, or a user or directory object marked unprotected,
             // limits are not enforced. The logon is allowed, MFA settings still apply, and the
             // DisableUser message is returned.
             if (oUserPolicy == null || (oUserPolicy != null && (!oUserPolicy.Policy.EnableValue
-                || (oUserPolicy.User != null && oUserPolicy.User.UserTypeScopeId == (long)UserTypeScopeEnum.Deleted)
-                || (oUserPolicy.ADObject != null && oUserPolicy.ADObject.ProtectionScopeId == (long)ProtectionScopeEnum.Deleted))))
+                || (oUserPolicy.User != null && oUserPolicy.User.UserTypeScopeId == (long)UserTypeEnum.Unprotected)
+                || (oUserPolicy.ADObject != null && oUserPolicy.ADObject.ProtectionScopeId == (long)UserTypeEnum.Unprotected))))
             {
                 MfaSettingsResponseDto userMfa = await _mfaMapsService.UserMfas(new MfaInfoDto
                 {
@@ -265,9 +265,9 @@ public class SessionService : ISessionService
 
                 bool isLogonAllowed = true;
                 result.Data = new MultiSessionResponseDto(
-                            mfaSettings: userMfa,
+                            mfaSettingsResponseDto: userMfa,
                             isLogonAllowed: isLogonAllowed,
-                            message: MessageConstants.DisableUser);
+                            pMessage: MessageConstants.DisableUser);
 
                 return await Task.FromResult(result);
             }
@@ -298,8 +298,10 @@ public class SessionService : ISessionService
                 result.Data = new MultiSessionResponseDto(
                     mfaSettings,
                     isLogonAllowed: false,
-                    message: message
+                    pMessage: message
                 );
+
+                return await Task.FromResult(result);
             }
 
             // Computer restriction. A policy with no computer maps allows every computer.
@@ -338,7 +340,7 @@ public class SessionService : ISessionService
                     oAccessDeniedTypeScopeId = (long)AccessDeniedEnum.CannotLogin;
                 }
 
-                await _logService.AddSyslog(SysEventLogChildEnum.ServiceComputerAccessDeniedException, new SendSyslogMessageDto
+                await _logService.AddSyslog(SysEventLogChildEnum.LogComputerRestrictionOperations, new SendSyslogMessageDto
                 {
                     ScopeId = AccessDeniedEnum.CannotLogin.ToString("D"),
                     IpAddress = pMultiLogonRequestDto.IpAddress,
@@ -378,8 +380,8 @@ public class SessionService : ISessionService
                 result.Data = new MultiSessionResponseDto(
                     mfaSettings,
                     isLogonAllowed: false,
-                    message: message,
-                    accessDeniedTypeScopeId: oAccessDeniedTypeScopeId
+                    pMessage: message,
+                    pAccessDeniedTypeScopeId: oAccessDeniedTypeScopeId
                 );
                 return await Task.FromResult(result);
             }
@@ -409,7 +411,7 @@ public class SessionService : ISessionService
                     oAccessDeniedTypeScopeId = (long)AccessDeniedEnum.RemoteLimitZero;
                 }
 
-                await _logService.AddSyslog(SysEventLogChildEnum.ServiceRemoteLimitZeroException, new SendSyslogMessageDto
+                await _logService.AddSyslog(SysEventLogChildEnum.LogMultilogonOperations, new SendSyslogMessageDto
                 {
                     ScopeId = AccessDeniedEnum.RemoteLimitZero.ToString("D"),
                     IpAddress = pMultiLogonRequestDto.IpAddress,
@@ -444,8 +446,8 @@ public class SessionService : ISessionService
                 result.Data = new MultiSessionResponseDto(
                     mfaSettings,
                     isLogonAllowed: false,
-                    message: message,
-                    accessDeniedTypeScopeId: oAccessDeniedTypeScopeId
+                    pMessage: message,
+                    pAccessDeniedTypeScopeId: oAccessDeniedTypeScopeId
                 );
 
                 return await Task.FromResult(result);
@@ -498,14 +500,14 @@ public class SessionService : ISessionService
                     CurrentSessionStart = currentSession?.SessionStart,
                     LogonUniqueId = currentSession?.LogonUniqueId
                 });
-                // A session-limit denial is logged with the zero-limit type id. Only the IsCPUsed
+                // A session-limit denial is logged as MaximumOpenSessionReached. Only the IsCPUsed
                 // path writes the denied-activity row and the syslog entry.
                 if (!resSessionList.IsLogonAllowed && pMultiLogonRequestDto.IsCPUsed)
                 {
                     await _activityDeniedLogsRepository.Add(new t_ActivityDeniedLogs
                     {
                         UserId = oUserData.Id,
-                        ActivityTypeScopeId = (long)AccessDeniedEnum.RemoteLimitZero,
+                        ActivityTypeScopeId = (long)AccessDeniedEnum.MaximumOpenSessionReached,
                         ComputerId = oComputerData.Id,
                         IsDeleted = 0,
                         CreatedBy = Guid.NewGuid(),
@@ -515,16 +517,16 @@ public class SessionService : ISessionService
                         IsRemote = pMultiLogonRequestDto.IsRemote
                     });
 
-                    await _logService.AddSyslog(SysEventLogChildEnum.ServiceRemoteLimitZeroException, new SendSyslogMessageDto
+                    await _logService.AddSyslog(SysEventLogChildEnum.LogMultilogonOperations, new SendSyslogMessageDto
                     {
-                        ScopeId = AccessDeniedEnum.RemoteLimitZero.ToString("D"),
+                        ScopeId = AccessDeniedEnum.MaximumOpenSessionReached.ToString("D"),
                         IpAddress = pMultiLogonRequestDto.IpAddress,
                         ComputerName = oComputerDomain.NetBIOS + "/" + oComputerData.Name,
                         LogonType = pMultiLogonRequestDto.IsRemote ? "Remote" : "Interactive",
                         SamAccountName = oUserDomain.NetBIOS + "/" + oUserData.SamAccountName
                     }, "SS-443");
 
-                    resSessionList.AccessDeniedTypeScopeId = (long)AccessDeniedEnum.RemoteLimitZero;
+                    resSessionList.AccessDeniedTypeScopeId = (long)AccessDeniedEnum.MaximumOpenSessionReached;
                 }
                 else if (resSessionList.IsLogonAllowed)
                 {
@@ -541,7 +543,7 @@ public class SessionService : ISessionService
                 }
                 else
                 {
-                    resSessionList.AccessDeniedTypeScopeId = (long)AccessDeniedEnum.RemoteLimitZero;
+                    resSessionList.AccessDeniedTypeScopeId = (long)AccessDeniedEnum.MaximumOpenSessionReached;
                 }
             }
 
@@ -622,7 +624,7 @@ public class SessionService : ISessionService
                             resSessionList.AccessDeniedTypeScopeId = (long)AccessDeniedEnum.IPIsNotAllowed;
                         }
 
-                        await _logService.AddSyslog(SysEventLogChildEnum.ServiceIPIsNotAllowedException, new SendSyslogMessageDto
+                        await _logService.AddSyslog(SysEventLogChildEnum.LogIPRestrictionOperations, new SendSyslogMessageDto
                         {
                             ScopeId = AccessDeniedEnum.IPIsNotAllowed.ToString("D"),
                             IpAddress = pMultiLogonRequestDto.IpAddress,

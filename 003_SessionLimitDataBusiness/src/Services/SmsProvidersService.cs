@@ -41,11 +41,11 @@ namespace SessionLimit.Data.Business.Services
 
                 if (smsProvider == null)
                 {
-                    // No active row is still a success, with a null Result, so callers must handle
+                    // No active row is still a success, with a null Data, so callers must handle
                     // an empty configuration.
                     return new ResultItem()
                     {
-                        IsSuccess = true
+                        IsOk = true
                     };
                 }
 
@@ -55,20 +55,20 @@ namespace SessionLimit.Data.Business.Services
 
                 var item = new SLSmsProviderItem()
                 {
-                    smsProviderEnum = entity.smsProviderEnum,
+                    smsProviderEnum = (Model.Enums.SLSmsProviderEnum)entity.smsProviderEnum,
                     smsProvider = JsonHelper.Instance.DeserializeObject<SLSmsSettingsItem>(entity.smsProvider)
                 };
 
                 return new ResultItem()
                 {
-                    IsSuccess = true,
-                    Result = item
+                    IsOk = true,
+                    Data = item
                 };
             }
             catch (Exception ex)
             {
                 LogHelper.Instance.Write(ex.ToString(), 8135, true, null, MethodBase.GetCurrentMethod().DeclaringType.Name, true);
-                // On any failure this returns a default ResultItem without Result, after logging;
+                // On any failure this returns a default ResultItem without Data, after logging;
                 // the exception is not rethrown.
                 return new ResultItem();
             }
@@ -104,7 +104,7 @@ namespace SessionLimit.Data.Business.Services
                     // empty guid leave no syslog entry.
                     if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
                     {
-                        await _logService.AddSyslog(Model.Enums.SysEventLogChildEnum.SMS_Saglayici_Guncellendi, new Model.DTOs.WebApiPrivate.SendSyslogMessageDto()
+                        await _logService.AddSyslog(Model.Enums.SysEventLogChildEnum.LogChangeSMSSettings, new Model.DTOs.WebApiPrivate.SendSyslogMessageDto()
                         {
                             SamAccountName = SessionHelper.User.User.SamAccountName ?? "",
                         }, "SS-081");
@@ -131,7 +131,7 @@ namespace SessionLimit.Data.Business.Services
             {
                 if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
                 {
-                    await _logService.AddSyslog(Model.Enums.SysEventLogChildEnum.SMS_Saglayici_Eklendi, new Model.DTOs.WebApiPrivate.SendSyslogMessageDto()
+                    await _logService.AddSyslog(Model.Enums.SysEventLogChildEnum.LogAddSMSSettings, new Model.DTOs.WebApiPrivate.SendSyslogMessageDto()
                     {
                         SamAccountName = SessionHelper.User.User.SamAccountName ?? "",
                     }, "SS-109");

@@ -6,7 +6,6 @@ using SessionLimit.Data.Repository.Interfaces;
 using SessionLimit.Model.DTOs.Entity;
 using SessionLimit.Model.DTOs.Web.Authentication.Request;
 using SessionLimit.Model.DTOs.Web.Authentication.Response;
-using SessionLimit.Model.DTOs.Web.Cache;
 using SessionLimit.Model.DTOs.Web.Policy.SessionProtection;
 using SessionLimit.Model.DTOs.Web.Session;
 using SessionLimit.Model.DTOs.Web.Settings;
@@ -109,7 +108,7 @@ namespace SessionLimit.Data.Business.Services
                 // directory or database call, and no failure-log row is written for them.
                 if (pUserADLoginDto == null || pUserADLoginDto.SamAccountName.Trim().IsNullOrEmpty() || pUserADLoginDto.Password.Trim().IsNullOrEmpty())
                 {
-                    Singleton<LogHelper>.Instance.Write(message: "Kullanıcı adı ve şifre girilmeli.", pLogTypeId: 9026, pConsoleLog: true, innerLog: null, logCategory: System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: false);
+                    Singleton<LogHelper>.Instance.Write(log: "Kullanıcı adı ve şifre girilmeli.", exceptionId: 9026, isError: true, data: null, methodName: System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name);
                     return new ResultItem(false, null, MessageConstants.InformationToLogin, HttpStatusCode.BadRequest, "-1");
                 }
 
@@ -123,9 +122,9 @@ namespace SessionLimit.Data.Business.Services
                 if (pUserADLoginDto.DomainNetBios.IsNullOrEmpty() || !pUserADLoginDto.DomainGuid.IsValidGuid())
                 {
                     ResultItem resultL = await LoginParameterCheck(pUserADLoginDto);
-                    if (resultL is null || !resultL.IsOk)
+                    if (resultL is null)
                     {
-                        Singleton<LogHelper>.Instance.Write(message: "Parametre bilgileri çözümlenirken bir hata ile karşılaşıldı.", pLogTypeId: 9027, pConsoleLog: true, innerLog: null, logCategory: System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: false);
+                        Singleton<LogHelper>.Instance.Write(log: "Parametre bilgileri çözümlenirken bir hata ile karşılaşıldı.", exceptionId: 9027, isError: true, data: null, methodName: System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name);
                         var failedLogN = new t_LoginFailureLog
                         {
                             Username = pUserADLoginDto.SamAccountName,
@@ -190,9 +189,9 @@ namespace SessionLimit.Data.Business.Services
 
                 if (!oUserCheck.IsSuccess)
                 {
-                    Singleton<LogHelper>.Instance.Write(message: "Kullanıcı AD tarafından doğrulanmadı / Exception: " + oUserCheck.Message, pLogTypeId: 9028, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: false);
+                    Singleton<LogHelper>.Instance.Write(log: "Kullanıcı AD tarafından doğrulanmadı / Exception: " + oUserCheck.Message, exceptionId: 9028, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
-                    await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                    await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                     {
                         SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                     }, MessageConstants.UsernamePasswordIncorrect + " US-172");
@@ -229,7 +228,7 @@ namespace SessionLimit.Data.Business.Services
 
                     // New users start as Inherit and are not agent users. UserAdSync only picks up
                     // Inherit or Protected users, so this user joins the periodic sync.
-                    resUser.User.UserTypeScopeId = (long)UserTypeScope.Inherit;
+                    resUser.User.UserTypeScopeId = (long)UserTypeEnum.None;
                     resUser.User.IsAgentUser = false;
                     resUser.User.LastLogon = null;
                     resUser.User.PwdLastSet = null;
@@ -248,18 +247,18 @@ namespace SessionLimit.Data.Business.Services
                 }
                 else
                 {
-                    ADUserGroupAndOUDto oUserAD = await Singleton<ADHelper>.Instance.CompleteUserInformation(new ADUserRequestDto { SamAccountName = pUserADLoginDto.SamAccountName }, oDomain, _mapper, oUser);
+                    ADUserGroupAndOUDto oUserADData = await Singleton<ADHelper>.Instance.CompleteUserInformation(new ADUserRequestDto { SamAccountName = pUserADLoginDto.SamAccountName }, oDomain, _mapper, oUser);
 
                     //Pk AD dan gelmiyor.
-                    oUserAD.User.Id = oUser.Id;
+                    oUserADData.User.Id = oUser.Id;
 
-                    oUserAD.User.UserTypeScopeId = oUser.UserTypeScopeId;
+                    oUserADData.User.UserTypeScopeId = oUser.UserTypeScopeId;
 
-                    if (!string.IsNullOrEmpty(oUserAD.User.Phone))
+                    if (!string.IsNullOrEmpty(oUserADData.User.Phone))
                     {
-                        oUserAD.User.Phone = oUserAD.User.Phone.ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
+                        oUserADData.User.Phone = oUserADData.User.Phone.ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
                     }
-                    oUser = await _usersRepository.Update(oUserAD.User);
+                    oUser = await _usersRepository.Update(oUserADData.User);
                 }
 
                 ResultItem resultPortal2FASettings = await _settingsService.GetSettingsByGuid(SettingsType.Portal2FASettings);
@@ -273,9 +272,9 @@ namespace SessionLimit.Data.Business.Services
                 //2FA Doğrulama Aktif mi?
                 //Eğer 2FA Doğrulama Kapalı ise Kullanıcı Doğrudan Login Olur.
 
-                if (pUserADLoginDto.OptionScopeId == (long) VerificationTypeScope.SmS && !portal2FASettings.IsSmsEnabled && portal2FASettings.IsAuthenticatorEnabled)
+                if (pUserADLoginDto.OptionScopeId == (long) MfaOptionsEnum.Sms && !portal2FASettings.IsSmsEnabled && portal2FASettings.IsAuthenticatorEnabled)
                 {
-                    await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                    await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                     {
                         SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                     }, MessageConstants.VerificationTypeIsNotAvailable + " US-245");
@@ -294,9 +293,9 @@ namespace SessionLimit.Data.Business.Services
                     return new ResultItem(false, null, MessageConstants.VerificationTypeIsNotAvailable, HttpStatusCode.OK, "");
 
                 }
-                if (pUserADLoginDto.OptionScopeId == (long) VerificationTypeScope.Authenticator && !portal2FASettings.IsAuthenticatorEnabled && portal2FASettings.IsSmsEnabled)
+                if (pUserADLoginDto.OptionScopeId == (long) MfaOptionsEnum.Authenticatior && !portal2FASettings.IsAuthenticatorEnabled && portal2FASettings.IsSmsEnabled)
                 {
-                    await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                    await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                     {
                         SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                     }, MessageConstants.VerificationTypeIsNotAvailable + " US-267");
@@ -334,7 +333,7 @@ namespace SessionLimit.Data.Business.Services
                     // comparison is false and this block never triggers.
                     if (oPortalMfaValidationsListCount >= oFailedAttempt)
                     {
-                        await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                        await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                         {
                             SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                         }, MessageConstants.MaximumOTPSendingLimitHasBeenReached + " US-295");
@@ -417,7 +416,7 @@ namespace SessionLimit.Data.Business.Services
                                     : DateTime.UtcNow.AddMinutes(Convert.ToDouble(portal2FASettings.ResetTimeoutMinute));
 
                                 string? resQrCode;
-                                if (pUserADLoginDto.OptionScopeId == (long)VerificationTypeScope.Authenticator)
+                                if (pUserADLoginDto.OptionScopeId == (long)MfaOptionsEnum.Authenticatior)
                                 {
                                     // A QR code is generated only when the user has no key already
                                     // marked IsUsed. Users who have completed one authenticator
@@ -449,7 +448,7 @@ namespace SessionLimit.Data.Business.Services
 
                                     if (portalMfaValidation == null)
                                     {
-                                        await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                                        await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                                         {
                                             SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                                         }, MessageConstants.UnwantedErrorOccurred + " US-365");
@@ -581,7 +580,7 @@ namespace SessionLimit.Data.Business.Services
                                 t_PortalMfaValidations portalMfaSmsValidation = await _portalMfaValidationsRepository.Add(oPortalMfaSmsValidations);
                                 if (portalMfaSmsValidation == null)
                                 {
-                                    await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                                    await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                                     {
                                         SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                                     }, MessageConstants.UnwantedErrorOccurred + " US-481");
@@ -610,7 +609,7 @@ namespace SessionLimit.Data.Business.Services
                             //otp kodlarının süresi geçmiş mi?
                             if (resCurrentPortalValidation == null)
                             {
-                                await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                                await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                                 {
                                     SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                                 }, MessageConstants.ValidationCodeTimeout + " US-508");
@@ -629,7 +628,7 @@ namespace SessionLimit.Data.Business.Services
                                 return new ResultItem(false, null, MessageConstants.ValidationCodeTimeout, HttpStatusCode.OK, "");
                             }
 
-                            if (pUserADLoginDto.OptionScopeId == (long)VerificationTypeScope.Authenticator)
+                            if (pUserADLoginDto.OptionScopeId == (long)MfaOptionsEnum.Authenticatior)
                             {
 
                                // This reads any non-deleted key for the user, used or not. After
@@ -686,7 +685,7 @@ namespace SessionLimit.Data.Business.Services
                                 else
                                 {
 
-                                    await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                                    await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                                     {
                                         SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                                     }, MessageConstants.OtpCodeError + " US-571");
@@ -738,7 +737,7 @@ namespace SessionLimit.Data.Business.Services
                                         await _portalMfaValidationsRepository.Update(resCurrentPortalValidation);
 
 
-                                        await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                                        await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                                         {
                                             SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                                         }, MessageConstants.OtpCodeAttemptCountError + " US-610");
@@ -761,7 +760,7 @@ namespace SessionLimit.Data.Business.Services
                                     // live code stays usable.
                                     await _portalMfaValidationsRepository.Update(resCurrentPortalValidation);
 
-                                    await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                                    await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                                     {
                                         SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                                     }, MessageConstants.OtpCodeError + " US-631");
@@ -847,7 +846,7 @@ namespace SessionLimit.Data.Business.Services
                     var tokenTime = _token.AccessTokenExpiration;
                     var token = await _tokenService.GetTokenAsync(tokenData, tokenTime, false);
 
-                    await _logService.AddSyslog(SysEventLogChildEnum.UserLoginSuccess, new SendSyslogMessageDto
+                    await _logService.AddSyslog(SysEventLogChildEnum.LogSuccessPortalLogonOperations, new SendSyslogMessageDto
                     {
                         SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                     }, "US-703");
@@ -887,7 +886,7 @@ namespace SessionLimit.Data.Business.Services
                 var token1 = await _tokenService.GetTokenAsync(tokenData1, tokenTime1, false);
 
 
-                await _logService.AddSyslog(SysEventLogChildEnum.UserLoginSuccess, new SendSyslogMessageDto
+                await _logService.AddSyslog(SysEventLogChildEnum.LogSuccessPortalLogonOperations, new SendSyslogMessageDto
                 {
                     SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                 }, "US-738");
@@ -913,8 +912,8 @@ namespace SessionLimit.Data.Business.Services
             {
                 // The full exception text is logged to the database. The caller gets an empty
                 // message with HTTP 200 and a 17008 failure-log row.
-                Singleton<LogHelper>.Instance.Write(message: e.ToString(), pLogTypeId: 9029, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod()?.DeclaringType?.Name, pSaveToDb: true);
-                await _logService.AddSyslog(SysEventLogChildEnum.UserLoginFailure, new SendSyslogMessageDto
+                Singleton<LogHelper>.Instance.Write(log: e.ToString(), exceptionId: 9029, isError: true, data: null, methodName: MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
+                await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                 {
                     SamAccountName = pUserADLoginDto.SamAccountName ?? ""
                 }, MessageConstants.UnwantedErrorOccurred + " US-763");
@@ -949,7 +948,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8150, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8150, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -969,7 +968,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8151, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8151, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1003,7 +1002,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8152, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8152, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1026,7 +1025,7 @@ namespace SessionLimit.Data.Business.Services
                 // row.
                 foreach (var item in pLimitationSearchDto)
                 {
-                    if (item.AdObjectTypeScopeId == (long)ObjectCategoryTypeScope.User)
+                    if (item.AdObjectTypeScopeId == (long)ADObjectTypeEnum.User)
                     {
                         oUserList.Add(item.Id ?? 0);
                     }
@@ -1051,7 +1050,7 @@ namespace SessionLimit.Data.Business.Services
                         {
                             // Users go back to Inherit and their active policy map is
                             // soft-deleted, so protection comes from groups again.
-                            oUserChange.UserTypeScopeId = (long)UserTypeScope.Inherit;
+                            oUserChange.UserTypeScopeId = (long)UserTypeEnum.None;
                             oUserChange.ModifiedAt = DateTime.UtcNow;
                             oUserChange.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                             oUserTempUpdateList.Add(oUserChange);
@@ -1086,7 +1085,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8152, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8152, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1126,7 +1125,7 @@ namespace SessionLimit.Data.Business.Services
                 oUserPolicyMap.ModifiedAt = DateTime.UtcNow;
                 oUserPolicyMap.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
 
-                oUser.UserTypeScopeId = (long)UserTypeScope.Inherit;
+                oUser.UserTypeScopeId = (long)UserTypeEnum.None;
                 oUser.ModifiedAt = DateTime.UtcNow;
                 oUser.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
 
@@ -1151,7 +1150,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8152, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8152, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1179,7 +1178,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8153, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8153, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1216,7 +1215,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8154, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8154, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1245,7 +1244,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8155, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8155, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1261,7 +1260,7 @@ namespace SessionLimit.Data.Business.Services
             try
             {
                 // Open sessions are those without SessionEnd. Logoff is only queued as
-                // ForcedSignOut actions marked NotActionSeen; the session itself is not changed
+                // ForcedSignOut actions marked Waiting; the session itself is not changed
                 // here.
                 List<t_Sessions>? oSessionL = await _sessionsRepository.GetList(p => p.UserId == userId && p.SessionEnd == null && p.IsDeleted == 0);
                 // No open session is reported as failure, so the caller can tell "nothing to log
@@ -1277,7 +1276,7 @@ namespace SessionLimit.Data.Business.Services
                 {
                     oActions.Add(new t_Actions
                     {
-                        ActionStatusScopeId = (long)ActionStatusScope.NotActionSeen,
+                        ActionStatusScopeId = (long)ActionStatusEnum.Waiting,
                         ActionTypeScopeId = (long)ActionTypeScope.ForcedSignOut,
                         SessionId = item.Id,
                         IsDeleted = 0,
@@ -1294,7 +1293,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8156, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8156, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1323,7 +1322,7 @@ namespace SessionLimit.Data.Business.Services
                 {
                     oActions.Add(new t_Actions
                     {
-                        ActionStatusScopeId = (long)ActionStatusScope.NotActionSeen,
+                        ActionStatusScopeId = (long)ActionStatusEnum.Waiting,
                         ActionTypeScopeId = (long)ActionTypeScope.ForcedSignOut,
                         SessionId = item.Id,
                         IsDeleted = 0,
@@ -1338,7 +1337,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8157, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8157, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1360,7 +1359,7 @@ namespace SessionLimit.Data.Business.Services
                 // ADChangeType with the same type and policy.
                 foreach (var item in usersChangeTypeDto.UserIdList)
                 {
-                    if (item.AdObjectTypeScopeId == (long)ObjectCategoryTypeScope.User)
+                    if (item.AdObjectTypeScopeId == (long)ADObjectTypeEnum.User)
                     {
                         oUserList.Add(item.Id ?? 0);
                     }
@@ -1386,7 +1385,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8158, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8158, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1429,7 +1428,7 @@ namespace SessionLimit.Data.Business.Services
 
                     // Making a user Unprotected also clears group inheritance and soft-deletes the
                     // personal policy map. Every other type needs a policy.
-                    if (pChangeType == (long)UserTypeScope.Unprotected)
+                    if (pChangeType == (long)UserTypeEnum.Unprotected)
                     {
                         user.IsGroupInherit = false;
                         t_PolicyUserMaps? resPolicyUserMap = await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.UserId == user.Id);
@@ -1503,7 +1502,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8158, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8158, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1554,7 +1553,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8159, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8159, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1595,7 +1594,7 @@ namespace SessionLimit.Data.Business.Services
                         ){
                         actions.Add(new t_Actions
                         {
-                            ActionStatusScopeId = (long)ActionStatusScope.NotActionSeen,
+                            ActionStatusScopeId = (long)ActionStatusEnum.Waiting,
                             ActionTypeScopeId = (long)ActionTypeScope.ForcedSignOut,
                             SessionId = session,
                             IsDeleted = 0,
@@ -1612,7 +1611,7 @@ namespace SessionLimit.Data.Business.Services
 
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.Message, pLogTypeId: 8156, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: true);
+                Singleton<LogHelper>.Instance.Write(log: e.Message, exceptionId: 8156, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
 
                 return await Task.FromResult(new ResultItem(false, null, "", HttpStatusCode.OK, ""));
             }
@@ -1648,12 +1647,12 @@ namespace SessionLimit.Data.Business.Services
                     }
                     if (oSignDomain.Length <= 0)
                     {
-                        Singleton<LogHelper>.Instance.Write(message: "Domain adı çözümlenemedi.", pLogTypeId: 9022, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
+                        Singleton<LogHelper>.Instance.Write(log: "Domain adı çözümlenemedi.", exceptionId: 9022, isError: true, data: null, methodName: MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
                         return new ResultItem(false, null, MessageConstants.DomainCouldNotBeResolved, HttpStatusCode.OK, "");
                     }
                     if (oSignUserName.Length <= 0)
                     {
-                        Singleton<LogHelper>.Instance.Write(message: "Domain adı çözümlenemedi.", pLogTypeId: 9023, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
+                        Singleton<LogHelper>.Instance.Write(log: "Domain adı çözümlenemedi.", exceptionId: 9023, isError: true, data: null, methodName: MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
                         return new ResultItem(false, null, MessageConstants.SamAccountNameCouldNotBeResolved, HttpStatusCode.OK, "");
                     }
 
@@ -1663,7 +1662,7 @@ namespace SessionLimit.Data.Business.Services
                     t_Domains? oDomain = oResCatcheDomainData.FirstOrDefault(x => (x.NetBIOS.ToUpperEng() == oSignDomain || x.FQDN.ToUpperEng() == oSignDomain) && x.IsDeleted == 0);
                     if (oDomain == null || oDomain.Id <= 0)
                     {
-                        Singleton<LogHelper>.Instance.Write(message: "Domain bilgisi temin edilemedi.", pLogTypeId: 9024, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
+                        Singleton<LogHelper>.Instance.Write(log: "Domain bilgisi temin edilemedi.", exceptionId: 9024, isError: true, data: null, methodName: MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
                         return new ResultItem(false, null, MessageConstants.DomainNotFound, HttpStatusCode.OK, "");
                     }
 
@@ -1716,7 +1715,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.ToString(), pLogTypeId: 9025, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
+                Singleton<LogHelper>.Instance.Write(log: e.ToString(), exceptionId: 9025, isError: true, data: null, methodName: MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
             }
             // Reached on exception or when no domain holds the UPN. It returns BadRequest with an
             // empty message and no data.
@@ -1806,7 +1805,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.ToString(), pLogTypeId: 9031, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(log: e.ToString(), exceptionId: 9031, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
             }
 
             var failedLog2 = new t_LoginFailureLog
@@ -1861,8 +1860,8 @@ namespace SessionLimit.Data.Business.Services
                 //Bir önceki AD işleminden tam olarak geçtiyse açar aksi taktirde gerçekleştirmez.
                 List<t_Users> users = await _usersRepository.GetList(p => p.IsDeleted == 0
                                                                 && p.LastADSyncTime < AdSyncDatetime
-                                                                && (p.UserTypeScopeId == (long)UserTypeScope.Inherit || 
-                                                                p.UserTypeScopeId == (long)UserTypeScope.Protected));
+                                                                && (p.UserTypeScopeId == (long)UserTypeEnum.None || 
+                                                                p.UserTypeScopeId == (long)UserTypeEnum.Protected));
 
                 List<t_Users> oUserArray = new List<t_Users>();
                 List<t_ADObjectMaps> addedADObjectMapsList = [];
@@ -1874,7 +1873,7 @@ namespace SessionLimit.Data.Business.Services
 
                     t_PolicyUserMaps oUserPolicy = await _policyUserMapsService.UserPolicies(item.Id);
 
-                    await _cacheVersionRepository.Get(p => p.CacheTypeScopeId == (long)CacheTypeScope.MFAPolicies && p.IsDeleted == 0);
+                    await _cacheVersionRepository.Get(p => p.CacheTypeScopeId == (long)CacheTypeEnum.MFAPolicyUserMaps && p.IsDeleted == 0);
 
                     // Users whose domain is missing or deleted are skipped without an error.
                     t_Domains userDomain = oResCatcheDomainData.FirstOrDefault(a => a.IsDeleted == 0 && a.Id == item.DomainId);
@@ -1904,10 +1903,10 @@ namespace SessionLimit.Data.Business.Services
                     if (oUserPolicy != null)
                     {
                         //AD dan inherit yapıldığı tespit edilirse aşağıdaki code blogu çalışacak ve user type korumalı olarak işaretlenecek
-                        if (oUserAD.User.UserTypeScopeId == (long)UserTypeScope.Inherit 
+                        if (oUserAD.User.UserTypeScopeId == (long)UserTypeEnum.None 
                             || (oUserAD.User.IsGroupInherit != null && (bool)oUserAD.User.IsGroupInherit))
                         {
-                            oUserAD.User.UserTypeScopeId = (long)UserTypeScope.Protected;
+                            oUserAD.User.UserTypeScopeId = (long)UserTypeEnum.Protected;
                             oUserAD.User.ModifiedAt = DateTime.UtcNow;
                             oUserAD.User.ModifiedBy = Guid.NewGuid();
                         }
@@ -1947,7 +1946,7 @@ namespace SessionLimit.Data.Business.Services
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(message: e.ToString(), pLogTypeId: 8162, pConsoleLog: true, innerLog: null, logCategory: MethodBase.GetCurrentMethod().DeclaringType.Name, pSaveToDb: false);
+                Singleton<LogHelper>.Instance.Write(log: e.ToString(), exceptionId: 8162, isError: true, data: null, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return new ResultItem(false, null, "", HttpStatusCode.OK, "");
             }
 

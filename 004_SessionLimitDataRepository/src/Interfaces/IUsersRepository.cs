@@ -19,5 +19,9 @@ namespace SessionLimit.Data.Repository.Interfaces
         Task<ResultItem> GetUserDetails(long userId);
         Task<ResultItem> GetAgentUserCount();
         Task<ResultItem> ProtectedAndUnprotectedUserCount();
+        /// <summary>
+        /// Soft-deletes the user's object map to the AD object of the given policy map.
+        /// </summary>
+        Task SoftDeleteObjectMap(long userId, t_PolicyUserMaps pPolicyUserMap);
     }
 }

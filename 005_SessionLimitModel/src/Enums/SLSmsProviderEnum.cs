@@ -11,4 +11,11 @@ public enum SLSmsProviderEnum
     None = 0,
 
     GenericProvider = 1,
+
+    /// <summary>
+    /// Same numbers as SMS.Provider.Enums.SmsProviderEnum, since stored settings are read as either.
+    /// </summary>
+    IletiYönetimi = 2,
+
+    __Smspanel = 5,
 }

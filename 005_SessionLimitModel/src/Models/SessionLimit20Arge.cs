@@ -135,9 +135,10 @@ public class SessionLimit20Arge : DbContext
 
         // Keyless view types are read-only. EF never tracks them, and SaveChanges cannot insert or
         // update them.
-        modelBuilder.Entity<SessionLimit.Model.Models.View.vw_Events>().HasNoKey();
-        modelBuilder.Entity<SessionLimit.Model.Models.View.vw_Dashboard>().HasNoKey();
-        modelBuilder.Entity<SessionLimit.Model.Models.View.vw_ComputerAgent>().HasNoKey();
+        modelBuilder.Entity<SessionLimit.Model.Models.View.vw_Events>().HasNoKey().ToView("vw_Events");
+        modelBuilder.Entity<SessionLimit.Model.Models.View.vw_Dashboard>().HasNoKey().ToView("vw_Dashboard");
+        modelBuilder.Entity<SessionLimit.Model.Models.View.vw_ComputerAgent>().HasNoKey().ToView("vw_ComputerAgent");
+        modelBuilder.Entity<SessionLimit.Model.Models.View.vw_Limitations>().HasNoKey().ToView("vw_Limitations");
 
         modelBuilder.Entity<t_ADObjectMaps>(entity =>
         {
@@ -227,7 +228,12 @@ public class SessionLimit20Arge : DbContext
             // domain with Port 0 therefore gets 636, and one with TLS false or 0 gets 1, so those
             // values can only be stored by a later update.
             entity.Property(e => e.Port).HasDefaultValueSql("((636))").HasComment("");
-            entity.Property(e => e.TLS).HasDefaultValueSql("((1))").HasComment("");
+            // PostgreSQL (the stand-in database) does not turn the integer 1 into a boolean, so
+            // other providers get the same default as a value.
+            if (Database.IsSqlServer())
+                entity.Property(e => e.TLS).HasDefaultValueSql("((1))").HasComment("");
+            else
+                entity.Property(e => e.TLS).HasDefaultValue(true).HasComment("");
         });
 
         modelBuilder.Entity<t_Events>(entity =>
@@ -311,6 +317,8 @@ public class SessionLimit20Arge : DbContext
         // parent that still has children cannot be removed unless EF tracks those children.
         modelBuilder.Entity<t_Scopes>(entity =>
         {
+            // Scope ids are the codes of the model's enums (7003, 11002, ...), not generated.
+            entity.Property(e => e.Id).ValueGeneratedNever();
             entity.HasOne(d => d.Parent).WithMany(p => p.InverseParent)
                 .HasForeignKey(d => d.ParentId)
                 .HasConstraintName("FK_Scope_ParentId");

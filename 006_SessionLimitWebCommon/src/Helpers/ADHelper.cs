@@ -278,7 +278,7 @@ namespace SessionLimit.Web.Common.Helpers {
                 $")" +
                 $")";
 
-                (List<LdapResponseDto> Item1, string fullPath) result1 = await LdapHelper.Instance.GetAllItemsAsync<LdapResponseDto>(_mapper.Map<ActiveDirectorySettingsDto>(pRowDomain), pQuery, resultLimit: 100);
+                (List<LdapResponseDto> Item1, string fullPath) result1 = await LdapHelper.Instance.GetAllItemsAsync<LdapResponseDto>(_mapper.Map<ActiveDirectorySettingsDto>(pRowDomain), pQuery, sizelimit: 100);
                 var results = _mapper.Map<List<ADSearchResponseDto>>(result1.Item1);
                 return await Task.FromResult(new ResultItem(true, results));
             }
@@ -356,7 +356,7 @@ namespace SessionLimit.Web.Common.Helpers {
                 $"    )" +
                 $")";
 
-                (List<LdapResponseDto> Item1, string fullPath) result1 = await LdapHelper.Instance.GetAllItemsAsync<LdapResponseDto>(_mapper.Map<ActiveDirectorySettingsDto>(pRowDomain), pQuery, resultLimit: 100);
+                (List<LdapResponseDto> Item1, string fullPath) result1 = await LdapHelper.Instance.GetAllItemsAsync<LdapResponseDto>(_mapper.Map<ActiveDirectorySettingsDto>(pRowDomain), pQuery, sizelimit: 100);
                 var results = _mapper.Map<List<ADSearchResponseDto>>(result1.Item1);
                 return await Task.FromResult(new ResultItem(true, results));
             }
@@ -400,7 +400,7 @@ namespace SessionLimit.Web.Common.Helpers {
                 $"    )" +
                 $")";
 
-                (List<LdapResponseDto> Item1, string fullPath) result1 = await LdapHelper.Instance.GetAllItemsAsync<LdapResponseDto>(_mapper.Map<ActiveDirectorySettingsDto>(pRowDomain), pQuery, resultLimit: 100);
+                (List<LdapResponseDto> Item1, string fullPath) result1 = await LdapHelper.Instance.GetAllItemsAsync<LdapResponseDto>(_mapper.Map<ActiveDirectorySettingsDto>(pRowDomain), pQuery, sizelimit: 100);
                 var results = _mapper.Map<List<ADSearchResponseDto>>(result1.Item1);
                 return await Task.FromResult(new ResultItem(true, results));
             }

@@ -294,7 +294,7 @@ namespace SessionLimit.Web.Common.Helpers
         /// found in the domain; otherwise, <see langword="false"/>. The second item is the user name
         /// found, or an empty string if no user is found.
         /// </returns>
-        public async Task<(bool, string)> IsUserExistsInDomainAsync<T>(ActiveDirectorySettingsDto activeDirectorySettingsItem, string filter, int sizeLimit)
+        public async Task<(bool, string)> IsUserExistsInDomainAsync<T>(ActiveDirectorySettingsDto activeDirectorySettingsItem, string filter, int sizeLimit = 1)
         {
             // T is never used in the body; any type argument gives the same result.
             try
@@ -641,10 +641,10 @@ namespace SessionLimit.Web.Common.Helpers
                     string domainSidValue = string.Empty;
                     var objectSidValue = rootEntry.GetPropertyValueAsObject("objectSid");
 
-                    // objectSid of the domain root is a binary SID; SecurityIdentifier renders it
-                    // in the S-1-5-21-... string form.
+                    // objectSid of the domain root is a binary SID; it is rendered in the
+                    // S-1-5-21-... string form.
                     if (objectSidValue is not null)
-                        domainSidValue = new SecurityIdentifier((byte[])objectSidValue, 0).ToString();
+                        domainSidValue = ((byte[])objectSidValue).ToSidString();
 
                     var netbiosName = await GetDomainNetbiosName(activeDirectorySettingsItem, rootEntry);
 

@@ -52,7 +52,8 @@ namespace SessionLimit.Web.Common.Helpers
                     // dropped.
                     EventLog.WriteEntry(_eventSource, log, eventType, exceptionId);
                 }
-                catch { }
+                // Where there is no event log (not Windows), the entry goes to the console instead.
+                catch { Console.WriteLine($"{_eventSource} [{exceptionId}] {log}"); }
             });
         }
     }

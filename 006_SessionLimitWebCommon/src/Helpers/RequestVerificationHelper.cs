@@ -20,7 +20,7 @@ namespace SessionLimit.Web.Common.Helpers
         /// 1. The verified and deserialized data of type <typeparamref name="T"/> if the verification succeeds.
         /// 2. A boolean value indicating whether the request is valid (true) or invalid (false).
         /// </returns>
-        public (T, bool) VerifyRequest(ShellRequestDto incomingRequest)
+        public (T Data, bool IsValid) VerifyRequest(ShellRequestDto incomingRequest)
         {
             try
             {

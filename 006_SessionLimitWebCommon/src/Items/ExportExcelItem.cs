@@ -1,5 +1,3 @@
-using SessionLimit.Model.Entities.User;
-
 namespace SessionLimit.Web.Common.Items;
 
 /// <summary>

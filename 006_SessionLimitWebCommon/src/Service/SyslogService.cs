@@ -153,22 +153,22 @@ namespace SessionLimit.Web.Common.Service
 		private string GetFormattedMessage(SyslogMessageItem message)
 		{
 			// Priority is facility * 8 + severity, e.g. facility 4 with level 2 gives 34.
-			SyslogLevelEnum pri = (SyslogLevelEnum)((int)message.Facility * 8 + (int)message.Level);
+			int pri = (int)message.Facility * 8 + (int)message.Level;
 			SyslogMessageType syslogType = messageItem.MessageType;
 			switch (syslogType)
 			{
-				case SyslogMessageType.Old:
+				case SyslogMessageType.Rfc3164:
 					{
 						// The old format pads single-digit days with a space instead of a zero,
 						// e.g. "Mar  5".
 						var n = (message.EventTime.Day < 10) ? " " + message.EventTime.Day : message.EventTime.Day.ToString();
-						// MMM uses month names from the current culture.
-						string ts = message.EventTime.ToString("MMM ") + n + message.EventTime.ToString(" HH:mm:ss");
+						// RFC 3164 wants the English month abbreviation whatever the server's culture.
+						string ts = message.EventTime.ToString("MMM ", System.Globalization.CultureInfo.InvariantCulture) + n + message.EventTime.ToString(" HH:mm:ss");
 						string messageContent = $"<{pri}>{ts} {Environment.MachineName}: {message.Text}";
 
 						return messageContent;
 					}
-				case SyslogMessageType.New:
+				case SyslogMessageType.Rfc5424:
 					{
 						// Microsecond timestamp. K writes "Z" for UTC times, the offset for local
 						// times and nothing for unspecified ones.
@@ -176,9 +176,9 @@ namespace SessionLimit.Web.Common.Service
 
 						var messageId = 1;
 						var document = 1;
-						// Fields are version 1, timestamp, host, process id, message id 1, "-" for
-						// no structured data, then the text.
-						string messageContent = $"<{pri}>{document} {timestamp} {Environment.MachineName} {Process.GetCurrentProcess().Id} {messageId} {"-"} {message.Text}";
+						// Fields are version 1, timestamp, host, app name, process id, message id 1,
+						// "-" for no structured data, then the text.
+						string messageContent = $"<{pri}>{document} {timestamp} {Environment.MachineName} SessionLimit {Process.GetCurrentProcess().Id} {messageId} {"-"} {message.Text}";
 
 						return messageContent;
 					}

@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using SessionLimit.API.Controllers.Base;
 using SessionLimit.Data.Business.Interfaces;
-using SessionLimit.Data.Business.Managers;
-using SessionLimit.Model.DTOs.Web.Authorization;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
 using static NugetPackageTelrilix.Captcha.CaptchaBusiness;

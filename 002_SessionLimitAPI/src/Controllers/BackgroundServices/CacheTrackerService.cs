@@ -82,11 +82,11 @@ namespace SessionLimit.API.Controllers.BackgroundServices
                     var cacheVersionService = scope.ServiceProvider.GetRequiredService<ICacheVersionService>();
                     // Checks run one after another in this order; an exception in any one ends the
                     // service loop.
-                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.CloudAndDataDownload);
-                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.SettingsCloudAndDataDownload);
-                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.OtpSettingCloudAndDataDownload);
-                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.LicenseInfoCloudAndDataDownload);
-                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.BackendNotificationMessage);
+                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.Domains);
+                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.Settings);
+                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.MFAPolicyUserMaps);
+                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.License);
+                    await cacheVersionService.CheckCacheVersionAsync(CacheTypeEnum.PolicyUserMaps);
                 }
             }
 

@@ -22,7 +22,7 @@ namespace SessionLimit.API.Controllers.BackgroundServices
         }
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            Singleton<LogHelper>.Instance.Write("Ad Computer Sync Worker started.", 8175, false, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
+            Singleton<LogHelper>.Instance.Write("User Report Summary service started.", 8175, false, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
             while (!stoppingToken.IsCancellationRequested)
             {
                 // Unit here is minutes, not seconds as in the heartbeat services: 60 means one
@@ -36,7 +36,7 @@ namespace SessionLimit.API.Controllers.BackgroundServices
                 }
                 await Task.Delay(TimeSpan.FromMinutes(interval), stoppingToken);
             }
-            Singleton<LogHelper>.Instance.Write("Ad Computer Sync Worker is stopping.", 8176, false, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
+            Singleton<LogHelper>.Instance.Write("User Report Summary service is stopping.", 8176, false, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
         }
     }
 }

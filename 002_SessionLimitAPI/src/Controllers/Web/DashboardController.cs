@@ -1,6 +1,5 @@
 using SessionLimit.API.Attributes;
 using SessionLimit.Data.Business.Interfaces;
-using SessionLimit.Data.Repository.Entity;
 using SessionLimit.Model.DTOs.Web.Dashboard;
 using SessionLimit.Model.Items;
 using SessionLimit.Web.Common.Items;

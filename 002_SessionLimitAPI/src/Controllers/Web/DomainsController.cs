@@ -7,7 +7,6 @@ using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Model.DTOs.Web.Domain;
 using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.Items;
-using SessionLimit.Model.Model;
 
 #endregion
 

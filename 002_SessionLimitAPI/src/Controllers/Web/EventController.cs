@@ -8,7 +8,6 @@ using SessionLimit.API.Attributes;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Model.DTOs.Web.Event;
 using SessionLimit.Model.DTOs.Web.Session;
-using SessionLimit.Model.Model;
 using SessionLimit.Web.Common.Items;
 
 #endregion

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using SessionLimit.API.Attributes;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Model.Items;
-using SessionLimit.Model.Model;
 
 namespace SessionLimit.API.Controllers.Web;
 

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Configuration;
 using SessionLimit.API.Attributes;
 using SessionLimit.API.Controllers.Base;
 using SessionLimit.Data.Business.Interfaces;
-using SessionLimit.Model.DTOs.Role.Request;
 using SessionLimit.Model.DTOs.Web.Role.Request;
 
 namespace SessionLimit.API.Controllers.Web

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Configuration;
 using SessionLimit.API.Attributes;
 using SessionLimit.API.Controllers.Base;
 using SessionLimit.Data.Business.Interfaces;
-using SessionLimit.Model.DTOs.Role.Request;
 using SessionLimit.Model.DTOs.Web.Policy.SessionProtection;
 using SessionLimit.Model.DTOs.Web.Role.Request;
 using SessionLimit.Model.DTOs.Web.Role.Response;

@@ -258,10 +258,8 @@ public class ComputersRepository : EntityFrameworkRepositoryBase<t_Computers, Se
                                 break;
 
                             case "LastLoggedUserName":
-                                // This comparison is case-sensitive against the lowered input,
-                                // unlike the other text columns.
                                 query = query.AsEnumerable().Where(x =>( x.LastLoggedUserName != null &&
-                                        x.LastLoggedUserName.Contains(oValStr))).AsQueryable();
+                                        x.LastLoggedUserName.ToLower().Contains(oValStr))).AsQueryable();
 
                                 break;
 
@@ -367,7 +365,7 @@ public class ComputersRepository : EntityFrameworkRepositoryBase<t_Computers, Se
                                     var oValLoginUserName = oVal.ToString().ToLowerEng();
 
                                     query = query.AsEnumerable().Where(x =>( x.LastLoggedUserName != null &&
-                                            x.LastLoggedUserName.Contains(oValLoginUserName))).AsQueryable();
+                                            x.LastLoggedUserName.ToLower().Contains(oValLoginUserName))).AsQueryable();
 
                                     break;
 

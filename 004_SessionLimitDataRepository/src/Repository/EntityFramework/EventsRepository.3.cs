@@ -18,7 +18,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
         /// Builds the dashboard session list: filters and pages only when pagination is true,
         /// sorts, counts, and projects rows with heartbeats shifted by timezone hours.
         /// </summary>
-        public async Task<Model.Items.ResultItem> GetSessions(int timezone, bool pagination, Model.Items.GridEventModel pItem)
+        public async Task<Model.Items.ResultItem> GetSessions(int timezone, bool pagination, Web.Common.Items.PaginationItem<Model.DTOs.Web.Dashboard.DasboardSessionDto> pItem)
         {
             try
             {

@@ -58,6 +58,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                         return false;
                 }
 
+                await sessionLimit20.SaveChangesAsync();
                 trans.Commit();
                 return await Task.FromResult(true);
             }

@@ -3,11 +3,9 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using SessionLimit.Data.Repository.DataAccess.EntityFramework;
 using SessionLimit.Data.Repository.Interfaces;
-using SessionLimit.Data.Repository.UnitOfWork.EntityFramework;
 using SessionLimit.Model.DTOs.Web.Dashboard;
 using SessionLimit.Model.DTOs.Web.Policy.SessionProtection;
 using SessionLimit.Model.Enums;
-using SessionLimit.Model.Interfaces.View;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
 using SessionLimit.Model.Models.View;
@@ -39,13 +37,13 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
         public async Task<ResultItem> GetPolicyUserMapsCount()
         {
             // Both user counts include agent users only; protected and unprotected differ only in
-            // the user type, Normal or Restricted.
-            int protectedUserCount = await sessionLimit20.t_Users.AsNoTracking().CountAsync(p => p.IsDeleted == 0 && p.IsAgentUser.HasValue && p.IsAgentUser.Value && p.UserTypeScopeId == (long)UserTypeEnum.Normal);
-            int unprotectedUserCount = await sessionLimit20.t_Users.AsNoTracking().CountAsync(p => p.IsDeleted == 0 && p.IsAgentUser.HasValue && p.IsAgentUser.Value && p.UserTypeScopeId == (long)UserTypeEnum.Restricted);
-            // Groups and units count as protected when their protection scope equals the Normal
+            // the user type, Protected or Unprotected.
+            int protectedUserCount = await sessionLimit20.t_Users.AsNoTracking().CountAsync(p => p.IsDeleted == 0 && p.IsAgentUser.HasValue && p.IsAgentUser.Value && p.UserTypeScopeId == (long)UserTypeEnum.Protected);
+            int unprotectedUserCount = await sessionLimit20.t_Users.AsNoTracking().CountAsync(p => p.IsDeleted == 0 && p.IsAgentUser.HasValue && p.IsAgentUser.Value && p.UserTypeScopeId == (long)UserTypeEnum.Unprotected);
+            // Groups and units count as protected when their protection scope equals the Protected
             // user type value.
-            int protectedGroupCount = await sessionLimit20.t_ADObjects.AsNoTracking().CountAsync(p => p.ADObjectTypeScopeId == (long)ADObjectTypeEnum.Group && p.ProtectionScopeId == (long)UserTypeEnum.Normal &&  p.IsDeleted == 0);
-            int protectedOUCount = await sessionLimit20.t_ADObjects.AsNoTracking().CountAsync(p => p.ADObjectTypeScopeId == (long)ADObjectTypeEnum.OU && p.ProtectionScopeId == (long)UserTypeEnum.Normal && p.IsDeleted == 0);
+            int protectedGroupCount = await sessionLimit20.t_ADObjects.AsNoTracking().CountAsync(p => p.ADObjectTypeScopeId == (long)ADObjectTypeEnum.Group && p.ProtectionScopeId == (long)UserTypeEnum.Protected &&  p.IsDeleted == 0);
+            int protectedOUCount = await sessionLimit20.t_ADObjects.AsNoTracking().CountAsync(p => p.ADObjectTypeScopeId == (long)ADObjectTypeEnum.OrganisationalUnit && p.ProtectionScopeId == (long)UserTypeEnum.Protected && p.IsDeleted == 0);
             DashboardCartDto oMyClass = new DashboardCartDto
             {
                 ProtectedUserCount = protectedUserCount,
@@ -252,7 +250,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                             case "AdObjectTypeScopeName":
                                 oSortName = "AdObjectTypeScopeName";
                                 break;
-                            case "FQDN":
+                            case "Fqdn":
                                 oSortName = "FQDN";
                                 break;
                             case "ProtectionTypeScopeId":
@@ -321,7 +319,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
 
             // A placeholder (true, null) is stored before the query runs, so a second call made
             // during the load returns null at once instead of starting its own database load.
-            new CachedItem<(bool, List<t_PolicyUserMaps>)>(oCacheKey, (true, null), CacheDurationEnum.Day);
+            new CachedItem<(bool, List<t_PolicyUserMaps>)>(oCacheKey, (true, null), CacheDurationEnum.Day01);
             List<string> includes = new List<string>
             {
                 "User",
@@ -391,17 +389,15 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             // The placeholder is removed before the filled tuple is written under the same key, so
             // readers see either the placeholder or the full list and never a partial one.
             CacheHelper.Remove(oCacheKey);
-            new CachedItem<(bool, List<t_PolicyUserMaps>)>(oCacheKey, (true, data), CacheDurationEnum.Day);
+            new CachedItem<(bool, List<t_PolicyUserMaps>)>(oCacheKey, (true, data), CacheDurationEnum.Day01);
             return data;
         }
 
         public async Task<List<t_PolicyUserMaps>> GetCachePolicyUserMaps()
         {
             string oCacheKey = ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMaps";
-            // This reads the key as a plain list, while SetCachePolicyUserMaps stores a (bool,
-            // list) tuple under the same key, so the two methods must agree on the stored type for
-            // this lookup to return the cached data.
-            var data = CacheHelper.Get<List<t_PolicyUserMaps>>(oCacheKey);
+            // SetCachePolicyUserMaps stores a (bool, list) tuple under this key.
+            var data = CacheHelper.Get<(bool reset, List<t_PolicyUserMaps> data)>(oCacheKey).data;
             return await Task.FromResult(data);
         }
         /// <summary>

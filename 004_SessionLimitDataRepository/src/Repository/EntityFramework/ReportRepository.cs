@@ -77,7 +77,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             {
                 // Failures are logged and returned as a ResultItem with status 500 and code "-1"
                 // instead of being rethrown, so callers must check the result flag.
-                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, soruceName: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 tran.Dispose();
                 return new ResultItem(false, null, ex.Message + " " + ex.StackTrace,
                     HttpStatusCode.InternalServerError, "-1");
@@ -104,7 +104,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, soruceName: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return new ResultItem(false, null, ex.Message + " " + ex.StackTrace,
                     HttpStatusCode.InternalServerError, "-1");
             }
@@ -140,7 +140,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, soruceName: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
             }
         }
@@ -168,7 +168,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, soruceName: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
             }
         }
@@ -198,7 +198,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, soruceName: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
             }
         }
@@ -226,9 +226,153 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, soruceName: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
             }
+        }
+
+        public async Task<ResultItem> GetAccessDeniedSearchItem(long pAccessDeniedScopeId)
+        {
+            try
+            {
+                // One row per denied logon of the given type and per live object map of its user;
+                // a user with no map gives one row with AdObjectId 0.
+                var report = from denied in sessionLimit20.t_ActivityDeniedLogs
+                             join user in sessionLimit20.t_Users on denied.UserId equals user.Id
+                             join computer in sessionLimit20.t_Computers on denied.ComputerId equals computer.Id
+                             join userDomain in sessionLimit20.t_Domains on user.DomainId equals userDomain.Id
+                             join computerDomain in sessionLimit20.t_Domains on computer.DomainId equals computerDomain.Id
+                             join objectMap in sessionLimit20.t_ADObjectMaps.Where(a => a.IsDeleted == 0) on (long?)user.Id equals objectMap.UserId into objectMaps
+                             from objectMap in objectMaps.DefaultIfEmpty()
+                             where denied.IsDeleted == 0 && denied.ActivityTypeScopeId == pAccessDeniedScopeId
+                             select new ActivityDeniedSummarySearchDto
+                             {
+                                 UserId = user.Id,
+                                 UserSamAccountName = user.SamAccountName,
+                                 UserIsDeleted = user.IsDeleted,
+                                 ComputerId = computer.Id,
+                                 ComputerName = computer.Name,
+                                 ComputerIsDeleted = computer.IsDeleted,
+                                 AdObjectId = objectMap == null ? 0 : objectMap.ADObjectId,
+                                 AdObjectName = objectMap == null ? null : objectMap.ADObject.Name,
+                                 AdObjectType = objectMap == null ? null : objectMap.ADObject.ADObjectTypeScope.ScopeName,
+                                 AdObjectIsDeleted = objectMap == null ? 0 : objectMap.ADObject.IsDeleted,
+                                 IpAddress = denied.IPAddress,
+                                 UserDomainId = userDomain.Id,
+                                 UserDomainNetbios = userDomain.NetBIOS,
+                                 UserDomainIsDeleted = userDomain.IsDeleted,
+                                 ComputerDomainId = computerDomain.Id,
+                                 ComputerDomainNetbios = computerDomain.NetBIOS,
+                                 ComputerDomainIsDeleted = computerDomain.IsDeleted
+                             };
+
+                var response = new ActivityDeniedSearchResponseDto();
+                // Users and their groups or OUs share one list, told apart by Type; "(D)" marks a
+                // deleted entry as in the session information lists.
+                response.UserList = report.Select(a => new ReportResponseDto { Id = a.UserId, DisplayName = a.UserIsDeleted == 1 ? a.UserSamAccountName + "(D)" : a.UserSamAccountName, Type = "User" }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.UserList.AddRange(report.Where(a => a.AdObjectId != 0).Select(a => new ReportResponseDto { Id = a.AdObjectId, DisplayName = a.AdObjectIsDeleted == 1 ? a.AdObjectName + "(D)" : a.AdObjectName, Type = a.AdObjectType }).GroupBy(a => new { a.Id, a.DisplayName, a.Type }).Select(g => g.FirstOrDefault()).ToList());
+                response.ComputerList = report.Select(a => new ReportResponseDto { Id = a.ComputerId, DisplayName = a.ComputerIsDeleted == 1 ? a.ComputerName + "(D)" : a.ComputerName }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.UserDomainList = report.Select(a => new ReportResponseDto { Id = a.UserDomainId, DisplayName = a.UserDomainIsDeleted == 1 ? a.UserDomainNetbios + "(D)" : a.UserDomainNetbios }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.ComputerDomainList = report.Select(a => new ReportResponseDto { Id = a.ComputerDomainId, DisplayName = a.ComputerDomainIsDeleted == 1 ? a.ComputerDomainNetbios + "(D)" : a.ComputerDomainNetbios }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.IpAddressList = report.Where(a => a.IpAddress != null).Select(a => new ReportNonIdResponseDto { Id = a.IpAddress, DisplayName = a.IpAddress }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.LogonTypeList = LogonTypeList(sessionLimit20.t_ActivityDeniedLogs.Where(a => a.IsDeleted == 0 && a.ActivityTypeScopeId == pAccessDeniedScopeId).Select(a => a.IsRemote));
+
+                return await Task.FromResult(new ResultItem(true, response, "", HttpStatusCode.OK, ""));
+            }
+            catch (Exception ex)
+            {
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+            }
+        }
+
+        public async Task<ResultItem> GetUserReportsSearchItem()
+        {
+            try
+            {
+                // t_UserReportSummary is filled by the GenerateUserReportSummary procedure.
+                var report = from summary in sessionLimit20.t_UserReportSummary
+                             where summary.IsDeleted == 0
+                             select new UserReportsSummarySearchDto
+                             {
+                                 UserId = summary.UserId,
+                                 UserSamAccountName = summary.UserSamAccountName,
+                                 UserIsDeleted = summary.UserIsDeleted,
+                                 ComputerId = summary.ComputerId,
+                                 ComputerName = summary.ComputerName,
+                                 ComputerIsDeleted = summary.ComputerIsDeleted,
+                                 AdObjectId = summary.AdObjectId ?? 0,
+                                 AdObjectName = summary.AdObjectName,
+                                 AdObjectType = summary.AdObjectType,
+                                 AdObjectIsDeleted = summary.AdObjectIsDeleted ?? 0,
+                                 UserDomainId = summary.UserDomainId,
+                                 UserDomainNetbios = summary.UserDomainNetbios,
+                                 UserDomainIsDeleted = summary.UserDomainIsDeleted,
+                                 ComputerDomainId = summary.ComputerDomainId,
+                                 ComputerDomainNetbios = summary.ComputerDomainNetbios,
+                                 ComputerDomainIsDeleted = summary.ComputerDomainIsDeleted
+                             };
+
+                var response = new UserReportsSearchResponseDto();
+                response.UserList = report.Select(a => new ReportResponseDto { Id = a.UserId, DisplayName = a.UserIsDeleted == 1 ? a.UserSamAccountName + "(D)" : a.UserSamAccountName, Type = "User" }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.UserList.AddRange(report.Where(a => a.AdObjectId != 0).Select(a => new ReportResponseDto { Id = a.AdObjectId, DisplayName = a.AdObjectIsDeleted == 1 ? a.AdObjectName + "(D)" : a.AdObjectName, Type = a.AdObjectType }).GroupBy(a => new { a.Id, a.DisplayName, a.Type }).Select(g => g.FirstOrDefault()).ToList());
+                response.ComputerList = report.Select(a => new ReportResponseDto { Id = a.ComputerId, DisplayName = a.ComputerIsDeleted == 1 ? a.ComputerName + "(D)" : a.ComputerName }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.UserDomainList = report.Select(a => new ReportResponseDto { Id = a.UserDomainId, DisplayName = a.UserDomainIsDeleted == 1 ? a.UserDomainNetbios + "(D)" : a.UserDomainNetbios }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.ComputerDomainList = report.Select(a => new ReportResponseDto { Id = a.ComputerDomainId, DisplayName = a.ComputerDomainIsDeleted == 1 ? a.ComputerDomainNetbios + "(D)" : a.ComputerDomainNetbios }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                // The summary has no logon type, so the types come from the live sessions.
+                response.LogonTypeList = LogonTypeList(sessionLimit20.t_Sessions.Where(a => a.IsDeleted == 0).Select(a => a.IsRemote));
+
+                return await Task.FromResult(new ResultItem(true, response, "", HttpStatusCode.OK, ""));
+            }
+            catch (Exception ex)
+            {
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+            }
+        }
+
+        public async Task<ResultItem> GetMultiLogonPredictionSearchItem()
+        {
+            try
+            {
+                // Pairs of sessions of one user on two computers whose times overlap; an open
+                // session counts as running until now.
+                var now = DateTime.UtcNow;
+                var report = from first in sessionLimit20.t_Sessions
+                             join second in sessionLimit20.t_Sessions on first.UserId equals second.UserId
+                             where first.IsDeleted == 0 && second.IsDeleted == 0 && first.ComputerId != second.ComputerId
+                                   && first.SessionStart <= second.SessionStart && second.SessionStart <= (first.SessionEnd ?? now)
+                             select new MultiLogonPredictionSummarySearchDto
+                             {
+                                 UserId = first.UserId,
+                                 UserSamAccountName = first.User.SamAccountName,
+                                 FirstComputerId = first.ComputerId,
+                                 FirstComputerName = first.Computer.Name,
+                                 SecondComputerId = second.ComputerId,
+                                 SecondComputerName = second.Computer.Name
+                             };
+
+                var response = new MultiLogonPredictionResponseDto();
+                response.UserList = report.Select(a => new ReportResponseDto { Id = a.UserId, DisplayName = a.UserSamAccountName, Type = "User" }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.FirstComputerList = report.Select(a => new ReportResponseDto { Id = a.FirstComputerId, DisplayName = a.FirstComputerName }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+                response.SecondComputerList = report.Select(a => new ReportResponseDto { Id = a.SecondComputerId, DisplayName = a.SecondComputerName }).GroupBy(a => new { a.Id, a.DisplayName }).Select(g => g.FirstOrDefault()).ToList();
+
+                return await Task.FromResult(new ResultItem(true, response, "", HttpStatusCode.OK, ""));
+            }
+            catch (Exception ex)
+            {
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+            }
+        }
+
+        /// <summary>
+        /// Distinct logon types: Id "1" is remote and "0" interactive, the values the report
+        /// templates take as isRemote.
+        /// </summary>
+        private static List<ReportNonIdResponseDto> LogonTypeList(IQueryable<bool> isRemoteQuery)
+        {
+            return isRemoteQuery.Distinct().ToList().Select(r => new ReportNonIdResponseDto { Id = r ? "1" : "0", DisplayName = r ? "Remote" : "Interactive" }).ToList();
         }
 
         /// <summary>

@@ -161,19 +161,19 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                         MultiSortMetaItem sort = pItem.MultiSortMeta[i];
                         var key = sort.Field?.ToFirstCharUpper();
 
-                        // Incoming sort fields are mapped onto the property names that
+                        // Incoming sort fields are mapped onto the entity paths that
                         // ToApplyOrder understands. Any field not named here, including a null
-                        // one, sorts by DomainName.
-                        if ("SamAccountName" == key)
+                        // one, sorts by the domain name.
+                        if ("ComputerName" == key)
                         {
-                            key = "Computer";
+                            key = "Computer.Name";
                         }
-                        else if ("UserTypeScopeName" == key)
+                        else if ("AgentVersion" == key)
                         {
-                            key = "AgentVersion";
+                            key = "Computer.AgentVersion";
                         }
                         else {
-                            key = "DomainName";
+                            key = "Domain.FQDN";
                         }
 
                         // Order == 1 means ascending. Every other value sorts descending.
@@ -231,7 +231,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(e.ToString(), (int)LogModuleEnum.APIError, true, className: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(e.ToString(), (int)LogModuleEnum.APIError, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 // Failures are still returned with HTTP 200 and a success flag of false, so
                 // callers must check that flag rather than the status code.
                 return await Task.FromResult(new ResultItem(false, null, $"{e.Message}{e.StackTrace}", System.Net.HttpStatusCode.OK));
@@ -491,7 +491,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             }
             catch (Exception e)
             {
-                Singleton<LogHelper>.Instance.Write(e.ToString(), (int)LogModuleEnum.APIError, true, className: MethodBase.GetCurrentMethod().DeclaringType.Name);
+                Singleton<LogHelper>.Instance.Write(e.ToString(), (int)LogModuleEnum.APIError, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return await Task.FromResult(new ResultItem(false, null, $"{e.Message}{e.StackTrace}", System.Net.HttpStatusCode.OK));
             }
         }

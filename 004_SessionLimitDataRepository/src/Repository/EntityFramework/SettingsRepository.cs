@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 
 using SessionLimit.Data.Repository.DataAccess.EntityFramework;
-using SessionLimit.Model.DTO;
 using SessionLimit.Model.Models;
 using SessionLimit.Data.Repository.Interfaces;
 

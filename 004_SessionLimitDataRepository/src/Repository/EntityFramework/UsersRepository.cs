@@ -364,4 +364,21 @@ public class UsersRepository : EntityFrameworkRepositoryBase<t_Users, Model.Mode
         return await Task.FromResult(new ResultItem(true, rs, "", HttpStatusCode.OK, ""));
 
     }
+
+    /// <summary>
+    /// Soft-deletes the user's live object maps to the AD object of the given policy map; a null
+    /// map or a map without an AD object changes nothing.
+    /// </summary>
+    public async Task SoftDeleteObjectMap(long userId, t_PolicyUserMaps pPolicyUserMap)
+    {
+        if (pPolicyUserMap?.ADObjectId == null) return;
+
+        var maps = await sessionLimit20.t_ADObjectMaps.Where(a => a.UserId == userId && a.ADObjectId == pPolicyUserMap.ADObjectId && a.IsDeleted == 0).ToListAsync();
+        foreach (var map in maps)
+        {
+            map.IsDeleted = 1;
+            map.ModifiedAt = DateTime.UtcNow;
+        }
+        await sessionLimit20.SaveChangesAsync();
+    }
 }

@@ -1,4 +1,3 @@
-using static SessionLimit.Common.Constants.PermissionConstants;
 
 namespace SessionLimit.Model.DTOs.WebApiPrivate
 {

@@ -61,7 +61,8 @@ namespace SMS.Provider.Models
                 // block.
                 foreach (var itrMessage in Phones)
                 {
-                    StringBuilder completedRxUrl = new StringBuilder();
+                    StringBuilder completedRxUrl = new StringBuilder(ApiUrl).Append(ApiUrl.Contains("?") ? "&" : "?");
+                    completedRxUrl.Append("usercode=" + Uri.EscapeDataString(UserName ?? "") + "&password=" + Uri.EscapeDataString(Password ?? "") + "&gsmno=" + Uri.EscapeDataString(itrMessage ?? "") + "&message=" + Uri.EscapeDataString(Message ?? "") + "&msgheader=" + Uri.EscapeDataString(Originator ?? ""));
                     string smsSonuc = "";
 
                     var request = (HttpWebRequest)WebRequest.Create(completedRxUrl.ToString());
@@ -86,10 +87,8 @@ namespace SMS.Provider.Models
             }
             catch (Exception ex)
             {
-                // Exceptions are reported with IsSend set to true, so callers cannot tell failure
-                // from success by that flag.
                 itr.Result = ex.Message;
-                itr.IsSend = true;
+                itr.IsSend = false;
             }
 
             return itr;

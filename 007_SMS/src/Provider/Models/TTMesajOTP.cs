@@ -38,11 +38,42 @@ namespace SMS.Provider.Models
         [NotMapped]
         public List<string> Phones { get; set; }
         /// <summary>
-        /// Returns a result with default values without making any request.
+        /// Posts its own fields, the phone and the message as a form to ApiUrl, once per phone number.
+        /// A success status of any request counts as sent; Result keeps the last response.
         /// </summary>
         public async Task<SmsProviderResultItem> SendMessage()
         {
             SmsProviderResultItem res = new SmsProviderResultItem();
+
+            try
+            {
+                using (var client = new HttpClient())
+                {
+                    foreach (var phone in Phones)
+                    {
+                        var content = new FormUrlEncodedContent(new Dictionary<string, string>
+                        {
+                            { "username", UserName }, { "password", Password }, { "originator", Originator },
+                            { "token", Token }, { "phone", phone }, { "message", Message }
+                        });
+                        res.Request = ApiUrl + " phone=" + phone;
+
+                        using (var response = await client.PostAsync(ApiUrl, content))
+                        {
+                            res.StatusCode = response.StatusCode;
+                            res.Result = await response.Content.ReadAsStringAsync();
+                            if (response.IsSuccessStatusCode)
+                            {
+                                res.IsSend = true;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (System.Exception ex)
+            {
+                res.Result = ex.Message;
+            }
 
             return res;
         }

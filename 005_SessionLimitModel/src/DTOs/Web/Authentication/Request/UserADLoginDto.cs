@@ -1,4 +1,3 @@
-using SessionLimit.Common.Enums;
 using System.ComponentModel.DataAnnotations;
 
 namespace SessionLimit.Model.DTOs.Web.Authentication.Request

@@ -1,4 +1,3 @@
-using SessionLimit.Common.Constants;
 using SessionLimit.Model.Models;
 
 namespace SessionLimit.Model.DTOs.Web.Authentication.Response

@@ -1,0 +1,9 @@
+namespace SessionLimit.Data.Business.Interfaces
+{
+    /// <summary>
+    /// MFA keys (no operations yet).
+    /// </summary>
+    public interface IMfaKeysService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using SessionLimit.Data.Repository.DataAccess;
+using SessionLimit.Model.Models;
+
+namespace SessionLimit.Data.Repository.Interfaces
+{
+    public interface ISettingsRepository : IRepository<t_Settings>
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SMS.ProviderDotNet.Enums
+{
+    public enum HttpMethodTypeEnum
+    {
+        POST,
+        PUT,
+    }
+}

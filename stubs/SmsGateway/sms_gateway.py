@@ -1,0 +1,34 @@
+# Stands in for an outside HTTP SMS gateway (the service that 007 SMS.Provider's GenericProvider,
+# NetGSM and TTMesajOTP send to): a tiny local server for runs that logs each request's method,
+# path, headers and body to stdout and answers a JSON success. Python 3 standard library only.
+# Usage: python3 sms_gateway.py [port]   (listens on 127.0.0.1, default port 5055)
+import json
+import sys
+from http.server import BaseHTTPRequestHandler, HTTPServer
+
+
+class Handler(BaseHTTPRequestHandler):
+    def _handle(self):
+        length = int(self.headers.get("Content-Length") or 0)
+        body = self.rfile.read(length).decode("utf-8", "replace") if length else ""
+        print(f"{self.command} {self.path}", flush=True)
+        for key, value in self.headers.items():
+            print(f"  {key}: {value}", flush=True)
+        print(f"  body: {body}", flush=True)
+        answer = json.dumps({"status": "success", "code": "00", "message": "queued"}).encode()
+        self.send_response(200)
+        self.send_header("Content-Type", "application/json")
+        self.send_header("Content-Length", str(len(answer)))
+        self.end_headers()
+        self.wfile.write(answer)
+
+    do_GET = do_POST = do_PUT = _handle
+
+    def log_message(self, format, *args):
+        pass
+
+
+if __name__ == "__main__":
+    port = int(sys.argv[1]) if len(sys.argv) > 1 else 5055
+    print(f"SMS gateway stand-in listening on 127.0.0.1:{port}", flush=True)
+    HTTPServer(("127.0.0.1", port), Handler).serve_forever()
