@@ -45,7 +45,8 @@ namespace SessionLimit.API
                 SecurityLevel = LogonSecurityLevelEnum.LessSecure, HeartbeatInterval = 60, MissingHeartbeat = 3, LogoffTimer = 60,
                 LogonUITimeout = 60, AdItemsSync = 60, Language = "en-US", OfflineTime = 60, IsValid = true
             });
-            AddSettings(db, SettingsType.Portal2FASettings, nameof(SettingsType.Portal2FASettings), new Portal2FASettingsDto { CaptchaIsEnabled = false });
+            AddSettings(db, SettingsType.Portal2FASettings, nameof(SettingsType.Portal2FASettings), new Portal2FASettingsDto());
+            AddSettings(db, SettingsType.SmsTextSettings, nameof(SettingsType.SmsTextSettings), new SmsTextSettingsDto());
             db.SaveChanges();
         }
 

@@ -1,6 +1,9 @@
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json.Linq;
 using Npgsql;
+using SessionLimit.Web.Common.Extensions;
 
 namespace SessionLimit.Tests
 {
@@ -11,7 +14,8 @@ namespace SessionLimit.Tests
     public class ApiFactory : WebApplicationFactory<Program>
     {
         public const string Server = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
-        public string Database { get; } = "sl_test_" + Guid.NewGuid().ToString("N")[..12];
+        public string Database { get; init; } = "sl_test_" + Guid.NewGuid().ToString("N")[..12];
+        public bool KeepDatabase { get; init; }
         public string ConnectionString => $"{Server};Database={Database}";
 
         static ApiFactory()
@@ -28,9 +32,53 @@ namespace SessionLimit.Tests
             builder.UseSetting("ConnectionStrings:DbConnectionString", ConnectionString);
         }
 
+        public const string RootPassword = "root-dev-password";
+
+        /// <summary>
+        /// Signs in through the portal's login page as a browser does: fetches a captcha, reads its
+        /// text, sends the ck/cue/ch headers with the credentials and returns the login's answer.
+        /// </summary>
+        public static async Task<JObject> LoginAsync(HttpClient client, object credentials, string typedText = null)
+        {
+            var captcha = JObject.Parse(await client.GetStringAsync("api/seslim/web/Login/GetCaptcha"))["data"];
+            var key = (string)captcha["key"];
+            typedText ??= (string)JObject.Parse(key.ToDecrypt(""))["Value"];
+
+            using var request = new HttpRequestMessage(HttpMethod.Post, "api/seslim/web/Login/ADLogin") { Content = JsonContent.Create(credentials) };
+            request.Headers.Add("ck", key);
+            request.Headers.Add("cue", typedText);
+            request.Headers.Add("ch", CaptchaHash(key, typedText));
+            var response = await client.SendAsync(request);
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        /// <summary>The key and the typed text interleaved the way CaptchaAttribute takes them apart.</summary>
+        private static string CaptchaHash(string key, string text)
+        {
+            var hash = $"{text.Length + 8}.";
+            int position = 0, bar = 1;
+            foreach (var c in text)
+            {
+                hash += key.Substring(position, bar) + new string('x', bar) + c;
+                position += bar;
+                bar += 2;
+            }
+            return hash + key.Substring(position);
+        }
+
+        public async Task<HttpClient> RootClientAsync()
+        {
+            var client = CreateClient();
+            var login = await LoginAsync(client, new { SamAccountName = "root", Password = RootPassword });
+            client.DefaultRequestHeaders.Authorization = new("Bearer", (string)login["data"]["data"]);
+            return client;
+        }
+
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
+            if (KeepDatabase)
+                return;
             NpgsqlConnection.ClearAllPools();
             using var connection = new NpgsqlConnection(Server + ";Database=postgres");
             connection.Open();
