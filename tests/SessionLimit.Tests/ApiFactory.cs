@@ -74,6 +74,28 @@ namespace SessionLimit.Tests
             return client;
         }
 
+        /// <summary>
+        /// Root adds the sample domain and gives its user alice the Admin role, then alice signs
+        /// in: her client and the domain's ObjectGUID.
+        /// </summary>
+        public async Task<(HttpClient Client, string DomainGuid)> AdminClientAsync()
+        {
+            var root = await RootClientAsync();
+            await root.PostAsJsonAsync("api/seslim/web/Domains/AddDomain", new { FQDN = "sample.local", Port = 389, AdAuthentication = true, UserName = "administrator", Password = "Passw0rd!", MobileAttribute = "mobile" });
+            var domainGuid = (string)JObject.Parse(await root.GetStringAsync("api/seslim/web/Domains/GetAllDomains"))["data"][0]["objectGUID"];
+            var search = await root.PostAsJsonAsync("api/seslim/web/Role/GetDomainUser", new { SearchKey = "alice", DomainObjectGuid = domainGuid });
+            var alice = JObject.Parse(await search.Content.ReadAsStringAsync())["data"]["data"];
+            await root.PostAsync("api/seslim/web/Role/RoleAssignment", Json(new JObject { ["DomainObjectGuid"] = domainGuid, ["RoleObjectGuid"] = "FCCFAA53-AA6C-4174-9013-0B4617953246", ["ADSearchResponseDto"] = alice }));
+
+            var client = CreateClient();
+            var login = await LoginAsync(client, new { SamAccountName = "alice", Password = "Alice#123", DomainNetBios = "SAMPLE", DomainGuid = domainGuid });
+            client.DefaultRequestHeaders.Authorization = new("Bearer", (string)login["data"]["data"]);
+            return (client, domainGuid);
+        }
+
+        /// <summary>A JSON body from Newtonsoft tokens (JsonContent would write them as arrays).</summary>
+        public static StringContent Json(JToken token) => new(token.ToString(), System.Text.Encoding.UTF8, "application/json");
+
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
