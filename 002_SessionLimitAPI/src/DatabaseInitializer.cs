@@ -43,7 +43,7 @@ namespace SessionLimit.API
             AddSettings(db, SettingsType.AgentSettings, nameof(SettingsType.AgentSettings), new AgentSettingsDto
             {
                 SecurityLevel = LogonSecurityLevelEnum.LessSecure, HeartbeatInterval = 60, MissingHeartbeat = 3, LogoffTimer = 60,
-                LogonUITimeout = 60, AdItemsSync = 60, Language = "en-US", OfflineTime = 60, IsValid = true
+                LogonUITimeout = 180000, AdItemsSync = 60, Language = "en-US", OfflineTime = 60, IsValid = true
             });
             AddSettings(db, SettingsType.Portal2FASettings, nameof(SettingsType.Portal2FASettings), new Portal2FASettingsDto());
             AddSettings(db, SettingsType.SmsTextSettings, nameof(SettingsType.SmsTextSettings), new SmsTextSettingsDto());
@@ -74,7 +74,7 @@ namespace SessionLimit.API
             var blocks = Enum.GetValues<ParentScopeEnum>().Select(p => (long)p).ToList();
             long? BlockOf(long value) => blocks.Cast<long?>().FirstOrDefault(p => p < 10000 ? value / 10 == p : value / 1000 * 1000 == p && value != p);
 
-            var scopes = blocks.ToDictionary(p => p, p => new t_Scopes { Id = p, ScopeName = ((ParentScopeEnum)p).ToString() });
+            var scopes = blocks.ToDictionary(p => p, p => new t_Scopes { Id = p, ScopeName = ((ParentScopeEnum)p).ToString(), Description = ((ParentScopeEnum)p).ToString() });
             foreach (var type in typeof(ParentScopeEnum).Assembly.GetTypes().Where(t => t.IsEnum && t.Namespace == typeof(ParentScopeEnum).Namespace && t != typeof(ParentScopeEnum)))
             {
                 foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
@@ -84,7 +84,8 @@ namespace SessionLimit.API
                     if (parent == null || scopes.ContainsKey(value))
                         continue;
                     var name = field.GetCustomAttribute<DisplayAttribute>()?.Name ?? field.Name;
-                    scopes[value] = new t_Scopes { Id = value, ParentId = parent, ScopeName = name, IntValue = (int)value };
+                    var description = field.GetCustomAttribute<System.ComponentModel.DescriptionAttribute>()?.Description ?? name;
+                    scopes[value] = new t_Scopes { Id = value, ParentId = parent, ScopeName = name, IntValue = (int)value, Description = description };
                 }
             }
             var order = 0;

@@ -5,6 +5,9 @@ using Newtonsoft.Json.Linq;
 using Npgsql;
 using SessionLimit.Web.Common.Extensions;
 
+// The program keeps one service provider in a static (ServiceHelper), so programs run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SessionLimit.Tests
 {
     /// <summary>
@@ -20,14 +23,18 @@ namespace SessionLimit.Tests
 
         static ApiFactory()
         {
-            var dir = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "directory.json")))
-                dir = Path.GetDirectoryName(dir);
-            Environment.SetEnvironmentVariable("SL_DIRECTORY_FILE", Path.Combine(dir, "stubs", "directory.json"));
+            Environment.SetEnvironmentVariable("SL_DIRECTORY_FILE", Path.Combine(RepositoryRoot(), "stubs", "directory.json"));
         }
+
+        /// <summary>The checkout this file stands in (the build output may lie elsewhere).</summary>
+        public static string RepositoryRoot([System.Runtime.CompilerServices.CallerFilePath] string file = "")
+            => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", ".."));
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
+            // The program caches in the process-wide MemoryCache.Default: a new program starts with it empty.
+            foreach (var key in System.Runtime.Caching.MemoryCache.Default.Select(item => item.Key).ToList())
+                System.Runtime.Caching.MemoryCache.Default.Remove(key);
             builder.UseEnvironment("Development");
             builder.UseSetting("ConnectionStrings:DbConnectionString", ConnectionString);
         }

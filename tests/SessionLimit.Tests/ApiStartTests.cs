@@ -44,6 +44,7 @@ namespace SessionLimit.Tests
             var before = CountRows(_factory);
             using (var second = new ApiFactory { Database = _factory.Database, KeepDatabase = true })
                 second.CreateClient();
+            SessionLimit.Web.Common.Helpers.ServiceHelper.Configure(_factory.Services);
 
             Assert.Equal(before, CountRows(_factory));
             Assert.True(before.Scopes > 0 && before.Roles > 0 && before.Settings > 0 && before.Views == 4);

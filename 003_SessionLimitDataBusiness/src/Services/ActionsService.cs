@@ -386,8 +386,9 @@ namespace SessionLimit.Data.Business.Services
                     {
                         if (reply.Status == IPStatus.Success)
                         {
-                            // This line reads reply.Options.Ttl only for successful replies.
-                            pingPlot.Add($"Reply from {computer.IpAddress}: bytes=32 time={reply.RoundtripTime}ms TTL={reply.Options.Ttl}");
+                            // This line reads reply.Options.Ttl only for successful replies; Options is null
+                            // where the ping runs without raw sockets (Linux).
+                            pingPlot.Add($"Reply from {computer.IpAddress}: bytes=32 time={reply.RoundtripTime}ms TTL={reply.Options?.Ttl}");
                         }
                         else
                         {

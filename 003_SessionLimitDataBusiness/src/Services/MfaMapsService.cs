@@ -377,7 +377,7 @@ public class MfaMapsService : IMfaMapsService
             SLSmsProviderItem oSmsSettings = resSmsSettings.Data as SLSmsProviderItem;
             SmsProviderItem sPI = new SmsProviderItem()
             {
-                smsProviderEnum = oSmsSettings.smsProviderEnum == SLSmsProviderEnum.__Smspanel ? SmsProviderEnum.__Smspanel : SmsProviderEnum.__Turkcell,
+                smsProviderEnum = (SmsProviderEnum)(int)oSmsSettings.smsProviderEnum,
                 smsProvider = Singleton<JsonHelper>.Instance.SerializeObject(oSmsSettings.smsProvider)
             };
             t_Users oUser = await _usersRepository.Get(a => a.IsDeleted == 0 && a.Id == pUserId);

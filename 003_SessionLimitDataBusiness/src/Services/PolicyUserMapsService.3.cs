@@ -286,6 +286,7 @@ namespace SessionLimit.Data.Business.Services
                                 userSearch.FullList.ForEach(a =>
                                 {
                                     a.SamAccountName = a.SamAccountName.LeftOrRight('(', true).Trim();
+                                    a.DomainId = userDomain.Id;
                                 });
                                 var test3 = await _aDObjectsService.ADObjectSync(userSearch.FullList);
                                 userSearch.User.UserTypeScopeId = 11003; // kullanıcı aktif olacak
@@ -455,6 +456,7 @@ namespace SessionLimit.Data.Business.Services
                                 userSearch.FullList.ForEach(a =>
                                 {
                                     a.SamAccountName = a.SamAccountName.LeftOrRight('(', true).Trim();
+                                    a.DomainId = userDomain.Id;
                                 });
                                 var test3 = await _aDObjectsService.ADObjectSync(userSearch.FullList);
                                 userSearch.User.UserTypeScopeId = 11003; // kullanıcı aktif olacak

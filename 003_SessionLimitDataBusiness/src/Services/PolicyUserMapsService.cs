@@ -114,7 +114,7 @@ namespace SessionLimit.Data.Business.Services
                     // Direct user links always win over group links, even when a group link has a
                     // lower PriorityOrder. Within the chosen kind, the lowest PriorityOrder wins.
                     // For example, a user link at priority 5 beats a group link at priority 1.
-                    long oPolicyId =oPolicyUserMapList.Any(a=>a.UserId!=null)
+                    long? oPolicyId =oPolicyUserMapList.Any(a=>a.UserId!=null)
                         ? oPolicyUserMapList.Where(a => a.UserId != null).OrderBy(a => a.Policy.PriorityOrder).FirstOrDefault().PolicyId
                         : oPolicyUserMapList.Where(a => a.ADObjectId != null).OrderBy(a => a.Policy.PriorityOrder).FirstOrDefault().PolicyId;
 

@@ -59,7 +59,7 @@ namespace SessionLimit.Data.Business.Services
                 if (fromFile.ContentType.ToLowerEng() != "application/octet-stream".ToLowerEng()) { sart = false; }
                 if (fromFile.Length <= 10) { sart = false; }
                 if (fromFile.FileName.GetExtension().ToLowerEng() != "frx") { sart = false; }
-                var checkReport = await _fastReportRepo.GetList(a => a.ReportName.ToLowerEng() == fileName.ToLowerEng());
+                var checkReport = await _fastReportRepo.GetList(a => a.ReportName.ToLower() == fileName.ToLowerEng());
                 if (checkReport != null && checkReport.Count > 0) { sart = false; }
                 if (!sart) return await Task.FromResult(new ResultItem(false, null, fileName + " " + MessageConstants.AddFail, System.Net.HttpStatusCode.BadRequest, "-1"));
 

@@ -27,9 +27,7 @@ namespace SessionLimit.Data.Business.Services;
 public class RolesService : IRolesService
 {
     /// <summary>
-    /// Compared as a string on both sides: GetRoles compares the ToString() form, which is
-    /// lowercase for a Guid, while RoleAssignment compares ignoring case. Keep the case handling in
-    /// mind if this constant or either comparison changes.
+    /// GetRoles compares it as a Guid, RoleAssignment as a string ignoring case.
     /// </summary>
     private const string SuperAdminRoleGuid = "C74BD85D-679A-4748-96B1-B427C92E0691";
 
@@ -80,7 +78,7 @@ public class RolesService : IRolesService
         try
         {
             //Get all roles except "SuperAdmin"
-            var roleResult = await _rolesRepository.GetList(p => p.IsDeleted == (int)BooleanEnum.Passive && p.ObjectGUID.ToString() != SuperAdminRoleGuid);
+            var roleResult = await _rolesRepository.GetList(p => p.IsDeleted == (int)BooleanEnum.Passive && p.ObjectGUID != Guid.Parse(SuperAdminRoleGuid));
 
             // An empty list counts as a failure, yet the status code stays OK; only an exception
             // yields BadRequest.
@@ -282,8 +280,9 @@ public class RolesService : IRolesService
                 resultMessage = resultMessage.Substring(0, resultMessage.Length - 2);
             }
             // Complete runs before the syslog call, so a logging failure after it cannot undo the
-            // assignments. The scope is still open while the log is written, however.
+            // assignments; the scope is ended first, as the log reads the settings from the database.
             scope.Complete();
+            scope.Dispose();
             //Log
             if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
                 await _logService.AddSyslog(SysEventLogChildEnum.LogAddRolOperations, new SendSyslogMessageDto { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "RS-310");

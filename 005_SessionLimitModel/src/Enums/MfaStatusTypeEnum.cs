@@ -7,10 +7,10 @@ namespace SessionLimit.Model.Enums;
 /// </summary>
 public enum MfaStatusTypeEnum : long
 {
-    Waiting = 901,
-    Success = 902,
-    Cancel = 903,
-    Denied = 904,
-    Expired = 905,
-    LogonFinished = 906
+    Waiting = 9001,
+    Success = 9002,
+    Cancel = 9003,
+    Denied = 9004,
+    Expired = 9005,
+    LogonFinished = 9006
 }

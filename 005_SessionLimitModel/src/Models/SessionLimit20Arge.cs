@@ -108,6 +108,41 @@ public class SessionLimit20Arge : DbContext
     /// Every HasConstraintName value must match the constraint name in the existing database.
     /// Changing one makes a generated migration drop and recreate that foreign key.
     /// </summary>
+    public override int SaveChanges(bool acceptAllChangesOnSuccess)
+    {
+        RaiseCacheVersions();
+        return base.SaveChanges(acceptAllChangesOnSuccess);
+    }
+
+    public override Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
+    {
+        RaiseCacheVersions();
+        return base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+    }
+
+    /// <summary>
+    /// Raises the stored version of each cache whose tables this save changes, so that the cache
+    /// tracker reloads that cache on its next pass.
+    /// </summary>
+    private void RaiseCacheVersions()
+    {
+        var cacheTypes = ChangeTracker.Entries()
+            .Where(e => e.State is EntityState.Added or EntityState.Modified or EntityState.Deleted)
+            .Select(e => e.Entity switch
+            {
+                Models.t_Domains => (long?)Enums.CacheTypeEnum.Domains,
+                Models.t_Settings => (long)Enums.CacheTypeEnum.Settings,
+                Models.t_Policies or Models.t_PolicyUserMaps or Models.t_PolicyComputerMaps or Models.t_IPPolicies or Models.t_ADObjectMaps or Models.t_Users => (long)Enums.CacheTypeEnum.PolicyUserMaps,
+                Models.t_Mfas or Models.t_MfaMaps => (long)Enums.CacheTypeEnum.MFAPolicyUserMaps,
+                _ => null
+            })
+            .Where(t => t != null).Select(t => t.Value).Distinct().ToList();
+        if (cacheTypes.Count == 0)
+            return;
+        foreach (var version in Set<t_CacheVersion>().Where(v => v.IsDeleted == 0 && cacheTypes.Contains(v.CacheTypeScopeId)).ToList())
+            version.CacheVersion++;
+    }
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<t_ADObjects>(entity =>

@@ -9,7 +9,7 @@ namespace SessionLimit.Model.Models;
 /// </summary>
 public class t_PolicyUserMaps : EntityBase
 {
-    [Required] public long PolicyId { get; set; }
+    public long? PolicyId { get; set; }
 
     public long? UserId { get; set; }
 

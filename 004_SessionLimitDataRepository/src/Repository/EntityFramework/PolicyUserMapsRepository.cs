@@ -396,8 +396,8 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
         public async Task<List<t_PolicyUserMaps>> GetCachePolicyUserMaps()
         {
             string oCacheKey = ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMaps";
-            // SetCachePolicyUserMaps stores a (bool, list) tuple under this key.
-            var data = CacheHelper.Get<(bool reset, List<t_PolicyUserMaps> data)>(oCacheKey).data;
+            // CacheVersionService stores the plain list of GetPolicyUserMapsForCache under this key.
+            var data = CacheHelper.Get<List<t_PolicyUserMaps>>(oCacheKey);
             return await Task.FromResult(data);
         }
         /// <summary>

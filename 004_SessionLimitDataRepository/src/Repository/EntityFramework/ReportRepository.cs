@@ -402,13 +402,14 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
 
 
                 // The procedure is run with no parameters. Any exception, including a missing
-                // procedure, is reduced to a false return with nothing logged.
+                // procedure, is logged and reduced to a false return.
                 await sessionLimit20.Database.ExecuteSqlAsync($"exec GenerateUserReportSummary");
                 return await Task.FromResult(true);
                 
             }
-            catch
+            catch (Exception ex)
             {
+                Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 return await Task.FromResult(false);
             }
         }

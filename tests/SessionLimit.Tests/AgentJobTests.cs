@@ -1,0 +1,261 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Net.Http.Json;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using SessionLimit.Model.DTOs.Agent.Request;
+using SessionLimit.Model.DTOs.WebApiPrivate;
+using SessionLimit.Model.Enums;
+using SessionLimit.Web.Common.Constants;
+using SessionLimit.Web.Common.Extensions;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace SessionLimit.Tests
+{
+    /// <summary>
+    /// The agent protocol (signed ShellRequestDto calls), the heartbeat caches and their sync
+    /// services, the portal's computer actions and agent management.
+    /// </summary>
+    public class AgentJobTests : IClassFixture<ApiFactory>
+    {
+        private const string AliceSid = "S-1-5-21-3623811015-3361044348-30300820-1104";
+        private readonly ApiFactory _factory;
+        private readonly ITestOutputHelper _output;
+
+        public AgentJobTests(ApiFactory factory, ITestOutputHelper output)
+        {
+            _factory = factory;
+            _output = output;
+        }
+
+        /// <summary>The agent's request: the body in a RequestDto, encrypted and signed with the product key.</summary>
+        private static StringContent Shell(object body, DateTime? validUntil = null, string signature = null)
+        {
+            var requestData = JsonConvert.SerializeObject(new RequestDto { Data = JsonConvert.SerializeObject(body), ValidUntil = validUntil ?? DateTime.UtcNow.AddMinutes(5) })
+                .ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
+            return ApiFactory.Json(JObject.FromObject(new ShellRequestDto { RequestData = requestData, Signature = signature ?? requestData.ToSignature(ApplicationStatics.ProcudctGUIDStr) }));
+        }
+
+        private async Task<(HttpStatusCode Status, JObject Body)> AgentAsync(HttpClient agent, string path, object body, DateTime? validUntil = null, string signature = null)
+        {
+            var response = await agent.PostAsync("api/seslim/" + path, Shell(body, validUntil, signature));
+            var text = await response.Content.ReadAsStringAsync();
+            _output.WriteLine($"{path} -> {(int)response.StatusCode} {text}");
+            return (response.StatusCode, JObject.Parse(text));
+        }
+
+        private async Task<JObject> PortalAsync(HttpClient portal, string path, object body = null)
+        {
+            var response = body == null ? await portal.GetAsync("api/seslim/web/" + path)
+                : await portal.PostAsync("api/seslim/web/" + path, body as HttpContent ?? JsonContent.Create(body));
+            var text = await response.Content.ReadAsStringAsync();
+            _output.WriteLine($"{path} -> {(int)response.StatusCode} {text}");
+            return JObject.Parse(text);
+        }
+
+        private HttpClient Agent()
+        {
+            var agent = _factory.CreateClient();
+            agent.DefaultRequestHeaders.Add("X-Forwarded-For", "127.0.0.1");
+            return agent;
+        }
+
+        private static HeartBeatRequestDto Computer(params UserAgentDto[] users) =>
+            new("WS01", "sample.local", "Windows 11", users.Length == 0 ? "2.0.1" : "2.0.2", "WS01-UID", users.ToList(), new List<string> { "127.0.0.1" });
+
+        private static UserAgentDto Alice(DateTime logon, DateTime at) => new()
+        {
+            SessionId = 2, Domain = "SAMPLE", UserName = "alice", UserSID = AliceSid, IsRemote = false, LogonTime = logon,
+            LogonUniqueId = "alice-logon-1", IsValid = true, CreationDate = at, LastActivityTime = at
+        };
+
+        private long Count(string sql)
+        {
+            using var connection = new NpgsqlConnection(_factory.ConnectionString);
+            connection.Open();
+            return (long)new NpgsqlCommand(sql, connection).ExecuteScalar();
+        }
+
+        /// <summary>
+        /// Moves the cache version of one cache type, as the database's change triggers do, and waits until the
+        /// tracker's next pass makes <paramref name="picked"/> true.
+        /// </summary>
+        private async Task NextTrackerPassAsync(CacheTypeEnum cacheType, Func<Task<bool>> picked)
+        {
+            using (var connection = new NpgsqlConnection(_factory.ConnectionString))
+            {
+                connection.Open();
+                var bump = new NpgsqlCommand("UPDATE \"t_CacheVersion\" SET \"CacheVersion\" = \"CacheVersion\" + 1 WHERE \"CacheTypeScopeId\" = @type", connection);
+                bump.Parameters.AddWithValue("type", (long)cacheType);
+                bump.ExecuteNonQuery();
+            }
+            for (var waited = 0; !await picked(); waited++)
+            {
+                Assert.True(waited < 30, "the tracker did not pick the change up");
+                await Task.Delay(1000);
+            }
+        }
+
+        [Fact]
+        public async Task UnlicensedAgentCallsAreAllowedAndBadRequestsRefused()
+        {
+            var agent = Agent();
+            Assert.True((bool)JObject.Parse(await agent.GetStringAsync("api/seslim/Test/TestApi"))["isOk"]);
+
+            var logon = new MultiLogonRequestDto { UserSid = AliceSid, ComputerUId = "WS01-UID", ComputerName = "WS01", UserDomainFQDN = "sample.local", ComputerDomainFQDN = "sample.local", LogonUniqueId = "x-1" };
+            var check = await AgentAsync(agent, "Session/SessionCheck", logon);
+            Assert.Equal(HttpStatusCode.OK, check.Status);
+            Assert.True((bool)check.Body["data"]["isLogonAllowed"]);
+            Assert.False((bool)check.Body["data"]["mfaSettings"]["mfaEnabled"]);
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await AgentAsync(agent, "Session/SessionCheck", logon, signature: "forged")).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, (await AgentAsync(agent, "Session/SessionCheck", logon, DateTime.UtcNow.AddMinutes(-1))).Status);
+
+            const string stored = "SELECT (SELECT COUNT(*) FROM \"t_Events\") + (SELECT COUNT(*) FROM \"t_Sessions\")";
+            var before = Count(stored);
+            var now = DateTime.UtcNow;
+            var eventAdd = await AgentAsync(agent, "Event/EventAdd", new SessionPolicyDto { ComputerItem = Computer(), SessionGUID = Guid.NewGuid(), UserInformation = Alice(now, now), UserActivity = 1000 });
+            Assert.Equal(HttpStatusCode.OK, eventAdd.Status);
+            Assert.True((bool)eventAdd.Body["data"]["isLogonAllowed"]);
+            Assert.Equal(before, Count(stored));
+        }
+
+        [Fact]
+        public async Task HeartbeatsOfflineEventsActionsAndAgentManagement()
+        {
+            var (portal, domainGuid) = await _factory.AdminClientAsync();
+            var agent = Agent();
+
+            // The first heartbeat makes the computer from the directory; it is cached until the sync service writes it.
+            var heartbeat = await AgentAsync(agent, "Computer/SendHeartBeat", Computer());
+            Assert.True((bool)heartbeat.Body["isOk"]);
+            Assert.Equal(60, (int)heartbeat.Body["data"]["agentSetting"]["heartbeatInterval"]);
+
+            var computerId = (long)(await PortalAsync(portal, "Computer/GetAgentDashboardPaginationData", new { CurPage = 1, PageSize = 10 }))["data"]["rows"].Single(r => (string)r["computerName"] == "WS01")["computerId"];
+
+            // Alice gets a session protection policy, then the agent sends what it collected offline: logon, lock, unlock.
+            var alice = (JArray)(await PortalAsync(portal, "SessionProtectionPolicy/GetDomainUserAndGroupOrOU", new { SearchKey = "alice", DomainObjectGuid = domainGuid }))["data"]["data"];
+            alice[0]["isProtected"] = true;
+            var policy = await PortalAsync(portal, "SessionProtectionPolicy/AddSessionProtectionPolicy", new { Name = "Agents", Description = "one session", RemoteLimit = 1, RemoteLimitEnabled = true, InteractiveLimit = 1, InteractiveLimitEnabled = true, Enabled = true });
+            var policyId = (long)(await PortalAsync(portal, "SessionProtectionPolicy/GetAllSPPolicy"))["data"].Single(p => (string)p["name"] == "Agents")["id"];
+            await PortalAsync(portal, "SessionProtectionPolicy/AddOrUpdatePolicyUserMaps", ApiFactory.Json(new JObject { ["PolicyId"] = policyId, ["UserList"] = alice }));
+
+            var logonAt = DateTime.UtcNow.AddMinutes(-10);
+            var sessionGuid = Guid.NewGuid();
+            SessionPolicyDto Event(long activity, int minute) => new() { ComputerItem = Computer(), SessionGUID = sessionGuid, UserInformation = Alice(logonAt, logonAt.AddMinutes(minute)), UserActivity = activity, CreateDate = logonAt.AddMinutes(minute) };
+            // The policy reaches the agent side through the policy cache, reloaded by CacheTrackerService once the cache version moves.
+            await NextTrackerPassAsync(CacheTypeEnum.PolicyUserMaps, async () =>
+            {
+                var offline = await AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1000, 0), Event(1002, 1), Event(1001, 2) });
+                Assert.True((bool)offline.Body["data"]);
+                return Count("SELECT COUNT(*) FROM \"t_Sessions\" WHERE \"SessionEnd\" IS NULL") == 1;
+            });
+            Assert.Equal(3, Count("SELECT COUNT(*) FROM \"t_Events\""));
+            var open = await PortalAsync(portal, $"Computer/GetComputerOpenSessions?computerId={computerId}");
+            Assert.Single((JArray)open["data"]);
+
+            // Portal actions are queued for the computer and handed to the agent one per heartbeat.
+            Assert.True((bool)(await PortalAsync(portal, "Computer/SendMessageToComputerSessions", new { ComputerIdList = new[] { computerId }, Messsage = "Backup at noon" }))["isOk"]);
+            Assert.True((bool)(await PortalAsync(portal, "Computer/SendRestartToComputer", new { ComputerIdList = new[] { computerId }, CurrentUserPassword = "Alice#123" }))["isOk"]);
+            Assert.False((bool)(await PortalAsync(portal, "Computer/SendShutDownToComputer", new { ComputerIdList = new[] { computerId }, CurrentUserPassword = "wrong" }))["isOk"]);
+            Assert.True((bool)(await PortalAsync(portal, "Computer/SendShutDownToComputer", new { ComputerIdList = new[] { computerId }, CurrentUserPassword = "Alice#123" }))["isOk"]);
+            Assert.True((bool)(await PortalAsync(portal, "Computer/SendRestartAgentToComputer", new { ComputerIdList = new[] { computerId }, CurrentUserPassword = "Alice#123" }))["isOk"]);
+            Assert.True((bool)(await PortalAsync(portal, "Computer/SendLogoffToComputerSessions", new[] { computerId }))["isOk"]);
+
+            var active = Alice(logonAt, DateTime.UtcNow);
+            var seen = new List<JToken>();
+            for (var i = 0; i < 5; i++)
+                seen.AddRange((JArray)(await AgentAsync(agent, "Computer/SendHeartBeat", Computer(active))).Body["data"]["agentActionsList"]);
+            Assert.Equal(new long[] { 5004, 5002, 5003, 5005, 5001 }, seen.Select(a => (long)a["actionTypeScopeId"]));
+            Assert.Equal("Backup at noon", (string)seen[0]["message"]);
+            Assert.Equal(2, (int)seen[0]["winSessionId"]);
+
+            // HeartBeatComputerSyncService and HeartBeatUserSyncService write the cached heartbeats on their next pass.
+            for (var waited = 0; Count("SELECT COUNT(*) FROM \"t_Computers\" WHERE \"AgentVersion\" = '2.0.2'") + Count("SELECT COUNT(*) FROM \"t_Users\" WHERE \"IsAgentUser\"") < 2; waited++)
+            {
+                Assert.True(waited < 90, "the heartbeat caches were not written");
+                await Task.Delay(1000);
+            }
+
+            var done = await AgentAsync(agent, "Action/MessageCompleted", new MessageCompletedDto { ActionId = (long)seen[0]["actionId"] });
+            Assert.True((bool)done.Body["isOk"]);
+            Assert.Equal(1, Count("SELECT COUNT(*) FROM \"t_Actions\" WHERE \"ActionStatusScopeId\" = 6003"));
+            Assert.Equal(HttpStatusCode.BadRequest, (await AgentAsync(agent, "Action/MessageCompleted", new MessageCompletedDto { ActionId = 999999 })).Status);
+
+            var ping = await PortalAsync(portal, $"Computer/SendPingToComputer?computerId={computerId}", new { });
+            Assert.StartsWith("Pinging 127.0.0.1", (string)ping["data"][0]);
+
+            // The logoff closes the session; the agent list, detail and dashboard follow.
+            await AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1003, 3) });
+            Assert.Equal(0, Count("SELECT COUNT(*) FROM \"t_Sessions\" WHERE \"SessionEnd\" IS NULL"));
+            var detail = await PortalAsync(portal, $"Computer/GetAgentDetail?computerId={computerId}");
+            Assert.Equal("2.0.2", (string)detail["data"]["agentVersion"]);
+            Assert.Equal("127.0.0.1", (string)detail["data"]["ipAddress"]);
+            var dashboard = await PortalAsync(portal, "Dashboard/GetTotalSessionsInfo");
+            Assert.Equal(1, (int)dashboard["data"]["onlineAgentCount"]);
+
+            Assert.True((bool)(await PortalAsync(portal, "Computer/SoftDeleteAgents", new[] { computerId }))["isOk"]);
+            Assert.Equal(0, (int)(await PortalAsync(portal, "Computer/GetAgentDashboardPaginationData", new { CurPage = 1, PageSize = 10 }))["data"]["totalRowCount"]);
+        }
+
+        [Fact]
+        public async Task SmsOneTimeCodeIsSentThroughTheGatewayAndChecked()
+        {
+            var (portal, _) = await _factory.AdminClientAsync();
+            var agent = Agent();
+            var texts = new List<string>();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            using var gateway = new HttpListener();
+            gateway.Prefixes.Add(prefix);
+            gateway.Start();
+            _ = Task.Run(async () =>
+            {
+                while (gateway.IsListening)
+                {
+                    var context = await gateway.GetContextAsync();
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                        lock (texts) texts.Add(context.Request.Url.PathAndQuery + " " + reader.ReadToEnd());
+                    context.Response.Close();
+                }
+            });
+            var provider = JsonConvert.SerializeObject(new { MethodType = "POST", ApiUrl = prefix + "send?to=<@PHONE>", HttpAccept = "application/json", ContentType = "application/json", RequestBody = "{\"text\":\"<@MESSAGE>\"}" });
+            Assert.True((bool)(await PortalAsync(portal, "Settings/AddOrUpdateSMSSettings", new { smsProviderEnum = 1, smsProvider = provider }))["isOk"]);
+            // The logon screen's timeout (milliseconds) bounds the code's life; the agent gets it on its next heartbeat.
+            Assert.True((bool)(await PortalAsync(portal, "Settings/AddOrUpdateAgentSettings", new { SecurityLevel = 8000, HeartbeatInterval = 60, MissingHeartbeat = 3, LogoffTimer = 60, LogonUITimeout = 180000, AdItemsSync = 60, Language = "en-US", OfflineTime = 60, IsValid = true }))["isOk"]);
+            var heartbeat = await AgentAsync(agent, "Computer/SendHeartBeat", new HeartBeatRequestDto("WS02", "sample.local", "Windows 11", "2.0.1", "WS02-UID", new List<UserAgentDto>(), null));
+            Assert.Equal(180000, (int)heartbeat.Body["data"]["agentSetting"]["logonUITimeout"]);
+
+            async Task<(long Id, string Code)> SelectSmsAsync()
+            {
+                var selected = (await AgentAsync(agent, "Mfa/UserMfaSelected", new UserMfaSelectedRequestDto { MfaOptionScopeId = 10001, UserSid = AliceSid, ComputerUId = "WS02-UID" })).Body["data"];
+                string text;
+                lock (texts) text = texts.Last();
+                Assert.StartsWith("/send?to=", text);
+                Assert.Contains((string)selected["referenceCode"], text);
+                return ((long)selected["mfaValidationId"], Regex.Match(text, @"\b\d{6}\b").Value);
+            }
+            async Task<bool> OtpAsync(long id, string code) =>
+                (bool)(await AgentAsync(agent, "Mfa/OtpPost", new OtpRequestDto { MfaValidationId = id, OtpCode = code, MfaOptionsScopeId = 10001 })).Body["data"]["otpValidation"];
+
+            var first = await SelectSmsAsync();
+            Assert.False(await OtpAsync(first.Id, "000000"));
+            Assert.True(await OtpAsync(first.Id, first.Code));
+
+            // Three wrong codes deny the validation; the right code no longer opens it.
+            var second = await SelectSmsAsync();
+            Assert.NotEqual(first.Id, second.Id);
+            for (var i = 0; i < 3; i++)
+                Assert.False(await OtpAsync(second.Id, "000000"));
+            Assert.False(await OtpAsync(second.Id, second.Code));
+            Assert.Equal(1, Count("SELECT COUNT(*) FROM \"t_ActivityDeniedLogs\" WHERE \"ActivityTypeScopeId\" = 4002"));
+            Assert.False(await OtpAsync(999999, "000000"));
+            gateway.Stop();
+        }
+    }
+}

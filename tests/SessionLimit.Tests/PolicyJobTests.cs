@@ -1,0 +1,283 @@
+using System.Net;
+using System.Net.Http.Json;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using SessionLimit.Web.Common.Constants;
+using Xunit;
+
+namespace SessionLimit.Tests
+{
+    /// <summary>
+    /// The session protection and two-factor policy screens as the portal drives them: policies,
+    /// their IP, computer and user/group maps, the limitations grid and the change log.
+    /// </summary>
+    public class PolicyJobTests : IClassFixture<ApiFactory>
+    {
+        private const string Spp = "api/seslim/web/SessionProtectionPolicy/";
+        private const string Tfa = "api/seslim/web/TFAPolicy/";
+        private static readonly Dictionary<ApiFactory, Task<(HttpClient Client, string DomainGuid)>> Admins = new();
+        private readonly ApiFactory _factory;
+
+        public PolicyJobTests(ApiFactory factory) => _factory = factory;
+
+        private Task<(HttpClient Client, string DomainGuid)> Admin()
+        {
+            lock (Admins)
+            {
+                if (!Admins.TryGetValue(_factory, out var admin))
+                    Admins[_factory] = admin = _factory.AdminClientAsync();
+                return admin;
+            }
+        }
+
+        private static async Task<(HttpStatusCode Status, JObject Body)> Send(HttpClient client, string url, object body = null)
+        {
+            var response = body == null ? await client.GetAsync(url)
+                : await client.PostAsync(url, body is JToken token ? ApiFactory.Json(token) : JsonContent.Create(body));
+            return (response.StatusCode, JObject.Parse(await response.Content.ReadAsStringAsync()));
+        }
+
+        /// <summary>The portal's directory pickers: the search results with the flags the screen sets.</summary>
+        private static async Task<JArray> Search(HttpClient client, string domainGuid, string action, string key, bool isProtected = true)
+        {
+            var found = (JArray)(await Send(client, Spp + action, new { SearchKey = key, DomainObjectGuid = domainGuid })).Body["data"]["data"];
+            foreach (var item in found)
+            {
+                item["IsProtected"] = isProtected;
+                item["RemoteLimitEnabled"] = true;
+                item["InteractiveLimitEnabled"] = true;
+            }
+            return found;
+        }
+
+        private static async Task<long> AddPolicy(HttpClient client, string name)
+        {
+            var added = await Send(client, Spp + "AddSessionProtectionPolicy", new { Name = name, Description = "test", RemoteLimit = 1, RemoteLimitEnabled = true, InteractiveLimit = 1, InteractiveLimitEnabled = true, Enabled = true });
+            Assert.True((bool)added.Body["isOk"]);
+            return (long)(await Send(client, Spp + "GetAllSPPolicy")).Body["data"].Single(p => (string)p["name"] == name)["id"];
+        }
+
+        private long Scalar(string sql)
+        {
+            using var connection = new NpgsqlConnection(_factory.ConnectionString);
+            connection.Open();
+            return Convert.ToInt64(new NpgsqlCommand(sql, connection).ExecuteScalar());
+        }
+
+        private long ChangeLogRows(long policyId) => Scalar($"SELECT COUNT(*) FROM \"t_PolicyChangeLog\" WHERE \"PolicyId\" = {policyId}");
+
+        [Fact]
+        public async Task SessionProtectionPolicyIsAddedReadUpdatedReorderedAndDeleted()
+        {
+            var (admin, _) = await Admin();
+            var office = await AddPolicy(admin, "Office");
+            var remote = await AddPolicy(admin, "Remote");
+
+            var duplicate = await Send(admin, Spp + "AddSessionProtectionPolicy", new { Name = " Office ", RemoteLimit = 1 });
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.PolicyAlreadyExist), (duplicate.Status, (string)duplicate.Body["message"]));
+
+            var update = await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = office, Name = "Office HQ", RemoteLimit = 3, RemoteLimitEnabled = true, InteractiveLimit = 2, InteractiveLimitEnabled = false, Enabled = false });
+            Assert.True((bool)update.Body["isOk"]);
+            var read = (await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"];
+            Assert.Equal(("Office HQ", 3, false, false), ((string)read["name"], (int)read["remoteLimit"], (bool)read["interactiveLimitEnabled"], (bool)read["enableValue"]));
+            Assert.Equal(1, ChangeLogRows(office));
+            var unknown = await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = 99999, Name = "x" });
+            Assert.Equal(MessageConstants.PolicyNotFound, (string)unknown.Body["message"]);
+
+            // The grid lists policies by priority; the reorder gives each policy the priority sent.
+            await Send(admin, Spp + "UpdatePolicyPriority", new[] { new { PolicyId = office, PriorityOrder = 900 }, new { PolicyId = remote, PriorityOrder = 899 } });
+            var ids = (await Send(admin, Spp + "GetAllSPPolicy")).Body["data"].Select(p => (long)p["id"]).ToList();
+            Assert.True(ids.IndexOf(remote) < ids.IndexOf(office) && ids.IndexOf(office) == ids.Count - 1);
+
+            // All or nothing: one unknown id in the list refuses the whole delete.
+            var partly = await Send(admin, Spp + "DeleteSessionProtectionPolicies", new[] { office, 99999 });
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.PolicyNotFound), (partly.Status, (string)partly.Body["message"]));
+            Assert.True((bool)(await Send(admin, Spp + "DeleteSessionProtectionPolicies", new[] { office, remote })).Body["isOk"]);
+            Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"].Type);
+            Assert.DoesNotContain((await Send(admin, Spp + "GetAllSPPolicy")).Body["data"], p => (long)p["id"] == remote);
+            Assert.Equal((2, 1), (ChangeLogRows(office), ChangeLogRows(remote)));
+        }
+
+        [Fact]
+        public async Task IpRestrictionsAreAddedReplacedAndDeleted()
+        {
+            var (admin, _) = await Admin();
+            var policy = await AddPolicy(admin, "Branch IPs");
+            object Ip(long? id, string start) => new { Id = id, PolicyId = policy, IPTypeScopeId = 12002, IPRangeStart = start, IPRangeEnd = start + "9", RemoteLimitEnabled = true, InteractiveLimitEnabled = false };
+
+            Assert.True((bool)(await Send(admin, Spp + "AddPolicyIpRestriction", new[] { Ip(null, "10.0.0.1"), Ip(null, "10.0.1.1") })).Body["isOk"]);
+            var stored = (JArray)(await Send(admin, Spp + $"GetPolicyIpRestriction?policyId={policy}")).Body["data"];
+            Assert.Equal(2, stored.Count);
+
+            // The list sent replaces the stored one: the first row is rewritten, the second left out
+            // (so deleted) and a new one added.
+            var first = (long)stored.Single(i => (string)i["ipRangeStart"] == "10.0.0.1")["id"];
+            Assert.True((bool)(await Send(admin, Spp + "UpdatePolicyIpRestriction", new[] { Ip(first, "10.0.0.5"), Ip(0, "10.0.2.1") })).Body["isOk"]);
+            stored = (JArray)(await Send(admin, Spp + $"GetPolicyIpRestriction?policyId={policy}")).Body["data"];
+            Assert.Equal(new[] { "10.0.0.5", "10.0.2.1" }, stored.Select(i => (string)i["ipRangeStart"]).OrderBy(s => s));
+
+            Assert.True((bool)(await Send(admin, Spp + $"DeleteIpRestrictionFromIPTable?ipId={first}")).Body["isOk"]);
+            Assert.Single((JArray)(await Send(admin, Spp + $"GetPolicyIpRestriction?policyId={policy}")).Body["data"]);
+            Assert.True((bool)(await Send(admin, Spp + $"DeletePolicyIpRestriction?policyId={policy}", new { })).Body["isOk"]);
+            Assert.Empty((JArray)(await Send(admin, Spp + $"GetPolicyIpRestriction?policyId={policy}")).Body["data"]);
+            Assert.Equal(4, ChangeLogRows(policy));
+
+            var noPolicy = await Send(admin, Spp + "AddPolicyIpRestriction", new[] { new { PolicyId = 99999, IPTypeScopeId = 12001, IPRangeStart = "10.9.9.9" } });
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.PolicyNotFound), (noPolicy.Status, (string)noPolicy.Body["message"]));
+            var noRow = await Send(admin, Spp + "DeleteIpRestrictionFromIPTable?ipId=99999");
+            Assert.Equal(MessageConstants.PolicyIpRestrictionNotFound, (string)noRow.Body["message"]);
+        }
+
+        [Fact]
+        public async Task ComputerFoundInTheDirectoryIsMappedToThePolicyAndRemoved()
+        {
+            var (admin, domainGuid) = await Admin();
+            var policy = await AddPolicy(admin, "Workstations");
+            var ws01 = await Search(admin, domainGuid, "GetDomainComputerAndGroupOrOU", "WS01");
+
+            var add = await Send(admin, Spp + "AddOrUpdatePolicyComputerMaps", new JObject { ["PolicyId"] = policy, ["ComputerList"] = ws01, ["ADObjectList"] = new JArray() });
+            Assert.True((bool)add.Body["isOk"]);
+            var maps = (JArray)(await Send(admin, Spp + $"GetPolicyComputerMaps?policyId={policy}")).Body["data"];
+            Assert.Equal(("WS01", "CN=WS01,OU=Workstations,DC=sample,DC=local"), ((string)maps.Single()["computer"]["name"], (string)maps.Single()["computer"]["distinguishedName"]));
+
+            Assert.True((bool)(await Send(admin, Spp + $"DeletePolicyComputerMaps?policyId={policy}", new { })).Body["isOk"]);
+            Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetPolicyComputerMaps?policyId={policy}")).Body["data"].Type);
+            Assert.Equal(2, ChangeLogRows(policy));
+        }
+
+        [Fact]
+        public async Task UsersAndGroupsFromTheDirectoryAreMappedAndShownInTheLimitationsGrid()
+        {
+            var (admin, domainGuid) = await Admin();
+            var policy = await AddPolicy(admin, "Staff Limits");
+            var bob = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "bob");
+            var itStaff = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "IT Staff");
+
+            var add = await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(bob[0], itStaff[0]) });
+            Assert.Equal(MessageConstants.AddSuccess, (string)add.Body["message"]);
+            var maps = (JArray)(await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"];
+            Assert.Equal(2, maps.Count);
+            Assert.Contains(maps, m => (string)m.SelectToken("user.samAccountName") == "bob" && (bool)m["isProtected"]);
+            Assert.Contains(maps, m => (string)m.SelectToken("adObject.name") == "IT Staff");
+
+            var grid = (await Send(admin, Spp + "GetPaginationData", new { GlobalSearch = "Staff Limits", CurPage = 1, PageSize = 20 })).Body["data"];
+            Assert.Equal(new[] { "IT Staff", "bob" }, grid["rows"].Select(r => (string)r["samAccountName"]).OrderBy(s => s, StringComparer.Ordinal));
+            Assert.All(grid["rows"], r => Assert.Equal("Protected", (string)r["protectionTypeScopeName"]));
+
+            // Sending only bob leaves the group out: its map is retired.
+            Assert.Equal(MessageConstants.UpdateSuccess, (string)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(bob[0]) })).Body["message"]);
+            Assert.Single((JArray)(await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"]);
+
+            Assert.True((bool)(await Send(admin, Spp + $"DeletePolicyUserMaps?policyId={policy}", new { })).Body["isOk"]);
+            Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"].Type);
+            Assert.Equal(0, (int)(await Send(admin, Spp + "GetPaginationData", new { GlobalSearch = "Staff Limits", CurPage = 1, PageSize = 20 })).Body["data"]["totalRowCount"]);
+            Assert.Equal(3, ChangeLogRows(policy));
+        }
+
+        [Fact]
+        public async Task UserAndGroupAreMarkedUnprotectedWithoutAPolicy()
+        {
+            var (admin, domainGuid) = await Admin();
+            var policy = await AddPolicy(admin, "Exempt Check");
+            var itStaff = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "IT Staff");
+            await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = itStaff });
+            var group = (JObject)itStaff[0];
+            group["Id"] = (long)(await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"][0]["adObjectId"];
+
+            var unprotected = await Send(admin, Spp + "AddUserAndGroupUnprotected", new JArray(group));
+            Assert.Equal(MessageConstants.AddSuccess, (string)unprotected.Body["message"]);
+            var rows = (await Send(admin, Spp + "GetPaginationData", new { GlobalSearch = "IT Staff", CurPage = 1, PageSize = 50 })).Body["data"]["rows"];
+            Assert.Contains(rows, r => (string)r["samAccountName"] == "IT Staff" && (string)r["policyUserMapIsProtected"] == "False" && r["policyId"].Type == JTokenType.Null);
+
+            // Sending the group again replaces its unprotected link instead of adding a second one.
+            await Send(admin, Spp + "AddUserAndGroupUnprotected", new JArray(group));
+            Assert.Equal(1, Scalar($"SELECT COUNT(*) FROM \"t_PolicyUserMaps\" WHERE \"ADObjectId\" = {group["Id"]} AND NOT \"IsProtected\" AND \"IsDeleted\" = 0 AND \"PolicyId\" IS NULL"));
+        }
+
+        [Fact]
+        public async Task PolicyGivenToAGroupReachesItsMembers()
+        {
+            var (admin, domainGuid) = await Admin();
+            var policy = await AddPolicy(admin, "Group Reach");
+            var itStaff = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "IT Staff");
+            Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = itStaff })).Body["isOk"]);
+
+            // alice is a member of IT Staff; the directory sync worker gives members of a
+            // protected group the Protected type, which the limitations grid then lists.
+            JToken alice = null;
+            for (var wait = 0; wait < 160 && alice == null; wait += 5)
+            {
+                await Task.Delay(5000);
+                var rows = (await Send(admin, Spp + "GetPaginationData", new { GlobalSearch = "alice", CurPage = 1, PageSize = 20 })).Body["data"]["rows"];
+                alice = rows.FirstOrDefault(r => (string)r["samAccountName"] == "alice" && (string)r["adObjectTypeScopeName"] == "User");
+            }
+            Assert.Equal("Protected", (string)alice?["protectionTypeScopeName"]);
+        }
+
+        [Fact]
+        public async Task TwoFactorPolicyIsAddedReadUpdatedAndDeleted()
+        {
+            var (admin, _) = await Admin();
+            var add = await Send(admin, Tfa + "AddTFAPolicy", new { Name = "Remote MFA", RemoteMfaEnabled = true, IsAuthenticationEnabled = true, MaxAttemptCount = 9, RemoteLogonOptionTypeDayInterval = 1 });
+            Assert.True((bool)add.Body["isOk"]);
+            var listed = (await Send(admin, Tfa + "GetAllTFAPolicy")).Body["data"].Single(p => (string)p["name"] == "Remote MFA");
+            var id = (long)listed["id"];
+            // Attempts clamp to 2..5, day intervals to 2..84, missing logon options become Every Logon.
+            Assert.Equal((5, 2, "Every Logon"), ((int)listed["maxAttemptCount"], (int)listed["remoteLogonOptionTypeDayInterval"], (string)listed["interactiveLogonOptionTypeStr"]));
+
+            var update = await Send(admin, Tfa + "UpdateTFAPolicy", new { Id = id, Name = "Remote MFA 2", RemoteMfaEnabled = true, InteractiveMfaEnabled = true, IsAuthenticationEnabled = true, MaxAttemptCount = 1 });
+            Assert.True((bool)update.Body["isOk"]);
+            var read = (await Send(admin, Tfa + $"GetTFAPolicyById?id={id}")).Body["data"];
+            Assert.Equal(("Remote MFA 2", true, 2), ((string)read["name"], (bool)read["interactiveMfaEnabled"], (int)read["maxAttemptCount"]));
+
+            Assert.True((bool)(await Send(admin, Tfa + $"DeleteTFAPolicy?id={id}", new { })).Body["isOk"]);
+            var again = await Send(admin, Tfa + $"DeleteTFAPolicy?id={id}", new { });
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.DeletedFail), (again.Status, (string)again.Body["message"]));
+            Assert.Equal(JTokenType.Null, (await Send(admin, Tfa + $"GetTFAPolicyById?id={id}")).Body["data"].Type);
+
+            await Send(admin, Tfa + "AddTFAPolicy", new { Name = "Bulk A", MaxAttemptCount = 3 });
+            await Send(admin, Tfa + "AddTFAPolicy", new { Name = "Bulk B", MaxAttemptCount = 3 });
+            var bulk = (await Send(admin, Tfa + "GetAllTFAPolicy")).Body["data"].Where(p => ((string)p["name"]).StartsWith("Bulk")).Select(p => (long)p["id"]).ToArray();
+            Assert.True((bool)(await Send(admin, Tfa + "DeleteTFAPolicies", bulk)).Body["isOk"]);
+            Assert.DoesNotContain((await Send(admin, Tfa + "GetAllTFAPolicy")).Body["data"], p => ((string)p["name"]).StartsWith("Bulk"));
+        }
+
+        [Fact]
+        public async Task TwoFactorUserMapsNeedAnSmsProviderAndFollowTheRequest()
+        {
+            var (admin, domainGuid) = await Admin();
+            var dave = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "dave");
+            var helpdesk = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "Helpdesk");
+            async Task<long> AddMfa(string name)
+            {
+                await Send(admin, Tfa + "AddTFAPolicy", new { Name = name, RemoteMfaEnabled = true, IsAuthenticationEnabled = true, MaxAttemptCount = 3 });
+                return (long)(await Send(admin, Tfa + "GetAllTFAPolicy")).Body["data"].Single(p => (string)p["name"] == name)["id"];
+            }
+
+            // Without an SMS provider neither an SMS policy nor any policy's user maps are taken.
+            var smsFirst = await Send(admin, Tfa + "AddTFAPolicy", new { Name = "SMS first", IsSmsEnabled = true, MaxAttemptCount = 3 });
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.FailMfaFirstSms), (smsFirst.Status, (string)smsFirst.Body["message"]));
+            var withoutSms = await AddMfa("No SMS yet");
+            var refused = await Send(admin, Tfa + "AddOrUpdateMfaPolicyUserMaps", new JObject { ["MfaPolicyId"] = withoutSms, ["UserList"] = dave });
+            Assert.Equal((false, MessageConstants.FailMfaFirstSms), ((bool)refused.Body["isOk"], (string)refused.Body["message"]));
+            Assert.Equal(JTokenType.Null, (await Send(admin, Tfa + $"GetMfaPolicyUserMaps?mfaPolicyId={withoutSms}", new { })).Body["data"].Type);
+            var sms = await Send(admin, "api/seslim/web/Settings/AddOrUpdateSMSSettings", new { smsProviderEnum = 1, smsProvider = "{\"ApiUrl\":\"http://127.0.0.1:9/sms\"}" });
+            Assert.True((bool)sms.Body["isOk"]);
+
+            var policy = await AddMfa("Helpdesk MFA");
+            var add = await Send(admin, Tfa + "AddOrUpdateMfaPolicyUserMaps", new JObject { ["MfaPolicyId"] = policy, ["UserList"] = new JArray(dave[0], helpdesk[0]) });
+            Assert.Equal(MessageConstants.AddSuccess, (string)add.Body["message"]);
+            var maps = (JArray)(await Send(admin, Tfa + $"GetMfaPolicyUserMaps?mfaPolicyId={policy}", new { })).Body["data"];
+            Assert.Equal(2, maps.Count);
+            Assert.Contains(maps, m => (string)m.SelectToken("user.samAccountName") == "dave");
+
+            // The group left out of the next request loses its map; dave keeps his.
+            Assert.True((bool)(await Send(admin, Tfa + "AddOrUpdateMfaPolicyUserMaps", new JObject { ["MfaPolicyId"] = policy, ["UserList"] = new JArray(dave[0]) })).Body["isOk"]);
+            maps = (JArray)(await Send(admin, Tfa + $"GetMfaPolicyUserMaps?mfaPolicyId={policy}", new { })).Body["data"];
+            Assert.Equal("dave", (string)maps.Single()["user"]["samAccountName"]);
+
+            Assert.True((bool)(await Send(admin, Tfa + $"DeleteMfaPolicyUserMaps?mfaPolicyId={policy}", new { })).Body["isOk"]);
+            Assert.Equal(JTokenType.Null, (await Send(admin, Tfa + $"GetMfaPolicyUserMaps?mfaPolicyId={policy}", new { })).Body["data"].Type);
+        }
+    }
+}
