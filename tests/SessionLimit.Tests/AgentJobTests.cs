@@ -31,17 +31,9 @@ namespace SessionLimit.Tests
             _output = output;
         }
 
-        /// <summary>The agent's request: the body in a RequestDto, encrypted and signed with the product key.</summary>
-        private static StringContent Shell(object body, DateTime? validUntil = null, string signature = null)
-        {
-            var requestData = JsonConvert.SerializeObject(new RequestDto { Data = JsonConvert.SerializeObject(body), ValidUntil = validUntil ?? DateTime.UtcNow.AddMinutes(5) })
-                .ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
-            return ApiFactory.Json(JObject.FromObject(new ShellRequestDto { RequestData = requestData, Signature = signature ?? requestData.ToSignature(ApplicationStatics.ProcudctGUIDStr) }));
-        }
-
         private async Task<(HttpStatusCode Status, JObject Body)> AgentAsync(HttpClient agent, string path, object body, DateTime? validUntil = null, string signature = null)
         {
-            var response = await agent.PostAsync("api/seslim/" + path, Shell(body, validUntil, signature));
+            var response = await agent.PostAsync("api/seslim/" + path, ApiFactory.AgentRequest(body, validUntil, signature));
             var text = await response.Content.ReadAsStringAsync();
             _output.WriteLine($"{path} -> {(int)response.StatusCode} {text}");
             return (response.StatusCode, JObject.Parse(text));

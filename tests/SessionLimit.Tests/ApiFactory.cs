@@ -1,8 +1,11 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using SessionLimit.Model.DTOs.Agent.Request;
+using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Extensions;
 
 // The program keeps one service provider in a static (ServiceHelper), so programs run one at a time.
@@ -98,6 +101,14 @@ namespace SessionLimit.Tests
             var login = await LoginAsync(client, new { SamAccountName = "alice", Password = "Alice#123", DomainNetBios = "SAMPLE", DomainGuid = domainGuid });
             client.DefaultRequestHeaders.Authorization = new("Bearer", (string)login["data"]["data"]);
             return (client, domainGuid);
+        }
+
+        /// <summary>The agent's request: the body in a RequestDto, encrypted and signed with the product key.</summary>
+        public static StringContent AgentRequest(object body, DateTime? validUntil = null, string signature = null)
+        {
+            var requestData = JsonConvert.SerializeObject(new RequestDto { Data = JsonConvert.SerializeObject(body), ValidUntil = validUntil ?? DateTime.UtcNow.AddMinutes(5) })
+                .ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
+            return Json(JObject.FromObject(new ShellRequestDto { RequestData = requestData, Signature = signature ?? requestData.ToSignature(ApplicationStatics.ProcudctGUIDStr) }));
         }
 
         /// <summary>A JSON body from Newtonsoft tokens (JsonContent would write them as arrays).</summary>

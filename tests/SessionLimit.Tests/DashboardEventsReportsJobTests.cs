@@ -38,13 +38,6 @@ namespace SessionLimit.Tests
             _output = output;
         }
 
-        private static StringContent Shell(object body)
-        {
-            var requestData = JsonConvert.SerializeObject(new RequestDto { Data = JsonConvert.SerializeObject(body), ValidUntil = DateTime.UtcNow.AddMinutes(5) })
-                .ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
-            return ApiFactory.Json(JObject.FromObject(new ShellRequestDto { RequestData = requestData, Signature = requestData.ToSignature(ApplicationStatics.ProcudctGUIDStr) }));
-        }
-
         private async Task<(HttpStatusCode Status, string Text)> SendAsync(HttpClient client, string path, object body = null)
         {
             var response = body == null ? await client.GetAsync("api/seslim/" + path)
@@ -106,10 +99,10 @@ namespace SessionLimit.Tests
             for (var tries = 0; (int)(await OkAsync(admin, "web/Dashboard/GetTotalSessionsInfo"))["data"]["interactiveLoginCount"] == 0; tries++)
             {
                 Assert.True(tries < 20, "the policy cache was not reloaded");
-                Assert.True((bool)(await OkAsync(agent, "Event/OfflineEventAdd", Shell(ws01)))["data"]);
+                Assert.True((bool)(await OkAsync(agent, "Event/OfflineEventAdd", ApiFactory.AgentRequest(ws01)))["data"]);
                 await Task.Delay(1000);
             }
-            await OkAsync(agent, "Event/OfflineEventAdd", Shell(new[] { BobEvent("WS02", "bob-2", 1000, logonAt.AddMinutes(10)) }));
+            await OkAsync(agent, "Event/OfflineEventAdd", ApiFactory.AgentRequest(new[] { BobEvent("WS02", "bob-2", 1000, logonAt.AddMinutes(10)) }));
 
             var token = admin.DefaultRequestHeaders.Authorization.Parameter;
             return (admin, token, logonAt);

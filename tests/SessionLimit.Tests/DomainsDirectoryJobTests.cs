@@ -192,13 +192,8 @@ namespace SessionLimit.Tests
             {
                 // Alice comes into the database through her portal sign-in, WS01 through its agent's heartbeat.
                 var (admin, _) = await _factory.AdminClientAsync();
-                var requestData = JsonConvert.SerializeObject(new RequestDto
-                {
-                    Data = JsonConvert.SerializeObject(new HeartBeatRequestDto("WS01", "sample.local", "Windows 11", "2.0.1", "WS01-UID", new(), new() { "127.0.0.1" })),
-                    ValidUntil = DateTime.UtcNow.AddMinutes(5)
-                }).ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
                 var heartbeat = await _factory.CreateClient().PostAsync("api/seslim/Computer/SendHeartBeat",
-                    ApiFactory.Json(JObject.FromObject(new ShellRequestDto { RequestData = requestData, Signature = requestData.ToSignature(ApplicationStatics.ProcudctGUIDStr) })));
+                    ApiFactory.AgentRequest(new HeartBeatRequestDto("WS01", "sample.local", "Windows 11", "2.0.1", "WS01-UID", new(), new() { "127.0.0.1" })));
                 Assert.Equal(HttpStatusCode.OK, heartbeat.StatusCode);
                 const string alice = "m.\"UserId\" = (SELECT \"Id\" FROM \"t_Users\" WHERE \"SamAccountName\" = 'alice')";
                 const string ws01 = "m.\"ComputerId\" = (SELECT \"Id\" FROM \"t_Computers\" WHERE \"Name\" = 'WS01')";

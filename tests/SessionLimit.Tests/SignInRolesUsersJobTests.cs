@@ -290,8 +290,7 @@ namespace SessionLimit.Tests
         /// <summary>An agent request: the body in a RequestDto, encrypted and signed with the product key.</summary>
         private async Task<JObject> AgentAsync(string path, object body)
         {
-            var requestData = JsonConvert.SerializeObject(new RequestDto { Data = JsonConvert.SerializeObject(body), ValidUntil = DateTime.UtcNow.AddMinutes(5) }).ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
-            var response = await _factory.CreateClient().PostAsync("api/seslim/" + path, ApiFactory.Json(JObject.FromObject(new ShellRequestDto { RequestData = requestData, Signature = requestData.ToSignature(ApplicationStatics.ProcudctGUIDStr) })));
+            var response = await _factory.CreateClient().PostAsync("api/seslim/" + path, ApiFactory.AgentRequest(body));
             var text = await response.Content.ReadAsStringAsync();
             _output.WriteLine($"{path} -> {(int)response.StatusCode} {text}");
             return JObject.Parse(text);
