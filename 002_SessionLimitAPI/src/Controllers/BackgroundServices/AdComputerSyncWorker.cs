@@ -53,6 +53,7 @@ namespace SessionLimit.API.Controllers.BackgroundServices
                     var _computersService = scope.ServiceProvider.GetRequiredService<IComputersService>();
 
                     await _computersService.ComputerAdSync();
+                    Singleton<LogHelper>.Instance.Write("Ad Computer Sync Worker pass done.", 8160, false, null, MethodBase.GetCurrentMethod().DeclaringType.Name, true);
                 }
 
                 // Cancelling the token during the wait throws, so the stopping log below is

@@ -53,6 +53,7 @@ namespace SessionLimit.API.Controllers.BackgroundServices
                     var _usersService = scope.ServiceProvider.GetRequiredService<IUsersService>();
 
                     await _usersService.UserAdSync();
+                    Singleton<LogHelper>.Instance.Write("Ad User Sync Worker pass done.", 8163, false, null, MethodBase.GetCurrentMethod().DeclaringType.Name, true);
                 }
 
                 // A negative interval other than -1 makes Task.Delay throw and stops the worker.

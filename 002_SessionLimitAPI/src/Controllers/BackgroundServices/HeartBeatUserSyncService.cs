@@ -46,6 +46,7 @@ namespace SessionLimit.API.Controllers.BackgroundServices
                     // Sync runs after the interval is read, so each pass waits for the interval
                     // current at that pass.
                     await cacheService.SyncUserHeartBeat();
+                    Singleton<LogHelper>.Instance.Write("HeartBeat User Sync pass done.", 8160, false, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
                 }
 
                 // Waits after the work, so the first sync happens at startup.

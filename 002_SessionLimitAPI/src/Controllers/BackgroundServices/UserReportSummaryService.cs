@@ -33,6 +33,7 @@ namespace SessionLimit.API.Controllers.BackgroundServices
                     var reportService = scope.ServiceProvider.GetRequiredService<IReportService>();
                     // A fresh scope per pass keeps scoped report services to a single run.
                     await reportService.UserReportSchedule();
+                    Singleton<LogHelper>.Instance.Write("User Report Summary pass done.", 8175, false, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
                 }
                 await Task.Delay(TimeSpan.FromMinutes(interval), stoppingToken);
             }
