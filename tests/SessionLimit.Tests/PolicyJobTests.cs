@@ -80,7 +80,7 @@ namespace SessionLimit.Tests
             Assert.True((bool)update.Body["isOk"]);
             var read = (await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"];
             Assert.Equal(("Office HQ", 3, false, false), ((string)read["name"], (int)read["remoteLimit"], (bool)read["interactiveLimitEnabled"], (bool)read["enableValue"]));
-            Assert.Equal(1, ChangeLogRows(office));
+            Assert.Equal(2, ChangeLogRows(office));
             var unknown = await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = 99999, Name = "x" });
             Assert.Equal(MessageConstants.PolicyNotFound, (string)unknown.Body["message"]);
 
@@ -95,7 +95,7 @@ namespace SessionLimit.Tests
             Assert.True((bool)(await Send(admin, Spp + "DeleteSessionProtectionPolicies", new[] { office, remote })).Body["isOk"]);
             Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"].Type);
             Assert.DoesNotContain((await Send(admin, Spp + "GetAllSPPolicy")).Body["data"], p => (long)p["id"] == remote);
-            Assert.Equal((2, 1), (ChangeLogRows(office), ChangeLogRows(remote)));
+            Assert.Equal((4, 3), (ChangeLogRows(office), ChangeLogRows(remote)));
         }
 
         [Fact]
@@ -120,7 +120,7 @@ namespace SessionLimit.Tests
             Assert.Single((JArray)(await Send(admin, Spp + $"GetPolicyIpRestriction?policyId={policy}")).Body["data"]);
             Assert.True((bool)(await Send(admin, Spp + $"DeletePolicyIpRestriction?policyId={policy}", new { })).Body["isOk"]);
             Assert.Empty((JArray)(await Send(admin, Spp + $"GetPolicyIpRestriction?policyId={policy}")).Body["data"]);
-            Assert.Equal(4, ChangeLogRows(policy));
+            Assert.Equal(5, ChangeLogRows(policy));
 
             var noPolicy = await Send(admin, Spp + "AddPolicyIpRestriction", new[] { new { PolicyId = 99999, IPTypeScopeId = 12001, IPRangeStart = "10.9.9.9" } });
             Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.PolicyNotFound), (noPolicy.Status, (string)noPolicy.Body["message"]));
@@ -142,7 +142,7 @@ namespace SessionLimit.Tests
 
             Assert.True((bool)(await Send(admin, Spp + $"DeletePolicyComputerMaps?policyId={policy}", new { })).Body["isOk"]);
             Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetPolicyComputerMaps?policyId={policy}")).Body["data"].Type);
-            Assert.Equal(2, ChangeLogRows(policy));
+            Assert.Equal(3, ChangeLogRows(policy));
         }
 
         [Fact]
@@ -171,7 +171,7 @@ namespace SessionLimit.Tests
             Assert.True((bool)(await Send(admin, Spp + $"DeletePolicyUserMaps?policyId={policy}", new { })).Body["isOk"]);
             Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"].Type);
             Assert.Equal(0, (int)(await Send(admin, Spp + "GetPaginationData", new { GlobalSearch = "Staff Limits", CurPage = 1, PageSize = 20 })).Body["data"]["totalRowCount"]);
-            Assert.Equal(3, ChangeLogRows(policy));
+            Assert.Equal(4, ChangeLogRows(policy));
         }
 
         [Fact]

@@ -95,6 +95,9 @@ namespace SessionLimit.Data.Business.Services
                 var resultItem = await _policiesRepository.Add(newItem);
                 if (resultItem != null)
                 {
+                    var resDomain = (await _domainsRepository.SetCacheDomain()).FirstOrDefault(p => p.ObjectGUID == SessionHelper.User.DomainObjectGuid);
+                    if (resDomain != null)
+                        await _policyChangeLogRepository.Add(new t_PolicyChangeLog { PolicyId = resultItem.Id, DomainNetBIOS = resDomain.NetBIOS, Username = SessionHelper.User.User.SamAccountName, PolicyName = resultItem.Name, CreatedAt = DateTime.UtcNow, CreatedBy = SessionHelper.User.User.ObjectGuid });
                     if (SessionHelper.User.User.ObjectGuid != Guid.Empty)
                         await _logService.AddSyslog(SysEventLogChildEnum.LogAddPolicyOperations, new SendSyslogMessageDto() { SamAccountName = SessionHelper.User.User.SamAccountName ?? "" }, "PS-102");
 
@@ -381,6 +384,11 @@ namespace SessionLimit.Data.Business.Services
                     }
 
                     await _policiesRepository.UpdateRange(policyList);
+
+                    var resDomain = (await _domainsRepository.SetCacheDomain()).FirstOrDefault(p => p.ObjectGUID == SessionHelper.User.DomainObjectGuid);
+                    if (resDomain != null)
+                        foreach (var item in policyList)
+                            await _policyChangeLogRepository.Add(new t_PolicyChangeLog { PolicyId = item.Id, DomainNetBIOS = resDomain.NetBIOS, Username = SessionHelper.User.User.SamAccountName, PolicyName = item.Name, CreatedAt = DateTime.UtcNow, CreatedBy = SessionHelper.User.User.ObjectGuid });
                 }
 
                 return new ResultItem(true, null, MessageConstants.UpdateSuccess, HttpStatusCode.OK, string.Empty);
