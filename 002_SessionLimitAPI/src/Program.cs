@@ -15,7 +15,6 @@ using SessionLimit.Web.Common.Helpers;
 
 // The code writes local times into timestamp columns (see shared design, database stand-in).
 AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
 
 var builder = WebApplication.CreateBuilder(args);
 var configuration = builder.Configuration;

@@ -59,13 +59,12 @@ namespace SessionLimit.Data.Business.Services
         {
             try
             {
-                var entity = await _settingsRepository.Get(a => a.IsDeleted == 0 && a.RowGUID == SettingsType.BuiltInUserSettings);
-                if (entity == null || pPassword.IsNullOrEmpty())
+                if (pPassword.IsNullOrEmpty())
                 {
                     return false;
                 }
 
-                var builtInUser = Singleton<JsonHelper>.Instance.DeserializeObject<BuiltInUserSettingsDto>(entity.JSON);
+                var builtInUser = await GetSettings<BuiltInUserSettingsDto>(SettingsType.BuiltInUserSettings);
                 if (builtInUser == null || builtInUser.Password.IsNullOrEmpty())
                 {
                     return false;
@@ -86,7 +85,7 @@ namespace SessionLimit.Data.Business.Services
         {
             try
             {
-                var entity = await _settingsRepository.Get(a => a.IsDeleted == 0 && a.RowGUID == settingsGuid);
+                var entity = await GetRow(settingsGuid);
                 if (entity == null)
                 {
                     return new ResultItem(false, null, MessageConstants.NoRecordFound, HttpStatusCode.OK);
@@ -106,7 +105,7 @@ namespace SessionLimit.Data.Business.Services
             try
             {
                 var userGuid = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
-                var entity = await _settingsRepository.Get(a => a.IsDeleted == 0 && a.RowGUID == settingsDto.RowGUID);
+                var entity = await GetRow(settingsDto.RowGUID);
                 bool isAdd = entity == null;
                 if (isAdd)
                 {
@@ -169,7 +168,7 @@ namespace SessionLimit.Data.Business.Services
                     list[index] = syslogSetting;
                 }
 
-                return await SaveSyslogSettings(list);
+                return await SaveSettings(SettingsType.SyslogSettings, "SyslogSettings", list);
             }
             catch (Exception ex)
             {
@@ -188,7 +187,7 @@ namespace SessionLimit.Data.Business.Services
                     return new ResultItem(false, null, MessageConstants.NoRecordFound, HttpStatusCode.OK);
                 }
 
-                var result = await SaveSyslogSettings(list);
+                var result = await SaveSettings(SettingsType.SyslogSettings, "SyslogSettings", list);
                 return new ResultItem(result.IsOk, null, result.IsOk ? MessageConstants.DeletedSuccess : MessageConstants.DeletedFail, result.StatusCode);
             }
             catch (Exception ex)
@@ -234,10 +233,10 @@ namespace SessionLimit.Data.Business.Services
                     return new ResultItem(false, null, MessageConstants.CheckLanguage(check.message), HttpStatusCode.BadRequest);
                 }
 
-                var licenseSettings = await GetLicenseSettings() ?? new LicenseSettingsDto();
+                var licenseSettings = await GetSettings<LicenseSettingsDto>(SettingsType.LicenseSettings) ?? new LicenseSettingsDto();
                 licenseSettings.SelectedLicenseType = (long)LicenseTypeEnum.Offline;
                 licenseSettings.OfflineLicense = offlineLicense;
-                return await SaveLicenseSettings(licenseSettings);
+                return await SaveSettings(SettingsType.LicenseSettings, "LicenseSettings", licenseSettings);
             }
             catch (Exception ex)
             {
@@ -259,7 +258,7 @@ namespace SessionLimit.Data.Business.Services
                     return new ResultItem(false, null, MessageConstants.LicenseNotFound, HttpStatusCode.OK);
                 }
 
-                var licenseSettings = await GetLicenseSettings() ?? new LicenseSettingsDto();
+                var licenseSettings = await GetSettings<LicenseSettingsDto>(SettingsType.LicenseSettings) ?? new LicenseSettingsDto();
                 var onlineLicense = licenseSettings.OnlineLicense ?? new OnlineLicenseDto { ProductGuid = ApplicationStatics.ProcudctGUID };
                 onlineLicense.MachineID = LicenseHelper.Instance.GetMachineId();
 
@@ -283,7 +282,7 @@ namespace SessionLimit.Data.Business.Services
                 onlineLicense.CustomerPassword = item.Password.ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
                 licenseSettings.SelectedLicenseType = (long)LicenseTypeEnum.Online;
                 licenseSettings.OnlineLicense = onlineLicense;
-                return await SaveLicenseSettings(licenseSettings);
+                return await SaveSettings(SettingsType.LicenseSettings, "LicenseSettings", licenseSettings);
             }
             catch (Exception ex)
             {
@@ -503,38 +502,29 @@ namespace SessionLimit.Data.Business.Services
             }
         }
 
+        private Task<t_Settings> GetRow(Guid settingsGuid) => _settingsRepository.Get(a => a.IsDeleted == 0 && a.RowGUID == settingsGuid);
+
+        /// <summary>
+        /// The object kept as JSON in one settings row; default when the row is missing.
+        /// </summary>
+        private async Task<T> GetSettings<T>(Guid settingsGuid)
+        {
+            var entity = await GetRow(settingsGuid);
+            return entity == null ? default : Singleton<JsonHelper>.Instance.DeserializeObject<T>(entity.JSON);
+        }
+
         /// <summary>
         /// The list kept as JSON in one settings row; empty when the row is missing.
         /// </summary>
-        private async Task<List<T>> GetSettingsList<T>(Guid settingsGuid)
-        {
-            var entity = await _settingsRepository.Get(a => a.IsDeleted == 0 && a.RowGUID == settingsGuid);
-            return (entity == null ? null : Singleton<JsonHelper>.Instance.DeserializeObject<List<T>>(entity.JSON)) ?? new List<T>();
-        }
+        private async Task<List<T>> GetSettingsList<T>(Guid settingsGuid) => await GetSettings<List<T>>(settingsGuid) ?? new List<T>();
 
-        private async Task<ResultItem> SaveSyslogSettings(List<SyslogSettingsDto> list)
+        private async Task<ResultItem> SaveSettings(Guid settingsGuid, string settingsName, object value)
         {
             return await AddOrUpdateSettingsAsync(new t_SettingsDto
             {
-                RowGUID = SettingsType.SyslogSettings,
-                SettingsName = "SyslogSettings",
-                JSON = Singleton<JsonHelper>.Instance.SerializeObject(list)
-            });
-        }
-
-        private async Task<LicenseSettingsDto> GetLicenseSettings()
-        {
-            var entity = await _settingsRepository.Get(a => a.IsDeleted == 0 && a.RowGUID == SettingsType.LicenseSettings);
-            return entity == null ? null : Singleton<JsonHelper>.Instance.DeserializeObject<LicenseSettingsDto>(entity.JSON);
-        }
-
-        private async Task<ResultItem> SaveLicenseSettings(LicenseSettingsDto licenseSettings)
-        {
-            return await AddOrUpdateSettingsAsync(new t_SettingsDto
-            {
-                RowGUID = SettingsType.LicenseSettings,
-                SettingsName = "LicenseSettings",
-                JSON = Singleton<JsonHelper>.Instance.SerializeObject(licenseSettings)
+                RowGUID = settingsGuid,
+                SettingsName = settingsName,
+                JSON = Singleton<JsonHelper>.Instance.SerializeObject(value)
             });
         }
 
@@ -546,7 +536,7 @@ namespace SessionLimit.Data.Business.Services
         {
             try
             {
-                var licenseSettings = await GetLicenseSettings();
+                var licenseSettings = await GetSettings<LicenseSettingsDto>(SettingsType.LicenseSettings);
                 if (licenseSettings == null || licenseSettings.SelectedLicenseType != (long)licenseType)
                 {
                     return new ResultItem(false, null, MessageConstants.LicenseNotFound, HttpStatusCode.OK);

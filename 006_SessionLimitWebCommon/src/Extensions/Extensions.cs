@@ -4,7 +4,6 @@ using System.Net;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
-using Newtonsoft.Json;
 using SessionLimit.Web.Common.IPCalculator;
 
 namespace SessionLimit.Web.Common.Extensions
@@ -140,14 +139,9 @@ namespace SessionLimit.Web.Common.Extensions
         #endregion
 
         #region Json
-        private static readonly JsonSerializerSettings _jsonSettings = new JsonSerializerSettings
-        {
-            ReferenceLoopHandling = ReferenceLoopHandling.Ignore
-        };
+        public static string Serialize(this object value) => JsonHelper.Instance.SerializeObject(value);
 
-        public static string Serialize(this object value) => JsonConvert.SerializeObject(value, _jsonSettings);
-
-        public static T Deserialize<T>(this string json) => string.IsNullOrEmpty(json) ? default : JsonConvert.DeserializeObject<T>(json, _jsonSettings);
+        public static T Deserialize<T>(this string json) => JsonHelper.Instance.DeserializeObject<T>(json);
 
         public static T DeserializeObject<T>(this string json) => json.Deserialize<T>();
         #endregion
@@ -374,25 +368,13 @@ namespace SessionLimit.Web.Common.Extensions
             return (list, string.Empty);
         }
 
-        private static T ConvertTo<T>(LdapResponseDto dto)
-        {
-            if (dto is T same)
-                return same;
-
-            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(dto));
-        }
+        private static T ConvertTo<T>(LdapResponseDto dto) => JsonHelper.Instance.DeserializeObject<T>((object)dto);
 
         /// <summary>
-        /// The search root of the domain, bound like LdapHelper binds it.
+        /// The search root of the domain, bound as LdapHelper binds it.
         /// </summary>
         private static DirectoryEntry GetRootEntry(ActiveDirectorySettingsDto settings)
-        {
-            var authentication = settings.TLS ? AuthenticationTypes.Encryption | AuthenticationTypes.Secure : AuthenticationTypes.Secure;
-
-            return settings.AdAuthentication
-                ? new DirectoryEntry($"LDAP://{settings.FQDN}:{settings.Port}", settings.UserName, settings.Password.ToDecrypt(ApplicationStatics.ProcudctGUIDStr), authentication)
-                : new DirectoryEntry($"LDAP://{settings.FQDN}:{settings.Port}", null, null, authentication);
-        }
+            => LdapHelper.Instance.GetDirectoryConnectionObjectAsync(settings).GetAwaiter().GetResult();
 
         private static LdapResponseDto MapResult(SearchResult result, ActiveDirectorySettingsDto settings, DirectoryEntry root)
         {

@@ -377,7 +377,7 @@ namespace SessionLimit.Web.Common.Helpers
         /// A <see cref="DirectoryEntry"/> object representing the connection to the specified Active
         /// Directory based on the provided settings.
         /// </returns>
-        private async Task<DirectoryEntry> GetDirectoryConnectionObjectAsync(ActiveDirectorySettingsDto activeDirectorySettingsItem)
+        internal async Task<DirectoryEntry> GetDirectoryConnectionObjectAsync(ActiveDirectorySettingsDto activeDirectorySettingsItem)
         {
             try
             {

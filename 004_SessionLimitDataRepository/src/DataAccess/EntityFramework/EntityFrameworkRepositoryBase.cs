@@ -241,22 +241,10 @@ namespace SessionLimit.Data.Repository.DataAccess.EntityFramework
             return await UpdateRange(pEntities);
         }
 
-        public async Task<bool> BulkInsertAsync(IEnumerable<TEntity> pEntities)
-        {
-            try
-            {
-                db.ChangeTracker.Clear();
-
-                await db.AddRangeAsync(pEntities);
-                await db.SaveChangesAsync();
-                return true;
-            }
-            catch (Exception ex)
-            {
-                Singleton<LogHelper>.Instance.Write(ex.ToString(), 1009, true, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return false;
-            }
-        }
+        /// <summary>
+        /// Plain EF insert (AddRange, which logs a failure); false when it fails.
+        /// </summary>
+        public async Task<bool> BulkInsertAsync(IEnumerable<TEntity> pEntities) => await AddRange(pEntities) != null;
 
         public async Task<bool> BulkUpdateAsync(IEnumerable<TEntity> pEntities, List<string> propertiesToInclude = null)
         {
