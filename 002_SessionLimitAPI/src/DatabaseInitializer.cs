@@ -67,7 +67,8 @@ namespace SessionLimit.API
 
         /// <summary>
         /// One scope row for each member of each enum whose values sit in a ParentScopeEnum block
-        /// (Id = value, ParentId = the block), and one for each block itself.
+        /// (Id = value, ParentId = the block), every UserActivityEnum member under EventType, and one
+        /// for each block itself.
         /// </summary>
         private static void SeedScopes(SessionLimit20Arge db)
         {
@@ -80,7 +81,7 @@ namespace SessionLimit.API
                 foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
                 {
                     var value = Convert.ToInt64(field.GetRawConstantValue());
-                    var parent = BlockOf(value);
+                    var parent = type == typeof(UserActivityEnum) ? (long)ParentScopeEnum.EventType : BlockOf(value);
                     if (parent == null || scopes.ContainsKey(value))
                         continue;
                     var name = field.GetCustomAttribute<DisplayAttribute>()?.Name ?? field.Name;

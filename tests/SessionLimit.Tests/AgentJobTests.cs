@@ -183,6 +183,19 @@ namespace SessionLimit.Tests
             // The logoff closes the session; the agent list, detail and dashboard follow.
             await AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1003, 3) });
             Assert.Equal(0, Count("SELECT COUNT(*) FROM \"t_Sessions\" WHERE \"SessionEnd\" IS NULL"));
+            // A remote session is stored and listed; a heartbeat that no longer lists it ends it with its end event.
+            var remoteGuid = Guid.NewGuid();
+            SessionPolicyDto Remote(long activity, int minute)
+            {
+                var user = Alice(logonAt, logonAt.AddMinutes(minute));
+                (user.IsRemote, user.SessionId, user.LogonUniqueId) = (true, 3, "alice-remote-1");
+                return new() { ComputerItem = Computer(), SessionGUID = remoteGuid, UserInformation = user, UserActivity = activity, CreateDate = logonAt.AddMinutes(minute) };
+            }
+            await AgentAsync(agent, "Event/OfflineEventAdd", new[] { Remote(2000, 4), Remote(2002, 5) });
+            Assert.Equal("RemoteLock", (string)(await PortalAsync(portal, $"Computer/GetComputerOpenSessions?computerId={computerId}"))["data"].Single()["sessionLastEvent"]);
+            await AgentAsync(agent, "Computer/SendHeartBeat", Computer());
+            Assert.Equal(0, Count("SELECT COUNT(*) FROM \"t_Sessions\" WHERE \"SessionEnd\" IS NULL"));
+            Assert.Equal(3, Count("SELECT COUNT(*) FROM \"t_Events\" WHERE \"ActivityTypeScopeId\" IN (2000, 2002, 3004)"));
             var detail = await PortalAsync(portal, $"Computer/GetAgentDetail?computerId={computerId}");
             Assert.Equal("2.0.2", (string)detail["data"]["agentVersion"]);
             Assert.Equal("127.0.0.1", (string)detail["data"]["ipAddress"]);

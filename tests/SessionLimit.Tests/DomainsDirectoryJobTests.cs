@@ -4,8 +4,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using SessionLimit.Model.DTOs.Agent.Request;
+using SessionLimit.Model.DTOs.WebApiPrivate;
+using SessionLimit.Model.Models;
 using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Extensions;
+using SessionLimit.Web.Common.Helpers;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -100,11 +103,25 @@ namespace SessionLimit.Tests
                 Assert.True((bool)byObject.Body["isOk"]);
                 Assert.Empty((JArray)byObject.Body["data"]);
 
+                // The tracker caches the domain list; deleting the only domain must empty it on the next pass.
+                for (var waited = 0; CacheHelper.Get<List<t_Domains>>(ApplicationStatics.ProcudctGUIDStr + "_Domains") == null; waited++)
+                {
+                    Assert.True(waited < 30, "the tracker did not cache the domains");
+                    await Task.Delay(1000);
+                }
+
                 // Delete is soft: a second delete fails, and adding the domain again brings back the same row.
                 Assert.Equal("The record was deleted.", (string)(await PortalAsync(root, $"Domains/DeleteByGuid?guid={SampleGuid}", new { })).Body["message"]);
                 var again = await PortalAsync(root, $"Domains/DeleteByGuid?guid={SampleGuid}", new { });
                 Assert.Equal((HttpStatusCode.BadRequest, "The record could not be deleted."), (again.Status, (string)again.Body["message"]));
                 Assert.Equal("1|1", Rows("SELECT \"Id\", \"IsDeleted\" FROM \"t_Domains\"").Single());
+                // The tracker's next pass drops the deleted (only) domain from the cached lists.
+                for (var waited = 0; (await PortalAsync(root, "Domains/GetAllDomains")).Body["data"].HasValues; waited++)
+                {
+                    Assert.True(waited < 30, "the deleted domain stayed listed");
+                    await Task.Delay(1000);
+                }
+                Assert.False(JObject.Parse(await _factory.CreateClient().GetStringAsync("api/seslim/web/Login/GetDomains"))["data"].HasValues);
                 Assert.True((bool)(await PortalAsync(root, "Domains/AddDomain", Sample("Passw0rd!"))).Body["isOk"]);
                 Assert.Equal("1|0", Rows("SELECT \"Id\", \"IsDeleted\" FROM \"t_Domains\"").Single());
             }
@@ -192,9 +209,14 @@ namespace SessionLimit.Tests
             {
                 // Alice comes into the database through her portal sign-in, WS01 through its agent's heartbeat.
                 var (admin, _) = await _factory.AdminClientAsync();
-                var heartbeat = await _factory.CreateClient().PostAsync("api/seslim/Computer/SendHeartBeat",
-                    ApiFactory.AgentRequest(new HeartBeatRequestDto("WS01", "sample.local", "Windows 11", "2.0.1", "WS01-UID", new(), new() { "127.0.0.1" })));
-                Assert.Equal(HttpStatusCode.OK, heartbeat.StatusCode);
+                // Dave is logged on and no policy exists yet: the heartbeat is answered once the tracker has cached the (empty) policy maps.
+                var dave = new UserAgentDto { SessionId = 1, Domain = "SAMPLE", UserName = "dave", UserSID = "S-1-5-21-3623811015-3361044348-30300820-1107", LogonTime = DateTime.UtcNow, LogonUniqueId = "dave-1", IsValid = true, CreationDate = DateTime.UtcNow, LastActivityTime = DateTime.UtcNow };
+                for (var waited = 0; (await _factory.CreateClient().PostAsync("api/seslim/Computer/SendHeartBeat",
+                    ApiFactory.AgentRequest(new HeartBeatRequestDto("WS01", "sample.local", "Windows 11", "2.0.1", "WS01-UID", new() { dave }, new() { "127.0.0.1" })))).StatusCode != HttpStatusCode.OK; waited++)
+                {
+                    Assert.True(waited < 30, "the heartbeat with a logged-on user was refused");
+                    await Task.Delay(1000);
+                }
                 const string alice = "m.\"UserId\" = (SELECT \"Id\" FROM \"t_Users\" WHERE \"SamAccountName\" = 'alice')";
                 const string ws01 = "m.\"ComputerId\" = (SELECT \"Id\" FROM \"t_Computers\" WHERE \"Name\" = 'WS01')";
                 Assert.Equal(new[] { "IT Staff", "Staff" }, Memberships(alice));
@@ -220,6 +242,7 @@ namespace SessionLimit.Tests
                 }
                 Assert.Equal(new[] { "Helpdesk", "IT Staff", "Staff" }, Memberships(alice));
                 Assert.Equal(new[] { "Workstations" }, Memberships(ws01));
+                Assert.Equal("2.0.1|Windows 11", Rows("SELECT \"AgentVersion\", \"OperatingSystem\" FROM \"t_Computers\" WHERE \"Name\" = 'WS01'").Single());
                 Assert.Equal("+905559990001", Rows("SELECT \"Phone\" FROM \"t_Users\" WHERE \"SamAccountName\" = 'alice'").Single().ToDecrypt(ApplicationStatics.ProcudctGUIDStr));
                 Assert.Single(Rows("SELECT 1 FROM \"t_ADObjects\" WHERE \"Name\" = 'Helpdesk'"));
             }

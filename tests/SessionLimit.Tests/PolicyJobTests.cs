@@ -164,6 +164,11 @@ namespace SessionLimit.Tests
             Assert.Equal(new[] { "IT Staff", "bob" }, grid["rows"].Select(r => (string)r["samAccountName"]).OrderBy(s => s, StringComparer.Ordinal));
             Assert.All(grid["rows"], r => Assert.Equal("Protected", (string)r["protectionTypeScopeName"]));
 
+            // The same request with bob and the group unprotected changes both flags.
+            bob[0]["IsProtected"] = itStaff[0]["IsProtected"] = false;
+            Assert.Equal(MessageConstants.UpdateSuccess, (string)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(bob[0], itStaff[0]) })).Body["message"]);
+            Assert.All((JArray)(await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"], m => Assert.False((bool)m["isProtected"]));
+
             // Sending only bob leaves the group out: its map is retired.
             Assert.Equal(MessageConstants.UpdateSuccess, (string)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(bob[0]) })).Body["message"]);
             Assert.Single((JArray)(await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"]);
@@ -171,7 +176,7 @@ namespace SessionLimit.Tests
             Assert.True((bool)(await Send(admin, Spp + $"DeletePolicyUserMaps?policyId={policy}", new { })).Body["isOk"]);
             Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"].Type);
             Assert.Equal(0, (int)(await Send(admin, Spp + "GetPaginationData", new { GlobalSearch = "Staff Limits", CurPage = 1, PageSize = 20 })).Body["data"]["totalRowCount"]);
-            Assert.Equal(4, ChangeLogRows(policy));
+            Assert.Equal(5, ChangeLogRows(policy));
         }
 
         [Fact]
@@ -180,9 +185,10 @@ namespace SessionLimit.Tests
             var (admin, domainGuid) = await Admin();
             var policy = await AddPolicy(admin, "Exempt Check");
             var itStaff = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "IT Staff");
-            await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = itStaff });
+            var bob = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "bob");
+            await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(itStaff[0], bob[0]) });
             var group = (JObject)itStaff[0];
-            group["Id"] = (long)(await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"][0]["adObjectId"];
+            group["Id"] = (long)(await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"].Single(m => m["adObjectId"].Type != JTokenType.Null)["adObjectId"];
 
             var unprotected = await Send(admin, Spp + "AddUserAndGroupUnprotected", new JArray(group));
             Assert.Equal(MessageConstants.AddSuccess, (string)unprotected.Body["message"]);
@@ -192,6 +198,10 @@ namespace SessionLimit.Tests
             // Sending the group again replaces its unprotected link instead of adding a second one.
             await Send(admin, Spp + "AddUserAndGroupUnprotected", new JArray(group));
             Assert.Equal(1, Scalar($"SELECT COUNT(*) FROM \"t_PolicyUserMaps\" WHERE \"ADObjectId\" = {group["Id"]} AND NOT \"IsProtected\" AND \"IsDeleted\" = 0 AND \"PolicyId\" IS NULL"));
+
+            // A user taken from the picker (Id 0) is linked through its own user row.
+            Assert.Equal(MessageConstants.AddSuccess, (string)(await Send(admin, Spp + "AddUserAndGroupUnprotected", bob)).Body["message"]);
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM \"t_PolicyUserMaps\" m JOIN \"t_Users\" u ON u.\"Id\" = m.\"UserId\" WHERE u.\"SamAccountName\" = 'bob' AND m.\"ADObjectId\" IS NULL AND NOT m.\"IsProtected\" AND m.\"IsDeleted\" = 0 AND m.\"PolicyId\" IS NULL"));
         }
 
         [Fact]

@@ -345,6 +345,7 @@ namespace SessionLimit.Tests
             await CallAsync(admin, "TFAPolicy/AddTFAPolicy", new { Name = "UsersMfa", RemoteMfaEnabled = true, InteractiveMfaEnabled = true, IsAuthenticationEnabled = true, MaxAttemptCount = 3 });
             var mfaId = (long)(await CallAsync(admin, "TFAPolicy/GetAllTFAPolicy")).Body["data"].Single(p => (string)p["name"] == "UsersMfa")["id"];
             var users = new[] { new { Id = bobId, AdObjectTypeScopeId = 7003 }, new { Id = daveId, AdObjectTypeScopeId = 7003 } };
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.UpdateFail), await Message(CallAsync(admin, "Users/UsersChangeType", new { UserIdList = users, UserTypeScopeId = 11003 })));
             Assert.True((bool)(await CallAsync(admin, "Users/UsersChangeType", new { UserIdList = users, UserTypeScopeId = 11003, PolicyId = policyId })).Body["isOk"]);
             Assert.Equal(2L, (long)Scalar($"SELECT COUNT(*) FROM \"t_Users\" u JOIN \"t_PolicyUserMaps\" m ON m.\"UserId\" = u.\"Id\" AND m.\"IsDeleted\" = 0 WHERE u.\"UserTypeScopeId\" = 11003 AND m.\"PolicyId\" = {policyId}"));
             Assert.True((bool)(await CallAsync(admin, "Users/UserSetPolicy", new { UserId = bobId, PolicyId = policyId, MfaId = mfaId })).Body["isOk"]);

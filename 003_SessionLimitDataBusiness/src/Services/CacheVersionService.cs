@@ -114,9 +114,7 @@ namespace SessionLimit.Data.Business.Services
             {
                 var cacheKey = $"{ApplicationStatics.ProcudctGUIDStr}_Domains";
                 var list = await _domainsRepository.GetDomainListForCache();
-                // An empty or null result leaves the previous cached list untouched. The method
-                // still returns true, so the version is marked current.
-                if (list != null && list.Count > 0)
+                if (list != null)
                 {
                     CacheHelper.Remove(cacheKey);
                     new CachedItem<List<t_Domains>?>(cacheKey, list, CacheDurationEnum.Minute15);
@@ -135,9 +133,7 @@ namespace SessionLimit.Data.Business.Services
 
                 var cacheKey = $"{ApplicationStatics.ProcudctGUIDStr}_Settings";
                 var list = await _settingsRepository.GetList(p => p.IsDeleted == 0, null);
-                // Same rule as for domains: no rows means the old settings entry stays and the
-                // version still advances.
-                if (list != null && list.Count > 0)
+                if (list != null)
                 {
                     CacheHelper.Remove(cacheKey);
                     new CachedItem<List<t_Settings>?>(cacheKey, list, CacheDurationEnum.Minute15);
@@ -160,7 +156,7 @@ namespace SessionLimit.Data.Business.Services
                 // Maps whose Mfa policy is deleted are filtered out, even if the map row itself is
                 // live.
                 var list = await _mfaMapsRepository.GetList(p => p.IsDeleted == 0 && p.Mfa.IsDeleted == 0, includes);
-                if (list != null && list.Count > 0)
+                if (list != null)
                 {
                     CacheHelper.Remove(cacheKey);
                     new CachedItem<List<t_MfaMaps>?>(cacheKey, list, CacheDurationEnum.Minute15);
@@ -179,9 +175,7 @@ namespace SessionLimit.Data.Business.Services
             {
                 var cacheKey = $"{ApplicationStatics.ProcudctGUIDStr}_PolicyUserMaps";
                 var list = await _policyUserMapsRepository.GetPolicyUserMapsForCache();
-                // Same rule as for the other lists: an empty result keeps the earlier cached
-                // policy maps.
-                if (list != null && list.Count > 0)
+                if (list != null)
                 {
                     CacheHelper.Remove(cacheKey);
                     new CachedItem<List<t_PolicyUserMaps>?>(cacheKey, list, CacheDurationEnum.Minute15);

@@ -1034,6 +1034,8 @@ namespace SessionLimit.Data.Business.Services
                             var resADObjectSyncList = await _aDObjectsService.ADObjectSync(computerMapped.FullList);
 
                             computerMapped.Computer.IsDeleted = 0;
+                            computerMapped.Computer.AgentVersion = item.AgentVersion;
+                            computerMapped.Computer.OperatingSystem = item.OperatingSystem;
                             computers.Add(computerMapped.Computer);
                             var resADObjectMapsList = await _aDObjectMapsService.ADObjectMapUserForAdSync(resADObjectSyncList, pComputerId: item.Id);
                             addedADObjectMapsList.AddRange(resADObjectMapsList.Item1);

@@ -310,12 +310,12 @@ namespace SessionLimit.Data.Business.Services
                                 objectslist = (await _usersRepository.Update(objectslist));
                             }
                             // Any live mapping for this user is reused even if it belongs to
-                            // another policy, and it is moved onto this policy. Its IsProtected
-                            // value is left unchanged here, whereas the first-assignment path
-                            // below also copies the requested flag.
+                            // another policy, and it is moved onto this policy with the requested
+                            // flag, as the first-assignment path below sets it.
                             var oPolicyUserMap = await _policyUserMapsRepository.Get(p => p.UserId == objectslist.Id && p.IsDeleted == 0);
                             if (oPolicyUserMap != null)
                             {
+                                oPolicyUserMap.IsProtected = item.IsProtected.Value;
                                 oPolicyUserMap.ModifiedAt = DateTime.UtcNow;
                                 oPolicyUserMap.ModifiedBy = SessionHelper.User.User.ObjectGuid == System.Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                                 oPolicyUserMap.PolicyId = test.PolicyId;

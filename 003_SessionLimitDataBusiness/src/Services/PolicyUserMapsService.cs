@@ -242,6 +242,7 @@ namespace SessionLimit.Data.Business.Services
             {
                 foreach (ADSearchResponseDto oItem in pADSearchResponseDto)
                 {
+                    long? userId = null;
                     List<t_Users> userList = await _usersRepository.GetList(a => a.ObjectGUID == oItem.ObjectGuid && a.DomainId == oItem.DomainId, new string[] { "Domain" });
 
                     // Groups are t_ADObjects rows, so only a user item needs a t_Users row here.
@@ -254,6 +255,7 @@ namespace SessionLimit.Data.Business.Services
                     {
                         #region USER
                         t_Users userItem = userList.FirstOrDefault() ?? throw new Exception(MessageConstants.NotLookup);
+                        userId = userItem.Id;
 
                         if (userItem != null && userItem.Id > 0)
                         {
@@ -362,12 +364,13 @@ namespace SessionLimit.Data.Business.Services
 
 
                     #region POLICY USER
-                    // The new link has no PolicyId and takes the item's Id as its ADObjectId, for
-                    // both users and groups. It is added even when the user branch found nothing
-                    // to clear.
+                    // The new link has no PolicyId. A user's link takes the user's row as its
+                    // UserId, a group's takes the item's Id as its ADObjectId. It is added even
+                    // when the user branch found nothing to clear.
                     _ = await _policyUserMapsRepository.Add(new t_PolicyUserMaps()
                     {
-                        ADObjectId = oItem.Id,
+                        ADObjectId = userId == null ? oItem.Id : null,
+                        UserId = userId,
                         IsProtected = false,
                         CreatedAt = DateTime.UtcNow,
                         CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid,

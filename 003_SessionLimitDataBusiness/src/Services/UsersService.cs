@@ -1372,7 +1372,9 @@ namespace SessionLimit.Data.Business.Services
                 if (oUserList.Count > 0)
                 {
 
-                    await UsersChangeType(oUserList, usersChangeTypeDto.UserTypeScopeId, usersChangeTypeDto.PolicyId);
+                    var resUsers = await UsersChangeType(oUserList, usersChangeTypeDto.UserTypeScopeId, usersChangeTypeDto.PolicyId);
+                    if (!resUsers.IsOk)
+                        return resUsers;
                 }
 
                 if (oADList.Count > 0)
