@@ -24,6 +24,10 @@ namespace SessionLimit.Model
             /// </summary>
             public bool? UseAuthorizeRequest { get; set; }
             public TokenRequestItem TokenRequestItem { get; set; }
+            public string UserName { get; set; }
+            public string Password { get; set; }
+            public string Originator { get; set; }
+            public string Token { get; set; }
         }
         public class TokenOptionItem
         {

@@ -226,7 +226,8 @@ namespace SessionLimit.Tests
                     var context = await gateway.GetContextAsync();
                     using (var reader = new StreamReader(context.Request.InputStream))
                         lock (texts) texts.Add(context.Request.Url.PathAndQuery + " " + reader.ReadToEnd());
-                    context.Response.Close();
+                    // NetGSM reads the first word of the answer as its status, "00" = accepted.
+                    context.Response.Close(System.Text.Encoding.ASCII.GetBytes(context.Request.Url.Query.Contains("usercode=") ? "00 " + texts.Count : ""), false);
                 }
             });
             var provider = JsonConvert.SerializeObject(new { MethodType = "POST", ApiUrl = prefix + "send?to=<@PHONE>", HttpAccept = "application/json", ContentType = "application/json", RequestBody = "{\"text\":\"<@MESSAGE>\"}" });
@@ -260,6 +261,20 @@ namespace SessionLimit.Tests
             Assert.False(await OtpAsync(second.Id, second.Code));
             Assert.Equal(1, Count("SELECT COUNT(*) FROM \"t_ActivityDeniedLogs\" WHERE \"ActivityTypeScopeId\" = 4002"));
             Assert.False(await OtpAsync(999999, "000000"));
+
+            // NetGSM and TTMesajOTP settings reach the gateway with their credentials.
+            foreach (var (kind, settings, sent) in new[] {
+                (3, (object)new { ApiUrl = prefix + "netgsm", UserName = "sl-user", Password = "sl-pass", Originator = "SAMPLE" }, "/netgsm?usercode=sl-user&password=sl-pass&gsmno="),
+                (4, new { ApiUrl = prefix + "otp", UserName = "sl-user", Password = "sl-pass", Originator = "SAMPLE", Token = "sl-token" }, "/otp username=sl-user&password=sl-pass&originator=SAMPLE&token=sl-token&phone=") })
+            {
+                Assert.True((bool)(await PortalAsync(portal, "Settings/AddOrUpdateSMSSettings", new { smsProviderEnum = kind, smsProvider = JsonConvert.SerializeObject(settings) }))["isOk"]);
+                var selected = (await AgentAsync(agent, "Mfa/UserMfaSelected", new UserMfaSelectedRequestDto { MfaOptionScopeId = 10001, UserSid = AliceSid, ComputerUId = "WS02-UID" })).Body["data"];
+                string text;
+                lock (texts) text = texts.Last();
+                Assert.StartsWith(sent, text);
+                Assert.Contains((string)selected["referenceCode"], text);
+                Assert.True(await OtpAsync((long)selected["mfaValidationId"], Regex.Match(Uri.UnescapeDataString(text), @"\b\d{6}\b").Value));
+            }
             gateway.Stop();
         }
     }

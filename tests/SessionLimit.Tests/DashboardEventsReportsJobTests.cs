@@ -171,6 +171,8 @@ namespace SessionLimit.Tests
             Assert.Empty((await OkAsync(admin, "web/Event/GetUserLast20Event?id=999"))["data"]["eventList"]);
             var open = (await OkAsync(admin, $"web/Event/GetOpenSessionPaginationData?pUserId={bobId}", new { CurPage = 1, PageSize = 10 }))["data"];
             Assert.Equal(new[] { "WS01", "WS02" }, open["rows"].Select(r => (string)r["computerName"]).OrderBy(n => n));
+            var filtered = (await OkAsync(admin, $"web/Event/GetOpenSessionPaginationData?pUserId={bobId}", new { CurPage = 1, PageSize = 10, Filters = new { computerName = new { value = "WS01", matchMode = "contains" } } }))["data"];
+            Assert.Equal("WS01", (string)filtered["rows"].Single()["computerName"]);
             var timeline = (await OkAsync(admin, "web/Event/GetUserAllEventPaginationData", ws01Filter))["data"];
             Assert.Equal(3, (int)timeline["total"]);
             var span = timeline["timelineSessonDtoList"].Single();

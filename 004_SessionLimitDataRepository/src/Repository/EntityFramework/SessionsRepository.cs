@@ -59,8 +59,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                         dynamic filterValue = JObject.Parse(Convert.ToString(item.Value));
                         string rawValue = filterValue.value;
                         // This lowered value is used for the text filters, and the Contains checks
-                        // compare against it. Whether those checks are case-insensitive depends on
-                        // how the column is collated in the database.
+                        // compare the lowered columns against it.
                         var oVal = rawValue.ToLowerEng();
                         var matchMode = ((string)filterValue.matchMode).ToFirstCharUpper();
 
@@ -72,15 +71,15 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                             switch (itemKey)
                             {
                                 case "AgentVersion":
-                                    sqlData = sqlData.Where(x => x.Computer.AgentVersion.Contains(oVal));
+                                    sqlData = sqlData.Where(x => x.Computer.AgentVersion.ToLower().Contains(oVal));
                                     break;
 
                                 case "ComputerName":
-                                    sqlData = sqlData.Where(x => x.Computer.Name.Contains(oVal));
+                                    sqlData = sqlData.Where(x => x.Computer.Name.ToLower().Contains(oVal));
                                     break;
 
                                 case "DomainName":
-                                    sqlData = sqlData.Where(x => x.Domain.FQDN.Contains(oVal));
+                                    sqlData = sqlData.Where(x => x.Domain.FQDN.ToLower().Contains(oVal));
                                     break;
 
                                 case "IsRemote":
@@ -117,19 +116,19 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                                 case "AgentVersion":
                                     var value = Convert.ToString(oVal).ToLowerEng();
 
-                                    sqlData = sqlData.Where(x => x.Computer.AgentVersion.Contains(value));
+                                    sqlData = sqlData.Where(x => x.Computer.AgentVersion.ToLower().Contains(value));
                                     break;
 
                                 case "ComputerName":
                                     value = Convert.ToString(oVal).ToLowerEng();
 
-                                    sqlData = sqlData.Where(x => x.Computer.Name.Contains(value));
+                                    sqlData = sqlData.Where(x => x.Computer.Name.ToLower().Contains(value));
                                     break;
 
                                 case "DomainName":
                                     value = Convert.ToString(oVal).ToLowerEng();
 
-                                    sqlData = sqlData.Where(x => x.Domain.FQDN.Contains(value));
+                                    sqlData = sqlData.Where(x => x.Domain.FQDN.ToLower().Contains(value));
                                     break;
 
                                 case "IsRemote":

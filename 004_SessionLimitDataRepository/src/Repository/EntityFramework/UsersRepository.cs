@@ -102,11 +102,9 @@ public class UsersRepository : EntityFrameworkRepositoryBase<t_Users, Model.Mode
                     {
                         string oValStr = pItem.GlobalSearch.ToLower();
 
-                        // The account name and scope name are lowered on both sides, but FQDN is
-                        // compared as stored against the lowered term, so its match depends on the
-                        // column's collation.
+                        // The account name, FQDN and scope name are lowered on both sides.
                         query = query.Where(x => x.SamAccountName.ToLower().Contains(oValStr) ||
-                                                 x.Domain.FQDN.Contains(oValStr) ||
+                                                 x.Domain.FQDN.ToLower().Contains(oValStr) ||
                                                  x.UsersTypeScope.ScopeName.ToLower().Contains(oValStr));
                     }
                 }
@@ -144,10 +142,10 @@ public class UsersRepository : EntityFrameworkRepositoryBase<t_Users, Model.Mode
                             query = query.Where(x => x.UsersTypeScope != null && x.UsersTypeScope.ScopeName.ToLower().Contains(oVal));
                             break;
                         case "Fqdn":
-                            query = query.Where(x => x.Domain.FQDN.Contains(oVal));
+                            query = query.Where(x => x.Domain.FQDN.ToLower().Contains(oVal));
                             break;
                         case "SamAccountName":
-                            query = query.Where(x => x.SamAccountName.Contains(oVal));
+                            query = query.Where(x => x.SamAccountName.ToLower().Contains(oVal));
                             break;
                         case "LastLogonTimeStamp":
                             // An unparsable date falls back to today in UTC. The range covers that
@@ -192,11 +190,11 @@ public class UsersRepository : EntityFrameworkRepositoryBase<t_Users, Model.Mode
                             break;
                         case "Fqdn":
                             var valLow1 = Convert.ToString(val).ToLowerEng();
-                            query = query.Where(x => x.Domain.FQDN.Contains(valLow1));
+                            query = query.Where(x => x.Domain.FQDN.ToLower().Contains(valLow1));
                             break;
                         case "SamAccountName":
                             var valLow2 = Convert.ToString(val).ToLowerEng();
-                            query = query.Where(x => x.SamAccountName.Contains(valLow2));
+                            query = query.Where(x => x.SamAccountName.ToLower().Contains(valLow2));
                             break;
                         case "LastLogonTimeStamp":
                             // The date value is a JSON string array and only its first element is
