@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Net.Http.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -33,20 +32,12 @@ namespace SessionLimit.Tests
 
         private async Task<(HttpStatusCode Status, JObject Body)> AgentAsync(HttpClient agent, string path, object body, DateTime? validUntil = null, string signature = null)
         {
-            var response = await agent.PostAsync("api/seslim/" + path, ApiFactory.AgentRequest(body, validUntil, signature));
-            var text = await response.Content.ReadAsStringAsync();
-            _output.WriteLine($"{path} -> {(int)response.StatusCode} {text}");
-            return (response.StatusCode, JObject.Parse(text));
+            var (status, text) = await ApiFactory.SendAsync(agent, "api/seslim/" + path, ApiFactory.AgentRequest(body, validUntil, signature), _output);
+            return (status, JObject.Parse(text));
         }
 
-        private async Task<JObject> PortalAsync(HttpClient portal, string path, object body = null)
-        {
-            var response = body == null ? await portal.GetAsync("api/seslim/web/" + path)
-                : await portal.PostAsync("api/seslim/web/" + path, body as HttpContent ?? JsonContent.Create(body));
-            var text = await response.Content.ReadAsStringAsync();
-            _output.WriteLine($"{path} -> {(int)response.StatusCode} {text}");
-            return JObject.Parse(text);
-        }
+        private async Task<JObject> PortalAsync(HttpClient portal, string path, object body = null) =>
+            JObject.Parse((await ApiFactory.SendAsync(portal, "api/seslim/web/" + path, body, _output)).Text);
 
         private HttpClient Agent()
         {
@@ -84,11 +75,7 @@ namespace SessionLimit.Tests
                 bump.Parameters.AddWithValue("type", (long)cacheType);
                 bump.ExecuteNonQuery();
             }
-            for (var waited = 0; !await picked(); waited++)
-            {
-                Assert.True(waited < 30, "the tracker did not pick the change up");
-                await Task.Delay(1000);
-            }
+            await ApiFactory.WaitUntilAsync(picked, 30, "the tracker did not pick the change up");
         }
 
         [Fact]
@@ -166,11 +153,7 @@ namespace SessionLimit.Tests
             Assert.Equal(2, (int)seen[0]["winSessionId"]);
 
             // HeartBeatComputerSyncService and HeartBeatUserSyncService write the cached heartbeats on their next pass.
-            for (var waited = 0; Count("SELECT COUNT(*) FROM \"t_Computers\" WHERE \"AgentVersion\" = '2.0.2'") + Count("SELECT COUNT(*) FROM \"t_Users\" WHERE \"IsAgentUser\"") < 2; waited++)
-            {
-                Assert.True(waited < 90, "the heartbeat caches were not written");
-                await Task.Delay(1000);
-            }
+            await ApiFactory.WaitUntilAsync(() => Count("SELECT COUNT(*) FROM \"t_Computers\" WHERE \"AgentVersion\" = '2.0.2'") + Count("SELECT COUNT(*) FROM \"t_Users\" WHERE \"IsAgentUser\"") >= 2, 90, "the heartbeat caches were not written");
 
             var done = await AgentAsync(agent, "Action/MessageCompleted", new MessageCompletedDto { ActionId = (long)seen[0]["actionId"] });
             Assert.True((bool)done.Body["isOk"]);

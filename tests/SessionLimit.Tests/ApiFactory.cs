@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -7,6 +8,8 @@ using Npgsql;
 using SessionLimit.Model.DTOs.Agent.Request;
 using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Extensions;
+using Xunit;
+using Xunit.Abstractions;
 
 // The program keeps one service provider in a static (ServiceHelper), so programs run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -113,6 +116,32 @@ namespace SessionLimit.Tests
 
         /// <summary>A JSON body from Newtonsoft tokens (JsonContent would write them as arrays).</summary>
         public static StringContent Json(JToken token) => new(token.ToString(), System.Text.Encoding.UTF8, "application/json");
+
+        /// <summary>
+        /// A call as the portal or the agent makes it: GET without a body, POST with one (content as
+        /// given, Newtonsoft tokens as their JSON text, anything else as JSON); the status and the
+        /// answer's text, written to <paramref name="output"/> when one is given.
+        /// </summary>
+        public static async Task<(HttpStatusCode Status, string Text)> SendAsync(HttpClient client, string url, object body = null, ITestOutputHelper output = null)
+        {
+            var response = body == null ? await client.GetAsync(url)
+                : await client.PostAsync(url, body as HttpContent ?? (body is JToken token ? Json(token) : JsonContent.Create(body)));
+            var text = await response.Content.ReadAsStringAsync();
+            output?.WriteLine($"{url} -> {(int)response.StatusCode} {(text.Length > 600 ? text[..600] : text)}");
+            return (response.StatusCode, text);
+        }
+
+        /// <summary>Checks <paramref name="done"/> once a second until it holds; fails with <paramref name="because"/> after <paramref name="seconds"/> tries.</summary>
+        public static async Task WaitUntilAsync(Func<Task<bool>> done, int seconds, string because)
+        {
+            for (var waited = 0; !await done(); waited++)
+            {
+                Assert.True(waited < seconds, because);
+                await Task.Delay(1000);
+            }
+        }
+
+        public static Task WaitUntilAsync(Func<bool> done, int seconds, string because) => WaitUntilAsync(() => Task.FromResult(done()), seconds, because);
 
         protected override void Dispose(bool disposing)
         {

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -38,14 +37,8 @@ namespace SessionLimit.Tests
             _output = output;
         }
 
-        private async Task<(HttpStatusCode Status, string Text)> SendAsync(HttpClient client, string path, object body = null)
-        {
-            var response = body == null ? await client.GetAsync("api/seslim/" + path)
-                : await client.PostAsync("api/seslim/" + path, body as HttpContent ?? (body is JToken token ? ApiFactory.Json(token) : JsonContent.Create(body)));
-            var text = await response.Content.ReadAsStringAsync();
-            _output.WriteLine($"{path} -> {(int)response.StatusCode} {(text.Length > 600 ? text[..600] : text)}");
-            return (response.StatusCode, text);
-        }
+        private Task<(HttpStatusCode Status, string Text)> SendAsync(HttpClient client, string path, object body = null) =>
+            ApiFactory.SendAsync(client, "api/seslim/" + path, body, _output);
 
         private async Task<JObject> OkAsync(HttpClient client, string path, object body = null)
         {

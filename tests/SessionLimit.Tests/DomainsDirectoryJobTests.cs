@@ -33,10 +33,8 @@ namespace SessionLimit.Tests
             /// <summary>A portal call: GET without a body, POST with one; the status and the JSON answer.</summary>
             protected async Task<(HttpStatusCode Status, JObject Body)> PortalAsync(HttpClient portal, string path, object body = null)
             {
-                var response = body == null ? await portal.GetAsync("api/seslim/web/" + path) : await portal.PostAsJsonAsync("api/seslim/web/" + path, body);
-                var text = await response.Content.ReadAsStringAsync();
-                _output.WriteLine($"{path} -> {(int)response.StatusCode} {text}");
-                return (response.StatusCode, JObject.Parse(text));
+                var (status, text) = await ApiFactory.SendAsync(portal, "api/seslim/web/" + path, body, _output);
+                return (status, JObject.Parse(text));
             }
 
             protected static object Sample(string password, string mobileAttribute = "mobile", string userName = "administrator") =>
@@ -104,11 +102,7 @@ namespace SessionLimit.Tests
                 Assert.Empty((JArray)byObject.Body["data"]);
 
                 // The tracker caches the domain list; deleting the only domain must empty it on the next pass.
-                for (var waited = 0; CacheHelper.Get<List<t_Domains>>(ApplicationStatics.ProcudctGUIDStr + "_Domains") == null; waited++)
-                {
-                    Assert.True(waited < 30, "the tracker did not cache the domains");
-                    await Task.Delay(1000);
-                }
+                await ApiFactory.WaitUntilAsync(() => CacheHelper.Get<List<t_Domains>>(ApplicationStatics.ProcudctGUIDStr + "_Domains") != null, 30, "the tracker did not cache the domains");
 
                 // Delete is soft: a second delete fails, and adding the domain again brings back the same row.
                 Assert.Equal("The record was deleted.", (string)(await PortalAsync(root, $"Domains/DeleteByGuid?guid={SampleGuid}", new { })).Body["message"]);
@@ -116,11 +110,7 @@ namespace SessionLimit.Tests
                 Assert.Equal((HttpStatusCode.BadRequest, "The record could not be deleted."), (again.Status, (string)again.Body["message"]));
                 Assert.Equal("1|1", Rows("SELECT \"Id\", \"IsDeleted\" FROM \"t_Domains\"").Single());
                 // The tracker's next pass drops the deleted (only) domain from the cached lists.
-                for (var waited = 0; (await PortalAsync(root, "Domains/GetAllDomains")).Body["data"].HasValues; waited++)
-                {
-                    Assert.True(waited < 30, "the deleted domain stayed listed");
-                    await Task.Delay(1000);
-                }
+                await ApiFactory.WaitUntilAsync(async () => !(await PortalAsync(root, "Domains/GetAllDomains")).Body["data"].HasValues, 30, "the deleted domain stayed listed");
                 Assert.False(JObject.Parse(await _factory.CreateClient().GetStringAsync("api/seslim/web/Login/GetDomains"))["data"].HasValues);
                 Assert.True((bool)(await PortalAsync(root, "Domains/AddDomain", Sample("Passw0rd!"))).Body["isOk"]);
                 Assert.Equal("1|0", Rows("SELECT \"Id\", \"IsDeleted\" FROM \"t_Domains\"").Single());
@@ -211,12 +201,8 @@ namespace SessionLimit.Tests
                 var (admin, _) = await _factory.AdminClientAsync();
                 // Dave is logged on and no policy exists yet: the heartbeat is answered once the tracker has cached the (empty) policy maps.
                 var dave = new UserAgentDto { SessionId = 1, Domain = "SAMPLE", UserName = "dave", UserSID = "S-1-5-21-3623811015-3361044348-30300820-1107", LogonTime = DateTime.UtcNow, LogonUniqueId = "dave-1", IsValid = true, CreationDate = DateTime.UtcNow, LastActivityTime = DateTime.UtcNow };
-                for (var waited = 0; (await _factory.CreateClient().PostAsync("api/seslim/Computer/SendHeartBeat",
-                    ApiFactory.AgentRequest(new HeartBeatRequestDto("WS01", "sample.local", "Windows 11", "2.0.1", "WS01-UID", new() { dave }, new() { "127.0.0.1" })))).StatusCode != HttpStatusCode.OK; waited++)
-                {
-                    Assert.True(waited < 30, "the heartbeat with a logged-on user was refused");
-                    await Task.Delay(1000);
-                }
+                await ApiFactory.WaitUntilAsync(async () => (await _factory.CreateClient().PostAsync("api/seslim/Computer/SendHeartBeat",
+                    ApiFactory.AgentRequest(new HeartBeatRequestDto("WS01", "sample.local", "Windows 11", "2.0.1", "WS01-UID", new() { dave }, new() { "127.0.0.1" })))).StatusCode == HttpStatusCode.OK, 30, "the heartbeat with a logged-on user was refused");
                 const string alice = "m.\"UserId\" = (SELECT \"Id\" FROM \"t_Users\" WHERE \"SamAccountName\" = 'alice')";
                 const string ws01 = "m.\"ComputerId\" = (SELECT \"Id\" FROM \"t_Computers\" WHERE \"Name\" = 'WS01')";
                 Assert.Equal(new[] { "IT Staff", "Staff" }, Memberships(alice));
@@ -235,11 +221,7 @@ namespace SessionLimit.Tests
                 entries.Single(e => (string)e["sAMAccountName"] == "WS01$")["memberOf"] = new JArray();
                 File.WriteAllText(file, directory.ToString());
 
-                for (var waited = 0; Memberships(ws01).Count != 1 || Memberships(alice).Count != 3; waited++)
-                {
-                    Assert.True(waited < 120, "no sync pass picked the directory change up");
-                    await Task.Delay(1000);
-                }
+                await ApiFactory.WaitUntilAsync(() => Memberships(ws01).Count == 1 && Memberships(alice).Count == 3, 120, "no sync pass picked the directory change up");
                 Assert.Equal(new[] { "Helpdesk", "IT Staff", "Staff" }, Memberships(alice));
                 Assert.Equal(new[] { "Workstations" }, Memberships(ws01));
                 Assert.Equal("2.0.1|Windows 11", Rows("SELECT \"AgentVersion\", \"OperatingSystem\" FROM \"t_Computers\" WHERE \"Name\" = 'WS01'").Single());

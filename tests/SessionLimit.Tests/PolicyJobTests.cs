@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using SessionLimit.Web.Common.Constants;
@@ -32,9 +31,8 @@ namespace SessionLimit.Tests
 
         private static async Task<(HttpStatusCode Status, JObject Body)> Send(HttpClient client, string url, object body = null)
         {
-            var response = body == null ? await client.GetAsync(url)
-                : await client.PostAsync(url, body is JToken token ? ApiFactory.Json(token) : JsonContent.Create(body));
-            return (response.StatusCode, JObject.Parse(await response.Content.ReadAsStringAsync()));
+            var (status, text) = await ApiFactory.SendAsync(client, url, body);
+            return (status, JObject.Parse(text));
         }
 
         /// <summary>The portal's directory pickers: the search results with the flags the screen sets.</summary>
@@ -215,12 +213,8 @@ namespace SessionLimit.Tests
             // alice is a member of IT Staff; the directory sync worker gives members of a
             // protected group the Protected type, which the limitations grid then lists.
             JToken alice = null;
-            for (var wait = 0; wait < 160 && alice == null; wait += 5)
-            {
-                await Task.Delay(5000);
-                var rows = (await Send(admin, Spp + "GetPaginationData", new { GlobalSearch = "alice", CurPage = 1, PageSize = 20 })).Body["data"]["rows"];
-                alice = rows.FirstOrDefault(r => (string)r["samAccountName"] == "alice" && (string)r["adObjectTypeScopeName"] == "User");
-            }
+            await ApiFactory.WaitUntilAsync(async () => (alice = (await Send(admin, Spp + "GetPaginationData", new { GlobalSearch = "alice", CurPage = 1, PageSize = 20 })).Body["data"]["rows"]
+                .FirstOrDefault(r => (string)r["samAccountName"] == "alice" && (string)r["adObjectTypeScopeName"] == "User")) != null, 160, "alice did not reach the limitations grid");
             Assert.Equal("Protected", (string)alice?["protectionTypeScopeName"]);
         }
 

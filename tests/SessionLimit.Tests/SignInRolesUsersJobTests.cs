@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
@@ -36,11 +35,8 @@ namespace SessionLimit.Tests
 
         private async Task<(HttpStatusCode Status, JObject Body)> CallAsync(HttpClient client, string path, object body = null)
         {
-            var response = body == null ? await client.GetAsync("api/seslim/web/" + path)
-                : await client.PostAsync("api/seslim/web/" + path, body as HttpContent ?? JsonContent.Create(body));
-            var text = await response.Content.ReadAsStringAsync();
-            _output.WriteLine($"{path} -> {(int)response.StatusCode} {text}");
-            return (response.StatusCode, text.Length == 0 || text[0] != '{' ? new JObject() : JObject.Parse(text));
+            var (status, text) = await ApiFactory.SendAsync(client, "api/seslim/web/" + path, body, _output);
+            return (status, text.Length == 0 || text[0] != '{' ? new JObject() : JObject.Parse(text));
         }
 
         private async Task<JObject> LoginAsync(HttpClient client, string user, string password, string domainGuid, long option = 0, string otp = null)
