@@ -1002,7 +1002,7 @@ namespace SessionLimit.Data.Business.Services
                 var resAgentSettings = await _settingsService.GetSettingsByGuid(SettingsType.AgentSettings);
                 int AdSyncDatetimeValueSecond = 30;
 
-                if (resAgentSettings != null)
+                if (resAgentSettings?.Data != null)
                 {
                     t_SettingsDto oAgentSettingsData = (t_SettingsDto)resAgentSettings.Data;
                     var oAgentSettingResponseDto = Singleton<JsonHelper>.Instance.DeserializeObject<AgentSettingResponseDto>(oAgentSettingsData.JSON);

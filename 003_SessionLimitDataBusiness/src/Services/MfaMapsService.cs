@@ -285,7 +285,7 @@ public class MfaMapsService : IMfaMapsService
                 {
                     ResultItem settingsResult = await _settingsService.GetSettingsByGuid(SettingsType.AgentSettings);
                     DateTime logonUITimeoutDate = DateTime.UtcNow.AddSeconds(180);
-                    if (settingsResult != null)
+                    if (settingsResult?.Data != null)
                     {
                         t_SettingsDto settingsDto = settingsResult.Data as t_SettingsDto;
                         AgentSettingResponseDto agentSettingResponseDto = Singleton<JsonHelper>.Instance.DeserializeObject<AgentSettingResponseDto>(settingsDto.JSON);

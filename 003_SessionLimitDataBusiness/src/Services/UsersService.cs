@@ -1847,7 +1847,7 @@ namespace SessionLimit.Data.Business.Services
                 // The sync interval defaults to 30 seconds when agent settings are null and is
                 // otherwise taken from AdItemsSync.
                 var seconds = 30;
-                if (agentSettings != null)
+                if (agentSettings?.Data != null)
                 {
 
                     var data = (SessionLimit.Model.DTOs.Entity.t_SettingsDto)agentSettings.Data;

@@ -37,9 +37,9 @@ namespace SessionLimit.API.Controllers.BackgroundServices
 
                     var _settingsSearchResult = await _settingsService.GetSettingsByGuid(SettingsType.AgentSettings);
 
-                    // Only a null result is checked; a result with null Data or JSON would throw
-                    // here and end the loop.
-                    if (_settingsSearchResult is not null)
+                    // A missing result, missing Data or JSON that deserializes to null keeps the
+                    // default interval.
+                    if (_settingsSearchResult?.Data is not null)
                     {
                         var data = (t_SettingsDto)_settingsSearchResult.Data;
 
@@ -47,7 +47,7 @@ namespace SessionLimit.API.Controllers.BackgroundServices
                         
                         // AdItemsSync is read as seconds; a value of 0 makes the passes run back
                         // to back.
-                        interval = settings.AdItemsSync;
+                        interval = settings?.AdItemsSync ?? interval;
                     }
 
                     var _computersService = scope.ServiceProvider.GetRequiredService<IComputersService>();

@@ -37,9 +37,9 @@ namespace SessionLimit.API.Controllers.BackgroundServices
 
                     var _settingsSearchResult = await _settingsService.GetSettingsByGuid(SettingsType.AgentSettings);
 
-                    // A null Data or JSON inside a non-null result is not guarded and would fault
-                    // the worker.
-                    if (_settingsSearchResult is not null)
+                    // A missing result, missing Data or JSON that deserializes to null keeps the
+                    // default interval.
+                    if (_settingsSearchResult?.Data is not null)
                     {
                         var data = (t_SettingsDto)_settingsSearchResult.Data;
 
@@ -47,7 +47,7 @@ namespace SessionLimit.API.Controllers.BackgroundServices
 
                         // Overrides the hourly default with the shared AdItemsSync value, so both
                         // workers then run at the same pace.
-                        interval = settings.AdItemsSync;
+                        interval = settings?.AdItemsSync ?? interval;
                     }
 
                     var _usersService = scope.ServiceProvider.GetRequiredService<IUsersService>();

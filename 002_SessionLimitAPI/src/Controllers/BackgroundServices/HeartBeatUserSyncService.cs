@@ -33,13 +33,13 @@ namespace SessionLimit.API.Controllers.BackgroundServices
                     var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
 
                     var successResponse = await settingsService.GetSettingsByGuid(SettingsType.AgentSettings);
-                    if (successResponse is not null)
+                    if (successResponse?.Data is not null)
                     {
                         var agentSetting = (t_SettingsDto)successResponse.Data;
                         // The interval comes straight from the stored JSON with no lower bound, so
                         // a zero value gives back-to-back runs.
                         var jsonAgentSettingsDeserialized = Singleton<JsonHelper>.Instance.DeserializeObject<AgentSettingResponseDto>(agentSetting.JSON);
-                        interval = jsonAgentSettingsDeserialized.HeartbeatInterval;
+                        interval = jsonAgentSettingsDeserialized?.HeartbeatInterval ?? interval;
                     }
 
                     var cacheService = scope.ServiceProvider.GetRequiredService<ICacheService>();
