@@ -239,7 +239,7 @@ namespace SessionLimit.Data.Business.Mapper
                     .ForMember(a => a.ObjectCategory, o => o.MapFrom(s => s.ObjectCategory))
                     .ForMember(a => a.SamAccountType, o => o.MapFrom(s => s.SamAccountType == string.Empty ||
                                                             s.SamAccountType == null ? string.Empty :
-                                                            s.SamAccountType == "268435456" ? "Domain Object (268435456)" :
+                                                            s.SamAccountType == "268435456" ? "Group Object (268435456)" :
                                                             s.SamAccountType == "536870912" ? "Group Object (536870912)" :
                                                             s.SamAccountType == "805306368" ? "User Object (805306368)" :
                                                             s.SamAccountType == "1073741824" ? "Computer Object (1073741824)" :
