@@ -95,7 +95,7 @@ namespace SessionLimit.Data.Business.Services
                         // A stored link stays active only when some found object has the same
                         // ObjectGUID. The match is by GUID, not by ADObjectId, so a directory
                         // object whose id changed but whose GUID is the same keeps its link.
-                        if (!pADItemList.Any(a => a.ObjectGUID == dbRow.ADObject.ObjectGUID && dbRow.IsDeleted == 0))
+                        if (dbRow.IsDeleted == 0 && !pADItemList.Any(a => a.ObjectGUID == dbRow.ADObject.ObjectGUID))
                         {
                             dbRow.IsDeleted = 1;
                             dbRow.ModifiedAt = DateTime.UtcNow;
@@ -114,10 +114,10 @@ namespace SessionLimit.Data.Business.Services
                         // also stops the all-new branch above from being doubled here.
                         if (!oGet.Any(a => a.ADObject.ObjectGUID == adItem.ObjectGUID
                                          && a.Computer == null
-                                         && ((a.ComputerId == null && a.UserId == pUserId)
-                                         || (a.UserId == null && a.ComputerId == pComputerId))) &&
-                           !oAddedList.Any(a => a.ADObjectId == adItem.Id && ((a.ComputerId == null && a.UserId == pUserId)
-                                         || (a.UserId == null && a.ComputerId == pComputerId))))
+                                         && ((!(a.ComputerId > 0) && a.UserId == pUserId)
+                                         || (!(a.UserId > 0) && a.ComputerId == pComputerId))) &&
+                           !oAddedList.Any(a => a.ADObjectId == adItem.Id && ((!(a.ComputerId > 0) && a.UserId == pUserId)
+                                         || (!(a.UserId > 0) && a.ComputerId == pComputerId))))
                         {
                             oAddedList.Add(new t_ADObjectMaps
                             {
@@ -211,7 +211,7 @@ namespace SessionLimit.Data.Business.Services
                     {
                         // Rows marked here are the loaded, tracked entities themselves. A caller
                         // that saves the updated list writes these changed instances back.
-                        if (!pADItemList.Any(a => a.ObjectGUID == dbRow.ADObject.ObjectGUID && dbRow.IsDeleted == 0))
+                        if (dbRow.IsDeleted == 0 && !pADItemList.Any(a => a.ObjectGUID == dbRow.ADObject.ObjectGUID))
                         {
                             dbRow.IsDeleted = 1;
                             dbRow.ModifiedAt = DateTime.UtcNow;
@@ -228,10 +228,10 @@ namespace SessionLimit.Data.Business.Services
                         // must not read ADObject on them before they are saved.
                         if (!oGet.Any(a => a.ADObject.ObjectGUID == adItem.ObjectGUID
                                          && a.Computer == null
-                                         && ((a.ComputerId == null && a.UserId == pUserId)
-                                         || (a.UserId == null && a.ComputerId == pComputerId))) &&
-                           !oAddedList.Any(a => a.ADObjectId == adItem.Id && ((a.ComputerId == null && a.UserId == pUserId)
-                                         || (a.UserId == null && a.ComputerId == pComputerId))))
+                                         && ((!(a.ComputerId > 0) && a.UserId == pUserId)
+                                         || (!(a.UserId > 0) && a.ComputerId == pComputerId))) &&
+                           !oAddedList.Any(a => a.ADObjectId == adItem.Id && ((!(a.ComputerId > 0) && a.UserId == pUserId)
+                                         || (!(a.UserId > 0) && a.ComputerId == pComputerId))))
                         {
                             oAddedList.Add(new t_ADObjectMaps
                             {
