@@ -172,9 +172,11 @@ namespace SessionLimit.Tests
             {
                 var user = Alice(logonAt, logonAt.AddMinutes(minute));
                 (user.IsRemote, user.SessionId, user.LogonUniqueId) = (true, 3, "alice-remote-1");
-                return new() { ComputerItem = Computer(), SessionGUID = remoteGuid, UserInformation = user, UserActivity = activity, CreateDate = logonAt.AddMinutes(minute) };
+                // A cached logon reports no controller GUID; it is stored once, under the cached-logon controller GUID.
+                return new() { ComputerItem = Computer(), SessionGUID = remoteGuid, UserInformation = user, UserActivity = activity, CreateDate = logonAt.AddMinutes(minute), LastDcItem = new DcDto { Name = "DC01", ObjectGuid = Guid.Empty } };
             }
             await AgentAsync(agent, "Event/OfflineEventAdd", new[] { Remote(2000, 4), Remote(2002, 5) });
+            Assert.Equal(1, Count($"SELECT COUNT(*) FROM \"t_DomainControllers\" WHERE \"ObjectGuid\" = '{ApplicationConstants.CacheLogonGuid}'"));
             Assert.Equal("RemoteLock", (string)(await PortalAsync(portal, $"Computer/GetComputerOpenSessions?computerId={computerId}"))["data"].Single()["sessionLastEvent"]);
             await AgentAsync(agent, "Computer/SendHeartBeat", Computer());
             Assert.Equal(0, Count("SELECT COUNT(*) FROM \"t_Sessions\" WHERE \"SessionEnd\" IS NULL"));

@@ -452,7 +452,7 @@ namespace SessionLimit.Data.Business.Services
                             {
                                 oDomainControllerData = await _domainControllersRepository.Add(new t_DomainControllers()
                                 {
-                                    ObjectGuid = activeUser.LastDcItem.ObjectGuid,
+                                    ObjectGuid = activeUser.LastDcItem.ObjectGuid.IsValidGuid(true) ? activeUser.LastDcItem.ObjectGuid : ApplicationConstants.CacheLogonGuid,
                                     CreatedAt = DateTime.UtcNow,
                                     CreatedBy = activeUser.LastDcItem.ObjectGuid,
                                     IsDeleted = 0,

@@ -57,7 +57,7 @@ namespace SessionLimit.Data.Business.Services
                     {
                         oDc = await _domainControllersRepository.Add(new t_DomainControllers()
                         {
-                            ObjectGuid = pSessionPolicyDto.LastDcItem.ObjectGuid,
+                            ObjectGuid = pSessionPolicyDto.LastDcItem.ObjectGuid.IsValidGuid() ? pSessionPolicyDto.LastDcItem.ObjectGuid : ApplicationConstants.CacheLogonGuid,
                             CreatedAt = DateTime.UtcNow,
                             CreatedBy = pSessionPolicyDto.LastDcItem.ObjectGuid,
                             IsDeleted = 0,
@@ -493,7 +493,11 @@ namespace SessionLimit.Data.Business.Services
                         }, "ES-520");
                     }
 
-                    oResponse.IsLogonAllowed = true;
+                    if (pSessionPolicyDto.UserActivity != 2000 &&
+                        pSessionPolicyDto.UserActivity != 1000 &&
+                        pSessionPolicyDto.UserActivity != 3000 &&
+                        pSessionPolicyDto.UserActivity != 3001)
+                        oResponse.IsLogonAllowed = true;
                     return new ResultItem(true, oResponse, "", HttpStatusCode.OK, "");
                 }
             }

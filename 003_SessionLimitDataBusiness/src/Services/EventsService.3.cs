@@ -112,7 +112,7 @@ namespace SessionLimit.Data.Business.Services
 					{
 						// A domain controller GUID that is not valid is mapped to the cached-logon
 						// controller row. A new controller row is added only when neither lookup
-						// finds one, and it is stored under the GUID the agent sent.
+						// finds one, and it is stored under the GUID that was looked up.
 						if (oOfflineEvent.LastDcItem.ObjectGuid.IsValidGuid(true))
 							oDCData = await _domainControllersRepository.Get(a => a.ObjectGuid == oOfflineEvent.LastDcItem.ObjectGuid);
 						else
@@ -121,7 +121,7 @@ namespace SessionLimit.Data.Business.Services
 						if (oDCData == null)
 							oDCData = await _domainControllersRepository.Add(new()
 							{
-								ObjectGuid = oOfflineEvent.LastDcItem.ObjectGuid,
+								ObjectGuid = oOfflineEvent.LastDcItem.ObjectGuid.IsValidGuid(true) ? oOfflineEvent.LastDcItem.ObjectGuid : ApplicationConstants.CacheLogonGuid,
 								CreatedAt = DateTime.UtcNow,
 								CreatedBy = oOfflineEvent.LastDcItem.ObjectGuid,
 								IsDeleted = 0,
