@@ -258,13 +258,13 @@ namespace SessionLimit.Tests
                 return (long)(await Send(admin, Tfa + "GetAllTFAPolicy")).Body["data"].Single(p => (string)p["name"] == name)["id"];
             }
 
-            // Without an SMS provider neither an SMS policy nor any policy's user maps are taken.
+            // Without an SMS provider an SMS policy is refused; an authenticator-only policy takes its user maps.
             var smsFirst = await Send(admin, Tfa + "AddTFAPolicy", new { Name = "SMS first", IsSmsEnabled = true, MaxAttemptCount = 3 });
             Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.FailMfaFirstSms), (smsFirst.Status, (string)smsFirst.Body["message"]));
             var withoutSms = await AddMfa("No SMS yet");
-            var refused = await Send(admin, Tfa + "AddOrUpdateMfaPolicyUserMaps", new JObject { ["MfaPolicyId"] = withoutSms, ["UserList"] = dave });
-            Assert.Equal((false, MessageConstants.FailMfaFirstSms), ((bool)refused.Body["isOk"], (string)refused.Body["message"]));
-            Assert.Equal(JTokenType.Null, (await Send(admin, Tfa + $"GetMfaPolicyUserMaps?mfaPolicyId={withoutSms}", new { })).Body["data"].Type);
+            var taken = await Send(admin, Tfa + "AddOrUpdateMfaPolicyUserMaps", new JObject { ["MfaPolicyId"] = withoutSms, ["UserList"] = dave });
+            Assert.Equal((true, MessageConstants.AddSuccess), ((bool)taken.Body["isOk"], (string)taken.Body["message"]));
+            Assert.Single((JArray)(await Send(admin, Tfa + $"GetMfaPolicyUserMaps?mfaPolicyId={withoutSms}", new { })).Body["data"]);
             var sms = await Send(admin, "api/seslim/web/Settings/AddOrUpdateSMSSettings", new { smsProviderEnum = 1, smsProvider = "{\"ApiUrl\":\"http://127.0.0.1:9/sms\"}" });
             Assert.True((bool)sms.Body["isOk"]);
 

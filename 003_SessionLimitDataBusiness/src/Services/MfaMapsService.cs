@@ -116,7 +116,10 @@ public class MfaMapsService : IMfaMapsService
             oMfaSettingsResponseDto.InteractiveOption = oMfaUserMap.Mfa.InteractiveLogonOptionType != null ? (long)oMfaUserMap.Mfa.InteractiveLogonOptionType : null;
             return oMfaSettingsResponseDto;
         }
-        catch { }
+        catch
+        {
+            oMfaSettingsResponseDto.MfaEnabled = true;
+        }
         return oMfaSettingsResponseDto;
     }
     async Task<bool> GetMfaValidationLogonOption(TFALogonOptionTypesEnum? logonOptionType, short? dayInterval, t_MfaMaps oMfaUserMap, MfaInfoDto pMfaInfoDto)
@@ -388,9 +391,9 @@ public class MfaMapsService : IMfaMapsService
             }
             ResultItem resSmsTextSettings = await _settingsService.GetSettingsByGuid(SettingsType.SmsTextSettings);
             t_SettingsDto oSmsTextSettings = resSmsTextSettings.Data as t_SettingsDto;
-            SmsTextSettingsDto smsTextSettingsDto = Singleton<JsonHelper>.Instance.DeserializeObject<SmsTextSettingsDto>(oSmsTextSettings.JSON);
+            SmsTextSettingsDto smsTextSettingsDto = oSmsTextSettings != null ? Singleton<JsonHelper>.Instance.DeserializeObject<SmsTextSettingsDto>(oSmsTextSettings.JSON) : null;
             string smsText = referenceCode.IsNotNullOrEmpty() ? referenceCode + " referans numaralı doğrulama kodunuz: " + pCode : "Doğrulama kodunuz: " + pCode;
-            if (resSmsTextSettings.IsOk && resSmsTextSettings.Data != null && smsTextSettingsDto.smsText.IsNotNullOrEmpty())
+            if (resSmsTextSettings.IsOk && resSmsTextSettings.Data != null && smsTextSettingsDto != null && smsTextSettingsDto.smsText.IsNotNullOrEmpty())
             {
                 if (smsTextSettingsDto.smsText.Contains("<@REF>") && smsTextSettingsDto.smsText.Contains("<@OTP>"))
                 {
@@ -427,7 +430,7 @@ public class MfaMapsService : IMfaMapsService
 
                 List<t_MfaMaps> mfaPolicyUserMapsOldDatas = await _mfaMapsRepository.GetList(p => p.MfaId == mfaPolicyUserMapsDto.MfaPolicyId && p.IsDeleted == 0, "ADObject", "User");
                 t_Mfas oMfaPolicy = await _mfasRepository.Get(a => a.IsDeleted == 0 && a.Id == mfaPolicyUserMapsDto.MfaPolicyId, "SmsProvider");
-                if ((oMfaPolicy != null && oMfaPolicy.IsSmsEnabled && oMfaPolicy.SmsProvider != null && (string.IsNullOrEmpty(oMfaPolicy.SmsProvider.JSON) || oMfaPolicy.SmsProvider.JSON == "{}" )) || (oMfaPolicy == null || (oMfaPolicy != null && oMfaPolicy.SmsProvider == null)))
+                if ((oMfaPolicy != null && oMfaPolicy.IsSmsEnabled && oMfaPolicy.SmsProvider != null && (string.IsNullOrEmpty(oMfaPolicy.SmsProvider.JSON) || oMfaPolicy.SmsProvider.JSON == "{}" )) || (oMfaPolicy == null || (oMfaPolicy != null && oMfaPolicy.IsSmsEnabled && oMfaPolicy.SmsProvider == null)))
                 {
                     oSmsSettingNotFound = true;
                 }
