@@ -78,12 +78,11 @@ namespace SessionLimit.Data.Business.Services
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), 9999, true, null,
                     System.Reflection.MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
 
-                // Unlike the other services, the whole exception text, including its stack trace,
-                // goes back in Message.
+                // The exception text is logged above; only a general message goes back in Message.
                 return new ResultItem { 
                     IsOk = false, 
                     Data = null, 
-                    Message = ex.ToString(), 
+                    Message = MessageConstants.UnwantedErrorOccurred, 
                     StatusCode = HttpStatusCode.OK, 
                     Code = "" };
             }        

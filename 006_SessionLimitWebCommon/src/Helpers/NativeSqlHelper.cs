@@ -1,3 +1,4 @@
+using SessionLimit.Web.Common.Constants;
 using System.Data;
 
 namespace SessionLimit.Web.Common.Helpers
@@ -58,9 +59,9 @@ namespace SessionLimit.Web.Common.Helpers
             catch (Exception ex)
             {
                 LogHelper.Instance.Write(ex.ToString(), 7025, true, null, (MethodBase.GetCurrentMethod())?.DeclaringType?.Name, false);
-                // The full exception text, stack trace included, goes back to the caller as the
-                // message.
-                return (false, ex.ToString());
+                // The exception text is logged above; only a general message goes back to the
+                // caller.
+                return (false, MessageConstants.UnwantedErrorOccurred);
             }
         }
     }
