@@ -264,9 +264,9 @@ namespace SessionLimit.Data.Business.Services
                             await t_UsersRepository.Db.UpdateAsync(user);
                             if (res3 != null)
                             {
-                                // Value, not GetValueOrDefault, is used here, so a null
-                                // IsProtected throws on this path.
-                                res3.IsProtected = item.IsProtected.Value;
+                                // As on the insert path, a null IsProtected is treated as
+                                // unprotected.
+                                res3.IsProtected = item.IsProtected.GetValueOrDefault();
                                 await t_PolicyUserMapsRepository.Db.UpdateAsync(res3);
                             }
                         }
