@@ -53,16 +53,14 @@ namespace SessionLimit.Data.Business.Services
                             oUser.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                             updateUserList.Add(oUser);
 
-                            // oUser is replaced with a new object here, so the lookup below
-                            // filters on the Id of that new object, not on the user that was just
-                            // queued for update.
-                            oUser = new t_Users();
-
                             var oPolicyUserMap = await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.UserId != null && a.UserId == oUser.Id);
 
-                            // This block only runs when the queue already holds entries from an
-                            // earlier item in the same call.
-                            if (oPolicyUserMap != null && updatePolicyUserMapList.Any())
+                            // oUser is replaced with a new object once the lookup above has run
+                            // on the user that was just queued for update.
+                            oUser = new t_Users();
+
+                            // A found active link is queued for retirement.
+                            if (oPolicyUserMap != null)
                             {
                                 oPolicyUserMap.IsDeleted = 1;
                                 oPolicyUserMap.ModifiedAt = DateTime.UtcNow;
