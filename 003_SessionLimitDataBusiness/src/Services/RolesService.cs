@@ -262,8 +262,8 @@ public class RolesService : IRolesService
                             continue;
                         }
                     }
-                    // The result of this Add is not checked, unlike the other inserts, so a
-                    // failure here does not roll the transaction back.
+                    // The result of this Add is checked like the other inserts, so a failure
+                    // here rolls the transaction back.
                     var roleMap2 = await _roleMapsRepository.Add(new t_RoleMaps
                     {
                         IsDeleted = (int)BooleanEnum.Passive,
@@ -272,6 +272,11 @@ public class RolesService : IRolesService
                         CreatedAt = DateTime.UtcNow,
                         CreatedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid,
                     });
+                    if (roleMap2 == null || roleMap2.Id < 1)
+                    {
+                        scope.Dispose();
+                        return await Task.FromResult(new ResultItem(false, null, MessageConstants.RoleAssignmentError, HttpStatusCode.BadRequest));
+                    }
                 }
             }
             //Remove the trailing separator
