@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace SessionLimit.Data.Repository.Repository.EntityFramework
 {
-    public class EventsRepository : EntityFrameworkRepositoryBase<t_Events, SessionLimit20Arge>, IEventsRepository
+    public partial class EventsRepository : EntityFrameworkRepositoryBase<t_Events, SessionLimit20Arge>, IEventsRepository
     {
 
         public async Task<ResultItem> GetSessionsWithPagination( int timezone ,bool pagination, PaginationItem<DasboardSessionDto> pItem )
