@@ -417,7 +417,7 @@ namespace SessionLimit.Data.Business.Services
             catch (Exception ex)
             {
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), 8083, true, null, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, true);
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, System.Net.HttpStatusCode.InternalServerError, "-1");
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, System.Net.HttpStatusCode.InternalServerError, "-1");
             }
         }
 

@@ -49,9 +49,10 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             }
             catch (Exception ex)
             {
-                // Any failure, including mapping, becomes a BadRequest result carrying message and
-                // stack trace, so callers never see an exception.
-                return await Task.FromResult(new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.BadRequest, "-1"));
+                // Any failure, including mapping, is logged and becomes a BadRequest result with a
+                // general message, so callers never see an exception.
+                LogHelper.Instance.Write(ex.ToString(), 9999, true, null, System.Reflection.MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
+                return await Task.FromResult(new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.BadRequest, "-1"));
             }
         }
 
@@ -74,7 +75,8 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             }
             catch (Exception ex)
             {
-                return await Task.FromResult(new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.BadRequest, "-1"));
+                LogHelper.Instance.Write(ex.ToString(), 9999, true, null, System.Reflection.MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
+                return await Task.FromResult(new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.BadRequest, "-1"));
             }
         }
 

@@ -299,7 +299,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                 // Failures are logged with the declaring class name and returned as an
                 // unsuccessful ResultItem, so callers receive no exception.
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), 7100, true, null, MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return await Task.FromResult(new ResultItem(false, null, ex.Message + ex.StackTrace));
+                return await Task.FromResult(new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred));
             }
         }
 

@@ -9,6 +9,7 @@ using SessionLimit.Model.Models;
 using SessionLimit.Web.Common.Enums;
 using SessionLimit.Web.Common.Generic;
 using SessionLimit.Web.Common.Helpers;
+using SessionLimit.Web.Common.Constants;
 using System;
 using System.IO;
 using System.Linq;
@@ -79,7 +80,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                 // instead of being rethrown, so callers must check the result flag.
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 tran.Dispose();
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace,
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred,
                     HttpStatusCode.InternalServerError, "-1");
             }
 
@@ -105,7 +106,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             catch (Exception ex)
             {
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace,
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred,
                     HttpStatusCode.InternalServerError, "-1");
             }
         }
@@ -141,7 +142,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             catch (Exception ex)
             {
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.InternalServerError, "-1");
             }
         }
         public async Task<ResultItem> GetPolicyChangeItem()
@@ -169,7 +170,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             catch (Exception ex)
             {
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.InternalServerError, "-1");
             }
         }
         public async Task<ResultItem> GetSessionInformationUserSearchItem()
@@ -199,7 +200,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             catch (Exception ex)
             {
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.InternalServerError, "-1");
             }
         }
         public async Task<ResultItem> GetSessionInformationComputerSearchItem()
@@ -227,7 +228,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             catch (Exception ex)
             {
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.InternalServerError, "-1");
             }
         }
 
@@ -282,7 +283,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             catch (Exception ex)
             {
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.InternalServerError, "-1");
             }
         }
 
@@ -327,7 +328,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             catch (Exception ex)
             {
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.InternalServerError, "-1");
             }
         }
 
@@ -362,7 +363,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             catch (Exception ex)
             {
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), (int)LogType.SERVICE_ERROR, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return new ResultItem(false, null, ex.Message + " " + ex.StackTrace, HttpStatusCode.InternalServerError, "-1");
+                return new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.InternalServerError, "-1");
             }
         }
 

@@ -11,6 +11,7 @@ using SessionLimit.Web.Common.Extensions;
 using SessionLimit.Web.Common.Generic;
 using SessionLimit.Web.Common.Helpers;
 using SessionLimit.Web.Common.Items;
+using SessionLimit.Web.Common.Constants;
 using System.Reflection;
 
 namespace SessionLimit.Data.Repository.Repository.EntityFramework
@@ -233,7 +234,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                 Singleton<LogHelper>.Instance.Write(e.ToString(), (int)LogModuleEnum.APIError, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
                 // Failures are still returned with HTTP 200 and a success flag of false, so
                 // callers must check that flag rather than the status code.
-                return await Task.FromResult(new ResultItem(false, null, $"{e.Message}{e.StackTrace}", System.Net.HttpStatusCode.OK));
+                return await Task.FromResult(new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, System.Net.HttpStatusCode.OK));
             }
         }
 
@@ -491,7 +492,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             catch (Exception e)
             {
                 Singleton<LogHelper>.Instance.Write(e.ToString(), (int)LogModuleEnum.APIError, true, methodName: MethodBase.GetCurrentMethod().DeclaringType.Name);
-                return await Task.FromResult(new ResultItem(false, null, $"{e.Message}{e.StackTrace}", System.Net.HttpStatusCode.OK));
+                return await Task.FromResult(new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, System.Net.HttpStatusCode.OK));
             }
         }
     }

@@ -276,7 +276,7 @@ public class UsersRepository : EntityFrameworkRepositoryBase<t_Users, Model.Mode
 
             Singleton<LogHelper>.Instance.Write(ex.ToString(), 7100, true, null, MethodBase.GetCurrentMethod()?.DeclaringType?.Name, false);
             // Failures are reported in the result flag and message while the HTTP status stays OK.
-            return await Task.FromResult(new ResultItem(false, null, ex.Message + ex.StackTrace, HttpStatusCode.OK, ""));
+            return await Task.FromResult(new ResultItem(false, null, MessageConstants.UnwantedErrorOccurred, HttpStatusCode.OK, ""));
         }
     }
 
