@@ -106,11 +106,11 @@ namespace SessionLimit.Tests
                 var time = new DateTime(2025, 3, 5, 14, 7, 9, DateTimeKind.Utc).AddTicks(1234560);
                 var host = Environment.MachineName;
 
-                // Priority: Local0 (10) * 8 + Warning (4) = 84.
-                Assert.Equal($"<84>1 2025-03-05T14:07:09.123456Z {host} SessionLimit {Environment.ProcessId} 1 - user alice logged on",
+                // Priority: Local0 (16) * 8 + Warning (4) = 132.
+                Assert.Equal($"<132>1 2025-03-05T14:07:09.123456Z {host} SessionLimit {Environment.ProcessId} 1 - user alice logged on",
                     SendSyslog(SyslogMessageType.Rfc5424, time));
-                Assert.Equal($"<84>Mar  5 14:07:09 {host}: user alice logged on", SendSyslog(SyslogMessageType.Rfc3164, time));
-                Assert.Equal($"<84>Mar 15 14:07:09 {host}: user alice logged on", SendSyslog(SyslogMessageType.Rfc3164, time.AddDays(10)));
+                Assert.Equal($"<132>Mar  5 14:07:09 {host}: user alice logged on", SendSyslog(SyslogMessageType.Rfc3164, time));
+                Assert.Equal($"<132>Mar 15 14:07:09 {host}: user alice logged on", SendSyslog(SyslogMessageType.Rfc3164, time.AddDays(10)));
             }
             finally
             {

@@ -59,25 +59,25 @@ public enum SyslogFacilityEnum
     /// <summary>
     /// Local Log
     /// </summary>
-    Local0 = 10,
+    Local0 = 16,
     
     /// <summary>
-    /// Local1 to Local7 continue the numbering up to 17, with no gaps, each one more than the last.
+    /// Local1 to Local7 continue the numbering up to 23, with no gaps, each one more than the last.
     /// A sender combines the facility with a SyslogLevelEnum severity into the syslog priority as
     /// facility times 8 plus severity, so these numbers go out on the wire unchanged. For example,
-    /// Local0 (10) with Warning (4) gives 84.
+    /// Local0 (16) with Warning (4) gives 132.
     /// </summary>
-    Local1 = 11,
+    Local1 = 17,
     
-    Local2 = 12,
+    Local2 = 18,
     
-    Local3 = 13,
+    Local3 = 19,
     
-    Local4 = 14,
+    Local4 = 20,
     
-    Local5 = 15,
+    Local5 = 21,
     
-    Local6 = 16,
+    Local6 = 22,
     
-    Local7 = 17
+    Local7 = 23
 }
