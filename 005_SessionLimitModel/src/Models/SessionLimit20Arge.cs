@@ -1,3 +1,4 @@
+using System;
 using Microsoft.EntityFrameworkCore;
 
 namespace SessionLimit.Model.Models;
@@ -96,11 +97,11 @@ public class SessionLimit20Arge : DbContext
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
-        // The built-in connection is used only when no provider was configured from outside, so
-        // injected options always take precedence.
+        // The connection from the environment is used only when no provider was configured from
+        // outside, so injected options always take precedence.
         if (!optionsBuilder.IsConfigured)
         {
-            optionsBuilder.UseSqlServer("Server=203.0.113.10\\SQLINSTANCE; Database=SessionLimit20Arge; User Id=<db-user>; Password=<db-password>;");
+            optionsBuilder.UseSqlServer(Environment.GetEnvironmentVariable("SESSIONLIMIT20ARGE_CONNECTIONSTRING"));
         }
     }
 
