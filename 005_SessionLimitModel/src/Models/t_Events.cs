@@ -31,9 +31,9 @@ public class t_Events : EntityBase
     public long IdleTime { get; set; } = 0;
 
     /// <summary>
-    /// 16 characters is enough for an IPv4 address with a /nn prefix.
+    /// 18 characters is enough for an IPv4 address with a /nn prefix.
     /// </summary>
-    [StringLength(16)] public string? Subnet { get; set; }
+    [StringLength(18)] public string? Subnet { get; set; }
 
     [StringLength(256)] public string? EventHash { get; set; }
     
