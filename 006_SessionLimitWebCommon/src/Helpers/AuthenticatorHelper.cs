@@ -77,17 +77,17 @@ namespace SessionLimit.Web.Common.Helpers {
                 byte b1 = (index < (data.Length - 1)) ? data[index + 1] : (byte)0;
 
                 int combined = ((b0 & 0xFF) << 8) | (b1 & 0xFF);
-                // Takes at most the bits left in the current byte. If fewer than 5 remain, the
+                // Takes 5 bits starting at bit i of the current byte. If fewer than 5 remain, the
                 // shift pulls the rest from the next byte.
-                int bitCount = Math.Min(5, 8 - i);
-                int currentIndex = (combined >> (8 - i - bitCount)) & 0x1F;
+                int bitCount = 5;
+                int currentIndex = (combined >> (16 - i - bitCount)) & 0x1F;
 
                 result.Append("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567"[currentIndex]);
 
                 i += bitCount;
-                if (i >= 5) {
+                if (i >= 8) {
                     index++;
-                    i -= 5;
+                    i -= 8;
                 }
             }
             return result.ToString();
