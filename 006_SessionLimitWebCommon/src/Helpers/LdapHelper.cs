@@ -26,15 +26,15 @@ namespace SessionLimit.Web.Common.Helpers
         public async Task<(bool, Guid)> CheckUserCredentialsAsync(ActiveDirectorySettingsDto activeDirectorySettingsItem, UserADLoginDto userCredentials)
         {
             // The settings object passed in is mutated: after this call it carries the user's
-            // name, decrypted password and AdAuthentication set to true, so callers that reuse it
+            // name, encrypted password and AdAuthentication set to true, so callers that reuse it
             // afterwards connect as that user.
             try
             {
                 activeDirectorySettingsItem.UserName = userCredentials.SamAccountName;
-                // The incoming password is decrypted here and stored in plain form, yet
-                // GetDirectoryConnectionObjectAsync decrypts Password again with the same key
-                // before binding; the bind therefore uses the result of two decryptions.
-                activeDirectorySettingsItem.Password = userCredentials.Password.ToDecrypt(ApplicationStatics.ProcudctGUIDStr);
+                // The incoming password is stored still encrypted, and
+                // GetDirectoryConnectionObjectAsync decrypts Password with the same key
+                // before binding.
+                activeDirectorySettingsItem.Password = userCredentials.Password;
                 activeDirectorySettingsItem.AdAuthentication = true;
 
                 // Binding happens lazily inside FindOne, so wrong credentials surface as an
@@ -102,7 +102,7 @@ namespace SessionLimit.Web.Common.Helpers
 
             try
             {
-                var resultData = (await GetDirectoryConnectionObjectAsync(activeDirectorySettingsItem))
+                using var resultData = (await GetDirectoryConnectionObjectAsync(activeDirectorySettingsItem))
                     .GetSearcher(filter, sizelimit)
                     .FindAll();
 
@@ -579,7 +579,7 @@ namespace SessionLimit.Web.Common.Helpers
                 {
                     partitionSearcher.PropertiesToLoad.Add("nETBIOSName");
 
-                    var resultData = partitionSearcher.FindAll();
+                    using var resultData = partitionSearcher.FindAll();
 
                     // Only the first crossRef match is used; no match gives an empty string, which
                     // GetDomainConfiguration treats as an invalid domain.
