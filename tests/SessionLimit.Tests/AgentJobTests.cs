@@ -210,7 +210,7 @@ namespace SessionLimit.Tests
                 {
                     var context = await gateway.GetContextAsync();
                     using (var reader = new StreamReader(context.Request.InputStream))
-                        lock (texts) texts.Add(context.Request.Url.PathAndQuery + " " + reader.ReadToEnd());
+                        lock (texts) texts.Add(context.Request.Url.PathAndQuery + " " + reader.ReadToEnd() + " " + context.Request.Headers["X-Api-Key"]);
                     // NetGSM reads the first word of the answer as its status, "00" = accepted.
                     context.Response.Close(System.Text.Encoding.ASCII.GetBytes(context.Request.Url.Query.Contains("usercode=") ? "00 " + texts.Count : ""), false);
                 }
@@ -247,16 +247,18 @@ namespace SessionLimit.Tests
             Assert.Equal(1, Count("SELECT COUNT(*) FROM \"t_ActivityDeniedLogs\" WHERE \"ActivityTypeScopeId\" = 4002"));
             Assert.False(await OtpAsync(999999, "000000"));
 
-            // NetGSM and TTMesajOTP settings reach the gateway with their credentials.
-            foreach (var (kind, settings, sent) in new[] {
-                (3, (object)new { ApiUrl = prefix + "netgsm", UserName = "sl-user", Password = "sl-pass", Originator = "SAMPLE" }, "/netgsm?usercode=sl-user&password=sl-pass&gsmno="),
-                (4, new { ApiUrl = prefix + "otp", UserName = "sl-user", Password = "sl-pass", Originator = "SAMPLE", Token = "sl-token" }, "/otp username=sl-user&password=sl-pass&originator=SAMPLE&token=sl-token&phone=") })
+            // NetGSM and TTMesajOTP settings reach the gateway with their credentials, a form-encoded provider with its header.
+            foreach (var (kind, settings, sent, header) in new[] {
+                (3, (object)new { ApiUrl = prefix + "netgsm", UserName = "sl-user", Password = "sl-pass", Originator = "SAMPLE" }, "/netgsm?usercode=sl-user&password=sl-pass&gsmno=", ""),
+                (4, new { ApiUrl = prefix + "otp", UserName = "sl-user", Password = "sl-pass", Originator = "SAMPLE", Token = "sl-token" }, "/otp username=sl-user&password=sl-pass&originator=SAMPLE&token=sl-token&phone=", ""),
+                (1, new { MethodType = "POST", ApiUrl = prefix + "form", HttpAccept = "application/json", ContentType = "application/x-www-form-urlencoded", Header = "X-Api-Key:sl-key", RequestBody = "to=<@PHONE>&text=<@MESSAGE>" }, "/form to=", "sl-key") })
             {
                 Assert.True((bool)(await PortalAsync(portal, "Settings/AddOrUpdateSMSSettings", new { smsProviderEnum = kind, smsProvider = JsonConvert.SerializeObject(settings) }))["isOk"]);
                 var selected = (await AgentAsync(agent, "Mfa/UserMfaSelected", new UserMfaSelectedRequestDto { MfaOptionScopeId = 10001, UserSid = AliceSid, ComputerUId = "WS02-UID" })).Body["data"];
                 string text;
                 lock (texts) text = texts.Last();
                 Assert.StartsWith(sent, text);
+                Assert.EndsWith(" " + header, text);
                 Assert.Contains((string)selected["referenceCode"], text);
                 Assert.True(await OtpAsync((long)selected["mfaValidationId"], Regex.Match(Uri.UnescapeDataString(text), @"\b\d{6}\b").Value));
             }

@@ -144,7 +144,7 @@ namespace SMS.Provider.Models
                                 var authKey = FindLongestValue(JObject.Parse(tokenResult.Item2)).Value.ToString();
                                 itr.Result += SmsProviderConstants.Instance.HeaderSplit + "Authorization" + SmsProviderConstants.Instance.HeaderKeyValSplit + "Bearer " + authKey;
                                 Header += SmsProviderConstants.Instance.HeaderSplit + "Authorization" + SmsProviderConstants.Instance.HeaderKeyValSplit + "Bearer " + authKey;
-                                Header = Header.CropEnd(SmsProviderConstants.Instance.HeaderSplit);
+                                Header = Header.CropStart(SmsProviderConstants.Instance.HeaderSplit);
                             }
                             catch (Exception)
                             {
@@ -186,7 +186,7 @@ namespace SMS.Provider.Models
                 {
                     using (var client = new HttpClient())
                     {
-                        var request = (HttpWebRequest)WebRequest.Create(ApiUrl);
+                        var request = _webRequest;
                         request.Method = "POST";
                         request.ContentType = "application/x-www-form-urlencoded";
                         var usedRequestBody = RequestBody;
