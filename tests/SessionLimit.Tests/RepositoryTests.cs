@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
@@ -31,7 +30,7 @@ namespace SessionLimit.Tests
 
         public RepositoryTests()
         {
-            var views = File.ReadAllText(Path.Combine(RepoRoot(AppContext.BaseDirectory) ?? RepoRoot(SourceDir()), "002_SessionLimitAPI", "Database", "views.sql"));
+            var views = File.ReadAllText(Path.Combine(ApiFactory.RepositoryRoot(), "SessionLimit.API", "Database", "views.sql"));
             db = NewContext();
             try
             {
@@ -49,20 +48,6 @@ namespace SessionLimit.Tests
                 throw;
             }
         }
-
-        /// <summary>
-        /// The folder holding 002_SessionLimitAPI above the test binaries, or above this source
-        /// file when the binaries are built elsewhere (--artifacts-path).
-        /// </summary>
-        private static string RepoRoot(string start)
-        {
-            for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
-                if (Directory.Exists(Path.Combine(dir.FullName, "002_SessionLimitAPI")))
-                    return dir.FullName;
-            return null;
-        }
-
-        private static string SourceDir([CallerFilePath] string path = "") => Path.GetDirectoryName(path);
 
         public void Dispose()
         {
