@@ -227,7 +227,7 @@ namespace SessionLimit.Data.Business.Services
 
 
         /// <summary>
-        /// Brings the policy's user and object maps in line with the request (PolicyUserMapsService.3.cs).
+        /// Brings the policy's user and object maps in line with the request (PolicyUserMapsService.AddPolicyToUser.cs).
         /// </summary>
         public Task<ResultItem> AddOrUpdatePolicyUserMaps(ComputerUserMapsDto computerUserMapsDto) => AddPolicyToUser(computerUserMapsDto);
 
