@@ -240,9 +240,3 @@ namespace FastReport.Web
     [Flags]
     public enum Exports { None = 0, Pdf = 1, Excel2007 = 2, Word2007 = 4 }
 }
-
-// Imported (unused) by PolicyUserMapsService.3.cs; a placeholder keeps that `using` valid.
-namespace FastReport.Table
-{
-    internal static class NamespacePlaceholder { }
-}
