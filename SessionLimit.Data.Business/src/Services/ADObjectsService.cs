@@ -3,6 +3,7 @@ using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Data.Repository.DataAccess;
 using SessionLimit.Data.Repository.Interfaces;
 using SessionLimit.Model.DTOs.WebApiPrivate;
+using SessionLimit.Model.Enums;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
 using SessionLimit.Web.Common.Constants;
@@ -148,7 +149,7 @@ namespace SessionLimit.Data.Business.Services
 
                     // 11002 takes the removal path: the object's active policy map is
                     // soft-deleted. Every other value assigns or moves the object to pPolicyId.
-                    if (pChangeType == 11002L)
+                    if (pChangeType == (long)UserTypeEnum.Unprotected)
                     {
                         var oPolicyUserMap = await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.ADObjectId == ad.Id);
                         // An object without an active map has nothing to remove, as in UsersChangeType.

@@ -812,7 +812,7 @@ namespace SessionLimit.Data.Business.Services
                     }
                     // A message action (5004) is sent once per logged-on user with its message. Other
                     // computer actions are sent as a single entry with no message.
-                    if (oComputerActionData.ActionTypeScopeId == 5004)
+                    if (oComputerActionData.ActionTypeScopeId == (long)ActionTypeScope.Message)
                     {
                         foreach (var user in pRequestDto.UserItemList)
                         {
@@ -875,7 +875,7 @@ namespace SessionLimit.Data.Business.Services
                                 SessionGUID = oSessionActionData.Session.SessionGUID,
                                 UserSID = oSessionActionData.Session.User.ObjectSid,
                                 WinSessionId = oSessionActionData.Session.WinSessionId,
-                                Message = oSessionActionData.ActionTypeScopeId == 5004 ? oSessionActionData.Message : string.Empty,
+                                Message = oSessionActionData.ActionTypeScopeId == (long)ActionTypeScope.Message ? oSessionActionData.Message : string.Empty,
                                 TransactionOwner = oTransactionOwner
                             });
                             oSessionActionData.ActionStatusScopeId = (long)ActionStatusEnum.Sent;

@@ -121,10 +121,10 @@ namespace SessionLimit.Data.Business.Services
                 oIds.ComputerId = oComputertData.Id;
                 oIds.UserId = oUserData.Id;
 
-                if (pSessionPolicyDto.UserActivity == 2000 ||
-                    pSessionPolicyDto.UserActivity == 1000 ||
-                    pSessionPolicyDto.UserActivity == 3000 ||
-                    pSessionPolicyDto.UserActivity == 3001 && oComputertData != null)
+                if (pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLogon ||
+                    pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLogon ||
+                    pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartInteractiveLogon ||
+                    pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartRemoteLogon && oComputertData != null)
                 {
                     oComputertData.LastLogonUserId = oIds.UserId;
                     oComputertData.ModifiedAt = DateTime.UtcNow;
@@ -135,7 +135,7 @@ namespace SessionLimit.Data.Business.Services
                 // Codes 1003 and 2003 end MFA sessions. When a validation Id is given, only that
                 // record is cleared. Otherwise every active MFA record for this computer and user
                 // SID is cleared.
-                if (pSessionPolicyDto.UserActivity == 1003 || pSessionPolicyDto.UserActivity == 2003)
+                if (pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLogoff || pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLogoff)
                 {
                     if (pSessionPolicyDto.MfaValidationId > 0)
                     {
@@ -177,10 +177,10 @@ namespace SessionLimit.Data.Business.Services
                             return new ResultItem(false, oResponse, $"oMfaUpdateData", HttpStatusCode.OK, "");
                         }
                     }
-                    if (pSessionPolicyDto.UserActivity == 2000 ||
-                        pSessionPolicyDto.UserActivity == 1000 ||
-                        pSessionPolicyDto.UserActivity == 3000 ||
-                        pSessionPolicyDto.UserActivity == 3001)
+                    if (pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartInteractiveLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartRemoteLogon)
                     {
                         await _logService.AddSyslog(SysEventLogChildEnum.LogSuccessLogonOperations, new SendSyslogMessageDto()
                         {
@@ -197,10 +197,10 @@ namespace SessionLimit.Data.Business.Services
                 }
                 else
                 {
-                    if (pSessionPolicyDto.UserActivity == 2000 ||
-                        pSessionPolicyDto.UserActivity == 1000 ||
-                        pSessionPolicyDto.UserActivity == 3000 ||
-                        pSessionPolicyDto.UserActivity == 3001)
+                    if (pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartInteractiveLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartRemoteLogon)
                     {
                         // Open, online sessions of the same user on other computers are what the
                         // policy counts against. Sessions on this computer, and sessions whose
@@ -311,8 +311,8 @@ namespace SessionLimit.Data.Business.Services
 
                         oSessionAdd = aSessionData;
 
-                        if (pSessionPolicyDto.UserActivity == 2003 ||
-                            pSessionPolicyDto.UserActivity == 1003)
+                        if (pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLogoff ||
+                            pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLogoff)
                         {
                             // The stored idle time is the sum of the per-event idle times. Only
                             // lock codes 1002 and 2002 carry a non-zero value.
@@ -343,7 +343,7 @@ namespace SessionLimit.Data.Business.Services
                     oSessionEvent.DomainControllerId = oDc?.Id;
                     // Idle time is kept only for codes 1002 and 2002, the codes the syslog below
                     // reports as locks. A missing value counts as 0 and every other code stores 0.
-                    oSessionEvent.IdleTime = pSessionPolicyDto.UserActivity == 2002 || pSessionPolicyDto.UserActivity == 1002 ? pSessionPolicyDto.IdleTime ?? 0 : 0;
+                    oSessionEvent.IdleTime = pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLock || pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLock ? pSessionPolicyDto.IdleTime ?? 0 : 0;
                     // The signature covers the session GUID, activity code, lowercased computer
                     // and user object GUIDs and the activity time to the second, joined with "»".
                     // Changing any part, its case or the time format makes new hashes differ from
@@ -362,13 +362,13 @@ namespace SessionLimit.Data.Business.Services
 
                     // Logon codes get their syslog entry at the end, after all updates have
                     // succeeded. Every other code is logged here as lock, unlock or logoff.
-                    if (pSessionPolicyDto.UserActivity != 2000 &&
-                        pSessionPolicyDto.UserActivity != 1000 &&
-                        pSessionPolicyDto.UserActivity != 3000 &&
-                        pSessionPolicyDto.UserActivity != 3001)
+                    if (pSessionPolicyDto.UserActivity != (long)UserActivityEnum.RemoteLogon &&
+                        pSessionPolicyDto.UserActivity != (long)UserActivityEnum.InteractiveLogon &&
+                        pSessionPolicyDto.UserActivity != (long)UserActivityEnum.ServiceStartInteractiveLogon &&
+                        pSessionPolicyDto.UserActivity != (long)UserActivityEnum.ServiceStartRemoteLogon)
                     {
-                        await _logService.AddSyslog(pSessionPolicyDto.UserActivity == 1002 || pSessionPolicyDto.UserActivity == 2002 ? SysEventLogChildEnum.LogLockLogonOperations :
-                                    pSessionPolicyDto.UserActivity == 1001 || pSessionPolicyDto.UserActivity == 2001 ? SysEventLogChildEnum.LogUnlockLogonOperations : SysEventLogChildEnum.LogLogoffLogonOperations,
+                        await _logService.AddSyslog(pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLock || pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLock ? SysEventLogChildEnum.LogLockLogonOperations :
+                                    pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveUnlock || pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteUnlock ? SysEventLogChildEnum.LogUnlockLogonOperations : SysEventLogChildEnum.LogLogoffLogonOperations,
                                     new SendSyslogMessageDto()
                                     {
                                         IpAddress = pSessionPolicyDto.IpAddress,
@@ -385,11 +385,11 @@ namespace SessionLimit.Data.Business.Services
                     // The multi-session check runs after the event is stored, so a denied-log row
                     // can point at the event's Id. Unlock code 2001 is checked only when the user
                     // or AD object scope is Off.
-                    if (pSessionPolicyDto.UserActivity == 3000 ||
-                        pSessionPolicyDto.UserActivity == 1000 ||
-                        pSessionPolicyDto.UserActivity == 2000 ||
-                        pSessionPolicyDto.UserActivity == 1001 ||
-                        (pSessionPolicyDto.UserActivity == 2001 &&
+                    if (pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartInteractiveLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveUnlock ||
+                        (pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteUnlock &&
                         (oPolicyUserConfig?.User is not null && oPolicyUserConfig.User.UserTypeScopeId == (long)UserTypeEnum.None ||
                         oPolicyUserConfig?.ADObject is not null && oPolicyUserConfig.ADObject.ProtectionScopeId == (long)UserTypeEnum.None)))
                     {
@@ -441,8 +441,8 @@ namespace SessionLimit.Data.Business.Services
                     // Only unlock codes 1001 and 2001 may switch a session between remote and
                     // local. Other events keep the flag set at logon.
                     if (oSessionAdd.IsRemote != oSessionEvent.IsRemote &&
-                        (oSessionEvent.ActivityTypeScopeId == 2001 ||
-                        oSessionEvent.ActivityTypeScopeId == 1001))
+                        (oSessionEvent.ActivityTypeScopeId == (long)UserActivityEnum.RemoteUnlock ||
+                        oSessionEvent.ActivityTypeScopeId == (long)UserActivityEnum.InteractiveUnlock))
                     {
                         oSessionAdd.IsRemote = oSessionEvent.IsRemote;
                         var oSessionUpdateData = await _sessionRepository.Update(oSessionAdd);
@@ -478,10 +478,10 @@ namespace SessionLimit.Data.Business.Services
                         }
                     }
 
-                    if (pSessionPolicyDto.UserActivity == 2000 ||
-                        pSessionPolicyDto.UserActivity == 1000 ||
-                        pSessionPolicyDto.UserActivity == 3000 ||
-                        pSessionPolicyDto.UserActivity == 3001)
+                    if (pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartInteractiveLogon ||
+                        pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartRemoteLogon)
                     {
                         await _logService.AddSyslog(SysEventLogChildEnum.LogSuccessLogonOperations, new SendSyslogMessageDto()
                         {
@@ -493,10 +493,10 @@ namespace SessionLimit.Data.Business.Services
                         }, "ES-520");
                     }
 
-                    if (pSessionPolicyDto.UserActivity != 2000 &&
-                        pSessionPolicyDto.UserActivity != 1000 &&
-                        pSessionPolicyDto.UserActivity != 3000 &&
-                        pSessionPolicyDto.UserActivity != 3001)
+                    if (pSessionPolicyDto.UserActivity != (long)UserActivityEnum.RemoteLogon &&
+                        pSessionPolicyDto.UserActivity != (long)UserActivityEnum.InteractiveLogon &&
+                        pSessionPolicyDto.UserActivity != (long)UserActivityEnum.ServiceStartInteractiveLogon &&
+                        pSessionPolicyDto.UserActivity != (long)UserActivityEnum.ServiceStartRemoteLogon)
                         oResponse.IsLogonAllowed = true;
                     return new ResultItem(true, oResponse, "", HttpStatusCode.OK, "");
                 }

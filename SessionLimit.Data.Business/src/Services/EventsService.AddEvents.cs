@@ -198,7 +198,7 @@ namespace SessionLimit.Data.Business.Services
 						// Without a policy, with a disabled policy, or with user status 11001, the
 						// event is skipped after the MFA and last-logon side effects have already
 						// been applied.
-						if (oUserPolicy == null || oUserPolicy.Policy == null || nUserStatus == 11001 || !oUserPolicy.Policy.EnableValue)
+						if (oUserPolicy == null || oUserPolicy.Policy == null || nUserStatus == (long)UserTypeEnum.None || !oUserPolicy.Policy.EnableValue)
 							continue;
 					}
 

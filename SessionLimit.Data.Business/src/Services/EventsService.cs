@@ -218,7 +218,7 @@ namespace SessionLimit.Data.Business.Services
 
                     lOpenedSession.Add(item);
 
-                    var endEventType = pSessionPolicyDto.UserActivity == 1000 ? 1003 : pSessionPolicyDto.UserActivity == 3000 ? 3002 : pSessionPolicyDto.UserActivity == 2000 ? 2003 : 3003;
+                    var endEventType = pSessionPolicyDto.UserActivity == (long)UserActivityEnum.InteractiveLogon ? (long)UserActivityEnum.InteractiveLogoff : pSessionPolicyDto.UserActivity == (long)UserActivityEnum.ServiceStartInteractiveLogon ? (long)UserActivityEnum.ServiceStartInteractiveLogoff : pSessionPolicyDto.UserActivity == (long)UserActivityEnum.RemoteLogon ? (long)UserActivityEnum.RemoteLogoff : (long)UserActivityEnum.ServiceStartRemoteLogoff;
 
                     var createEventTime = DateTime.UtcNow;
 

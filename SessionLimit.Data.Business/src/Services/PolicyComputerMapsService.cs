@@ -7,6 +7,7 @@ using SessionLimit.Model.DTOs.Web.Role.Response;
 using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
+using SessionLimit.Model.Enums;
 using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Generic;
 using SessionLimit.Web.Common.Helpers;
@@ -125,12 +126,12 @@ namespace SessionLimit.Data.Business.Services
 
                 //ADObject & Kullanıcı & Grup 
                 computerUserMapsDto.ADObjectList = computerUserMapsDto.ComputerList.Where(
-                    p => p.ADObjectTypeId != 7003L &&
-                    p.ADObjectTypeId != 7004L).ToList();
+                    p => p.ADObjectTypeId != (long)ADObjectTypeEnum.User &&
+                    p.ADObjectTypeId != (long)ADObjectTypeEnum.Computer).ToList();
 
                 //Computer & Bilgisayar 
                 computerUserMapsDto.ComputerList = computerUserMapsDto.ComputerList.Where(
-                    p => p.ADObjectTypeId == 7004L).ToList();
+                    p => p.ADObjectTypeId == (long)ADObjectTypeEnum.Computer).ToList();
 
                 if (resPolicyComputerMaps.Any())
                 {

@@ -7,6 +7,7 @@ using SessionLimit.Model.DTOs.Web.Role.Response;
 using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
+using SessionLimit.Model.Enums;
 using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Extensions;
 using SessionLimit.Web.Common.Generic;
@@ -53,8 +54,8 @@ namespace SessionLimit.Data.Business.Services
                     // go to UserList, and entries of type 7004 are dropped from both. Whatever
                     // arrived in ADObjectList is replaced here, so the null guard above only keeps
                     // the property non-null for the code below.
-                    computerUserMapsDto.ADObjectList = computerUserMapsDto.UserList.Where(p => p.ADObjectTypeId != 7003 && p.ADObjectTypeId != 7004).ToList();
-                    computerUserMapsDto.UserList = computerUserMapsDto.UserList.Where(p => p.ADObjectTypeId == 7003).ToList();
+                    computerUserMapsDto.ADObjectList = computerUserMapsDto.UserList.Where(p => p.ADObjectTypeId != (long)ADObjectTypeEnum.User && p.ADObjectTypeId != (long)ADObjectTypeEnum.Computer).ToList();
+                    computerUserMapsDto.UserList = computerUserMapsDto.UserList.Where(p => p.ADObjectTypeId == (long)ADObjectTypeEnum.User).ToList();
 
                     var resDomains = await _domainsRepository.SetCacheDomain();
                     // The caller's domain is resolved from the cached domain list. It is used only
@@ -159,7 +160,7 @@ namespace SessionLimit.Data.Business.Services
 
                                     // An object already on scope 11002 keeps that scope. Any other
                                     // scope falls back to 11001 when its mapping is retired.
-                                    if (deleteItem.ADObject != null && deleteItem.ADObject.ProtectionScopeId != 11002)
+                                    if (deleteItem.ADObject != null && deleteItem.ADObject.ProtectionScopeId != (long)UserTypeEnum.Unprotected)
                                     {
                                         deleteItem.ADObject.ProtectionScopeId = 11001;
                                         uProtectADObject.Add(deleteItem.ADObject);
@@ -190,7 +191,7 @@ namespace SessionLimit.Data.Business.Services
                                                     {
                                                         if (result.Contains(user.Id))
                                                         {
-                                                            if (user.UserTypeScopeId != 11001)
+                                                            if (user.UserTypeScopeId != (long)UserTypeEnum.None)
                                                             {
                                                                 user.UserTypeScopeId = 11001;
                                                                 user.ModifiedAt = DateTime.UtcNow;
@@ -206,7 +207,7 @@ namespace SessionLimit.Data.Business.Services
 
                                                 foreach (var user in users)
                                                 {
-                                                    if (user.UserTypeScopeId != 11001)
+                                                    if (user.UserTypeScopeId != (long)UserTypeEnum.None)
                                                     {
                                                         user.UserTypeScopeId = 11001;
                                                         user.ModifiedAt = DateTime.UtcNow;

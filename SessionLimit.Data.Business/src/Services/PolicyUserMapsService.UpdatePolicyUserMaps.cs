@@ -6,6 +6,7 @@ using SessionLimit.Model.DTOs.Web.Role.Response;
 using SessionLimit.Model.DTOs.WebApiPrivate;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
+using SessionLimit.Model.Enums;
 using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Extensions;
 using SessionLimit.Web.Common.Generic;
@@ -37,7 +38,7 @@ namespace SessionLimit.Data.Business.Services
 
                 foreach (var item in pADSearchResponseDto)
                 {
-                    if (item.ADObjectTypeId == 7003)
+                    if (item.ADObjectTypeId == (long)ADObjectTypeEnum.User)
                     {
                         var oUser = await _usersRepository.Get(a => a.ObjectGUID == item.ObjectGuid);
 

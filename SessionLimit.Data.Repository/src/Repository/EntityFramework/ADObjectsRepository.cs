@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using SessionLimit.Data.Repository.DataAccess.EntityFramework;
 using SessionLimit.Data.Repository.Interfaces;
+using SessionLimit.Model.Enums;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models;
 using System.Net;
@@ -32,11 +33,11 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
 
             // AsNoTracking avoids tracking entities, and CountAsync runs the count in the
             // database.
-            var oGroupProtected = await sessionLimit20.t_ADObjects.AsNoTracking().Where(a => a.IsDeleted == 0 && a.ADObjectTypeScopeId == 7001 && a.ProtectionScopeId == 11003).CountAsync();
-            var i = await sessionLimit20.t_ADObjects.AsNoTracking().Where(a => a.IsDeleted == 0 && a.ADObjectTypeScopeId == 7002 && a.ProtectionScopeId == 11003).CountAsync();
+            var oGroupProtected = await sessionLimit20.t_ADObjects.AsNoTracking().Where(a => a.IsDeleted == 0 && a.ADObjectTypeScopeId == (long)ADObjectTypeEnum.Group && a.ProtectionScopeId == (long)UserTypeEnum.Protected).CountAsync();
+            var oOUProtected = await sessionLimit20.t_ADObjects.AsNoTracking().Where(a => a.IsDeleted == 0 && a.ADObjectTypeScopeId == (long)ADObjectTypeEnum.OrganisationalUnit && a.ProtectionScopeId == (long)UserTypeEnum.Protected).CountAsync();
 
             // The value is already computed, so this wraps it in a completed task.
-            return await Task.FromResult(new ResultItem(true, (oGroupProtected, i), "", HttpStatusCode.OK, ""));
+            return await Task.FromResult(new ResultItem(true, (oGroupProtected, oOUProtected), "", HttpStatusCode.OK, ""));
         }
 
     }

@@ -5,6 +5,7 @@ using SessionLimit.Data.Repository.DataAccess.EntityFramework;
 using SessionLimit.Data.Repository.Interfaces;
 using SessionLimit.Model.DTOs.Entity;
 using SessionLimit.Model.DTOs.WebApiPrivate;
+using SessionLimit.Model.Enums;
 using SessionLimit.Model.Items;
 using SessionLimit.Model.Models.Base;
 using SessionLimit.Model.Models;
@@ -354,8 +355,8 @@ public class UsersRepository : EntityFrameworkRepositoryBase<t_Users, Model.Mode
     {
         // Scope 11003 is counted as protected and 11002 as unprotected; users in any other scope
         // appear in neither count.
-        var oProtectedUserCount = await sessionLimit20.t_Users.AsNoTracking().Where(a => a.IsDeleted == 0 && a.UserTypeScopeId == 11003).CountAsync();
-        var oUnprotectedUserCount = await sessionLimit20.t_Users.AsNoTracking().Where(a => a.IsDeleted == 0 && a.UserTypeScopeId == 11002).CountAsync();
+        var oProtectedUserCount = await sessionLimit20.t_Users.AsNoTracking().Where(a => a.IsDeleted == 0 && a.UserTypeScopeId == (long)UserTypeEnum.Protected).CountAsync();
+        var oUnprotectedUserCount = await sessionLimit20.t_Users.AsNoTracking().Where(a => a.IsDeleted == 0 && a.UserTypeScopeId == (long)UserTypeEnum.Unprotected).CountAsync();
         // Returned as a value tuple with the protected count first and the unprotected count
         // second.
         var rs = (oProtectedUserCount, oUnprotectedUserCount);
