@@ -66,7 +66,7 @@ namespace SessionLimit.Data.Business.Services
                     {
                         // PolicyId for new rows is taken from an existing mapping. That mapping
                         // was loaded with the request's PolicyId, so the value is the same.
-                        var test = oPolicyUserMaps.First();
+                        var oFirstPolicyUserMap = oPolicyUserMaps.First();
                         var newComputerList = oPolicyUserMaps.Where(p => p.ADObjectId != null).Select(p => new ADSearchResponseDto { ObjectGuid = p.ADObject?.ObjectGUID, SamAccountName = p.ADObject?.Name, ADObjectTypeId = p.ADObject?.ADObjectTypeScopeId, IsProtected = p.IsProtected }).ToList();
 
                         List<t_PolicyUserMaps> newPolicyList = new List<t_PolicyUserMaps>();
@@ -96,13 +96,13 @@ namespace SessionLimit.Data.Business.Services
                                     IsDeleted = 0,
                                     CreatedAt = DateTime.UtcNow,
                                     CreatedBy = SessionHelper.User.User.ObjectGuid == System.Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid,
-                                    ProtectionScopeId = 11003,
+                                    ProtectionScopeId = (long)UserTypeEnum.Protected,
                                 }));
                                 currentADObjectId = currentADObject.Id;
                             }
                             else
                             {
-                                currentADObject.ProtectionScopeId = 11003;
+                                currentADObject.ProtectionScopeId = (long)UserTypeEnum.Protected;
                                 currentADObject.DomainId ??= item.DomainId;
                                 adObjects.Add(currentADObject);
                                 currentADObjectId = currentADObject.Id;
@@ -114,7 +114,7 @@ namespace SessionLimit.Data.Business.Services
                                 newPolicyList.Add(
                                     new t_PolicyUserMaps
                                     {
-                                        PolicyId = test.PolicyId,
+                                        PolicyId = oFirstPolicyUserMap.PolicyId,
                                         ADObjectId = currentADObjectId,
                                         IsProtected = item.IsProtected.Value,
                                         IsDeleted = 0,
@@ -162,7 +162,7 @@ namespace SessionLimit.Data.Business.Services
                                     // scope falls back to 11001 when its mapping is retired.
                                     if (deleteItem.ADObject != null && deleteItem.ADObject.ProtectionScopeId != (long)UserTypeEnum.Unprotected)
                                     {
-                                        deleteItem.ADObject.ProtectionScopeId = 11001;
+                                        deleteItem.ADObject.ProtectionScopeId = (long)UserTypeEnum.None;
                                         uProtectADObject.Add(deleteItem.ADObject);
                                     }
                                     var userTables = new[] { "User" };
@@ -193,7 +193,7 @@ namespace SessionLimit.Data.Business.Services
                                                         {
                                                             if (user.UserTypeScopeId != (long)UserTypeEnum.None)
                                                             {
-                                                                user.UserTypeScopeId = 11001;
+                                                                user.UserTypeScopeId = (long)UserTypeEnum.None;
                                                                 user.ModifiedAt = DateTime.UtcNow;
                                                                 user.ModifiedBy = SessionHelper.User.User.ObjectGuid == System.Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                                                                 uProtectUsers.Add(user);
@@ -209,7 +209,7 @@ namespace SessionLimit.Data.Business.Services
                                                 {
                                                     if (user.UserTypeScopeId != (long)UserTypeEnum.None)
                                                     {
-                                                        user.UserTypeScopeId = 11001;
+                                                        user.UserTypeScopeId = (long)UserTypeEnum.None;
                                                         user.ModifiedAt = DateTime.UtcNow;
                                                         user.ModifiedBy = SessionHelper.User.User.ObjectGuid == System.Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                                                         uProtectUsers.Add(user);
@@ -289,8 +289,8 @@ namespace SessionLimit.Data.Business.Services
                                     a.SamAccountName = a.SamAccountName.LeftOrRight('(', true).Trim();
                                     a.DomainId = userDomain.Id;
                                 });
-                                var test3 = await _aDObjectsService.ADObjectSync(userSearch.FullList);
-                                userSearch.User.UserTypeScopeId = 11003; // kullanıcı aktif olacak
+                                var oADObjectAdded = await _aDObjectsService.ADObjectSync(userSearch.FullList);
+                                userSearch.User.UserTypeScopeId = (long)UserTypeEnum.Protected; // kullanıcı aktif olacak
                                 userSearch.User.LastLogon = null;
                                 userSearch.User.PwdLastSet = null;
                                 userSearch.User.IsDeleted = 0;
@@ -300,11 +300,11 @@ namespace SessionLimit.Data.Business.Services
                                 if (!string.IsNullOrEmpty(userSearch.User.Phone))
                                     userSearch.User.Phone = userSearch.User.Phone.ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
                                 objectslist = (await _usersRepository.Add(userSearch.User));
-                                await _aDObjectMapsService.ADObjectMapUser(test3, objectslist.Id);
+                                await _aDObjectMapsService.ADObjectMapUser(oADObjectAdded, objectslist.Id);
                             }
                             else
                             {
-                                objectslist.UserTypeScopeId = 11003; // kullanıcı aktif olacak
+                                objectslist.UserTypeScopeId = (long)UserTypeEnum.Protected; // kullanıcı aktif olacak
                                 objectslist.IsDeleted = 0;
                                 objectslist.ModifiedAt = DateTime.UtcNow;
                                 objectslist.ModifiedBy = SessionHelper.User.User.ObjectGuid == System.Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
@@ -319,7 +319,7 @@ namespace SessionLimit.Data.Business.Services
                                 oPolicyUserMap.IsProtected = item.IsProtected.Value;
                                 oPolicyUserMap.ModifiedAt = DateTime.UtcNow;
                                 oPolicyUserMap.ModifiedBy = SessionHelper.User.User.ObjectGuid == System.Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
-                                oPolicyUserMap.PolicyId = test.PolicyId;
+                                oPolicyUserMap.PolicyId = oFirstPolicyUserMap.PolicyId;
                                 updatePolicyList.Add(oPolicyUserMap);
                             }
                             else
@@ -327,7 +327,7 @@ namespace SessionLimit.Data.Business.Services
                                 newPolicyList.Add(
                                     new t_PolicyUserMaps
                                     {
-                                        PolicyId = test.PolicyId,
+                                        PolicyId = oFirstPolicyUserMap.PolicyId,
                                         UserId = objectslist.Id,
                                         IsProtected = item.IsProtected.Value,
                                         IsDeleted = 0,
@@ -353,7 +353,7 @@ namespace SessionLimit.Data.Business.Services
                                 deleteItem.ModifiedAt = DateTime.UtcNow;
                                 deleteItem.ModifiedBy = SessionHelper.User.User.ObjectGuid == System.Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                                 newPolicyList.Add(deleteItem);
-                                deleteItem.User.UserTypeScopeId = 11001; // kullanıcı deactivation olacak
+                                deleteItem.User.UserTypeScopeId = (long)UserTypeEnum.None; // kullanıcı deactivation olacak
                                 updateUsersList.Add(deleteItem.User);
                             }
                         }
@@ -418,13 +418,13 @@ namespace SessionLimit.Data.Business.Services
                                     IsDeleted = 0,
                                     CreatedAt = DateTime.UtcNow,
                                     CreatedBy = SessionHelper.User.User.ObjectGuid == System.Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid,
-                                    ProtectionScopeId = 11003
+                                    ProtectionScopeId = (long)UserTypeEnum.Protected
                                 }));
                                 currentUserObjectId = objectslist.Id;
                             }
                             else
                             {
-                                objectslist.ProtectionScopeId = 11003;
+                                objectslist.ProtectionScopeId = (long)UserTypeEnum.Protected;
                                 objectslist.DomainId ??= item.DomainId;
                                 adObjects.Add(objectslist);
                                 currentUserObjectId = objectslist.Id;
@@ -459,8 +459,8 @@ namespace SessionLimit.Data.Business.Services
                                     a.SamAccountName = a.SamAccountName.LeftOrRight('(', true).Trim();
                                     a.DomainId = userDomain.Id;
                                 });
-                                var test3 = await _aDObjectsService.ADObjectSync(userSearch.FullList);
-                                userSearch.User.UserTypeScopeId = 11003; // kullanıcı aktif olacak
+                                var oADObjectAdded = await _aDObjectsService.ADObjectSync(userSearch.FullList);
+                                userSearch.User.UserTypeScopeId = (long)UserTypeEnum.Protected; // kullanıcı aktif olacak
                                 userSearch.User.LastLogon = null;
                                 userSearch.User.PwdLastSet = null;
                                 userSearch.User.IsDeleted = 0;
@@ -468,11 +468,11 @@ namespace SessionLimit.Data.Business.Services
                                 if (!string.IsNullOrEmpty(userSearch.User.Phone))
                                     userSearch.User.Phone = userSearch.User.Phone.ToEncrypt(ApplicationStatics.ProcudctGUIDStr);
                                 objectslist = (await _usersRepository.Add(userSearch.User));
-                                await _aDObjectMapsService.ADObjectMapUser(test3, objectslist.Id);
+                                await _aDObjectMapsService.ADObjectMapUser(oADObjectAdded, objectslist.Id);
                             }
                             else
                             {
-                                objectslist.UserTypeScopeId = 11003; // kullanıcı aktif olacak
+                                objectslist.UserTypeScopeId = (long)UserTypeEnum.Protected; // kullanıcı aktif olacak
                                 objectslist.IsDeleted = 0;
                                 objectslist.ModifiedAt = DateTime.UtcNow;
                                 objectslist.ModifiedBy = SessionHelper.User.User.ObjectGuid == System.Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;

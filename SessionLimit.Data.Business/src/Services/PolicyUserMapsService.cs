@@ -287,7 +287,7 @@ namespace SessionLimit.Data.Business.Services
                             {
                                 IsDeleted = 0,
                                 ObjectGUID = oItem.ObjectGuid ?? throw new Exception(MessageConstants.NotLookup),
-                                UserTypeScopeId = 11002,
+                                UserTypeScopeId = (long)UserTypeEnum.Unprotected,
                                 SamAccountName = oItem.Name,
                                 DisplayName = oItem.Name,
                                 DistinguishedName = oItem.DistinguishedName,

@@ -234,7 +234,7 @@ namespace SessionLimit.Web.Common.Helpers {
                 else
                 {
                     // New users get this fixed scope id, while existing rows keep their own scope.
-                    dbUser.UserTypeScopeId = 11001;
+                    dbUser.UserTypeScopeId = (long)UserTypeEnum.None;
                     dbUser.CreatedAt = now;
                     dbUser.CreatedBy = pUserUID;
                     dbUser.LastADSyncTime = now;
