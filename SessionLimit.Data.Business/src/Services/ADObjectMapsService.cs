@@ -65,8 +65,8 @@ namespace SessionLimit.Data.Business.Services
                     // search list throws here, which the catch logs before returning false.
                     oAddedList.AddRange(pADItemList.Select(oADItems => new t_ADObjectMaps
                     {
-                        UserId = pUserId is not null ? pUserId : pUserId,
-                        ComputerId = pComputerId is not null ? pComputerId : pComputerId,
+                        UserId = pUserId,
+                        ComputerId = pComputerId,
                         ADObjectId = oADItems.Id,
                         CreatedBy = Guid.NewGuid(),
                         CreatedAt = DateTime.UtcNow,
@@ -121,8 +121,8 @@ namespace SessionLimit.Data.Business.Services
                         {
                             oAddedList.Add(new t_ADObjectMaps
                             {
-                                UserId = pUserId is not null ? pUserId : pUserId,
-                                ComputerId = pComputerId is not null ? pComputerId : pComputerId,
+                                UserId = pUserId,
+                                ComputerId = pComputerId,
                                 ADObjectId = adItem.Id,
                                 CreatedBy = Guid.NewGuid(),
                                 CreatedAt = DateTime.UtcNow,
@@ -184,8 +184,8 @@ namespace SessionLimit.Data.Business.Services
                 {
                     oAddedList.AddRange(pADItemList.Select(oADItems => new t_ADObjectMaps
                     {
-                        UserId = pUserId is not null ? pUserId : pUserId,
-                        ComputerId = pComputerId is not null ? pComputerId : pComputerId,
+                        UserId = pUserId,
+                        ComputerId = pComputerId,
                         ADObjectId = oADItems.Id,
                         CreatedBy = Guid.NewGuid(),
                         CreatedAt = DateTime.UtcNow,
@@ -235,8 +235,8 @@ namespace SessionLimit.Data.Business.Services
                         {
                             oAddedList.Add(new t_ADObjectMaps
                             {
-                                UserId = pUserId is not null ? pUserId : pUserId,
-                                ComputerId = pComputerId is not null ? pComputerId : pComputerId,
+                                UserId = pUserId,
+                                ComputerId = pComputerId,
                                 ADObjectId = adItem.Id,
                                 CreatedBy = Guid.NewGuid(),
                                 CreatedAt = DateTime.UtcNow,

@@ -422,9 +422,7 @@ public class ComputersRepository : EntityFrameworkRepositoryBase<t_Computers, Se
                 {
                     var jsonStr = pItem.MultiSortMeta[i];
 
-                    var tmp = jsonStr.Field?.ToFirstCharUpper();
-
-                    var column = tmp;
+                    var column = jsonStr.Field?.ToFirstCharUpper();
 
                     // Order 1 means ascending. Any other value, including -1 or 0, means
                     // descending.
