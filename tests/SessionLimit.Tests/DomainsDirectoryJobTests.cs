@@ -14,7 +14,7 @@ using Xunit.Abstractions;
 
 namespace SessionLimit.Tests
 {
-    /// <summary>Domains, directory searches and the directory sync workers (issue 9), each class on a database of its own.</summary>
+    /// <summary>Domains, directory searches and the directory sync workers, each class on a database of its own.</summary>
     public static class DomainsDirectoryJobTests
     {
         /// <summary>Shared calls of the domain, directory search and directory sync tests.</summary>
