@@ -105,7 +105,7 @@ namespace SessionLimit.Data.Business.Services
         {
             try
             {
-                var result = (ResultItem)await _eventsRepository.GetPaginationData(pItem, pagination, timezone);
+                var result = await _eventsRepository.GetPaginationData(pItem, pagination, timezone);
 
                 if (!pagination)
                 {
@@ -264,7 +264,7 @@ namespace SessionLimit.Data.Business.Services
         {
             try
             {
-                var result = (ResultItem)await _eventsRepository.GetUserLast20Event(id);
+                var result = await _eventsRepository.GetUserLast20Event(id);
 
                 return result;
             }
@@ -280,7 +280,7 @@ namespace SessionLimit.Data.Business.Services
         {
             try
             {
-                var result = (ResultItem)await _eventsRepository.GetComputerLast20Event(id);
+                var result = await _eventsRepository.GetComputerLast20Event(id);
 
                 return result;
             }
@@ -298,7 +298,7 @@ namespace SessionLimit.Data.Business.Services
         /// </summary>
         public async Task<ResultItem> GetUsersLastEventList(PaginationItem<DasboardSessionDto> pItem, bool pagination, bool exportData, int timezone)
         {
-            var result = (ResultItem)await _eventsRepository.GetUsersLastEventList(pItem, pagination, timezone);
+            var result = await _eventsRepository.GetUsersLastEventList(pItem, pagination, timezone);
 
             if (exportData)
             {

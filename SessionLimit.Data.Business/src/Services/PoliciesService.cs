@@ -377,7 +377,7 @@ namespace SessionLimit.Data.Business.Services
                         if (policyPriorityOrderDto != null)
                         {
                             // The priority is cast to int, matching the PriorityOrder column.
-                            item.PriorityOrder = (int)policyPriorityOrderDto.PriorityOrder;
+                            item.PriorityOrder = policyPriorityOrderDto.PriorityOrder;
                             item.ModifiedAt = DateTime.UtcNow;
                             item.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                         }

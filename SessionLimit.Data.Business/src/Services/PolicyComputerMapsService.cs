@@ -280,7 +280,7 @@ namespace SessionLimit.Data.Business.Services
                                 // Every entry returned by the directory lookup is stamped with the
                                 // selected domain's Id before the sync, so the rows it creates
                                 // belong to that domain.
-                                completeComputerResult.FullList.ForEach(a => a.DomainId = (long)resDomain.Id);
+                                completeComputerResult.FullList.ForEach(a => a.DomainId = resDomain.Id);
 
                                 #endregion
 
@@ -430,7 +430,7 @@ namespace SessionLimit.Data.Business.Services
                                     ObjectGuid = item.ObjectGuid.ToString()
                                 };
                                 var completeComputerResult = await Singleton<ADHelper>.Instance.CompleteComputerInformation(computerDto, resDomain, _mapper, true);
-                                completeComputerResult.FullList.ForEach(a => a.DomainId = (long)resDomain.Id);
+                                completeComputerResult.FullList.ForEach(a => a.DomainId = resDomain.Id);
 
                                 #endregion
 

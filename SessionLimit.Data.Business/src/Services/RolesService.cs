@@ -341,9 +341,9 @@ public class RolesService : IRolesService
             var roleMapList = await _roleMapsRepository.GetList(p => (idList.Contains(p.Id) && p.IsDeleted == (int)BooleanEnum.Passive));
             foreach (var item in roleMapList)
             {
-                ((EntityBase)item).IsDeleted = (int)BooleanEnum.Positive;
-                ((EntityBase)item).ModifiedAt = DateTime.UtcNow;
-                ((EntityBase)item).ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
+                item.IsDeleted = (int)BooleanEnum.Positive;
+                item.ModifiedAt = DateTime.UtcNow;
+                item.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
             }
 
             var dbResultroleMapList = await _roleMapsRepository.UpdateRange(roleMapList);

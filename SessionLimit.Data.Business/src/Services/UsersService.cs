@@ -435,8 +435,8 @@ namespace SessionLimit.Data.Business.Services
                                     t_PortalMfaValidations oPortalMfaValidations = new t_PortalMfaValidations
                                     {
                                         UserId = oUser.Id,
-                                        OptionScopeId = (long)pUserADLoginDto.OptionScopeId,
-                                        OTPExpireDate = (DateTime)logonUITimeout,
+                                        OptionScopeId = pUserADLoginDto.OptionScopeId,
+                                        OTPExpireDate = logonUITimeout,
                                         IsSmsSent = false,
                                         StatuScopeId = (long)StatuScope.MfaSent,
                                         IsDeleted = 0,
@@ -567,7 +567,7 @@ namespace SessionLimit.Data.Business.Services
                                     UserId = oUser.Id,
                                     OptionScopeId = pUserADLoginDto.OptionScopeId,
                                     OTPCode = smsPass,
-                                    OTPExpireDate = (DateTime)logonUITimeout,
+                                    OTPExpireDate = logonUITimeout,
                                     IsSmsSent = true,
                                     StatuScopeId = (long)StatuScope.MfaSent,
                                     ReferenceCode = resQrCode,
