@@ -437,14 +437,8 @@ namespace SessionLimit.Data.Business.Services
                         {
                             // A non-GUID domain controller id is treated as a cached logon and
                             // mapped to the fixed CacheLogonGuid record.
-                            if (activeUser.LastDcItem.ObjectGuid.IsValidGuid(true))
-                            {
-                                oDomainControllerData = await _domainControllersRepository.Get(a => a.ObjectGuid == activeUser.LastDcItem.ObjectGuid, null);
-                            }
-                            else
-                            {
-                                oDomainControllerData = await _domainControllersRepository.Get(a => a.ObjectGuid == ApplicationConstants.CacheLogonGuid, null);
-                            }
+                            var oDcGuid = activeUser.LastDcItem.ObjectGuid.IsValidGuid(true) ? activeUser.LastDcItem.ObjectGuid : ApplicationConstants.CacheLogonGuid;
+                            oDomainControllerData = await _domainControllersRepository.Get(a => a.ObjectGuid == oDcGuid, null);
 
                             // An unknown domain controller is added on first sight. The reported
                             // ObjectGuid is also stored as CreatedBy.
@@ -452,7 +446,7 @@ namespace SessionLimit.Data.Business.Services
                             {
                                 oDomainControllerData = await _domainControllersRepository.Add(new t_DomainControllers()
                                 {
-                                    ObjectGuid = activeUser.LastDcItem.ObjectGuid.IsValidGuid(true) ? activeUser.LastDcItem.ObjectGuid : ApplicationConstants.CacheLogonGuid,
+                                    ObjectGuid = oDcGuid,
                                     CreatedAt = DateTime.UtcNow,
                                     CreatedBy = activeUser.LastDcItem.ObjectGuid,
                                     IsDeleted = 0,

@@ -48,16 +48,14 @@ namespace SessionLimit.Data.Business.Services
                 // event can reference it.
                 if (pSessionPolicyDto.LastDcItem != null)
                 {
-                    if (pSessionPolicyDto.LastDcItem.ObjectGuid.IsValidGuid())
-                        oDc = await _domainControllersRepository.Get(a => a.ObjectGuid == pSessionPolicyDto.LastDcItem.ObjectGuid);
-                    else
-                        oDc = await _domainControllersRepository.Get(a => a.ObjectGuid == ApplicationConstants.CacheLogonGuid);
+                    var oDcGuid = pSessionPolicyDto.LastDcItem.ObjectGuid.IsValidGuid() ? pSessionPolicyDto.LastDcItem.ObjectGuid : ApplicationConstants.CacheLogonGuid;
+                    oDc = await _domainControllersRepository.Get(a => a.ObjectGuid == oDcGuid);
 
                     if (oDc is null)
                     {
                         oDc = await _domainControllersRepository.Add(new t_DomainControllers()
                         {
-                            ObjectGuid = pSessionPolicyDto.LastDcItem.ObjectGuid.IsValidGuid() ? pSessionPolicyDto.LastDcItem.ObjectGuid : ApplicationConstants.CacheLogonGuid,
+                            ObjectGuid = oDcGuid,
                             CreatedAt = DateTime.UtcNow,
                             CreatedBy = pSessionPolicyDto.LastDcItem.ObjectGuid,
                             IsDeleted = 0,

@@ -111,17 +111,15 @@ namespace SessionLimit.Data.Business.Services
 					if (oOfflineEvent.LastDcItem != null)
 					{
 						// A domain controller GUID that is not valid is mapped to the cached-logon
-						// controller row. A new controller row is added only when neither lookup
-						// finds one, and it is stored under the GUID that was looked up.
-						if (oOfflineEvent.LastDcItem.ObjectGuid.IsValidGuid(true))
-							oDCData = await _domainControllersRepository.Get(a => a.ObjectGuid == oOfflineEvent.LastDcItem.ObjectGuid);
-						else
-							oDCData = await _domainControllersRepository.Get(a => a.ObjectGuid == ApplicationConstants.CacheLogonGuid);
+						// controller row. A new controller row is added only when the lookup finds
+						// none, and it is stored under the GUID that was looked up.
+						var oDcGuid = oOfflineEvent.LastDcItem.ObjectGuid.IsValidGuid(true) ? oOfflineEvent.LastDcItem.ObjectGuid : ApplicationConstants.CacheLogonGuid;
+						oDCData = await _domainControllersRepository.Get(a => a.ObjectGuid == oDcGuid);
 
 						if (oDCData == null)
 							oDCData = await _domainControllersRepository.Add(new()
 							{
-								ObjectGuid = oOfflineEvent.LastDcItem.ObjectGuid.IsValidGuid(true) ? oOfflineEvent.LastDcItem.ObjectGuid : ApplicationConstants.CacheLogonGuid,
+								ObjectGuid = oDcGuid,
 								CreatedAt = DateTime.UtcNow,
 								CreatedBy = oOfflineEvent.LastDcItem.ObjectGuid,
 								IsDeleted = 0,
