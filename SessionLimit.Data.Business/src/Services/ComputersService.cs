@@ -561,14 +561,15 @@ namespace SessionLimit.Data.Business.Services
 
                     var oDeniedLog = await _activityDeniedLogsRepository.Get(a => a.LogonUniqueId == activeUser.LogonUniqueId && a.IsDeleted == 0, null);
                     // A logon not yet known as a session and not yet denied is ranked by start
-                    // time against the open sessions. It is allowed only if it falls within the
+                    // time against the open sessions of the same kind, remote or interactive, as
+                    // oRequestLimit is that kind's limit. It is allowed only if it falls within the
                     // first oRequestLimit. Example: limit 2, open sessions started 09:00 and
                     // 09:05, new logon at 09:10 gives Take(2) = {09:00, 09:05}, so the new logon
                     // is refused.
                     if (!oSessionList.Any(a => a.LogonUniqueId == activeUser.LogonUniqueId) && oDeniedLog == null)
                     {
                         var oLogonTimes = new Dictionary<DateTime, string>();
-                        foreach (var session in oSessionList)
+                        foreach (var session in oSessionList.Where(a => a.IsRemote == activeUser.IsRemote))
                         {
                             // Dictionary.Add throws on a duplicate key, so two sessions with the
                             // same SessionStart (or the new LogonTime matching one) end in the
