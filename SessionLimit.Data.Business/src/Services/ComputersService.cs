@@ -850,9 +850,9 @@ namespace SessionLimit.Data.Business.Services
                     foreach (var user in pRequestDto.UserItemList)
                     {
                         // A session action must match the user's SID, the Windows session id and
-                        // an open session on this computer. Actions already in Completed state are
-                        // skipped.
-                        var oSessionActionData = await _actionsRepository.Get(a => a.IsDeleted == 0 && a.ComputerId == null && a.Session.Computer.ComputerUId == pRequestDto.ComputerUId && a.Session.User.ObjectSid == user.UserSID && a.Session.SessionEnd == null && a.Session.WinSessionId == user.SessionId && a.ActionStatusScopeId != (long)ActionStatusEnum.Completed, includedAction);
+                        // an open session on this computer. Only actions still in Waiting state
+                        // are taken, so one already sent is not sent again.
+                        var oSessionActionData = await _actionsRepository.Get(a => a.IsDeleted == 0 && a.ComputerId == null && a.Session.Computer.ComputerUId == pRequestDto.ComputerUId && a.Session.User.ObjectSid == user.UserSID && a.Session.SessionEnd == null && a.Session.WinSessionId == user.SessionId && a.ActionStatusScopeId == (long)ActionStatusEnum.Waiting, includedAction);
 
                         if (oSessionActionData != null)
                         {
