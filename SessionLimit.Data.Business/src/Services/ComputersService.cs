@@ -684,10 +684,11 @@ namespace SessionLimit.Data.Business.Services
 
                     if (licenseResult.IsLicenseValid)
                     {
-                        // IP rules are checked only for a session that is still allowed on the
-                        // requesting computer. The logon stays allowed only if one of the agent's
-                        // addresses matches a rule that enables the limit for this logon kind.
-                        var computerHeartBeatResponse = computerHeartBeatResponseList.Where(a => a.IsLogonAllowed && pRequestDto.ComputerUId == a.ComputerUId).FirstOrDefault();
+                        // IP rules are checked only for this user's logon (its Windows session)
+                        // while it is still allowed on the requesting computer. The logon stays
+                        // allowed only if one of the agent's addresses matches a rule that enables
+                        // the limit for this logon kind.
+                        var computerHeartBeatResponse = computerHeartBeatResponseList.Where(a => a.IsLogonAllowed && pRequestDto.ComputerUId == a.ComputerUId && a.UserSID == activeUser.UserSID && a.WinSessionId == activeUser.SessionId).FirstOrDefault();
                         if (computerHeartBeatResponse != null && oPolicyStatusItem.IPPolicies != null && oPolicyStatusItem.IPPolicies.Count > 0)
                         {
                             var whoCantMultipleLogon = computerHeartBeatResponse.IsLogonAllowed;
