@@ -264,5 +264,52 @@ namespace SessionLimit.Tests
             }
             gateway.Stop();
         }
+
+        /// <summary>
+        /// Heartbeat session checks on a program and database of their own, so the counts of the tests above stay as they are.
+        /// </summary>
+        public class HeartbeatSessionChecks : IClassFixture<ApiFactory>
+        {
+            private readonly AgentJobTests _jobs;
+
+            public HeartbeatSessionChecks(ApiFactory factory, ITestOutputHelper output) => _jobs = new AgentJobTests(factory, output);
+
+            [Fact]
+            public async Task NewRemoteLogonBesideAnInteractiveSessionAndSessionActionsHandedOutOnce()
+            {
+                var (portal, domainGuid) = await _jobs._factory.AdminClientAsync();
+                var agent = _jobs.Agent();
+                await _jobs.AgentAsync(agent, "Computer/SendHeartBeat", Computer());
+                var computerId = (long)(await _jobs.PortalAsync(portal, "Computer/GetAgentDashboardPaginationData", new { CurPage = 1, PageSize = 10 }))["data"]["rows"].Single(r => (string)r["computerName"] == "WS01")["computerId"];
+
+                // Alice may have one remote session; interactive sessions are not limited.
+                var alice = (JArray)(await _jobs.PortalAsync(portal, "SessionProtectionPolicy/GetDomainUserAndGroupOrOU", new { SearchKey = "alice", DomainObjectGuid = domainGuid }))["data"]["data"];
+                alice[0]["isProtected"] = true;
+                await _jobs.PortalAsync(portal, "SessionProtectionPolicy/AddSessionProtectionPolicy", new { Name = "Remote only", Description = "one remote session", RemoteLimit = 1, RemoteLimitEnabled = true, InteractiveLimit = 1, InteractiveLimitEnabled = false, Enabled = true });
+                var policyId = (long)(await _jobs.PortalAsync(portal, "SessionProtectionPolicy/GetAllSPPolicy"))["data"].Single(p => (string)p["name"] == "Remote only")["id"];
+                await _jobs.PortalAsync(portal, "SessionProtectionPolicy/AddOrUpdatePolicyUserMaps", ApiFactory.Json(new JObject { ["PolicyId"] = policyId, ["UserList"] = alice }));
+
+                var logonAt = DateTime.UtcNow.AddMinutes(-10);
+                await _jobs.NextTrackerPassAsync(CacheTypeEnum.PolicyUserMaps, async () =>
+                {
+                    await _jobs.AgentAsync(agent, "Event/OfflineEventAdd", new[] { new SessionPolicyDto { ComputerItem = Computer(), SessionGUID = Guid.NewGuid(), UserInformation = Alice(logonAt, logonAt), UserActivity = 1000, CreateDate = logonAt } });
+                    return _jobs.Count("SELECT COUNT(*) FROM \"t_Sessions\" WHERE \"SessionEnd\" IS NULL") == 1;
+                });
+
+                // Her interactive session is open when she starts her first remote logon: it is within the remote limit.
+                var interactive = Alice(logonAt, DateTime.UtcNow);
+                var remote = Alice(DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+                (remote.IsRemote, remote.SessionId, remote.LogonUniqueId) = (true, 3, "alice-remote-1");
+                var checks = (JArray)(await _jobs.AgentAsync(agent, "Computer/SendHeartBeat", Computer(interactive, remote))).Body["data"]["hbMultiSessionList"];
+                Assert.True((bool)checks.Single(c => (int)c["winSessionId"] == 3)["isLogonAllowed"]);
+
+                // A logoff queued for her session reaches the agent on the next heartbeat only.
+                Assert.True((bool)(await _jobs.PortalAsync(portal, "Computer/SendLogoffToComputerSessions", new[] { computerId }))["isOk"]);
+                var first = (JArray)(await _jobs.AgentAsync(agent, "Computer/SendHeartBeat", Computer(interactive))).Body["data"]["agentActionsList"];
+                Assert.Equal(5001, (long)first.Single()["actionTypeScopeId"]);
+                var second = (JArray)(await _jobs.AgentAsync(agent, "Computer/SendHeartBeat", Computer(interactive))).Body["data"]["agentActionsList"];
+                Assert.Empty(second);
+            }
+        }
     }
 }
