@@ -117,6 +117,14 @@ namespace SessionLimit.Tests
                 CultureInfo.CurrentCulture = culture;
             }
         }
+
+        [Fact]
+        public void SyslogOverUdpToAnUnknownServerReportsFailure()
+        {
+            var (sent, error) = SyslogHelper.Instance.Send(new SyslogMessageItem("no-such-host.invalid", 514, SyslogFacilityEnum.User, SyslogLevelEnum.Information, "user alice logged on", false, false, SyslogMessageType.Rfc5424, DateTime.Now));
+            Assert.False(sent);
+            Assert.NotEmpty(error);
+        }
     }
 
     [CollectionDefinition(nameof(DirectoryTests), DisableParallelization = true)]

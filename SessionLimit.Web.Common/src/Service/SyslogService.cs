@@ -62,7 +62,7 @@ namespace SessionLimit.Web.Common.Service
 			}
 			// Drops any connection left from an earlier call before opening a new one.
 			CloseConnection();
-			CreateConnection();
+			var connection = CreateConnection();
 			var res = true;
 			byte[] bytes = Encoding.UTF8.GetBytes(GetFormattedMessage(this.messageItem));
 			if (this.messageItem.UseTcp)
@@ -93,6 +93,11 @@ namespace SessionLimit.Web.Common.Service
 			}
 			else
 			{
+				// A client that could not be created (e.g. unknown server name) reports its error.
+				if (!connection.Item1)
+				{
+					return connection;
+				}
 				// UDP gives no delivery confirmation, so the result stays true.
 				this.udpSocket.Send(bytes, bytes.Length);
 			}
