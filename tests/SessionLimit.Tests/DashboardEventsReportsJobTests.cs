@@ -166,6 +166,12 @@ namespace SessionLimit.Tests
             Assert.Equal(new[] { "WS01", "WS02" }, open["rows"].Select(r => (string)r["computerName"]).OrderBy(n => n));
             var filtered = (await OkAsync(admin, $"web/Event/GetOpenSessionPaginationData?pUserId={bobId}", new { CurPage = 1, PageSize = 10, Filters = new { computerName = new { value = "WS01", matchMode = "contains" } } }))["data"];
             Assert.Equal("WS01", (string)filtered["rows"].Single()["computerName"]);
+            // The grid sorts by its own columns: WS02's session started ten minutes after WS01's.
+            foreach (var (order, expected) in new[] { (1, new[] { "WS01", "WS02" }), (-1, new[] { "WS02", "WS01" }) })
+            {
+                var sorted = (await OkAsync(admin, $"web/Event/GetOpenSessionPaginationData?pUserId={bobId}", new { CurPage = 1, PageSize = 10, MultiSortMeta = new[] { new { Field = "sessionStart", Order = order } } }))["data"];
+                Assert.Equal(expected, sorted["rows"].Select(r => (string)r["computerName"]));
+            }
             var timeline = (await OkAsync(admin, "web/Event/GetUserAllEventPaginationData", ws01Filter))["data"];
             Assert.Equal(3, (int)timeline["total"]);
             var span = timeline["timelineSessonDtoList"].Single();

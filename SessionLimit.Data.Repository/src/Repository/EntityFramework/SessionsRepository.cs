@@ -172,6 +172,19 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                         {
                             key = "Computer.AgentVersion";
                         }
+                        else if ("IpAddress" == key)
+                        {
+                            key = "Computer.IpAddress";
+                        }
+                        else if ("SessionStart" == key)
+                        {
+                            key = "SessionStart";
+                        }
+                        else if ("LogonType" == key)
+                        {
+                            // The logon type text starts with Interactive or Remote.
+                            key = "IsRemote";
+                        }
                         else {
                             key = "Domain.FQDN";
                         }
