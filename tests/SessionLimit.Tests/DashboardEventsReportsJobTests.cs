@@ -243,6 +243,9 @@ namespace SessionLimit.Tests
             var mail = smtp.Messages.Single();
             Assert.Contains("Subject: Session Information Of User", mail);
             Assert.Contains("<td>7,9</td>", Encoding.UTF8.GetString(SmtpSink.Attachment(mail, "text/html")));
+            // Without an address nothing can be mailed, so the action does not report success.
+            Assert.Equal(HttpStatusCode.BadRequest, (await SendAsync(admin, "web/Report/SendReportEmail", new JObject { ["Guid"] = SessionInformationUser, ["Token"] = token, ["Json"] = search })).Status);
+            Assert.Single(smtp.Messages);
 
             // The helpers: the caller's address and Authorization header.
             Assert.Equal("Bearer " + token, (await SendAsync(admin, "web/Report/GetCurrentUser")).Text);

@@ -4,6 +4,9 @@ using Newtonsoft.Json;
 using SessionLimit.API.Controllers.Base;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Model.DTOs.Web.Report.Search;
+using SessionLimit.Model.Items;
+using SessionLimit.Web.Common.Constants;
+using SessionLimit.Web.Common.Extensions;
 
 namespace SessionLimit.API.Controllers.Web
 {
@@ -73,6 +76,10 @@ namespace SessionLimit.API.Controllers.Web
         [HttpPost("SendReportEmail")]
         public async Task<ActionResult> SendReportEmail(ReportRequestDto pReportRequestDto)
         {
+            // Without an address the service only renders the report and mails nothing.
+            if (pReportRequestDto.Email.IsNullOrEmpty())
+                return BadRequest(new ResultItem(false, null, MessageConstants.CheckMailAdress, System.Net.HttpStatusCode.BadRequest, "-1"));
+
             var result = await reportService.ShowReportByGuid(pReportRequestDto);
 
             if (result.IsOk)
