@@ -182,9 +182,17 @@ namespace SessionLimit.Tests
                 // The verified code is used up: a code sent again without a live one has expired.
                 Assert.Equal(MessageConstants.ValidationCodeTimeout, (string)(await LoginAsync(client, "bob", "Bob#123", domainGuid, 10001, code))["message"]);
                 Assert.Equal(1L, (long)Scalar("SELECT COUNT(*) FROM \"t_LoginFailureLog\" WHERE \"Username\" = 'bob' AND \"FailureReasonId\" = 17005"));
+
+                // With no SMS text row stored, the code still goes out in the default text.
+                Scalar("UPDATE \"t_Settings\" SET \"IsDeleted\" = 1 WHERE \"RowGUID\" = '279a5f6d-d81b-4874-a372-f861e87afe6e'");
+                var resent = await LoginAsync(client, "bob", "Bob#123", domainGuid, 10001);
+                Assert.True((bool)resent["isOk"]);
+                Assert.Equal(2, received.Count);
+                Assert.StartsWith($"{(string)resent["data"]["otpReferenceCode"]} referans numaralı doğrulama kodunuz: ", (string)JObject.Parse(received[1])["text"]);
             }
             finally
             {
+                Scalar("UPDATE \"t_Settings\" SET \"IsDeleted\" = 0 WHERE \"RowGUID\" = '279a5f6d-d81b-4874-a372-f861e87afe6e'");
                 await CallAsync(root, "Settings/AddOrUpdatePortal2FASettings", new { CaptchaIsEnabled = true });
                 gateway.Stop();
             }

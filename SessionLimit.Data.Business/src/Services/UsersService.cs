@@ -516,12 +516,13 @@ namespace SessionLimit.Data.Business.Services
 
                                 ResultItem resSmsTextSettings = await _settingsService.GetSettingsByGuid(SettingsType.SmsTextSettings);
                                 t_SettingsDto oSMSTEXTSettingDto = resSmsTextSettings.Data as t_SettingsDto;
-                                SmsTextSettingsDto oSMSSettings = Singleton<JsonHelper>.Instance.DeserializeObject<SmsTextSettingsDto>(oSMSTEXTSettingDto.JSON);
+                                // Without a stored SMS text row the settings call returns no data and the default text is used.
+                                SmsTextSettingsDto oSMSSettings = oSMSTEXTSettingDto != null ? Singleton<JsonHelper>.Instance.DeserializeObject<SmsTextSettingsDto>(oSMSTEXTSettingDto.JSON) : null;
                                 // Default text without a template: "<ref> referans numaralı
                                 // doğrulama kodunuz: <otp>". Example: reference "AB12C" and code
                                 // 482913.
                                 string smsText = resQrCode.IsNotNullOrEmpty() ? $"{resQrCode} referans numaralı doğrulama kodunuz: {smsPass}" : "Doğrulama kodunuz: " + smsPass;
-                                if (resSmsTextSettings.IsOk && resSmsTextSettings.Data is not null && oSMSSettings.smsText.IsNotNullOrEmpty())
+                                if (resSmsTextSettings.IsOk && resSmsTextSettings.Data is not null && oSMSSettings != null && oSMSSettings.smsText.IsNotNullOrEmpty())
                                 {
                                     // A custom text replaces both placeholders only when it
                                     // contains both <@REF> and <@OTP>. Otherwise the code is put
