@@ -217,10 +217,18 @@ namespace SessionLimit.Tests
                 var secret = ((string)Scalar($"SELECT \"SecretKey\" FROM \"t_MfaKeys\" WHERE \"UserId\" = {daveId} AND \"IsDeleted\" = 0")).ToDecrypt(ApplicationStatics.ProcudctGUIDStr);
                 var code = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
                 Assert.Equal(MessageConstants.OtpCodeError, (string)(await LoginAsync(client, "dave", "Dave#123", domainGuid, 10002, code == "000000" ? "111111" : "000000"))["message"]);
+                Assert.Equal(1L, Convert.ToInt64(Scalar($"SELECT \"AttemptCount\" FROM \"t_PortalMfaValidations\" WHERE \"UserId\" = {daveId}")));
                 Assert.True((bool)(await LoginAsync(client, "dave", "Dave#123", domainGuid, 10002, code))["data"]["isLogin"]);
 
                 // The key is now in use, so the next sign-in shows no QR code ...
                 Assert.Equal("", (string)(await LoginAsync(client, "dave", "Dave#123", domainGuid, 10002))["data"]["qrData"]);
+                // Wrong codes are counted: past FailedAttempt (5) the code step is gone and even
+                // the right code finds no live one.
+                code = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
+                for (var i = 0; i < 5; i++)
+                    Assert.Equal(MessageConstants.OtpCodeError, (string)(await LoginAsync(client, "dave", "Dave#123", domainGuid, 10002, code == "000000" ? "111111" : "000000"))["message"]);
+                Assert.Equal(MessageConstants.OtpCodeAttemptCountError, (string)(await LoginAsync(client, "dave", "Dave#123", domainGuid, 10002, code == "000000" ? "111111" : "000000"))["message"]);
+                Assert.Equal(MessageConstants.ValidationCodeTimeout, (string)(await LoginAsync(client, "dave", "Dave#123", domainGuid, 10002, code))["message"]);
                 // ... until an admin resets the user's authenticator (one user, then in bulk).
                 Assert.True((bool)(await CallAsync(admin, $"Users/UserResetAuthenticator?userId={daveId}", new { })).Body["isOk"]);
                 Assert.Equal(0L, (long)Scalar($"SELECT COUNT(*) FROM \"t_MfaKeys\" WHERE \"UserId\" = {daveId} AND \"IsDeleted\" = 0"));

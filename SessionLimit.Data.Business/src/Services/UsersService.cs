@@ -430,8 +430,8 @@ namespace SessionLimit.Data.Business.Services
                                     }
 
                                     // Authenticator records store no OTPCode. Verification checks
-                                    // the user's secret key, and this row only marks the window
-                                    // and expiry.
+                                    // the user's secret key, and this row marks the window and
+                                    // expiry and counts wrong codes.
                                     t_PortalMfaValidations oPortalMfaValidations = new t_PortalMfaValidations
                                     {
                                         UserId = oUser.Id,
@@ -640,8 +640,8 @@ namespace SessionLimit.Data.Business.Services
                                 // QrCode ile kayıtlı olan SecretKey karşılaştırılıyor.
 
                                 string base64SecretKey = oMfaKeys.SecretKey.ToDecrypt(ApplicationStatics.ProcudctGUIDStr);
-                                // Wrong authenticator codes do not increase AttemptCount. Only the
-                                // per-window sent limit above restricts them.
+                                // Wrong authenticator codes increase AttemptCount as wrong SMS codes
+                                // do (see the else branch below).
                                 if (Singleton<AuthenticatorHelper>.Instance.ValidateQRCodeData(base64SecretKey, pUserADLoginDto.OTP))
                                 {
                                     // Kullanıldığı set ediliyor.
@@ -685,6 +685,39 @@ namespace SessionLimit.Data.Business.Services
                                 }
                                 else
                                 {
+                                    // Each wrong code increases AttemptCount; once it exceeds
+                                    // FailedAttempt (3 if unset) the code step is deleted.
+                                    resCurrentPortalValidation.AttemptCount = (short)((resCurrentPortalValidation.AttemptCount ?? 0) + 1);
+                                    resCurrentPortalValidation.ModifiedAt = DateTime.UtcNow;
+                                    resCurrentPortalValidation.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty
+                                        ? ApplicationConstants.AdminCreatedBy
+                                        : SessionHelper.User.User.ObjectGuid;
+
+                                    if (resCurrentPortalValidation.AttemptCount > ((short?)portal2FASettings.FailedAttempt ?? 3))
+                                    {
+                                        resCurrentPortalValidation.IsDeleted = 1;
+                                        await _portalMfaValidationsRepository.Update(resCurrentPortalValidation);
+
+                                        await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
+                                        {
+                                            SamAccountName = pUserADLoginDto.SamAccountName ?? ""
+                                        }, MessageConstants.OtpCodeAttemptCountError + " US-571");
+
+                                        await _loginFailureLogRepository.Add(new t_LoginFailureLog
+                                        {
+                                            Username = pUserADLoginDto.SamAccountName,
+                                            DomainNetBIOS = oDomain.NetBIOS,
+                                            FailureReasonId = 17007L,
+                                            FailureReasonMessage = MessageConstants.OtpCodeAttemptCountError,
+                                            CreatedAt = DateTime.UtcNow,
+                                            CreatedBy = ApplicationConstants.AdminCreatedBy,
+                                            IsDeleted = 0
+                                        });
+
+                                        return new ResultItem(false, null, MessageConstants.OtpCodeAttemptCountError, HttpStatusCode.OK, "");
+                                    }
+
+                                    await _portalMfaValidationsRepository.Update(resCurrentPortalValidation);
 
                                     await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                                     {
