@@ -430,8 +430,8 @@ namespace SessionLimit.Data.Business.Services
                                     }
 
                                     // Authenticator records store no OTPCode. Verification checks
-                                    // the user's secret key, and this row only marks the window
-                                    // and expiry.
+                                    // the user's secret key, and this row marks the window and
+                                    // expiry and counts wrong codes.
                                     t_PortalMfaValidations oPortalMfaValidations = new t_PortalMfaValidations
                                     {
                                         UserId = oUser.Id,
@@ -516,12 +516,13 @@ namespace SessionLimit.Data.Business.Services
 
                                 ResultItem resSmsTextSettings = await _settingsService.GetSettingsByGuid(SettingsType.SmsTextSettings);
                                 t_SettingsDto oSMSTEXTSettingDto = resSmsTextSettings.Data as t_SettingsDto;
-                                SmsTextSettingsDto oSMSSettings = Singleton<JsonHelper>.Instance.DeserializeObject<SmsTextSettingsDto>(oSMSTEXTSettingDto.JSON);
+                                // Without a stored SMS text row the settings call returns no data and the default text is used.
+                                SmsTextSettingsDto oSMSSettings = oSMSTEXTSettingDto != null ? Singleton<JsonHelper>.Instance.DeserializeObject<SmsTextSettingsDto>(oSMSTEXTSettingDto.JSON) : null;
                                 // Default text without a template: "<ref> referans numaralı
                                 // doğrulama kodunuz: <otp>". Example: reference "AB12C" and code
                                 // 482913.
                                 string smsText = resQrCode.IsNotNullOrEmpty() ? $"{resQrCode} referans numaralı doğrulama kodunuz: {smsPass}" : "Doğrulama kodunuz: " + smsPass;
-                                if (resSmsTextSettings.IsOk && resSmsTextSettings.Data is not null && oSMSSettings.smsText.IsNotNullOrEmpty())
+                                if (resSmsTextSettings.IsOk && resSmsTextSettings.Data is not null && oSMSSettings != null && oSMSSettings.smsText.IsNotNullOrEmpty())
                                 {
                                     // A custom text replaces both placeholders only when it
                                     // contains both <@REF> and <@OTP>. Otherwise the code is put
@@ -639,8 +640,8 @@ namespace SessionLimit.Data.Business.Services
                                 // QrCode ile kayıtlı olan SecretKey karşılaştırılıyor.
 
                                 string base64SecretKey = oMfaKeys.SecretKey.ToDecrypt(ApplicationStatics.ProcudctGUIDStr);
-                                // Wrong authenticator codes do not increase AttemptCount. Only the
-                                // per-window sent limit above restricts them.
+                                // Wrong authenticator codes increase AttemptCount as wrong SMS codes
+                                // do (see the else branch below).
                                 if (Singleton<AuthenticatorHelper>.Instance.ValidateQRCodeData(base64SecretKey, pUserADLoginDto.OTP))
                                 {
                                     // Kullanıldığı set ediliyor.
@@ -684,6 +685,39 @@ namespace SessionLimit.Data.Business.Services
                                 }
                                 else
                                 {
+                                    // Each wrong code increases AttemptCount; once it exceeds
+                                    // FailedAttempt (3 if unset) the code step is deleted.
+                                    resCurrentPortalValidation.AttemptCount = (short)((resCurrentPortalValidation.AttemptCount ?? 0) + 1);
+                                    resCurrentPortalValidation.ModifiedAt = DateTime.UtcNow;
+                                    resCurrentPortalValidation.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty
+                                        ? ApplicationConstants.AdminCreatedBy
+                                        : SessionHelper.User.User.ObjectGuid;
+
+                                    if (resCurrentPortalValidation.AttemptCount > ((short?)portal2FASettings.FailedAttempt ?? 3))
+                                    {
+                                        resCurrentPortalValidation.IsDeleted = 1;
+                                        await _portalMfaValidationsRepository.Update(resCurrentPortalValidation);
+
+                                        await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
+                                        {
+                                            SamAccountName = pUserADLoginDto.SamAccountName ?? ""
+                                        }, MessageConstants.OtpCodeAttemptCountError + " US-571");
+
+                                        await _loginFailureLogRepository.Add(new t_LoginFailureLog
+                                        {
+                                            Username = pUserADLoginDto.SamAccountName,
+                                            DomainNetBIOS = oDomain.NetBIOS,
+                                            FailureReasonId = 17007L,
+                                            FailureReasonMessage = MessageConstants.OtpCodeAttemptCountError,
+                                            CreatedAt = DateTime.UtcNow,
+                                            CreatedBy = ApplicationConstants.AdminCreatedBy,
+                                            IsDeleted = 0
+                                        });
+
+                                        return new ResultItem(false, null, MessageConstants.OtpCodeAttemptCountError, HttpStatusCode.OK, "");
+                                    }
+
+                                    await _portalMfaValidationsRepository.Update(resCurrentPortalValidation);
 
                                     await _logService.AddSyslog(SysEventLogChildEnum.LogFailPortalLogonOperations, new SendSyslogMessageDto
                                     {
