@@ -55,7 +55,7 @@ namespace SessionLimit.Tests
         {
             var captcha = JObject.Parse(await client.GetStringAsync("api/seslim/web/Login/GetCaptcha"))["data"];
             var key = (string)captcha["key"];
-            typedText ??= (string)JObject.Parse(key.ToDecrypt(""))["Value"];
+            typedText ??= (string)JObject.Parse(key.ToDecrypt(JwtSettingsConstants.Secret))["Value"];
 
             using var request = new HttpRequestMessage(HttpMethod.Post, "api/seslim/web/Login/ADLogin") { Content = JsonContent.Create(credentials) };
             request.Headers.Add("ck", key);
@@ -66,7 +66,7 @@ namespace SessionLimit.Tests
         }
 
         /// <summary>The key and the typed text interleaved the way CaptchaAttribute takes them apart.</summary>
-        private static string CaptchaHash(string key, string text)
+        public static string CaptchaHash(string key, string text)
         {
             var hash = $"{text.Length + 8}.";
             int position = 0, bar = 1;

@@ -116,6 +116,20 @@ namespace SessionLimit.Tests
             var refused = await CallAsync(bare, "Login/ADLogin", credentials);
             Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.CaptchaDataIsIncorrect), (refused.Status, (string)refused.Body["message"]));
 
+            // A solved captcha counts once: the same request sent again is refused.
+            var captchaKey = (string)JObject.Parse(await bare.GetStringAsync("api/seslim/web/Login/GetCaptcha"))["data"]["key"];
+            var captchaText = (string)JObject.Parse(captchaKey.ToDecrypt(JwtSettingsConstants.Secret))["Value"];
+            async Task<HttpStatusCode> SendSolved()
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Post, "api/seslim/web/Login/ADLogin") { Content = System.Net.Http.Json.JsonContent.Create(credentials) };
+                request.Headers.Add("ck", captchaKey);
+                request.Headers.Add("cue", captchaText);
+                request.Headers.Add("ch", ApiFactory.CaptchaHash(captchaKey, captchaText));
+                return (await bare.SendAsync(request)).StatusCode;
+            }
+            Assert.Equal(HttpStatusCode.OK, await SendSolved());
+            Assert.Equal(HttpStatusCode.BadRequest, await SendSolved());
+
             await CallAsync(root, "Settings/AddOrUpdatePortal2FASettings", new { CaptchaIsEnabled = false });
             try
             {

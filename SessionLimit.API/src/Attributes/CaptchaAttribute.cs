@@ -63,8 +63,15 @@ namespace SessionLimit.API.Attributes
                 context.Result = new BadRequestObjectResult(result);
                 return;
             }
-            captchaValues.eck = captchaValues.eck?.ToDecrypt("");
-            CaptchaValidationResultEnum captchaValidationResultEnum = new CaptchaBusiness().IsValidCaptcha(captchaValues.ecue, captchaValues.eck, false);
+            // The key is sealed with the server's secret, so a client can neither read the answer
+            // nor make a key; text that is no such cipher comes back unchanged and is refused.
+            string captchaKey = captchaValues.eck?.ToDecrypt(JwtSettingsConstants.Secret);
+            CaptchaValidationResultEnum captchaValidationResultEnum = captchaKey == captchaValues.eck ? CaptchaValidationResultEnum.NotValid : new CaptchaBusiness().IsValidCaptcha(captchaValues.ecue, captchaKey, false);
+            // A solved key is used once: it is kept as used until it expires.
+            if (captchaValidationResultEnum == CaptchaValidationResultEnum.Valid && !System.Runtime.Caching.MemoryCache.Default.Add("UsedCaptcha" + captchaValues.eck, true, DateTimeOffset.Now.AddSeconds(new CaptchaOptions().CaptchaExpireSecond)))
+            {
+                captchaValidationResultEnum = CaptchaValidationResultEnum.NotValid;
+            }
             if (captchaValidationResultEnum != CaptchaValidationResultEnum.Valid)
             {
                 result.IsOk = false;

@@ -6,6 +6,7 @@ using SessionLimit.API.Controllers.Base;
 using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Model.DTOs.Web.Authentication.Request;
 using SessionLimit.Model.Items;
+using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Extensions;
 using static NugetPackageTelrilix.Captcha.CaptchaBusiness;
 
@@ -43,7 +44,7 @@ namespace SessionLimit.API.Controllers.Web
         {
             var captcha = new CaptchaBusiness().GenerateCaptcha(new CaptchaOptions());
             // CaptchaAttribute decrypts the key it gets back in the "ck" header before validating it.
-            captcha.Key = captcha.Key.ToEncrypt("");
+            captcha.Key = captcha.Key.ToEncrypt(JwtSettingsConstants.Secret);
 
             return Ok(new ResultItem(true, captcha));
         }
