@@ -267,7 +267,8 @@ namespace SessionLimit.Data.Business.Services
 								// Same end-event mapping as above, but taken from the current
 								// activity rather than from a previous queued event.
 								var nActvScopeID = oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) ? Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogoff) : oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) ? Convert.ToInt64(UserActivityEnum.InteractiveLogoff) : oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon) ? Convert.ToInt64(UserActivityEnum.RemoteLogoff) : Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogoff);
-								oEventsAdd.Add(
+								// The session is not saved yet: its end event is inserted with it.
+								oCurrSession.Events.Add(
 								new t_Events()
 								{
 									ActivityTypeScopeId = nActvScopeID,
