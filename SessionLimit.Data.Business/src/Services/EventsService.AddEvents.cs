@@ -249,15 +249,15 @@ namespace SessionLimit.Data.Business.Services
 							oSessionUpdateList.FirstOrDefault(a => a.SessionGUID == oOnlineToLogoff.SessionGUID).SessionEnd = oOfflineEvent.UserInformation.CreationDate;
 						}
 
-						// A session created earlier in this same batch for this user is closed
-						// before the new one is opened. This is skipped if the batch holds an
-						// earlier Logoff for the same SID, because that Logoff is expected to have
-						// closed it.
-						if (oSessionsAdd.Any(a => a.UserId == oUserData.Id))
+						// A session created earlier in this same batch for this user and still open
+						// is closed before the new one is opened. This is skipped if the batch holds
+						// an earlier Logoff for the same SID after that session started, because that
+						// Logoff is expected to have closed it.
+						if (oSessionsAdd.Any(a => a.UserId == oUserData.Id && a.SessionEnd == null))
 						{
-							var oCurrSession = oSessionsAdd.FirstOrDefault(a => a.UserId == oUserData.Id);
+							var oCurrSession = oSessionsAdd.FirstOrDefault(a => a.UserId == oUserData.Id && a.SessionEnd == null);
 
-							if (!pSessionPolicyDto.Any(p => p.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff) && p.UserInformation.UserSID == oOfflineEvent.UserInformation.UserSID && p.UserInformation.LastActivityTime < oOfflineEvent.UserInformation.LastActivityTime))
+							if (!pSessionPolicyDto.Any(p => p.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff) && p.UserInformation.UserSID == oOfflineEvent.UserInformation.UserSID && p.UserInformation.LastActivityTime < oOfflineEvent.UserInformation.LastActivityTime && p.UserInformation.LastActivityTime.ToUniversalTime() >= oCurrSession.SessionStart))
 							{
 								oCurrSession.ModifiedBy = Guid.NewGuid();
 								oCurrSession.ModifiedAt = DateTime.UtcNow;
