@@ -209,7 +209,7 @@ namespace SessionLimit.Data.Business.Services
 						a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime() && a.IsDeleted == 0))
 						{
 							var oOnlineToLogoff = oSessions.FirstOrDefault(a => (a.Computer.ComputerUId == oComputerData.ComputerUId) && (a.UserId == oUserData.Id) &&
-							a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime() && a.DomainId == oComputerData.DomainId);
+							a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
 
 							oOnlineToLogoff.ModifiedBy = Guid.NewGuid();
 							oOnlineToLogoff.ModifiedAt = DateTime.UtcNow;
