@@ -264,5 +264,72 @@ namespace SessionLimit.Tests
             }
             gateway.Stop();
         }
+
+        /// <summary>
+        /// Offline batches holding several logons of one user, on a database of their own: each
+        /// logon closes the session still open before it, and the batch is stored, not failed.
+        /// </summary>
+        public class OfflineLogonBatches : IClassFixture<ApiFactory>
+        {
+            private readonly AgentJobTests _job;
+
+            public OfflineLogonBatches(ApiFactory factory, ITestOutputHelper output) => _job = new AgentJobTests(factory, output);
+
+            [Fact]
+            public async Task EachLogonClosesTheSessionOpenBeforeIt()
+            {
+                var (portal, domainGuid) = await _job._factory.AdminClientAsync();
+                var agent = _job.Agent();
+                await _job.AgentAsync(agent, "Computer/SendHeartBeat", Computer());
+                var alice = (JArray)(await _job.PortalAsync(portal, "SessionProtectionPolicy/GetDomainUserAndGroupOrOU", new { SearchKey = "alice", DomainObjectGuid = domainGuid }))["data"]["data"];
+                alice[0]["isProtected"] = true;
+                await _job.PortalAsync(portal, "SessionProtectionPolicy/AddSessionProtectionPolicy", new { Name = "Batches", Description = "one session", RemoteLimit = 1, RemoteLimitEnabled = true, InteractiveLimit = 1, InteractiveLimitEnabled = true, Enabled = true });
+                var policyId = (long)(await _job.PortalAsync(portal, "SessionProtectionPolicy/GetAllSPPolicy"))["data"].Single(p => (string)p["name"] == "Batches")["id"];
+                await _job.PortalAsync(portal, "SessionProtectionPolicy/AddOrUpdatePolicyUserMaps", ApiFactory.Json(new JObject { ["PolicyId"] = policyId, ["UserList"] = alice }));
+
+                // Every event has its own minute; a logon carries its own logon id and session GUID.
+                var start = DateTime.UtcNow.AddHours(-2);
+                SessionPolicyDto Event(long activity, int minute, int logon)
+                {
+                    var user = Alice(start.AddMinutes(logon), start.AddMinutes(minute));
+                    user.LogonUniqueId = "alice-batch-" + logon;
+                    return new() { ComputerItem = Computer(), SessionGUID = new Guid(logon, 0, 0, new byte[8]), UserInformation = user, UserActivity = activity, CreateDate = start.AddMinutes(minute) };
+                }
+                const string open = "SELECT COUNT(*) FROM \"t_Sessions\" WHERE \"SessionEnd\" IS NULL";
+                const string failed = "SELECT COUNT(*) FROM \"t_EventFailures\"";
+
+                // A logon and its logoff, sent until the policy reaches the agent side.
+                await _job.NextTrackerPassAsync(CacheTypeEnum.PolicyUserMaps, async () =>
+                {
+                    await _job.AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1000, 0, 0), Event(1003, 1, 0) });
+                    return _job.Count("SELECT COUNT(*) FROM \"t_Sessions\"") == 1;
+                });
+
+                // Three logons without a logoff: the first two sessions get one end event each, the third stays open.
+                await _job.AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1000, 2, 2), Event(1000, 3, 3), Event(1000, 4, 4) });
+                Assert.Equal(0, _job.Count(failed));
+                Assert.Equal(4, _job.Count("SELECT COUNT(*) FROM \"t_Sessions\""));
+                Assert.Equal(1, _job.Count(open + " AND \"LogonUniqueId\" = 'alice-batch-4'"));
+                Assert.Equal(1, _job.Count(open));
+                Assert.Equal(3, _job.Count("SELECT COUNT(*) FROM \"t_Events\" WHERE \"ActivityTypeScopeId\" = 1003"));
+                Assert.Equal(3, _job.Count("SELECT COUNT(DISTINCT \"SessionId\") FROM \"t_Events\" WHERE \"ActivityTypeScopeId\" = 1003"));
+
+                // A logoff before the second of two later logons does not keep the second open.
+                await _job.AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1000, 5, 5), Event(1003, 6, 5), Event(1000, 7, 7), Event(1000, 8, 8) });
+                Assert.Equal(0, _job.Count(failed));
+                Assert.Equal(1, _job.Count(open + " AND \"LogonUniqueId\" = 'alice-batch-8'"));
+                Assert.Equal(1, _job.Count(open));
+
+                // The open session was stored under another domain than the computer's (a user from a trusted
+                // domain); the next logon still closes it.
+                _job.Count("INSERT INTO \"t_Domains\" (\"ObjectGUID\", \"ObjectSID\", \"NetBIOS\", \"FQDN\", \"Port\", \"TLS\", \"AdAuthentication\", \"IsDeleted\", \"CreatedAt\", \"CreatedBy\") " +
+                    "VALUES (gen_random_uuid(), 'S-1-5-21-1-2-3', 'TRUSTED', 'trusted.local', 389, false, false, 0, now(), gen_random_uuid()) RETURNING \"Id\"");
+                _job.Count("WITH s AS (UPDATE \"t_Sessions\" SET \"DomainId\" = (SELECT MAX(\"Id\") FROM \"t_Domains\") WHERE \"SessionEnd\" IS NULL RETURNING 1) SELECT COUNT(*) FROM s");
+                await _job.AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1000, 9, 9) });
+                Assert.Equal(0, _job.Count(failed));
+                Assert.Equal(1, _job.Count(open + " AND \"LogonUniqueId\" = 'alice-batch-9'"));
+                Assert.Equal(1, _job.Count(open));
+            }
+        }
     }
 }
