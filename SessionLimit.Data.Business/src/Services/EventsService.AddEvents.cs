@@ -403,7 +403,7 @@ namespace SessionLimit.Data.Business.Services
 					else if ((oSessions != null && oSessions.Any() && !oSessions.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
 						|| oSessionsAdd.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
 					{
-						var oSessionToLock = oSessionsAdd.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
+						var oSessionToLock = oSessionsAdd.LastOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
 						// Without a batch-created session for this user the event is dropped here,
 						// even if a stored session would match.
 						if (oSessionToLock == null)
@@ -449,9 +449,9 @@ namespace SessionLimit.Data.Business.Services
 							oSessionUpdateList.Add(oSessions.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()));
 						}
 
-						if (oSessionsAdd.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()) && oSessionsAdd.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()).IsRemote != oOfflineEvent.UserInformation.IsRemote)
+						if (oSessionsAdd.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()) && oSessionsAdd.LastOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()).IsRemote != oOfflineEvent.UserInformation.IsRemote)
 						{
-							oSessionsAdd.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()).IsRemote = oOfflineEvent.UserInformation.IsRemote;
+							oSessionsAdd.LastOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()).IsRemote = oOfflineEvent.UserInformation.IsRemote;
 						}
 
 						// Codes 1002 and 2002 are logged as a lock, and every other activity
