@@ -422,9 +422,9 @@ namespace SessionLimit.Data.Business.Services
 							new string[] { oSessionToLock.SessionGUID.ToString().ToLowerEng(), oOfflineEvent.UserActivity.ToString(), oComputerData.ObjectGUID.ToString().ToLower(), oUserData.ObjectGUID.ToString().ToLower(), oOfflineEvent.UserInformation.LastActivityTime.ToString("yyyyMMddHHmmss") }, "»")
 						});
 
-						if (oSessions != null && oSessions.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
+						if (oSessions != null && oSessions.Any(a => (a.UserId == oUserData.Id) && a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
 						{
-							var oSessionToUnLock = oSessions.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
+							var oSessionToUnLock = oSessions.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
 							oEventsAdd.Add(
 							new t_Events()
 							{
