@@ -329,6 +329,12 @@ namespace SessionLimit.Tests
                 Assert.Equal(0, _job.Count(failed));
                 Assert.Equal(1, _job.Count(open + " AND \"LogonUniqueId\" = 'alice-batch-9'"));
                 Assert.Equal(1, _job.Count(open));
+
+                // A lock after two more logons is stored once, on the session it came from, not on the ones ended before.
+                await _job.AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1000, 10, 10), Event(1000, 11, 11), Event(1002, 12, 11) });
+                Assert.Equal(0, _job.Count(failed));
+                Assert.Equal(1, _job.Count("SELECT COUNT(*) FROM \"t_Events\" e JOIN \"t_Sessions\" s ON s.\"Id\" = e.\"SessionId\" WHERE e.\"ActivityTypeScopeId\" = 1002 AND s.\"LogonUniqueId\" = 'alice-batch-11'"));
+                Assert.Equal(1, _job.Count("SELECT COUNT(*) FROM \"t_Events\" WHERE \"ActivityTypeScopeId\" = 1002"));
             }
         }
     }
