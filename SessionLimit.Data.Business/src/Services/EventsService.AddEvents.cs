@@ -209,7 +209,7 @@ namespace SessionLimit.Data.Business.Services
 						a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime() && a.IsDeleted == 0))
 						{
 							var oOnlineToLogoff = oSessions.FirstOrDefault(a => (a.Computer.ComputerUId == oComputerData.ComputerUId) && (a.UserId == oUserData.Id) &&
-							a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime() && a.DomainId == oComputerData.DomainId);
+							a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
 
 							oOnlineToLogoff.ModifiedBy = Guid.NewGuid();
 							oOnlineToLogoff.ModifiedAt = DateTime.UtcNow;
@@ -249,15 +249,15 @@ namespace SessionLimit.Data.Business.Services
 							oSessionUpdateList.FirstOrDefault(a => a.SessionGUID == oOnlineToLogoff.SessionGUID).SessionEnd = oOfflineEvent.UserInformation.CreationDate;
 						}
 
-						// A session created earlier in this same batch for this user is closed
-						// before the new one is opened. This is skipped if the batch holds an
-						// earlier Logoff for the same SID, because that Logoff is expected to have
-						// closed it.
-						if (oSessionsAdd.Any(a => a.UserId == oUserData.Id))
+						// A session created earlier in this same batch for this user and still open
+						// is closed before the new one is opened. This is skipped if the batch holds
+						// an earlier Logoff for the same SID after that session started, because that
+						// Logoff is expected to have closed it.
+						if (oSessionsAdd.Any(a => a.UserId == oUserData.Id && a.SessionEnd == null))
 						{
-							var oCurrSession = oSessionsAdd.FirstOrDefault(a => a.UserId == oUserData.Id);
+							var oCurrSession = oSessionsAdd.FirstOrDefault(a => a.UserId == oUserData.Id && a.SessionEnd == null);
 
-							if (!pSessionPolicyDto.Any(p => p.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff) && p.UserInformation.UserSID == oOfflineEvent.UserInformation.UserSID && p.UserInformation.LastActivityTime < oOfflineEvent.UserInformation.LastActivityTime))
+							if (!pSessionPolicyDto.Any(p => p.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff) && p.UserInformation.UserSID == oOfflineEvent.UserInformation.UserSID && p.UserInformation.LastActivityTime < oOfflineEvent.UserInformation.LastActivityTime && p.UserInformation.LastActivityTime.ToUniversalTime() >= oCurrSession.SessionStart))
 							{
 								oCurrSession.ModifiedBy = Guid.NewGuid();
 								oCurrSession.ModifiedAt = DateTime.UtcNow;
@@ -267,7 +267,8 @@ namespace SessionLimit.Data.Business.Services
 								// Same end-event mapping as above, but taken from the current
 								// activity rather than from a previous queued event.
 								var nActvScopeID = oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) ? Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogoff) : oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) ? Convert.ToInt64(UserActivityEnum.InteractiveLogoff) : oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon) ? Convert.ToInt64(UserActivityEnum.RemoteLogoff) : Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogoff);
-								oEventsAdd.Add(
+								// The session is not saved yet: its end event is inserted with it.
+								oCurrSession.Events.Add(
 								new t_Events()
 								{
 									ActivityTypeScopeId = nActvScopeID,
@@ -402,7 +403,7 @@ namespace SessionLimit.Data.Business.Services
 					else if ((oSessions != null && oSessions.Any() && !oSessions.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
 						|| oSessionsAdd.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
 					{
-						var oSessionToLock = oSessionsAdd.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
+						var oSessionToLock = oSessionsAdd.LastOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
 						// Without a batch-created session for this user the event is dropped here,
 						// even if a stored session would match.
 						if (oSessionToLock == null)
@@ -421,9 +422,9 @@ namespace SessionLimit.Data.Business.Services
 							new string[] { oSessionToLock.SessionGUID.ToString().ToLowerEng(), oOfflineEvent.UserActivity.ToString(), oComputerData.ObjectGUID.ToString().ToLower(), oUserData.ObjectGUID.ToString().ToLower(), oOfflineEvent.UserInformation.LastActivityTime.ToString("yyyyMMddHHmmss") }, "»")
 						});
 
-						if (oSessions != null && oSessions.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
+						if (oSessions != null && oSessions.Any(a => (a.UserId == oUserData.Id) && a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()))
 						{
-							var oSessionToUnLock = oSessions.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
+							var oSessionToUnLock = oSessions.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionEnd == null && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime());
 							oEventsAdd.Add(
 							new t_Events()
 							{
@@ -448,9 +449,9 @@ namespace SessionLimit.Data.Business.Services
 							oSessionUpdateList.Add(oSessions.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()));
 						}
 
-						if (oSessionsAdd.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()) && oSessionsAdd.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()).IsRemote != oOfflineEvent.UserInformation.IsRemote)
+						if (oSessionsAdd.Any(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()) && oSessionsAdd.LastOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()).IsRemote != oOfflineEvent.UserInformation.IsRemote)
 						{
-							oSessionsAdd.FirstOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()).IsRemote = oOfflineEvent.UserInformation.IsRemote;
+							oSessionsAdd.LastOrDefault(a => (a.UserId == oUserData.Id) && a.SessionStart <= oOfflineEvent.UserInformation.LastActivityTime.ToUniversalTime()).IsRemote = oOfflineEvent.UserInformation.IsRemote;
 						}
 
 						// Codes 1002 and 2002 are logged as a lock, and every other activity
