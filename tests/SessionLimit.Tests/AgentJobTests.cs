@@ -102,6 +102,20 @@ namespace SessionLimit.Tests
             Assert.Equal(before, Count(stored));
         }
 
+        /// <summary>The admin signs in, WS01 sends its first heartbeat and protected alice is mapped to a new policy of one remote session.</summary>
+        private async Task<(HttpClient Portal, HttpClient Agent)> AliceUnderNewPolicyAsync(string name, bool interactiveLimitEnabled)
+        {
+            var (portal, domainGuid) = await _factory.AdminClientAsync();
+            var agent = Agent();
+            await AgentAsync(agent, "Computer/SendHeartBeat", Computer());
+            var alice = (JArray)(await PortalAsync(portal, "SessionProtectionPolicy/GetDomainUserAndGroupOrOU", new { SearchKey = "alice", DomainObjectGuid = domainGuid }))["data"]["data"];
+            alice[0]["isProtected"] = true;
+            await PortalAsync(portal, "SessionProtectionPolicy/AddSessionProtectionPolicy", new { Name = name, Description = name, RemoteLimit = 1, RemoteLimitEnabled = true, InteractiveLimit = 1, InteractiveLimitEnabled = interactiveLimitEnabled, Enabled = true });
+            var policyId = (long)(await PortalAsync(portal, "SessionProtectionPolicy/GetAllSPPolicy"))["data"].Single(p => (string)p["name"] == name)["id"];
+            await PortalAsync(portal, "SessionProtectionPolicy/AddOrUpdatePolicyUserMaps", ApiFactory.Json(new JObject { ["PolicyId"] = policyId, ["UserList"] = alice }));
+            return (portal, agent);
+        }
+
         [Fact]
         public async Task HeartbeatsOfflineEventsActionsAndAgentManagement()
         {
@@ -277,17 +291,9 @@ namespace SessionLimit.Tests
             [Fact]
             public async Task NewRemoteLogonBesideAnInteractiveSessionAndSessionActionsHandedOutOnce()
             {
-                var (portal, domainGuid) = await _jobs._factory.AdminClientAsync();
-                var agent = _jobs.Agent();
-                await _jobs.AgentAsync(agent, "Computer/SendHeartBeat", Computer());
-                var computerId = (long)(await _jobs.PortalAsync(portal, "Computer/GetAgentDashboardPaginationData", new { CurPage = 1, PageSize = 10 }))["data"]["rows"].Single(r => (string)r["computerName"] == "WS01")["computerId"];
-
                 // Alice may have one remote session; interactive sessions are not limited.
-                var alice = (JArray)(await _jobs.PortalAsync(portal, "SessionProtectionPolicy/GetDomainUserAndGroupOrOU", new { SearchKey = "alice", DomainObjectGuid = domainGuid }))["data"]["data"];
-                alice[0]["isProtected"] = true;
-                await _jobs.PortalAsync(portal, "SessionProtectionPolicy/AddSessionProtectionPolicy", new { Name = "Remote only", Description = "one remote session", RemoteLimit = 1, RemoteLimitEnabled = true, InteractiveLimit = 1, InteractiveLimitEnabled = false, Enabled = true });
-                var policyId = (long)(await _jobs.PortalAsync(portal, "SessionProtectionPolicy/GetAllSPPolicy"))["data"].Single(p => (string)p["name"] == "Remote only")["id"];
-                await _jobs.PortalAsync(portal, "SessionProtectionPolicy/AddOrUpdatePolicyUserMaps", ApiFactory.Json(new JObject { ["PolicyId"] = policyId, ["UserList"] = alice }));
+                var (portal, agent) = await _jobs.AliceUnderNewPolicyAsync("Remote only", false);
+                var computerId = (long)(await _jobs.PortalAsync(portal, "Computer/GetAgentDashboardPaginationData", new { CurPage = 1, PageSize = 10 }))["data"]["rows"].Single(r => (string)r["computerName"] == "WS01")["computerId"];
 
                 var logonAt = DateTime.UtcNow.AddMinutes(-10);
                 await _jobs.NextTrackerPassAsync(CacheTypeEnum.PolicyUserMaps, async () =>
@@ -325,14 +331,7 @@ namespace SessionLimit.Tests
             [Fact]
             public async Task EachLogonClosesTheSessionOpenBeforeIt()
             {
-                var (portal, domainGuid) = await _job._factory.AdminClientAsync();
-                var agent = _job.Agent();
-                await _job.AgentAsync(agent, "Computer/SendHeartBeat", Computer());
-                var alice = (JArray)(await _job.PortalAsync(portal, "SessionProtectionPolicy/GetDomainUserAndGroupOrOU", new { SearchKey = "alice", DomainObjectGuid = domainGuid }))["data"]["data"];
-                alice[0]["isProtected"] = true;
-                await _job.PortalAsync(portal, "SessionProtectionPolicy/AddSessionProtectionPolicy", new { Name = "Batches", Description = "one session", RemoteLimit = 1, RemoteLimitEnabled = true, InteractiveLimit = 1, InteractiveLimitEnabled = true, Enabled = true });
-                var policyId = (long)(await _job.PortalAsync(portal, "SessionProtectionPolicy/GetAllSPPolicy"))["data"].Single(p => (string)p["name"] == "Batches")["id"];
-                await _job.PortalAsync(portal, "SessionProtectionPolicy/AddOrUpdatePolicyUserMaps", ApiFactory.Json(new JObject { ["PolicyId"] = policyId, ["UserList"] = alice }));
+                var (portal, agent) = await _job.AliceUnderNewPolicyAsync("Batches", true);
 
                 // Every event has its own minute; a logon carries its own logon id and session GUID.
                 var start = DateTime.UtcNow.AddHours(-2);
