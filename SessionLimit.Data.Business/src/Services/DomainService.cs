@@ -509,8 +509,6 @@ namespace SessionLimit.Data.Business.Services
                     // while a stale one skips the heartbeat update and returns the stored row as it is.
                     if (cVersion == null || (oNewDomain != null && cVersion == oNewDomain.CacheVersion))
                     {
-                        oUserData.IsAgentUser = true;
-
                         UserCacheDto oUserCache = new UserCacheDto()
                         {
                             Id = oUserData.Id,
@@ -545,6 +543,9 @@ namespace SessionLimit.Data.Business.Services
                                 _cacheService.SetUserHeartBeat(oUserCache);
                             }
                         }
+
+                        // Set only after the checks above have read the stored flag.
+                        oUserData.IsAgentUser = true;
                     }
                 }
                 return await Task.FromResult(oUserData);
