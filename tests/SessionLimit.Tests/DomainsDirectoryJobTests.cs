@@ -219,6 +219,8 @@ namespace SessionLimit.Tests
                 aliceEntry["memberOf"] = new JArray("CN=Helpdesk,OU=Staff,DC=sample,DC=local");
                 aliceEntry["mobile"] = "+905559990001";
                 entries.Single(e => (string)e["sAMAccountName"] == "WS01$")["memberOf"] = new JArray();
+                // An object the directory gives without a change date is still synced (stored without it).
+                ((JObject)entries.Single(e => (string)e["sAMAccountName"] == "Helpdesk")).Remove("whenChanged");
                 File.WriteAllText(file, directory.ToString());
 
                 await ApiFactory.WaitUntilAsync(() => Memberships(ws01).Count == 1 && Memberships(alice).Count == 3, 120, "no sync pass picked the directory change up");
@@ -226,7 +228,47 @@ namespace SessionLimit.Tests
                 Assert.Equal(new[] { "Workstations" }, Memberships(ws01));
                 Assert.Equal("2.0.1|Windows 11", Rows("SELECT \"AgentVersion\", \"OperatingSystem\" FROM \"t_Computers\" WHERE \"Name\" = 'WS01'").Single());
                 Assert.Equal("+905559990001", Rows("SELECT \"Phone\" FROM \"t_Users\" WHERE \"SamAccountName\" = 'alice'").Single().ToDecrypt(ApplicationStatics.ProcudctGUIDStr));
-                Assert.Single(Rows("SELECT 1 FROM \"t_ADObjects\" WHERE \"Name\" = 'Helpdesk'"));
+                Assert.Single(Rows("SELECT 1 FROM \"t_ADObjects\" WHERE \"Name\" = 'Helpdesk' AND \"WhenChanged\" IS NULL"));
+            }
+        }
+
+        /// <summary>Users the agent reports through the heartbeat, and taking protection off a directory object.</summary>
+        public class AgentUsers : Base, IClassFixture<ApiFactory>
+        {
+            public AgentUsers(ApiFactory factory, ITestOutputHelper output) : base(factory, output) { }
+
+            private static UserAgentDto LoggedOn(string userName, string rid, int sessionId) => new() { SessionId = sessionId, Domain = "SAMPLE", UserName = userName, UserSID = "S-1-5-21-3623811015-3361044348-30300820-" + rid, LogonTime = DateTime.UtcNow, LogonUniqueId = userName + "-1", IsValid = true, CreationDate = DateTime.UtcNow, LastActivityTime = DateTime.UtcNow };
+
+            private string User(string name) => Rows($"SELECT \"IsAgentUser\", \"UserTypeScopeId\" FROM \"t_Users\" WHERE \"SamAccountName\" = '{name}'").Single();
+
+            [Fact]
+            public async Task HeartbeatMakesKnownUsersAgentUsersAndUnprotectingAnOUResetsOnlyItsProtectedUsers()
+            {
+                var (admin, domainGuid) = await _factory.AdminClientAsync();
+                var root = await _factory.RootClientAsync();
+
+                // Bob comes in through a role assignment (not yet an agent user) and is made Unprotected.
+                var bob = (await PortalAsync(root, "Role/GetDomainUser", new { SearchKey = "bob", DomainObjectGuid = domainGuid })).Body["data"]["data"];
+                await PortalAsync(root, "Role/RoleAssignment", new JObject { ["DomainObjectGuid"] = domainGuid, ["RoleObjectGuid"] = "FCCFAA53-AA6C-4174-9013-0B4617953246", ["ADSearchResponseDto"] = bob });
+                var bobId = long.Parse(Rows("SELECT \"Id\" FROM \"t_Users\" WHERE \"SamAccountName\" = 'bob'").Single());
+                Assert.True((bool)(await PortalAsync(admin, "Users/UsersChangeType", new { UserIdList = new[] { new { Id = bobId, AdObjectTypeScopeId = 7003 } }, UserTypeScopeId = 11002 })).Body["isOk"]);
+                Assert.Equal("False|11002", User("bob"));
+
+                // Bob's first heartbeat as a logged-on user makes him an agent user in the None scope.
+                await ApiFactory.WaitUntilAsync(async () => (await _factory.CreateClient().PostAsync("api/seslim/Computer/SendHeartBeat",
+                    ApiFactory.AgentRequest(new HeartBeatRequestDto("WS01", "sample.local", "Windows 11", "2.0.1", "WS01-UID", new() { LoggedOn("bob", "1105", 1), LoggedOn("dave", "1107", 2) }, new() { "127.0.0.1" })))).StatusCode == HttpStatusCode.OK, 30, "the heartbeat with logged-on users was refused");
+                await ApiFactory.WaitUntilAsync(() => User("bob") == "True|11001", 90, "bob's heartbeat did not make him an agent user");
+
+                // Alice is Protected under a policy; taking protection off the Staff OU (holding alice, bob
+                // and dave) is about its Protected users and leaves bob in the None scope.
+                await PortalAsync(admin, "SessionProtectionPolicy/AddSessionProtectionPolicy", new { Name = "Staff", Description = "two sessions", RemoteLimit = 2, RemoteLimitEnabled = true, InteractiveLimit = 2, InteractiveLimitEnabled = true, Enabled = true });
+                var policyId = (long)(await PortalAsync(admin, "SessionProtectionPolicy/GetAllSPPolicy")).Body["data"].Single(p => (string)p["name"] == "Staff")["id"];
+                var aliceId = long.Parse(Rows("SELECT \"Id\" FROM \"t_Users\" WHERE \"SamAccountName\" = 'alice'").Single());
+                Assert.True((bool)(await PortalAsync(admin, "Users/UsersChangeType", new { UserIdList = new[] { new { Id = aliceId, AdObjectTypeScopeId = 7003 } }, UserTypeScopeId = 11003, PolicyId = policyId })).Body["isOk"]);
+                var staffId = long.Parse(Rows("SELECT \"Id\" FROM \"t_ADObjects\" WHERE \"Name\" = 'Staff'").Single());
+                Assert.Equal(3, Rows($"SELECT 1 FROM \"t_ADObjectMaps\" WHERE \"ADObjectId\" = {staffId} AND \"IsDeleted\" = 0 AND \"UserId\" IS NOT NULL").Count);
+                Assert.True((bool)(await PortalAsync(admin, "Users/TypeChangeNone", new[] { new { Id = staffId, AdObjectTypeScopeId = 7002 } })).Body["isOk"]);
+                Assert.Equal("True|11001", User("bob"));
             }
         }
     }

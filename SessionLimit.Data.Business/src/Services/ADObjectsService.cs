@@ -39,7 +39,8 @@ namespace SessionLimit.Data.Business.Services
         #region "Public Methods"
         /// <summary>
         /// Matches incoming directory items to stored rows by ObjectGUID. Unknown GUIDs become new
-        /// Unprotected rows, and known ones are updated. Returns all of them.
+        /// Unprotected rows, and known ones are updated. Returns all of them, or null when the
+        /// sync fails.
         /// </summary>
         public async Task<List<t_ADObjects>> ADObjectSync(List<ADDto> pADList)
         {
@@ -58,10 +59,8 @@ namespace SessionLimit.Data.Business.Services
                     if (oADObject == null)
                     {
                         // New objects always start Unprotected with IsDeleted 0. A missing
-                        // ObjectType becomes 0. WhenCreated and WhenChanged use .Value, so an item
-                        // without them throws, and the whole sync ends in the catch block without
-                        // saving anything.
-                        oAddedADObjects.Add(new t_ADObjects() { ProtectionScopeId = (int)ApplicationConstants.ObjectProtection.Unprotected, DomainId = adItem.DomainId, ObjectGUID = adItem.ObjectGUID, ADObjectTypeScopeId = adItem.ObjectType ?? 0, Name = adItem.Name, CreatedAt = DateTime.UtcNow, CreatedBy = Guid.NewGuid(), IsDeleted = 0, WhenCreated = adItem.WhenCreated.Value, WhenChanged = adItem.WhenChanged.Value, DistinguishedName = adItem.DistinguishedName, ObjectSid = adItem.ObjectSid, SamAccountName = adItem.SamAccountName, SamAccountType = adItem.SamAccountType, ObjectCategory = adItem.ObjectCategory });
+                        // ObjectType becomes 0, missing directory dates are stored as null.
+                        oAddedADObjects.Add(new t_ADObjects() { ProtectionScopeId = (int)ApplicationConstants.ObjectProtection.Unprotected, DomainId = adItem.DomainId, ObjectGUID = adItem.ObjectGUID, ADObjectTypeScopeId = adItem.ObjectType ?? 0, Name = adItem.Name, CreatedAt = DateTime.UtcNow, CreatedBy = Guid.NewGuid(), IsDeleted = 0, WhenCreated = adItem.WhenCreated, WhenChanged = adItem.WhenChanged, DistinguishedName = adItem.DistinguishedName, ObjectSid = adItem.ObjectSid, SamAccountName = adItem.SamAccountName, SamAccountType = adItem.SamAccountType, ObjectCategory = adItem.ObjectCategory });
                     }
                     else
                     {
@@ -77,8 +76,8 @@ namespace SessionLimit.Data.Business.Services
                         }
                         else
                         {
-                            oADObject.WhenCreated = adItem.WhenCreated.Value;
-                            oADObject.WhenChanged = adItem.WhenChanged.Value;
+                            oADObject.WhenCreated = adItem.WhenCreated;
+                            oADObject.WhenChanged = adItem.WhenChanged;
                             oADObject.DistinguishedName = adItem.DistinguishedName;
                             oADObject.ObjectSid = adItem.ObjectSid;
                             oADObject.SamAccountName = adItem.SamAccountName;
@@ -111,10 +110,9 @@ namespace SessionLimit.Data.Business.Services
                 Singleton<LogHelper>.Instance.Write(ex.ToString(), 9007, true, null, MethodInfo.GetCurrentMethod().DeclaringType.Name, false);
             }
 
-            // Reached only after an exception has been logged. The method then returns the new
-            // rows it had built, which may or may not have been saved, and never the existing
-            // rows.
-            return oAddedADObjects;
+            // Reached only after an exception has been logged: null tells the caller the sync
+            // failed, so it does not map a partial list.
+            return null;
         }
 
         /// <summary>
