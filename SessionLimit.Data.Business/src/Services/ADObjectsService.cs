@@ -258,7 +258,8 @@ namespace SessionLimit.Data.Business.Services
                         {
                             foreach (var a in adObjectForUser.ADObjectMaps)
                             {
-                                if (a.User != null)
+                                // Only the live links of Protected users, as the lookup above asked for.
+                                if (a.IsDeleted == 0 && a.User != null && a.User.IsDeleted == 0 && a.User.UserTypeScopeId == (int)ApplicationConstants.ObjectProtection.Protected)
                                 {
                                     oADObjectForUser.Add(a.User);
                                 }
@@ -291,7 +292,7 @@ namespace SessionLimit.Data.Business.Services
                         findPolicyUserMap.ModifiedBy = SessionHelper.User.User.ObjectGuid == null || SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
                         oPolicyUserMap.Add(findPolicyUserMap);
                         string[] includeUser = { "User" };
-                        var aOADObjectMapsData = await _aObjectMapsRepository.GetList(a => a.ADObjectId == ad.Id && a.UserId != null && a.ComputerId == null, includeUser);
+                        var aOADObjectMapsData = await _aObjectMapsRepository.GetList(a => a.IsDeleted == 0 && a.ADObjectId == ad.Id && a.UserId != null && a.ComputerId == null, includeUser);
                         if (aOADObjectMapsData != null && aOADObjectMapsData.Any())
                         {
                             List<t_Users> oADObjectForUser = aOADObjectMapsData.Select(a => a.User).ToList();
