@@ -79,6 +79,11 @@ namespace SessionLimit.Tests
             var read = (await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"];
             Assert.Equal(("Office HQ", 3, false, false), ((string)read["name"], (int)read["remoteLimit"], (bool)read["interactiveLimitEnabled"], (bool)read["enableValue"]));
             Assert.Equal(2, ChangeLogRows(office));
+            // As on add, the name is stored trimmed and another live policy's name is refused.
+            Assert.True((bool)(await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = office, Name = " Office HQ ", RemoteLimit = 3, RemoteLimitEnabled = true, InteractiveLimit = 2, InteractiveLimitEnabled = false, Enabled = false })).Body["isOk"]);
+            Assert.Equal("Office HQ", (string)(await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"]["name"]);
+            var taken = await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = office, Name = " Remote ", RemoteLimit = 1 });
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.PolicyAlreadyExist), (taken.Status, (string)taken.Body["message"]));
             var unknown = await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = 99999, Name = "x" });
             Assert.Equal(MessageConstants.PolicyNotFound, (string)unknown.Body["message"]);
 
@@ -93,7 +98,10 @@ namespace SessionLimit.Tests
             Assert.True((bool)(await Send(admin, Spp + "DeleteSessionProtectionPolicies", new[] { office, remote })).Body["isOk"]);
             Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"].Type);
             Assert.DoesNotContain((await Send(admin, Spp + "GetAllSPPolicy")).Body["data"], p => (long)p["id"] == remote);
-            Assert.Equal((4, 3), (ChangeLogRows(office), ChangeLogRows(remote)));
+            // A deleted policy is not updated.
+            var deleted = await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = office, Name = "Office again", RemoteLimit = 1 });
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.PolicyNotFound), (deleted.Status, (string)deleted.Body["message"]));
+            Assert.Equal((5, 3), (ChangeLogRows(office), ChangeLogRows(remote)));
         }
 
         [Fact]

@@ -305,15 +305,20 @@ namespace SessionLimit.Data.Business.Services
         {
             try
             {
-                // Unlike the add path, this lookup does not filter on IsDeleted, and the name is
-                // stored without trimming or a uniqueness check.
-                var sessionProtectionPolicy = await _policiesRepository.Get(p => p.Id == policy.Id);
+                // As in the add path, only a live policy is updated and its trimmed name must be
+                // unique among the other live policies.
+                var sessionProtectionPolicy = await _policiesRepository.Get(p => p.Id == policy.Id && p.IsDeleted == 0);
                 if (sessionProtectionPolicy == null)
                 {
                     return new ResultItem(false, null, MessageConstants.PolicyNotFound, HttpStatusCode.BadRequest, string.Empty);
                 }
+                var policyResult = await _policiesRepository.Get(p => p.IsDeleted == 0 && p.Id != policy.Id && p.Name == policy.Name.Trim());
+                if (policyResult != null)
+                {
+                    return new ResultItem(false, null, MessageConstants.PolicyAlreadyExist, HttpStatusCode.BadRequest, string.Empty);
+                }
 
-                sessionProtectionPolicy.Name = policy.Name;
+                sessionProtectionPolicy.Name = policy.Name.Trim();
                 sessionProtectionPolicy.Description = policy.Description;
                 sessionProtectionPolicy.RemoteLimit = policy.RemoteLimit;
                 sessionProtectionPolicy.RemoteLimitEnabled = policy.RemoteLimitEnabled;
@@ -336,9 +341,8 @@ namespace SessionLimit.Data.Business.Services
                         var resDomain = domainResult.FirstOrDefault(p => p.ObjectGUID == SessionHelper.User.DomainObjectGuid);
                         if (resDomain != null)
                         {
-                            // The change log records the name from the request, which is the new
-                            // name of the policy.
-                            await _policyChangeLogRepository.Add(new t_PolicyChangeLog { PolicyId = (long)policy.Id, DomainNetBIOS = resDomain.NetBIOS, Username = SessionHelper.User.User.SamAccountName, PolicyName = policy.Name, CreatedAt = DateTime.UtcNow, CreatedBy = SessionHelper.User.User.ObjectGuid });
+                            // The change log records the new (trimmed) name of the policy.
+                            await _policyChangeLogRepository.Add(new t_PolicyChangeLog { PolicyId = (long)policy.Id, DomainNetBIOS = resDomain.NetBIOS, Username = SessionHelper.User.User.SamAccountName, PolicyName = sessionProtectionPolicy.Name, CreatedAt = DateTime.UtcNow, CreatedBy = SessionHelper.User.User.ObjectGuid });
                         }
                     }
 
