@@ -186,6 +186,32 @@ namespace SessionLimit.Tests
         }
 
         [Fact]
+        public async Task MapsLeftOutAndFlagsChangedInOneRequestAreBothSaved()
+        {
+            var (admin, domainGuid) = await Admin();
+            var policy = await AddPolicy(admin, "Two Groups");
+            var itStaff = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "IT Staff");
+            var helpdesk = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "Helpdesk");
+            Assert.Equal(MessageConstants.AddSuccess, (string)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(itStaff[0], helpdesk[0]) })).Body["message"]);
+
+            // One save leaves IT Staff out and unprotects Helpdesk: the first map is retired, the
+            // second keeps its map with the new flag.
+            helpdesk[0]["IsProtected"] = false;
+            Assert.Equal(MessageConstants.UpdateSuccess, (string)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(helpdesk[0]) })).Body["message"]);
+            var map = (await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"].Single();
+            Assert.Equal(("Helpdesk", false), ((string)map.SelectToken("adObject.name"), (bool)map["isProtected"]));
+
+            // The same for users: dave left out, bob unprotected.
+            var bob = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "bob");
+            var dave = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "dave");
+            Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(helpdesk[0], bob[0], dave[0]) })).Body["isOk"]);
+            bob[0]["IsProtected"] = false;
+            Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(helpdesk[0], bob[0]) })).Body["isOk"]);
+            var maps = (await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"];
+            Assert.Equal(new[] { "Helpdesk:False", "bob:False" }, maps.Select(m => $"{m.SelectToken("adObject.name") ?? m.SelectToken("user.samAccountName")}:{m["isProtected"]}").OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
         public async Task UserAndGroupAreMarkedUnprotectedWithoutAPolicy()
         {
             var (admin, domainGuid) = await Admin();

@@ -141,9 +141,8 @@ namespace SessionLimit.Data.Business.Services
                         List<t_Users> uProtectUsers = new List<t_Users>();
 
                         // Current mappings whose ObjectGuid is absent from the request are
-                        // retired. When at least one is retired, the else branch that updates
-                        // protection flags is skipped in this call, so removals and flag changes
-                        // are never applied together.
+                        // retired; the protection flags of the others are updated in the block
+                        // after it, so removals and flag changes are applied together.
                         var resultUpdateComputerList = newComputerList.Where(p => !computerUserMapsDto.ADObjectList.Any(a => a.ObjectGuid == p.ObjectGuid));
                         if (resultUpdateComputerList.Any())
                         {
@@ -222,7 +221,6 @@ namespace SessionLimit.Data.Business.Services
                                 }
                             }
                         }
-                        else
                         {
                             foreach (var item in newComputerList)
                             {
@@ -341,8 +339,9 @@ namespace SessionLimit.Data.Business.Services
 
                         newPolicyList = new List<t_PolicyUserMaps>();
                         // Mirrors the object removal. Users dropped from the request have their
-                        // mapping retired and their UserTypeScopeId set to 11001. As above, when
-                        // anything is removed, flag-only updates are skipped.
+                        // mapping retired and their UserTypeScopeId set to 11001. When anything is
+                        // removed, the flag updates below are skipped; the add loop above has
+                        // already given each changed user's mapping its new flag.
                         var resultDeleteUserList = newUserList.Where(p => !computerUserMapsDto.UserList.Any(a => a.ObjectGuid == p.ObjectGuid));
                         if (resultDeleteUserList.Count() > 0)
                         {
