@@ -1,7 +1,10 @@
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using Microsoft.Extensions.DependencyInjection;
+using SessionLimit.Data.Repository.Interfaces;
 using SessionLimit.Web.Common.Constants;
+using SessionLimit.Web.Common.Helpers;
 using Xunit;
 
 namespace SessionLimit.Tests
@@ -60,6 +63,13 @@ namespace SessionLimit.Tests
             using var connection = new NpgsqlConnection(_factory.ConnectionString);
             connection.Open();
             return Convert.ToInt64(new NpgsqlCommand(sql, connection).ExecuteScalar());
+        }
+
+        private void Execute(string sql)
+        {
+            using var connection = new NpgsqlConnection(_factory.ConnectionString);
+            connection.Open();
+            new NpgsqlCommand(sql, connection).ExecuteNonQuery();
         }
 
         private long ChangeLogRows(long policyId) => Scalar($"SELECT COUNT(*) FROM \"t_PolicyChangeLog\" WHERE \"PolicyId\" = {policyId}");
@@ -209,6 +219,38 @@ namespace SessionLimit.Tests
             Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(helpdesk[0], bob[0]) })).Body["isOk"]);
             var maps = (await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"];
             Assert.Equal(new[] { "Helpdesk:False", "bob:False" }, maps.Select(m => $"{m.SelectToken("adObject.name") ?? m.SelectToken("user.samAccountName")}:{m["isProtected"]}").OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public async Task PolicyUserMapCacheIsReadBackAndLoadedAgainAfterAFailedLoad()
+        {
+            var (admin, domainGuid) = await Admin();
+            var policy = await AddPolicy(admin, "Cached Maps");
+            var dave = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "dave");
+            Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = dave })).Body["isOk"]);
+            var key = ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMaps";
+            using var scope = _factory.Services.CreateScope();
+            var repository = scope.ServiceProvider.GetRequiredService<IPolicyUserMapsRepository>();
+
+            // The list the cache loads is the list its reader returns.
+            CacheHelper.Remove(key);
+            var loaded = await repository.SetCachePolicyUserMaps();
+            Assert.Contains(loaded, m => m.PolicyId == policy);
+            Assert.Equal(loaded.Count, (await repository.GetCachePolicyUserMaps())?.Count);
+
+            // A load that fails while the table cannot be read leaves no empty entry behind: the
+            // next call loads again.
+            CacheHelper.Remove(key);
+            Execute("ALTER TABLE \"t_PolicyUserMaps\" RENAME TO \"t_PolicyUserMaps_away\"");
+            try
+            {
+                await Assert.ThrowsAnyAsync<Exception>(repository.SetCachePolicyUserMaps);
+            }
+            finally
+            {
+                Execute("ALTER TABLE \"t_PolicyUserMaps_away\" RENAME TO \"t_PolicyUserMaps\"");
+            }
+            Assert.Contains(await repository.SetCachePolicyUserMaps() ?? new(), m => m.PolicyId == policy);
         }
 
         [Fact]

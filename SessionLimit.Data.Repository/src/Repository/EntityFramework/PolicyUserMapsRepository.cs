@@ -338,53 +338,63 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
             // Only mappings that are not deleted, are protected, and point to a live, enabled
             // policy are loaded; mappings whose policy is null are excluded rather than returned
             // with an empty policy.
-            var data = await oQuery.Where(p => p.IsDeleted == 0 && p.IsProtected && p.Policy != null && p.Policy.IsDeleted == 0 && p.Policy.EnableValue)
-               .Select(p => new t_PolicyUserMaps
-               {
-                   Id = p.Id,
-                   User = p.User != null ? new t_Users
+            List<t_PolicyUserMaps> data;
+            try
+            {
+                data = await oQuery.Where(p => p.IsDeleted == 0 && p.IsProtected && p.Policy != null && p.Policy.IsDeleted == 0 && p.Policy.EnableValue)
+                   .Select(p => new t_PolicyUserMaps
                    {
-                       Id = p.User.Id,
-                       UserTypeScopeId = p.User.UserTypeScopeId
-                   } : null,
-                   UserId = p.User != null ? p.User.Id : default(long?),
-                   PolicyId = p.PolicyId,
-                   ADObjectId = p.ADObjectId,
-                   IsProtected = p.IsProtected,
-                   Policy = new t_Policies
-                   {
-                       RemoteLimitEnabled = p.Policy.RemoteLimitEnabled,
-                       RemoteLimit = p.Policy.RemoteLimit,
-                       InteractiveLimitEnabled = p.Policy.InteractiveLimitEnabled,
-                       InteractiveLimit = p.Policy.InteractiveLimit,
-                       EnableValue = p.Policy.EnableValue,
-                       PolicyComputerMaps = p.Policy.PolicyComputerMaps.Where(a => a.IsDeleted == 0).Select(p => new t_PolicyComputerMaps
+                       Id = p.Id,
+                       User = p.User != null ? new t_Users
                        {
-                           Id = p.Id,
-                           ComputerId = p.ComputerId,
-                           ADObjectId = p.ADObjectId,
-                           RemoteLimitEnabled = p.RemoteLimitEnabled,
-                           InteractiveLimitEnabled = p.InteractiveLimitEnabled,
-                       }).ToList(),
-                       IPPolicies = p.Policy.IPPolicies.Where(a => a.IsDeleted == 0).Select(p => new t_IPPolicies
+                           Id = p.User.Id,
+                           UserTypeScopeId = p.User.UserTypeScopeId
+                       } : null,
+                       UserId = p.User != null ? p.User.Id : default(long?),
+                       PolicyId = p.PolicyId,
+                       ADObjectId = p.ADObjectId,
+                       IsProtected = p.IsProtected,
+                       Policy = new t_Policies
                        {
-                           Id = p.Id,
-                           IPRangeStart = p.IPRangeStart,
-                           RemoteLimitEnabled = p.RemoteLimitEnabled,
-                           InteractiveLimitEnabled = p.InteractiveLimitEnabled,
-                           IPTypeScopeId = p.IPTypeScopeId,
-                           IPSubnetRange = p.IPSubnetRange,
-                           IPRangeEnd = p.IPRangeEnd
-                       }).ToList(),
-                   },
-                   ADObject = p.ADObject != null ? new t_ADObjects
-                   {
-                       Id = p.ADObject.Id,
-                       ProtectionScopeId = p.ADObject.ProtectionScopeId,
-                       ADObjectMaps = p.ADObject.ADObjectMaps.Where(a => a.IsDeleted == 0).ToList(),
-                   } : null
-               })
-               .ToListAsync();
+                           RemoteLimitEnabled = p.Policy.RemoteLimitEnabled,
+                           RemoteLimit = p.Policy.RemoteLimit,
+                           InteractiveLimitEnabled = p.Policy.InteractiveLimitEnabled,
+                           InteractiveLimit = p.Policy.InteractiveLimit,
+                           EnableValue = p.Policy.EnableValue,
+                           PolicyComputerMaps = p.Policy.PolicyComputerMaps.Where(a => a.IsDeleted == 0).Select(p => new t_PolicyComputerMaps
+                           {
+                               Id = p.Id,
+                               ComputerId = p.ComputerId,
+                               ADObjectId = p.ADObjectId,
+                               RemoteLimitEnabled = p.RemoteLimitEnabled,
+                               InteractiveLimitEnabled = p.InteractiveLimitEnabled,
+                           }).ToList(),
+                           IPPolicies = p.Policy.IPPolicies.Where(a => a.IsDeleted == 0).Select(p => new t_IPPolicies
+                           {
+                               Id = p.Id,
+                               IPRangeStart = p.IPRangeStart,
+                               RemoteLimitEnabled = p.RemoteLimitEnabled,
+                               InteractiveLimitEnabled = p.InteractiveLimitEnabled,
+                               IPTypeScopeId = p.IPTypeScopeId,
+                               IPSubnetRange = p.IPSubnetRange,
+                               IPRangeEnd = p.IPRangeEnd
+                           }).ToList(),
+                       },
+                       ADObject = p.ADObject != null ? new t_ADObjects
+                       {
+                           Id = p.ADObject.Id,
+                           ProtectionScopeId = p.ADObject.ProtectionScopeId,
+                           ADObjectMaps = p.ADObject.ADObjectMaps.Where(a => a.IsDeleted == 0).ToList(),
+                       } : null
+                   })
+                   .ToListAsync();
+            }
+            catch
+            {
+                // A failed load drops the placeholder, so the next call loads again.
+                CacheHelper.Remove(oCacheKey);
+                throw;
+            }
 
             // The placeholder is removed before the filled tuple is written under the same key, so
             // readers see either the placeholder or the full list and never a partial one.
@@ -396,8 +406,9 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
         public async Task<List<t_PolicyUserMaps>> GetCachePolicyUserMaps()
         {
             string oCacheKey = ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMaps";
-            // CacheVersionService stores the plain list of GetPolicyUserMapsForCache under this key.
-            var data = CacheHelper.Get<List<t_PolicyUserMaps>>(oCacheKey);
+            // CacheVersionService stores the plain list of GetPolicyUserMapsForCache under this key,
+            // SetCachePolicyUserMaps a (loaded, list) tuple; either is read.
+            var data = CacheHelper.Get<List<t_PolicyUserMaps>>(oCacheKey) ?? CacheHelper.Get<(bool reset, List<t_PolicyUserMaps> data)>(oCacheKey).data;
             return await Task.FromResult(data);
         }
         /// <summary>
