@@ -2,7 +2,9 @@ using System.Net;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using Microsoft.Extensions.DependencyInjection;
+using SessionLimit.Data.Business.Interfaces;
 using SessionLimit.Data.Repository.Interfaces;
+using SessionLimit.Model.Enums;
 using SessionLimit.Web.Common.Constants;
 using SessionLimit.Web.Common.Helpers;
 using Xunit;
@@ -251,6 +253,38 @@ namespace SessionLimit.Tests
                 Execute("ALTER TABLE \"t_PolicyUserMaps_away\" RENAME TO \"t_PolicyUserMaps\"");
             }
             Assert.Contains(await repository.SetCachePolicyUserMaps() ?? new(), m => m.PolicyId == policy);
+        }
+
+        [Fact]
+        public async Task UserInTwoMappedGroupsGetsThePolicyFirstInPriority()
+        {
+            var (admin, domainGuid) = await Admin();
+            var itPolicy = await AddPolicy(admin, "IT Staff Policy");
+            var helpdeskPolicy = await AddPolicy(admin, "Helpdesk Policy");
+            var userPolicy = await AddPolicy(admin, "Bob Direct");
+            foreach (var (policy, name) in new[] { (itPolicy, "IT Staff"), (helpdeskPolicy, "Helpdesk") })
+            {
+                var group = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", name);
+                Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(group[0]) })).Body["isOk"]);
+            }
+            // Mapping bob brings his user row and his memberships of both groups; the direct map is
+            // then removed, so only the group maps reach him.
+            var bob = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "bob");
+            Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = userPolicy, ["UserList"] = bob })).Body["isOk"]);
+            Assert.True((bool)(await Send(admin, Spp + $"DeletePolicyUserMaps?policyId={userPolicy}", new { })).Body["isOk"]);
+            var bobId = Scalar("SELECT \"Id\" FROM \"t_Users\" WHERE \"SamAccountName\" = 'bob'");
+
+            // Whichever policy is put first in priority is the one applied to him.
+            foreach (var (first, second) in new[] { (itPolicy, helpdeskPolicy), (helpdeskPolicy, itPolicy) })
+            {
+                await Send(admin, Spp + "UpdatePolicyPriority", new[] { new { PolicyId = first, PriorityOrder = 1 }, new { PolicyId = second, PriorityOrder = 2 } });
+                using var scope = _factory.Services.CreateScope();
+                CacheHelper.Remove(ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMaps");
+                CacheHelper.Remove(ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMapsCatchVersion");
+                await scope.ServiceProvider.GetRequiredService<ICacheVersionService>().CheckCacheVersionAsync(CacheTypeEnum.PolicyUserMaps);
+                var applied = await scope.ServiceProvider.GetRequiredService<IPolicyUserMapsService>().UserPolicies(bobId);
+                Assert.Equal(first, applied?.PolicyId);
+            }
         }
 
         [Fact]

@@ -361,6 +361,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                            InteractiveLimitEnabled = p.Policy.InteractiveLimitEnabled,
                            InteractiveLimit = p.Policy.InteractiveLimit,
                            EnableValue = p.Policy.EnableValue,
+                           PriorityOrder = p.Policy.PriorityOrder,
                            PolicyComputerMaps = p.Policy.PolicyComputerMaps.Where(a => a.IsDeleted == 0).Select(p => new t_PolicyComputerMaps
                            {
                                Id = p.Id,
@@ -450,6 +451,7 @@ namespace SessionLimit.Data.Repository.Repository.EntityFramework
                        InteractiveLimitEnabled = p.Policy.InteractiveLimitEnabled,
                        InteractiveLimit = p.Policy.InteractiveLimit,
                        EnableValue = p.Policy.EnableValue,
+                       PriorityOrder = p.Policy.PriorityOrder,
                        PolicyComputerMaps = p.Policy.PolicyComputerMaps.Where(a => a.IsDeleted == 0).Select(p => new t_PolicyComputerMaps
                        {
                            Id = p.Id,
