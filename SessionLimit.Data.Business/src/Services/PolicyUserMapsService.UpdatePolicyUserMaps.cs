@@ -94,9 +94,16 @@ namespace SessionLimit.Data.Business.Services
                             // returns are used to find any active policy link for them.
                             var oADObjectAdded = await _aDObjectsService.ADObjectSync(oUserDto.FullList);
 
-                            // The link found here is not retired or queued anywhere in this
-                            // branch.
+                            // A found active link is queued for retirement, as in the
+                            // directory-object branch.
                             var oPolicyUserMap = await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.ADObjectId != null && oADObjectAdded.Select(b => b.Id).ToList().Contains(a.ADObjectId.GetValueOrDefault()));
+                            if (oPolicyUserMap != null)
+                            {
+                                oPolicyUserMap.IsDeleted = 1;
+                                oPolicyUserMap.ModifiedAt = DateTime.UtcNow;
+                                oPolicyUserMap.ModifiedBy = SessionHelper.User.User.ObjectGuid == Guid.Empty ? ApplicationConstants.AdminCreatedBy : SessionHelper.User.User.ObjectGuid;
+                                updatePolicyUserMapList.Add(oPolicyUserMap);
+                            }
 
                             oUserDto.User.UserTypeScopeId = (int)RoleScopeEnum.Localhost;
                             oUserDto.User.IsAgentUser = true;
