@@ -1,7 +1,12 @@
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using Microsoft.Extensions.DependencyInjection;
+using SessionLimit.Data.Business.Interfaces;
+using SessionLimit.Data.Repository.Interfaces;
+using SessionLimit.Model.Enums;
 using SessionLimit.Web.Common.Constants;
+using SessionLimit.Web.Common.Helpers;
 using Xunit;
 
 namespace SessionLimit.Tests
@@ -62,6 +67,13 @@ namespace SessionLimit.Tests
             return Convert.ToInt64(new NpgsqlCommand(sql, connection).ExecuteScalar());
         }
 
+        private void Execute(string sql)
+        {
+            using var connection = new NpgsqlConnection(_factory.ConnectionString);
+            connection.Open();
+            new NpgsqlCommand(sql, connection).ExecuteNonQuery();
+        }
+
         private long ChangeLogRows(long policyId) => Scalar($"SELECT COUNT(*) FROM \"t_PolicyChangeLog\" WHERE \"PolicyId\" = {policyId}");
 
         [Fact]
@@ -79,6 +91,11 @@ namespace SessionLimit.Tests
             var read = (await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"];
             Assert.Equal(("Office HQ", 3, false, false), ((string)read["name"], (int)read["remoteLimit"], (bool)read["interactiveLimitEnabled"], (bool)read["enableValue"]));
             Assert.Equal(2, ChangeLogRows(office));
+            // As on add, the name is stored trimmed and another live policy's name is refused.
+            Assert.True((bool)(await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = office, Name = " Office HQ ", RemoteLimit = 3, RemoteLimitEnabled = true, InteractiveLimit = 2, InteractiveLimitEnabled = false, Enabled = false })).Body["isOk"]);
+            Assert.Equal("Office HQ", (string)(await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"]["name"]);
+            var taken = await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = office, Name = " Remote ", RemoteLimit = 1 });
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.PolicyAlreadyExist), (taken.Status, (string)taken.Body["message"]));
             var unknown = await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = 99999, Name = "x" });
             Assert.Equal(MessageConstants.PolicyNotFound, (string)unknown.Body["message"]);
 
@@ -93,7 +110,10 @@ namespace SessionLimit.Tests
             Assert.True((bool)(await Send(admin, Spp + "DeleteSessionProtectionPolicies", new[] { office, remote })).Body["isOk"]);
             Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetSPPById?id={office}")).Body["data"].Type);
             Assert.DoesNotContain((await Send(admin, Spp + "GetAllSPPolicy")).Body["data"], p => (long)p["id"] == remote);
-            Assert.Equal((4, 3), (ChangeLogRows(office), ChangeLogRows(remote)));
+            // A deleted policy is not updated.
+            var deleted = await Send(admin, Spp + "UpdateSessionProtectionPolicy", new { Id = office, Name = "Office again", RemoteLimit = 1 });
+            Assert.Equal((HttpStatusCode.BadRequest, MessageConstants.PolicyNotFound), (deleted.Status, (string)deleted.Body["message"]));
+            Assert.Equal((5, 3), (ChangeLogRows(office), ChangeLogRows(remote)));
         }
 
         [Fact]
@@ -175,6 +195,96 @@ namespace SessionLimit.Tests
             Assert.Equal(JTokenType.Null, (await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"].Type);
             Assert.Equal(0, (int)(await Send(admin, Spp + "GetPaginationData", new { GlobalSearch = "Staff Limits", CurPage = 1, PageSize = 20 })).Body["data"]["totalRowCount"]);
             Assert.Equal(5, ChangeLogRows(policy));
+        }
+
+        [Fact]
+        public async Task MapsLeftOutAndFlagsChangedInOneRequestAreBothSaved()
+        {
+            var (admin, domainGuid) = await Admin();
+            var policy = await AddPolicy(admin, "Two Groups");
+            var itStaff = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "IT Staff");
+            var helpdesk = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "Helpdesk");
+            Assert.Equal(MessageConstants.AddSuccess, (string)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(itStaff[0], helpdesk[0]) })).Body["message"]);
+
+            // One save leaves IT Staff out and unprotects Helpdesk: the first map is retired, the
+            // second keeps its map with the new flag.
+            helpdesk[0]["IsProtected"] = false;
+            Assert.Equal(MessageConstants.UpdateSuccess, (string)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(helpdesk[0]) })).Body["message"]);
+            var map = (await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"].Single();
+            Assert.Equal(("Helpdesk", false), ((string)map.SelectToken("adObject.name"), (bool)map["isProtected"]));
+
+            // The same for users: dave left out, bob unprotected.
+            var bob = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "bob");
+            var dave = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "dave");
+            Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(helpdesk[0], bob[0], dave[0]) })).Body["isOk"]);
+            bob[0]["IsProtected"] = false;
+            Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(helpdesk[0], bob[0]) })).Body["isOk"]);
+            var maps = (await Send(admin, Spp + $"GetPolicyUserMaps?policyId={policy}")).Body["data"];
+            Assert.Equal(new[] { "Helpdesk:False", "bob:False" }, maps.Select(m => $"{m.SelectToken("adObject.name") ?? m.SelectToken("user.samAccountName")}:{m["isProtected"]}").OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public async Task PolicyUserMapCacheIsReadBackAndLoadedAgainAfterAFailedLoad()
+        {
+            var (admin, domainGuid) = await Admin();
+            var policy = await AddPolicy(admin, "Cached Maps");
+            var dave = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "dave");
+            Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = dave })).Body["isOk"]);
+            var key = ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMaps";
+            using var scope = _factory.Services.CreateScope();
+            var repository = scope.ServiceProvider.GetRequiredService<IPolicyUserMapsRepository>();
+
+            // The list the cache loads is the list its reader returns.
+            CacheHelper.Remove(key);
+            var loaded = await repository.SetCachePolicyUserMaps();
+            Assert.Contains(loaded, m => m.PolicyId == policy);
+            Assert.Equal(loaded.Count, (await repository.GetCachePolicyUserMaps())?.Count);
+
+            // A load that fails while the table cannot be read leaves no empty entry behind: the
+            // next call loads again.
+            CacheHelper.Remove(key);
+            Execute("ALTER TABLE \"t_PolicyUserMaps\" RENAME TO \"t_PolicyUserMaps_away\"");
+            try
+            {
+                await Assert.ThrowsAnyAsync<Exception>(repository.SetCachePolicyUserMaps);
+            }
+            finally
+            {
+                Execute("ALTER TABLE \"t_PolicyUserMaps_away\" RENAME TO \"t_PolicyUserMaps\"");
+            }
+            Assert.Contains(await repository.SetCachePolicyUserMaps() ?? new(), m => m.PolicyId == policy);
+        }
+
+        [Fact]
+        public async Task UserInTwoMappedGroupsGetsThePolicyFirstInPriority()
+        {
+            var (admin, domainGuid) = await Admin();
+            var itPolicy = await AddPolicy(admin, "IT Staff Policy");
+            var helpdeskPolicy = await AddPolicy(admin, "Helpdesk Policy");
+            var userPolicy = await AddPolicy(admin, "Bob Direct");
+            foreach (var (policy, name) in new[] { (itPolicy, "IT Staff"), (helpdeskPolicy, "Helpdesk") })
+            {
+                var group = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", name);
+                Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = policy, ["UserList"] = new JArray(group[0]) })).Body["isOk"]);
+            }
+            // Mapping bob brings his user row and his memberships of both groups; the direct map is
+            // then removed, so only the group maps reach him.
+            var bob = await Search(admin, domainGuid, "GetDomainUserAndGroupOrOU", "bob");
+            Assert.True((bool)(await Send(admin, Spp + "AddOrUpdatePolicyUserMaps", new JObject { ["PolicyId"] = userPolicy, ["UserList"] = bob })).Body["isOk"]);
+            Assert.True((bool)(await Send(admin, Spp + $"DeletePolicyUserMaps?policyId={userPolicy}", new { })).Body["isOk"]);
+            var bobId = Scalar("SELECT \"Id\" FROM \"t_Users\" WHERE \"SamAccountName\" = 'bob'");
+
+            // Whichever policy is put first in priority is the one applied to him.
+            foreach (var (first, second) in new[] { (itPolicy, helpdeskPolicy), (helpdeskPolicy, itPolicy) })
+            {
+                await Send(admin, Spp + "UpdatePolicyPriority", new[] { new { PolicyId = first, PriorityOrder = 1 }, new { PolicyId = second, PriorityOrder = 2 } });
+                using var scope = _factory.Services.CreateScope();
+                CacheHelper.Remove(ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMaps");
+                CacheHelper.Remove(ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMapsCatchVersion");
+                await scope.ServiceProvider.GetRequiredService<ICacheVersionService>().CheckCacheVersionAsync(CacheTypeEnum.PolicyUserMaps);
+                var applied = await scope.ServiceProvider.GetRequiredService<IPolicyUserMapsService>().UserPolicies(bobId);
+                Assert.Equal(first, applied?.PolicyId);
+            }
         }
 
         [Fact]
