@@ -56,17 +56,22 @@ namespace SessionLimit.Tests
             var captcha = JObject.Parse(await client.GetStringAsync("api/seslim/web/Login/GetCaptcha"))["data"];
             var key = (string)captcha["key"];
             typedText ??= (string)JObject.Parse(key.ToDecrypt(JwtSettingsConstants.Secret))["Value"];
+            var response = await SendLoginAsync(client, credentials, key, typedText);
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
 
+        /// <summary>The login request with a captcha's key and typed text in the ck/cue/ch headers.</summary>
+        public static async Task<HttpResponseMessage> SendLoginAsync(HttpClient client, object credentials, string key, string typedText)
+        {
             using var request = new HttpRequestMessage(HttpMethod.Post, "api/seslim/web/Login/ADLogin") { Content = JsonContent.Create(credentials) };
             request.Headers.Add("ck", key);
             request.Headers.Add("cue", typedText);
             request.Headers.Add("ch", CaptchaHash(key, typedText));
-            var response = await client.SendAsync(request);
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
+            return await client.SendAsync(request);
         }
 
         /// <summary>The key and the typed text interleaved the way CaptchaAttribute takes them apart.</summary>
-        public static string CaptchaHash(string key, string text)
+        private static string CaptchaHash(string key, string text)
         {
             var hash = $"{text.Length + 8}.";
             int position = 0, bar = 1;

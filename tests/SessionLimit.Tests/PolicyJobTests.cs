@@ -67,13 +67,6 @@ namespace SessionLimit.Tests
             return Convert.ToInt64(new NpgsqlCommand(sql, connection).ExecuteScalar());
         }
 
-        private void Execute(string sql)
-        {
-            using var connection = new NpgsqlConnection(_factory.ConnectionString);
-            connection.Open();
-            new NpgsqlCommand(sql, connection).ExecuteNonQuery();
-        }
-
         private long ChangeLogRows(long policyId) => Scalar($"SELECT COUNT(*) FROM \"t_PolicyChangeLog\" WHERE \"PolicyId\" = {policyId}");
 
         [Fact]
@@ -243,14 +236,14 @@ namespace SessionLimit.Tests
             // A load that fails while the table cannot be read leaves no empty entry behind: the
             // next call loads again.
             CacheHelper.Remove(key);
-            Execute("ALTER TABLE \"t_PolicyUserMaps\" RENAME TO \"t_PolicyUserMaps_away\"");
+            Scalar("ALTER TABLE \"t_PolicyUserMaps\" RENAME TO \"t_PolicyUserMaps_away\"");
             try
             {
                 await Assert.ThrowsAnyAsync<Exception>(repository.SetCachePolicyUserMaps);
             }
             finally
             {
-                Execute("ALTER TABLE \"t_PolicyUserMaps_away\" RENAME TO \"t_PolicyUserMaps\"");
+                Scalar("ALTER TABLE \"t_PolicyUserMaps_away\" RENAME TO \"t_PolicyUserMaps\"");
             }
             Assert.Contains(await repository.SetCachePolicyUserMaps() ?? new(), m => m.PolicyId == policy);
         }

@@ -119,16 +119,8 @@ namespace SessionLimit.Tests
             // A solved captcha counts once: the same request sent again is refused.
             var captchaKey = (string)JObject.Parse(await bare.GetStringAsync("api/seslim/web/Login/GetCaptcha"))["data"]["key"];
             var captchaText = (string)JObject.Parse(captchaKey.ToDecrypt(JwtSettingsConstants.Secret))["Value"];
-            async Task<HttpStatusCode> SendSolved()
-            {
-                using var request = new HttpRequestMessage(HttpMethod.Post, "api/seslim/web/Login/ADLogin") { Content = System.Net.Http.Json.JsonContent.Create(credentials) };
-                request.Headers.Add("ck", captchaKey);
-                request.Headers.Add("cue", captchaText);
-                request.Headers.Add("ch", ApiFactory.CaptchaHash(captchaKey, captchaText));
-                return (await bare.SendAsync(request)).StatusCode;
-            }
-            Assert.Equal(HttpStatusCode.OK, await SendSolved());
-            Assert.Equal(HttpStatusCode.BadRequest, await SendSolved());
+            Assert.Equal(HttpStatusCode.OK, (await ApiFactory.SendLoginAsync(bare, credentials, captchaKey, captchaText)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await ApiFactory.SendLoginAsync(bare, credentials, captchaKey, captchaText)).StatusCode);
 
             await CallAsync(root, "Settings/AddOrUpdatePortal2FASettings", new { CaptchaIsEnabled = false });
             try
