@@ -113,6 +113,8 @@ namespace SessionLimit.Tests
             Assert.Equal(0, (int)totals["remoteLoginCount"]);
             Assert.Equal(2, (int)totals["last7DaysInteractiveLogonCount"].Last["count"]);
             Assert.Equal(1, (int)totals["protectedUserCount"]);
+            // Both computers just sent events; the sample directory's logons (2025) are outside the 60 days that count offline agents.
+            Assert.Equal((2, 0), ((int)totals["onlineAgentCount"], (int)totals["offlineAgentCount"]));
             var dashboard = (await OkAsync(admin, "web/Dashboard/GetPaginationData", new { CurPage = 1, PageSize = 1 }))["data"];
             Assert.Equal(2, (int)dashboard["totalRowCount"]);
             Assert.Single(dashboard["rows"]);

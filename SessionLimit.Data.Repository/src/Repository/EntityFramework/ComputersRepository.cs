@@ -78,9 +78,9 @@ public class ComputersRepository : EntityFrameworkRepositoryBase<t_Computers, Se
                 .Where(p =>p.LastHeartBeat >= MaxOfflineTime && p.IsDeleted==0)
                 .CountAsync();
 
-            // Offline is derived by subtraction, so it is only as consistent as the two counts
-            // above. It can be negative if online computers fall outside the 60-day window.
-            var offlineAgentCount = resTotalAgent - onlineAgentCount;
+            // Offline means an agent, as counted in resTotalAgent, without a heartbeat within the
+            // threshold.
+            var offlineAgentCount = await sessionLimit20.t_Computers.AsNoTracking().CountAsync(p => p.LastLogonTimestamp > _60DaysBeforeCurrentDate && p.IsDeleted==0 && !(p.LastHeartBeat >= MaxOfflineTime));
             
             var totalComputerCount = await sessionLimit20.t_Computers.AsNoTracking().CountAsync(p => p.IsDeleted == 0);
             
