@@ -797,7 +797,7 @@ namespace SessionLimit.Data.Business.Services
             {
                 var oActionItemList = new List<AgentActionsResponseDto>();
                 var oTransactionOwner = string.Empty;
-                var oComputerActionData = await _actionsRepository.Get(a => a.Computer.ComputerUId == pRequestDto.ComputerUId && a.SessionId == null && a.ActionStatusScopeId == (long)ActionStatusEnum.Waiting, new string[] { nameof(t_Actions.Computer) });
+                var oComputerActionData = await _actionsRepository.Get(a => a.IsDeleted == 0 && a.Computer.ComputerUId == pRequestDto.ComputerUId && a.SessionId == null && a.ActionStatusScopeId == (long)ActionStatusEnum.Waiting, new string[] { nameof(t_Actions.Computer) });
 
                 if (oComputerActionData != null)
                 {
