@@ -393,5 +393,33 @@ namespace SessionLimit.Tests
             Assert.True((bool)(await CallAsync(admin, "Users/UserDeleteBulk", new[] { daveId })).Body["isOk"]);
             Assert.Equal(2L, (long)Scalar($"SELECT COUNT(*) FROM \"t_Users\" WHERE \"Id\" IN ({bobId}, {daveId}) AND \"IsDeleted\" = 0 AND \"IsAgentUser\" = false"));
         }
+
+        /// <summary>
+        /// Two domains holding the same account name, on a database of its own: the first sign-in
+        /// of sample.local's alice finds no user of the other domain.
+        /// </summary>
+        public class SameAccountNameInTwoDomains : IClassFixture<ApiFactory>
+        {
+            private readonly SignInRolesUsersJobTests _job;
+
+            public SameAccountNameInTwoDomains(ApiFactory factory, ITestOutputHelper output) => _job = new SignInRolesUsersJobTests(factory, output);
+
+            [Fact]
+            public async Task SignInUsesTheUserOfTheDomainSignedInto()
+            {
+                var root = await _job._factory.RootClientAsync();
+                await _job.CallAsync(root, "Domains/AddDomain", new { FQDN = "sample.local", Port = 389, AdAuthentication = true, UserName = "administrator", Password = "Passw0rd!", MobileAttribute = "mobile" });
+                var domainGuid = (string)(await _job.CallAsync(root, "Domains/GetAllDomains")).Body["data"][0]["objectGUID"];
+                var client = _job._factory.CreateClient();
+                await _job.LoginAsync(client, "bob", "Bob#123", domainGuid);
+
+                // Domain OTHER (a copy of sample.local's row) already holds an alice: a copy of bob's row.
+                _job.Scalar("CREATE TEMP TABLE d AS SELECT * FROM \"t_Domains\"; UPDATE d SET \"Id\" = nextval(pg_get_serial_sequence('\"t_Domains\"', 'Id')), \"FQDN\" = 'other.local', \"NetBIOS\" = 'OTHER', \"ObjectGUID\" = gen_random_uuid(); INSERT INTO \"t_Domains\" SELECT * FROM d; " +
+                    "CREATE TEMP TABLE u AS SELECT * FROM \"t_Users\" WHERE \"SamAccountName\" = 'bob'; UPDATE u SET \"Id\" = nextval(pg_get_serial_sequence('\"t_Users\"', 'Id')), \"DomainId\" = (SELECT \"Id\" FROM d), \"SamAccountName\" = 'alice', \"ObjectGUID\" = gen_random_uuid(), \"ObjectSid\" = 'S-1-5-21-1-2-3-1104'; INSERT INTO \"t_Users\" SELECT * FROM u");
+                Assert.True((bool)(await _job.LoginAsync(client, "alice", "Alice#123", domainGuid))["data"]["isLogin"]);
+                Assert.Equal("OTHER S-1-5-21-1-2-3-1104, SAMPLE S-1-5-21-3623811015-3361044348-30300820-1104",
+                    (string)_job.Scalar("SELECT string_agg(d.\"NetBIOS\" || ' ' || u.\"ObjectSid\", ', ' ORDER BY u.\"Id\") FROM \"t_Users\" u JOIN \"t_Domains\" d ON d.\"Id\" = u.\"DomainId\" WHERE u.\"SamAccountName\" = 'alice'"));
+            }
+        }
     }
 }

@@ -210,9 +210,9 @@ namespace SessionLimit.Data.Business.Services
                     return new ResultItem(false, null, oUserCheck.Message, System.Net.HttpStatusCode.BadRequest, "");
                 }
 
-                // The local user is found by account name alone, without the domain, among rows
-                // that are not deleted.
-                t_Users? oUser = await _usersRepository.Get(a => a.IsDeleted == 0 && a.SamAccountName == pUserADLoginDto.SamAccountName);
+                // The local user is found by account name within the domain signed into, among
+                // rows that are not deleted.
+                t_Users? oUser = await _usersRepository.Get(a => a.IsDeleted == 0 && a.DomainId == oDomain.Id && a.SamAccountName == pUserADLoginDto.SamAccountName);
                 if (oUser == null)
                 {
                     // First sign-in for this account: the user and its groups/OUs are pulled from
