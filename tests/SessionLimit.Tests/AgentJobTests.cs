@@ -381,6 +381,10 @@ namespace SessionLimit.Tests
                 Assert.Equal(0, _job.Count(failed));
                 Assert.Equal(1, _job.Count("SELECT COUNT(*) FROM \"t_Events\" e JOIN \"t_Sessions\" s ON s.\"Id\" = e.\"SessionId\" WHERE e.\"ActivityTypeScopeId\" = 1002 AND s.\"LogonUniqueId\" = 'alice-batch-11'"));
                 Assert.Equal(1, _job.Count("SELECT COUNT(*) FROM \"t_Events\" WHERE \"ActivityTypeScopeId\" = 1002"));
+
+                // The same logon sent twice and then its logoff: only the repeated logon is dropped, the logoff ends the session.
+                await _job.AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1000, 13, 13), Event(1000, 13, 13), Event(1003, 14, 13) });
+                Assert.Equal(0, _job.Count(open));
             }
         }
     }

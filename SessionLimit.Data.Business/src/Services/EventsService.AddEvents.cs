@@ -34,11 +34,11 @@ namespace SessionLimit.Data.Business.Services
 				var oDistinctEvents = new List<SessionPolicyDto>();
 				foreach (var item1 in pSessionPolicyDto)
 				{
-					// An event is kept if its LogonUniqueId is not among the duplicated logon
-					// keys, or if no event with that id has been kept yet. So only the first event
-					// per duplicated id survives, in input order. A later Lock or Logoff that
-					// shares the id with a duplicated logon is dropped as well.
-					if (!oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId) || (oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId) && !oDistinctEvents.Any(p => p.UserInformation.LogonUniqueId == item1.UserInformation.LogonUniqueId)))
+					// An event is kept if it is not itself one of the duplicated logons, or if no
+					// logon of its group has been kept yet. So only the first logon per duplicated
+					// id survives, in input order. A Lock or Logoff that shares the id with a
+					// duplicated logon is kept.
+					if (!oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId && p.Contains(item1)) || oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId && p.Contains(item1) && !p.Any(oDistinctEvents.Contains)))
 						oDistinctEvents.Add(item1);
 				}
 				// From here on the de-duplicated list replaces the input, and the catch block also
