@@ -385,6 +385,12 @@ namespace SessionLimit.Tests
                 // The same logon sent twice and then its logoff: only the repeated logon is dropped, the logoff ends the session.
                 await _job.AgentAsync(agent, "Event/OfflineEventAdd", new[] { Event(1000, 13, 13), Event(1000, 13, 13), Event(1003, 14, 13) });
                 Assert.Equal(0, _job.Count(open));
+
+                // Her logon on WS02 in the same second as her stored logon on WS01 is a session of its own.
+                var other = Event(1000, 13, 12);
+                other.ComputerItem = new("WS02", "sample.local", "Windows 11", "2.0.1", "WS02-UID", new List<UserAgentDto>(), null);
+                await _job.AgentAsync(agent, "Event/OfflineEventAdd", new[] { other });
+                Assert.Equal(1, _job.Count(open + " AND \"LogonUniqueId\" = 'alice-batch-12'"));
             }
         }
     }

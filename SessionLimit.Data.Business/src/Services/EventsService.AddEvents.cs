@@ -99,10 +99,10 @@ namespace SessionLimit.Data.Business.Services
 				{
 					var oOfflineEvent = item;
 
-					// An event with the same timestamp and activity type already stored is treated
-					// as already processed, which makes resending a batch idempotent. The match
-					// does not filter by computer or user.
-					var oMatchDCCTRecord = await _eventsRepository.Get(a => a.IsDeleted == 0 && a.CreatedAt == oOfflineEvent.UserInformation.LastActivityTime && a.ActivityTypeScopeId == oOfflineEvent.UserActivity);
+					// An event with the same timestamp and activity type already stored for this
+					// event's computer and user is treated as already processed, which makes
+					// resending a batch idempotent.
+					var oMatchDCCTRecord = await _eventsRepository.Get(a => a.IsDeleted == 0 && a.CreatedAt == oOfflineEvent.UserInformation.LastActivityTime && a.ActivityTypeScopeId == oOfflineEvent.UserActivity && a.Session.Computer.ComputerUId == oOfflineEvent.ComputerItem.ComputerUId && a.Session.User.ObjectSid == oOfflineEvent.UserInformation.UserSID);
 
 					if (oMatchDCCTRecord != null)
 						continue;
