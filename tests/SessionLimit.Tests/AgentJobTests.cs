@@ -233,7 +233,8 @@ namespace SessionLimit.Tests
             Assert.True((bool)(await PortalAsync(portal, "Settings/AddOrUpdateSMSSettings", new { smsProviderEnum = 1, smsProvider = provider }))["isOk"]);
             // The logon screen's timeout (milliseconds) bounds the code's life; the agent gets it on its next heartbeat.
             Assert.True((bool)(await PortalAsync(portal, "Settings/AddOrUpdateAgentSettings", new { SecurityLevel = 8000, HeartbeatInterval = 60, MissingHeartbeat = 3, LogoffTimer = 60, LogonUITimeout = 180000, AdItemsSync = 60, Language = "en-US", OfflineTime = 60, IsValid = true }))["isOk"]);
-            var heartbeat = await AgentAsync(agent, "Computer/SendHeartBeat", new HeartBeatRequestDto("WS02", "sample.local", "Windows 11", "2.0.1", "WS02-UID", new List<UserAgentDto>(), null));
+            var ws02 = new HeartBeatRequestDto("WS02", "sample.local", "Windows 11", "2.0.1", "WS02-UID", new List<UserAgentDto>(), null);
+            var heartbeat = await AgentAsync(agent, "Computer/SendHeartBeat", ws02);
             Assert.Equal(180000, (int)heartbeat.Body["data"]["agentSetting"]["logonUITimeout"]);
 
             async Task<(long Id, string Code)> SelectSmsAsync()
@@ -277,6 +278,14 @@ namespace SessionLimit.Tests
                 Assert.True(await OtpAsync((long)selected["mfaValidationId"], Regex.Match(Uri.UnescapeDataString(text), @"\b\d{6}\b").Value));
             }
             gateway.Stop();
+
+            // Her logon and then her logoff on WS02, sent in one batch, end the validations her codes opened there.
+            const string active = "SELECT COUNT(*) FROM \"t_MfaValidations\" WHERE \"IsSessionActive\"";
+            Assert.NotEqual(0, Count(active));
+            var at = DateTime.UtcNow.AddMinutes(-2);
+            await AgentAsync(agent, "Event/OfflineEventAdd", new[] { new SessionPolicyDto { ComputerItem = ws02, SessionGUID = Guid.NewGuid(), UserInformation = Alice(at, at), UserActivity = 1000, CreateDate = at },
+                new SessionPolicyDto { ComputerItem = ws02, SessionGUID = Guid.NewGuid(), UserInformation = Alice(at, at.AddMinutes(1)), UserActivity = 1003, CreateDate = at.AddMinutes(1) } });
+            Assert.Equal(0, Count(active));
         }
 
         /// <summary>

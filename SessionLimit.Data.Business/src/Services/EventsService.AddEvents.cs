@@ -126,9 +126,9 @@ namespace SessionLimit.Data.Business.Services
 								Name = oOfflineEvent.LastDcItem.Name
 							});
 					}
-					// User lookup, computer update, MFA shutdown and the policy check all run only
-					// when the SID differs from the previous event's user. Consecutive events for
-					// the same user skip this whole block, including the policy continue.
+					// The user is looked up only when the SID differs from the previous event's
+					// user. The computer update, MFA shutdown and the policy check below run for
+					// every event.
 					if (string.IsNullOrEmpty(oUserData.ObjectSid) || oUserData.ObjectSid != oOfflineEvent.UserInformation.UserSID)
 					{
 						oUserData = await _usersRepository.Get(a => a.ObjectSid == oOfflineEvent.UserInformation.UserSID && a.IsDeleted == 0);
@@ -151,54 +151,54 @@ namespace SessionLimit.Data.Business.Services
 								return resultItem;
 							}
 						}
-
-						if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon)
-							|| oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogon))
-						{
-							if (oComputerData != null)
-							{
-								oComputerData.LastLogonUserId = oUserData.Id;
-								oComputerData.ModifiedAt = DateTime.UtcNow;
-								oComputerData.ModifiedBy = ApplicationConstants.AdminCreatedBy;
-								await _computersRepository.Update(oComputerData);
-							}
-
-							var oDomains = await _domainsRepository.SetCacheDomain();
-							var oUADNetBIOS = oDomains.FirstOrDefault(a => a.NetBIOS == oOfflineEvent.UserInformation.Domain.ToUpper());
-							var oCADNetBIOS = oDomains.FirstOrDefault(a => a.Id == oComputerData.DomainId);
-							oLogList.Add((SysEventLogChildEnum.LogSuccessLogonOperations, new SendSyslogMessageDto() { IpAddress = oOfflineEvent.IpAddress, SamAccountName = oUADNetBIOS.NetBIOS + @"/" + (oUserData.SamAccountName), ComputerName = oCADNetBIOS.NetBIOS + @"/" + oComputerData.Name, LogonType = oOfflineEvent.UserInformation.IsRemote ? "Remote" : "Interactive", ScopeId = oOfflineEvent.UserActivity.ToString("D") }, "ES-747"));
-						}
-
-						if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogoff) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff))
-						{
-							// If the agent sent a specific MFA validation id, only that record is
-							// ended. Otherwise every active validation for this computer and user
-							// SID is closed.
-							if (oOfflineEvent.MfaValidationId > 0)
-							{
-								var oMfaValidation = await _mfaValidationsRepository.Get(p => p.Id == oOfflineEvent.MfaValidationId);
-								if (oMfaValidation != null)
-								{
-									oMfaValidation.IsSessionActive = false;
-									await _mfaValidationsRepository.Update(oMfaValidation);
-								}
-							}
-							else
-							{
-								var oMfaValidations = await _mfaValidationsRepository.GetList(x => x.IsSessionActive && x.Computer.ComputerUId == oOfflineEvent.ComputerItem.ComputerUId && x.User.ObjectSid == oOfflineEvent.UserInformation.UserSID);
-								oMfaValidations.ForEach(x => x.IsSessionActive = false);
-								await _mfaValidationsRepository.UpdateRange(oMfaValidations);
-							}
-						}
-
-						var nUserStatus = await _policiesMapsService.CurrentUserStatus(oUserData.Id);
-						var oUserPolicy = await _policiesMapsService.UserPolicies(oUserData.Id);
-						// Without a policy, with a disabled policy, or with user status 11001, the
-						// event is skipped after the MFA and last-logon side effects have already
-						// been applied.
-						if (oUserPolicy == null || oUserPolicy.Policy == null || nUserStatus == (long)UserTypeEnum.None || !oUserPolicy.Policy.EnableValue)
-							continue;
 					}
+
+					if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon)
+						|| oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogon))
+					{
+						if (oComputerData != null)
+						{
+							oComputerData.LastLogonUserId = oUserData.Id;
+							oComputerData.ModifiedAt = DateTime.UtcNow;
+							oComputerData.ModifiedBy = ApplicationConstants.AdminCreatedBy;
+							await _computersRepository.Update(oComputerData);
+						}
+
+						var oDomains = await _domainsRepository.SetCacheDomain();
+						var oUADNetBIOS = oDomains.FirstOrDefault(a => a.NetBIOS == oOfflineEvent.UserInformation.Domain.ToUpper());
+						var oCADNetBIOS = oDomains.FirstOrDefault(a => a.Id == oComputerData.DomainId);
+						oLogList.Add((SysEventLogChildEnum.LogSuccessLogonOperations, new SendSyslogMessageDto() { IpAddress = oOfflineEvent.IpAddress, SamAccountName = oUADNetBIOS.NetBIOS + @"/" + (oUserData.SamAccountName), ComputerName = oCADNetBIOS.NetBIOS + @"/" + oComputerData.Name, LogonType = oOfflineEvent.UserInformation.IsRemote ? "Remote" : "Interactive", ScopeId = oOfflineEvent.UserActivity.ToString("D") }, "ES-747"));
+					}
+
+					if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogoff) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff))
+					{
+						// If the agent sent a specific MFA validation id, only that record is
+						// ended. Otherwise every active validation for this computer and user
+						// SID is closed.
+						if (oOfflineEvent.MfaValidationId > 0)
+						{
+							var oMfaValidation = await _mfaValidationsRepository.Get(p => p.Id == oOfflineEvent.MfaValidationId);
+							if (oMfaValidation != null)
+							{
+								oMfaValidation.IsSessionActive = false;
+								await _mfaValidationsRepository.Update(oMfaValidation);
+							}
+						}
+						else
+						{
+							var oMfaValidations = await _mfaValidationsRepository.GetList(x => x.IsSessionActive && x.Computer.ComputerUId == oOfflineEvent.ComputerItem.ComputerUId && x.User.ObjectSid == oOfflineEvent.UserInformation.UserSID);
+							oMfaValidations.ForEach(x => x.IsSessionActive = false);
+							await _mfaValidationsRepository.UpdateRange(oMfaValidations);
+						}
+					}
+
+					var nUserStatus = await _policiesMapsService.CurrentUserStatus(oUserData.Id);
+					var oUserPolicy = await _policiesMapsService.UserPolicies(oUserData.Id);
+					// Without a policy, with a disabled policy, or with user status 11001, the
+					// event is skipped after the MFA and last-logon side effects have already
+					// been applied.
+					if (oUserPolicy == null || oUserPolicy.Policy == null || nUserStatus == (long)UserTypeEnum.None || !oUserPolicy.Policy.EnableValue)
+						continue;
 
 					if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon)
 						|| oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogon))
