@@ -34,11 +34,11 @@ namespace SessionLimit.Data.Business.Services
 				var oDistinctEvents = new List<SessionPolicyDto>();
 				foreach (var item1 in pSessionPolicyDto)
 				{
-					// An event is kept if its LogonUniqueId is not among the duplicated logon
-					// keys, or if no event with that id has been kept yet. So only the first event
-					// per duplicated id survives, in input order. A later Lock or Logoff that
-					// shares the id with a duplicated logon is dropped as well.
-					if (!oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId) || (oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId) && !oDistinctEvents.Any(p => p.UserInformation.LogonUniqueId == item1.UserInformation.LogonUniqueId)))
+					// An event is kept if it is not itself one of the duplicated logons, or if no
+					// logon of its group has been kept yet. So only the first logon per duplicated
+					// id survives, in input order. A Lock or Logoff that shares the id with a
+					// duplicated logon is kept.
+					if (!oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId && p.Contains(item1)) || oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId && p.Contains(item1) && !p.Any(oDistinctEvents.Contains)))
 						oDistinctEvents.Add(item1);
 				}
 				// From here on the de-duplicated list replaces the input, and the catch block also
@@ -99,10 +99,10 @@ namespace SessionLimit.Data.Business.Services
 				{
 					var oOfflineEvent = item;
 
-					// An event with the same timestamp and activity type already stored is treated
-					// as already processed, which makes resending a batch idempotent. The match
-					// does not filter by computer or user.
-					var oMatchDCCTRecord = await _eventsRepository.Get(a => a.IsDeleted == 0 && a.CreatedAt == oOfflineEvent.UserInformation.LastActivityTime && a.ActivityTypeScopeId == oOfflineEvent.UserActivity);
+					// An event with the same timestamp and activity type already stored for this
+					// event's computer and user is treated as already processed, which makes
+					// resending a batch idempotent.
+					var oMatchDCCTRecord = await _eventsRepository.Get(a => a.IsDeleted == 0 && a.CreatedAt == oOfflineEvent.UserInformation.LastActivityTime && a.ActivityTypeScopeId == oOfflineEvent.UserActivity && a.Session.Computer.ComputerUId == oOfflineEvent.ComputerItem.ComputerUId && a.Session.User.ObjectSid == oOfflineEvent.UserInformation.UserSID);
 
 					if (oMatchDCCTRecord != null)
 						continue;
@@ -126,9 +126,9 @@ namespace SessionLimit.Data.Business.Services
 								Name = oOfflineEvent.LastDcItem.Name
 							});
 					}
-					// User lookup, computer update, MFA shutdown and the policy check all run only
-					// when the SID differs from the previous event's user. Consecutive events for
-					// the same user skip this whole block, including the policy continue.
+					// The user is looked up only when the SID differs from the previous event's
+					// user. The computer update, MFA shutdown and the policy check below run for
+					// every event.
 					if (string.IsNullOrEmpty(oUserData.ObjectSid) || oUserData.ObjectSid != oOfflineEvent.UserInformation.UserSID)
 					{
 						oUserData = await _usersRepository.Get(a => a.ObjectSid == oOfflineEvent.UserInformation.UserSID && a.IsDeleted == 0);
@@ -151,54 +151,54 @@ namespace SessionLimit.Data.Business.Services
 								return resultItem;
 							}
 						}
-
-						if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon)
-							|| oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogon))
-						{
-							if (oComputerData != null)
-							{
-								oComputerData.LastLogonUserId = oUserData.Id;
-								oComputerData.ModifiedAt = DateTime.UtcNow;
-								oComputerData.ModifiedBy = ApplicationConstants.AdminCreatedBy;
-								await _computersRepository.Update(oComputerData);
-							}
-
-							var oDomains = await _domainsRepository.SetCacheDomain();
-							var oUADNetBIOS = oDomains.FirstOrDefault(a => a.NetBIOS == oOfflineEvent.UserInformation.Domain.ToUpper());
-							var oCADNetBIOS = oDomains.FirstOrDefault(a => a.Id == oComputerData.DomainId);
-							oLogList.Add((SysEventLogChildEnum.LogSuccessLogonOperations, new SendSyslogMessageDto() { IpAddress = oOfflineEvent.IpAddress, SamAccountName = oUADNetBIOS.NetBIOS + @"/" + (oUserData.SamAccountName), ComputerName = oCADNetBIOS.NetBIOS + @"/" + oComputerData.Name, LogonType = oOfflineEvent.UserInformation.IsRemote ? "Remote" : "Interactive", ScopeId = oOfflineEvent.UserActivity.ToString("D") }, "ES-747"));
-						}
-
-						if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogoff) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff))
-						{
-							// If the agent sent a specific MFA validation id, only that record is
-							// ended. Otherwise every active validation for this computer and user
-							// SID is closed.
-							if (oOfflineEvent.MfaValidationId > 0)
-							{
-								var oMfaValidation = await _mfaValidationsRepository.Get(p => p.Id == oOfflineEvent.MfaValidationId);
-								if (oMfaValidation != null)
-								{
-									oMfaValidation.IsSessionActive = false;
-									await _mfaValidationsRepository.Update(oMfaValidation);
-								}
-							}
-							else
-							{
-								var oMfaValidations = await _mfaValidationsRepository.GetList(x => x.IsSessionActive && x.Computer.ComputerUId == oOfflineEvent.ComputerItem.ComputerUId && x.User.ObjectSid == oOfflineEvent.UserInformation.UserSID);
-								oMfaValidations.ForEach(x => x.IsSessionActive = false);
-								await _mfaValidationsRepository.UpdateRange(oMfaValidations);
-							}
-						}
-
-						var nUserStatus = await _policiesMapsService.CurrentUserStatus(oUserData.Id);
-						var oUserPolicy = await _policiesMapsService.UserPolicies(oUserData.Id);
-						// Without a policy, with a disabled policy, or with user status 11001, the
-						// event is skipped after the MFA and last-logon side effects have already
-						// been applied.
-						if (oUserPolicy == null || oUserPolicy.Policy == null || nUserStatus == (long)UserTypeEnum.None || !oUserPolicy.Policy.EnableValue)
-							continue;
 					}
+
+					if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon)
+						|| oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogon))
+					{
+						if (oComputerData != null)
+						{
+							oComputerData.LastLogonUserId = oUserData.Id;
+							oComputerData.ModifiedAt = DateTime.UtcNow;
+							oComputerData.ModifiedBy = ApplicationConstants.AdminCreatedBy;
+							await _computersRepository.Update(oComputerData);
+						}
+
+						var oDomains = await _domainsRepository.SetCacheDomain();
+						var oUADNetBIOS = oDomains.FirstOrDefault(a => a.NetBIOS == oOfflineEvent.UserInformation.Domain.ToUpper());
+						var oCADNetBIOS = oDomains.FirstOrDefault(a => a.Id == oComputerData.DomainId);
+						oLogList.Add((SysEventLogChildEnum.LogSuccessLogonOperations, new SendSyslogMessageDto() { IpAddress = oOfflineEvent.IpAddress, SamAccountName = oUADNetBIOS.NetBIOS + @"/" + (oUserData.SamAccountName), ComputerName = oCADNetBIOS.NetBIOS + @"/" + oComputerData.Name, LogonType = oOfflineEvent.UserInformation.IsRemote ? "Remote" : "Interactive", ScopeId = oOfflineEvent.UserActivity.ToString("D") }, "ES-747"));
+					}
+
+					if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogoff) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogoff))
+					{
+						// If the agent sent a specific MFA validation id, only that record is
+						// ended. Otherwise every active validation for this computer and user
+						// SID is closed.
+						if (oOfflineEvent.MfaValidationId > 0)
+						{
+							var oMfaValidation = await _mfaValidationsRepository.Get(p => p.Id == oOfflineEvent.MfaValidationId);
+							if (oMfaValidation != null)
+							{
+								oMfaValidation.IsSessionActive = false;
+								await _mfaValidationsRepository.Update(oMfaValidation);
+							}
+						}
+						else
+						{
+							var oMfaValidations = await _mfaValidationsRepository.GetList(x => x.IsSessionActive && x.Computer.ComputerUId == oOfflineEvent.ComputerItem.ComputerUId && x.User.ObjectSid == oOfflineEvent.UserInformation.UserSID);
+							oMfaValidations.ForEach(x => x.IsSessionActive = false);
+							await _mfaValidationsRepository.UpdateRange(oMfaValidations);
+						}
+					}
+
+					var nUserStatus = await _policiesMapsService.CurrentUserStatus(oUserData.Id);
+					var oUserPolicy = await _policiesMapsService.UserPolicies(oUserData.Id);
+					// Without a policy, with a disabled policy, or with user status 11001, the
+					// event is skipped after the MFA and last-logon side effects have already
+					// been applied.
+					if (oUserPolicy == null || oUserPolicy.Policy == null || nUserStatus == (long)UserTypeEnum.None || !oUserPolicy.Policy.EnableValue)
+						continue;
 
 					if (oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.InteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.RemoteLogon)
 						|| oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartInteractiveLogon) || oOfflineEvent.UserActivity == Convert.ToInt64(UserActivityEnum.ServiceStartRemoteLogon))
