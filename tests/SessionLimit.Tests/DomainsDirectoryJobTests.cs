@@ -269,6 +269,16 @@ namespace SessionLimit.Tests
                 Assert.Equal(3, Rows($"SELECT 1 FROM \"t_ADObjectMaps\" WHERE \"ADObjectId\" = {staffId} AND \"IsDeleted\" = 0 AND \"UserId\" IS NOT NULL").Count);
                 Assert.True((bool)(await PortalAsync(admin, "Users/TypeChangeNone", new[] { new { Id = staffId, AdObjectTypeScopeId = 7002 } })).Body["isOk"]);
                 Assert.Equal("True|11001", User("bob"));
+
+                // With the OU and bob's Helpdesk group both under the policy, bob's heartbeat makes him
+                // Protected; taking protection off the OU leaves him Protected through Helpdesk.
+                var helpdeskId = long.Parse(Rows("SELECT \"Id\" FROM \"t_ADObjects\" WHERE \"Name\" = 'Helpdesk'").Single());
+                Assert.True((bool)(await PortalAsync(admin, "Users/UsersChangeType", new { UserIdList = new[] { new { Id = staffId, AdObjectTypeScopeId = 7002 }, new { Id = helpdeskId, AdObjectTypeScopeId = 7001 } }, UserTypeScopeId = 11003, PolicyId = policyId })).Body["isOk"]);
+                await ApiFactory.WaitUntilAsync(() => CacheHelper.Get<List<t_PolicyUserMaps>>(ApplicationStatics.ProcudctGUIDStr + "_PolicyUserMaps")?.Any(m => m.ADObjectId == helpdeskId) == true, 30, "the tracker did not cache the Helpdesk map");
+                await ApiFactory.WaitUntilAsync(async () => (await _factory.CreateClient().PostAsync("api/seslim/Computer/SendHeartBeat",
+                    ApiFactory.AgentRequest(new HeartBeatRequestDto("WS01", "sample.local", "Windows 11", "2.0.1", "WS01-UID", new() { LoggedOn("bob", "1105", 1) }, new() { "127.0.0.1" })))).StatusCode == HttpStatusCode.OK && User("bob") == "True|11003", 90, "bob's heartbeat did not make him Protected");
+                Assert.True((bool)(await PortalAsync(admin, "Users/TypeChangeNone", new[] { new { Id = staffId, AdObjectTypeScopeId = 7002 } })).Body["isOk"]);
+                Assert.Equal("True|11003", User("bob"));
             }
         }
     }

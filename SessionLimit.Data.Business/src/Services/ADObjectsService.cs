@@ -307,15 +307,20 @@ namespace SessionLimit.Data.Business.Services
                                     List<t_Users> users = findPolicyUserMapUser.Select(a => a.User).ToList();
                                     // The set difference gives the linked users who have no direct
                                     // user map. Example: linked {1,2,3} minus direct {2} gives
-                                    // {1,3}, and only those are reset.
+                                    // {1,3}, and only those of them that no other object covers are
+                                    // reset.
                                     var users1 = oADObjectForUser.Select(a => a.Id).ToList().Except(users.Select(b => b.Id).ToList());
                                     if (users1 != null && users1.Any())
                                     {
                                         foreach (var user in oADObjectForUser)
                                         {
                                             // Users who are already Unprotected are skipped, so
-                                            // they are not written again.
-                                            if (users1.Contains(user.Id) && user.UserTypeScopeId != (int)ApplicationConstants.ObjectProtection.Unprotected)
+                                            // they are not written again, and so are users that an
+                                            // active, enabled, protected map still covers through
+                                            // another Protected or Owner object they belong to.
+                                            // The objects of this call are left out: their maps
+                                            // are retired only in memory so far.
+                                            if (users1.Contains(user.Id) && user.UserTypeScopeId != (int)ApplicationConstants.ObjectProtection.Unprotected && await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.IsProtected && a.Policy != null && a.Policy.IsDeleted == 0 && a.Policy.EnableValue && a.ADObject != null && !pLimitationSearchDto.Contains(a.ADObject.Id) && a.ADObject.IsDeleted == 0 && a.ADObject.ADObjectMaps.Any(b => b.UserId == user.Id && b.IsDeleted == 0) && (a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Protected || a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Owner)) == null)
                                             {
                                                 user.UserTypeScopeId = (int)ApplicationConstants.ObjectProtection.Unprotected;
                                                 user.ModifiedAt = DateTime.UtcNow;
@@ -329,7 +334,8 @@ namespace SessionLimit.Data.Business.Services
                                 {
                                     foreach (var user in oADObjectForUser)
                                     {
-                                        if (user.UserTypeScopeId != (int)ApplicationConstants.ObjectProtection.Unprotected)
+                                        // The same check as above for users another object covers.
+                                        if (user.UserTypeScopeId != (int)ApplicationConstants.ObjectProtection.Unprotected && await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.IsProtected && a.Policy != null && a.Policy.IsDeleted == 0 && a.Policy.EnableValue && a.ADObject != null && !pLimitationSearchDto.Contains(a.ADObject.Id) && a.ADObject.IsDeleted == 0 && a.ADObject.ADObjectMaps.Any(b => b.UserId == user.Id && b.IsDeleted == 0) && (a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Protected || a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Owner)) == null)
                                         {
                                             user.UserTypeScopeId = (int)ApplicationConstants.ObjectProtection.Unprotected;
                                             user.ModifiedAt = DateTime.UtcNow;
