@@ -111,7 +111,7 @@ namespace SessionLimit.Tests
             var totals = (await OkAsync(admin, "web/Dashboard/GetTotalSessionsInfo"))["data"];
             Assert.Equal(2, (int)totals["interactiveLoginCount"]);
             Assert.Equal(0, (int)totals["remoteLoginCount"]);
-            Assert.Equal(2, (int)totals["last7DaysInteractiveLogonCount"].Last["count"]);
+            Assert.Equal(2, (int)totals["last7DaysInteractiveLogonCount"].Single(d => (DateTime)d["date"] == logonAt.Date)["count"]);
             Assert.Equal(1, (int)totals["protectedUserCount"]);
             // Both computers just sent events; the sample directory's logons (2025) are outside the 60 days that count offline agents.
             Assert.Equal((2, 0), ((int)totals["onlineAgentCount"], (int)totals["offlineAgentCount"]));
