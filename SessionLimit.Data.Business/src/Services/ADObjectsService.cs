@@ -302,6 +302,11 @@ namespace SessionLimit.Data.Business.Services
                                 // active maps that point straight at a user rather than at an
                                 // object.
                                 var findPolicyUserMapUser = await _policyUserMapsRepository.GetList(a => a.IsDeleted == 0 && a.UserId != null && a.ADObjectId == null, includeUser);
+                                // A user stays protected while an active, enabled, protected map
+                                // covers it through another Protected or Owner object it belongs
+                                // to. The objects of this call are left out: their maps are retired
+                                // only in memory so far.
+                                async Task<bool> CoveredByAnotherObject(t_Users user) => await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.IsProtected && a.Policy != null && a.Policy.IsDeleted == 0 && a.Policy.EnableValue && a.ADObject != null && !pLimitationSearchDto.Contains(a.ADObject.Id) && a.ADObject.IsDeleted == 0 && a.ADObject.ADObjectMaps.Any(b => b.UserId == user.Id && b.IsDeleted == 0) && (a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Protected || a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Owner)) != null;
                                 if (findPolicyUserMapUser != null && findPolicyUserMapUser.Any())
                                 {
                                     List<t_Users> users = findPolicyUserMapUser.Select(a => a.User).ToList();
@@ -315,12 +320,9 @@ namespace SessionLimit.Data.Business.Services
                                         foreach (var user in oADObjectForUser)
                                         {
                                             // Users who are already Unprotected are skipped, so
-                                            // they are not written again, and so are users that an
-                                            // active, enabled, protected map still covers through
-                                            // another Protected or Owner object they belong to.
-                                            // The objects of this call are left out: their maps
-                                            // are retired only in memory so far.
-                                            if (users1.Contains(user.Id) && user.UserTypeScopeId != (int)ApplicationConstants.ObjectProtection.Unprotected && await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.IsProtected && a.Policy != null && a.Policy.IsDeleted == 0 && a.Policy.EnableValue && a.ADObject != null && !pLimitationSearchDto.Contains(a.ADObject.Id) && a.ADObject.IsDeleted == 0 && a.ADObject.ADObjectMaps.Any(b => b.UserId == user.Id && b.IsDeleted == 0) && (a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Protected || a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Owner)) == null)
+                                            // they are not written again, and so are users that
+                                            // another object covers.
+                                            if (users1.Contains(user.Id) && user.UserTypeScopeId != (int)ApplicationConstants.ObjectProtection.Unprotected && !await CoveredByAnotherObject(user))
                                             {
                                                 user.UserTypeScopeId = (int)ApplicationConstants.ObjectProtection.Unprotected;
                                                 user.ModifiedAt = DateTime.UtcNow;
@@ -334,8 +336,7 @@ namespace SessionLimit.Data.Business.Services
                                 {
                                     foreach (var user in oADObjectForUser)
                                     {
-                                        // The same check as above for users another object covers.
-                                        if (user.UserTypeScopeId != (int)ApplicationConstants.ObjectProtection.Unprotected && await _policyUserMapsRepository.Get(a => a.IsDeleted == 0 && a.IsProtected && a.Policy != null && a.Policy.IsDeleted == 0 && a.Policy.EnableValue && a.ADObject != null && !pLimitationSearchDto.Contains(a.ADObject.Id) && a.ADObject.IsDeleted == 0 && a.ADObject.ADObjectMaps.Any(b => b.UserId == user.Id && b.IsDeleted == 0) && (a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Protected || a.ADObject.ProtectionScopeId == (int)ApplicationConstants.ObjectProtection.Owner)) == null)
+                                        if (user.UserTypeScopeId != (int)ApplicationConstants.ObjectProtection.Unprotected && !await CoveredByAnotherObject(user))
                                         {
                                             user.UserTypeScopeId = (int)ApplicationConstants.ObjectProtection.Unprotected;
                                             user.ModifiedAt = DateTime.UtcNow;

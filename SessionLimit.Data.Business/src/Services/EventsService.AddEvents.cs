@@ -34,11 +34,11 @@ namespace SessionLimit.Data.Business.Services
 				var oDistinctEvents = new List<SessionPolicyDto>();
 				foreach (var item1 in pSessionPolicyDto)
 				{
-					// An event is kept if it is not itself one of the duplicated logons, or if no
-					// logon of its group has been kept yet. So only the first logon per duplicated
+					// An event is dropped only if it is itself one of the duplicated logons and a
+					// logon of its group has been kept already. So only the first logon per duplicated
 					// id survives, in input order. A Lock or Logoff that shares the id with a
 					// duplicated logon is kept.
-					if (!oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId && p.Contains(item1)) || oDuplicateLogons.Any(p => p.Key == item1.UserInformation.LogonUniqueId && p.Contains(item1) && !p.Any(oDistinctEvents.Contains)))
+					if (!oDuplicateLogons.Any(p => p.Contains(item1) && p.Any(oDistinctEvents.Contains)))
 						oDistinctEvents.Add(item1);
 				}
 				// From here on the de-duplicated list replaces the input, and the catch block also
